@@ -1,0 +1,35 @@
+using LorsaNex.Indexing;
+
+namespace LorsaNex.Ipc;
+
+internal sealed record AgentStatePayload(
+    string Version,
+    string DatabasePath,
+    int SchemaVersion,
+    DateTimeOffset StartedAt,
+    int WatchedRoots = 0,
+    int QueueLength = 0,
+    string? IndexingRoot = null,
+    int Found = 0,
+    int Extracted = 0,
+    int Adiados = 0,
+    DateTimeOffset? LastFinishedAt = null,
+    bool RelayConectado = false,
+    DateTimeOffset? RelayDesde = null,
+    int BuscasRemotasAtendidas = 0,
+    string? AtendimentoRemoto = null,
+    IReadOnlyDictionary<string, string>? Semaforo = null,
+    IReadOnlyDictionary<string, DateTimeOffset>? UltimaPresenca = null,
+    bool? CanalDePresenca = null,
+    IReadOnlyDictionary<string, bool>? VisualHabilitado = null,
+    IReadOnlyDictionary<string, bool>? BuscaNaoPronta = null,
+    IReadOnlyDictionary<string, bool>? MiniaturasSuportadas = null,
+    bool? MostrarMiniaturasRemotas = null,
+    int? Build = null,
+    string? Digital = null,
+    int? RecebidosNaoVistos = null,
+    int? RecebimentosConcluidos = null,
+    string? UltimoRemetente = null,
+    IReadOnlyDictionary<string, bool>? Explorar = null,
+    IReadOnlyDictionary<string, bool>? BuscaPeloPar = null,
+    AgentUsoRemotoPayload? UsoRemoto = null);

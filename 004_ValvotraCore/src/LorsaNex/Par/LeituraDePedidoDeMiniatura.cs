@@ -1,0 +1,8 @@
+namespace LorsaNex.Par;
+
+internal enum LeituraDePedidoDeMiniatura
+{
+    Valido,
+    Invalido,
+    FormatoNaoSuportado,
+}

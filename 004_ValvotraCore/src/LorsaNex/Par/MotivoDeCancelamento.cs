@@ -1,0 +1,8 @@
+namespace LorsaNex.Par;
+
+internal enum MotivoDeCancelamento : byte
+{
+    Desconhecido = 0,
+    PedidoDoUsuario = 1,
+    Encerrando = 2,
+}

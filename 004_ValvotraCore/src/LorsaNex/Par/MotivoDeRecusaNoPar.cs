@@ -1,0 +1,11 @@
+namespace LorsaNex.Par;
+
+internal enum MotivoDeRecusaNoPar
+{
+    Nenhum,
+    SidInesperado,
+    ComecoNoMeio,
+    ForaDeSequencia,
+    TotalMudou,
+    GrandeDemais,
+}

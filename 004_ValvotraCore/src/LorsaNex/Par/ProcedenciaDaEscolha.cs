@@ -1,0 +1,8 @@
+namespace LorsaNex.Par;
+
+internal enum ProcedenciaDaEscolha
+{
+    PrimeiraVez,
+    Salva,
+    NaoFoiPossivelLer,
+}

@@ -1,0 +1,7 @@
+namespace LorsaNex.Par;
+
+internal enum PropositoDoControleV2 : byte
+{
+    Prontidao = 1,
+    ProvaDeVida = 2,
+}

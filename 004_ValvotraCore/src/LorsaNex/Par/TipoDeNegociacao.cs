@@ -1,0 +1,9 @@
+namespace LorsaNex.Par;
+
+internal enum TipoDeNegociacao
+{
+    Oferta,
+    Resposta,
+    Candidato,
+    Recusa,
+}

@@ -1,0 +1,9 @@
+namespace LorsaNex.Relay;
+
+internal enum CategoriaDaFalhaDoCanal
+{
+    Token,
+    Rede,
+    Silencio,
+    Protocolo,
+}

@@ -1,0 +1,10 @@
+namespace LorsaNex.Relay;
+
+internal enum DecisaoVisual
+{
+    Incluir,
+    Pendente,
+    OmitirOffline,
+    OmitirSemSuporte,
+    OmitirFiltro,
+}

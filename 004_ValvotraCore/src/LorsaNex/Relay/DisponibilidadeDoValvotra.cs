@@ -1,0 +1,8 @@
+namespace LorsaNex.Relay;
+
+internal enum DisponibilidadeDoValvotra
+{
+    Desconhecida,
+    Disponivel,
+    Indisponivel,
+}

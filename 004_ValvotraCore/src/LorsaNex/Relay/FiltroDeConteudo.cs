@@ -1,0 +1,10 @@
+namespace LorsaNex.Relay;
+
+internal enum FiltroDeConteudo
+{
+    Todos,
+    Documentos,
+    Imagens,
+    Videos,
+    Audio,
+}

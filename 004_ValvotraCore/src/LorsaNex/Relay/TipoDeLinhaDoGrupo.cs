@@ -1,0 +1,10 @@
+namespace LorsaNex.Relay;
+
+internal enum TipoDeLinhaDoGrupo
+{
+    Aparelho,
+    Arquivos,
+    Item,
+    Fotos,
+    Foto,
+}

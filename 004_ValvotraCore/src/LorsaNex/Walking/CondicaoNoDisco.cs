@@ -1,0 +1,9 @@
+namespace LorsaNex.Walking;
+
+internal enum CondicaoNoDisco
+{
+    Normal,
+    Oculto,
+    DeSistema,
+    Link,
+}

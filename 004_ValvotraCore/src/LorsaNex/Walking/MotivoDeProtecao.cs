@@ -1,0 +1,13 @@
+namespace LorsaNex.Walking;
+
+internal enum MotivoDeProtecao
+{
+    PastaDoValvotra,
+    AppData,
+    AntepassadoOculto,
+    AntepassadoDeSistema,
+    AntepassadoLink,
+    Oculto,
+    DeSistema,
+    PoliticaDeCaminho,
+}

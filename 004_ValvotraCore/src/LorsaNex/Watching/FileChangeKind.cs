@@ -1,0 +1,9 @@
+namespace LorsaNex.Watching;
+
+internal enum FileChangeKind
+{
+    FileCreated,
+    FileTouched,
+    PathRemoved,
+    DirectoryTouched,
+}

@@ -1,0 +1,16 @@
+namespace Valvotra.Autorizacao;
+
+/// <summary>🔒 A fonte de <see cref="AvaliadorP3"/>: as peças de uma sessão
+/// LOCAL e LOGADA, numa fronteira única.
+/// </summary>
+public interface IFonteDaAvaliacao
+{
+    /// <summary>🔒 O dono da SESSÃO.</summary>
+    string UserIdDaSessao { get; }
+    /// <summary>🔒 O dono gravado na CONFIGURAÇÃO LOCAL.</summary>
+    string UserIdDaConfiguracao { get; }
+    Task<bool?> MarcaAtivaAsync(CancellationToken t);
+    Task<IReadOnlyList<(string JsonCanonicoP3000, string AssinaturaAut)>> DeclaracoesAsync(CancellationToken t);
+    Task<string?> DigitalDosPedidosAsync(CancellationToken t)
+        => Task.FromResult<string?>(null);
+}

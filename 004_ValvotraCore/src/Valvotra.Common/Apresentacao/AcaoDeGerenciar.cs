@@ -1,0 +1,9 @@
+namespace Valvotra.Core.Apresentacao;
+
+public enum AcaoDeGerenciar
+{
+    Nenhuma,
+    SiteStripe,
+    AppStore,
+    GooglePlay,
+}

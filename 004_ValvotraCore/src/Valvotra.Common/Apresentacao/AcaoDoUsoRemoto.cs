@@ -1,0 +1,8 @@
+namespace Valvotra.Core.Apresentacao;
+
+public enum AcaoDoUsoRemoto
+{
+    Nenhuma,
+    VerPlanos,
+    EscolherAparelhos,
+}

@@ -1,0 +1,9 @@
+namespace Valvotra.Core.Apresentacao;
+
+public enum TipoDeLinha
+{
+    Nenhuma,
+    Pendente,
+    Autorizado,
+    NaoAprovavel,
+}

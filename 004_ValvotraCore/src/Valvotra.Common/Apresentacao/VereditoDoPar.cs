@@ -1,0 +1,8 @@
+namespace Valvotra.Core.Apresentacao;
+
+public enum VereditoDoPar
+{
+    Atende,
+    Recusa,
+    Reler,
+}

@@ -1,0 +1,11 @@
+namespace Valvotra.Core.AssistenteDePastas;
+
+/// <summary>
+/// Como o container da linha pinta o próprio fundo.
+/// </summary>
+internal enum FundoDaLinha
+{
+    Nenhum,
+    Realce,
+    Pressionada,
+}

@@ -1,0 +1,9 @@
+namespace Valvotra.Core.AssistenteDePastas;
+
+internal enum PastaConhecida
+{
+    Documentos,
+    Downloads,
+    Imagens,
+    AreaDeTrabalho,
+}

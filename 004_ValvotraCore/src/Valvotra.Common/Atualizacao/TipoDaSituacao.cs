@@ -1,0 +1,9 @@
+namespace Valvotra.Core.Atualizacao;
+
+public enum TipoDaSituacao
+{
+    EmDia,
+    Disponivel,
+    ObrigatoriaEmBreve,
+    Obrigatoria,
+}

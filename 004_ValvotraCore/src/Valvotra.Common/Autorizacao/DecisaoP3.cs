@@ -1,0 +1,8 @@
+namespace Valvotra.Autorizacao;
+
+public enum DecisaoP3
+{
+    Autorizar,
+    Negar,
+    Remover,
+}

@@ -1,0 +1,13 @@
+namespace Valvotra.Autorizacao;
+
+/// <summary>
+/// Um único campo tipado — jamais dois booleanos.
+/// </summary>
+public enum EstadoDePublicacao
+{
+    DESCONHECIDO,
+    PENDENTE,
+    ENVIADO,
+    CONFIRMADO,
+    DIVERGENTE,
+}

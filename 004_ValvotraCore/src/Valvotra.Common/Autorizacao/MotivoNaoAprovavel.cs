@@ -1,0 +1,8 @@
+namespace Valvotra.Autorizacao;
+
+public enum MotivoNaoAprovavel
+{
+    JaAutorizado,
+    PrecisaPedirDeNovo,
+    IdentidadeDiferente,
+}

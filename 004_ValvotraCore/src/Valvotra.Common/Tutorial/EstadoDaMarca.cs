@@ -1,0 +1,12 @@
+namespace Valvotra.Core.Tutorial;
+
+/// <summary>
+/// O que fazer com a marca do tutorial.
+/// </summary>
+internal enum EstadoDaMarca
+{
+    Ausente,
+    Pendente,
+    Existente,
+    Visto,
+}

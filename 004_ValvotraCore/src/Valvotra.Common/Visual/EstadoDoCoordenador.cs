@@ -1,0 +1,10 @@
+namespace Valvotra.Core.Visual;
+
+public enum EstadoDoCoordenador
+{
+    NaoIniciado,
+    AguardandoAgent,
+    Consultando,
+    Exibindo,
+    Encerrado,
+}

@@ -1,0 +1,12 @@
+namespace Valvotra.Core.Visual;
+
+/// <summary>
+/// Por que uma miniatura remota não pôde ser produzida.
+/// </summary>
+public enum FalhaDaMiniaturaRemota
+{
+    Nenhuma,
+    NaoDecodificavel,
+    GrandeDemais,
+    Invalida,
+}

@@ -1,0 +1,8 @@
+namespace Valvotra.Core.Visual;
+
+public enum TipoDeTorre
+{
+    Nenhuma,
+    Imagem,
+    Texto,
+}

@@ -1,0 +1,3 @@
+namespace Valvotra.Core.Apresentacao;
+
+public sealed record RestricaoDoPlano(string Texto, AcaoDoUsoRemoto Acao);

@@ -1,0 +1,6 @@
+namespace Valvotra.Core.Visual;
+
+
+public sealed record PastaVisual(string FolderId, string CaminhoAbsoluto)
+{
+}
