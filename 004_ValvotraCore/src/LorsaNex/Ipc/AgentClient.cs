@@ -39,19 +39,19 @@ internal sealed class AgentClient
     /// <summary>Avisa o Agent da pasta que o usuário acabou de adicionar.</summary>
     internal void AddFolder(string absolutePath)
     {
-        Require(Send(new AgentRequest("pastas-adicionar", AbsolutePath: absolutePath)));
+        Require(Send(new AgentRequest("pastas-adicionar", Path: absolutePath)));
     }
 
     /// <summary>Avisa o Agent de que uma pasta saiu, e devolve quantas linhas do índice ela levou.</summary>
     internal int? RemoveFolder(string absolutePath)
     {
-        return Require(Send(new AgentRequest("pastas-remover", AbsolutePath: absolutePath))).Removed;
+        return Require(Send(new AgentRequest("pastas-remover", Path: absolutePath))).Removed;
     }
 
     /// <summary>Pede uma indexação completa, repassando cada avanço recebido antes da resposta final.</summary>
     internal (IndexingReport Report, WalkPayload Walk) Index(string absolutePath, Action<AgentProgressPayload> onProgress = null)
     {
-        var response = Require(Send(new AgentRequest("indexar", AbsolutePath: absolutePath), onProgress));
+        var response = Require(Send(new AgentRequest("indexar", Path: absolutePath), onProgress));
         return (response.Report ?? throw new IOException("O Agent respondeu uma indexação sem relatório."), response.Walk ?? throw new IOException("O Agent respondeu uma indexação sem relatório."));
     }
 
@@ -79,7 +79,7 @@ internal sealed class AgentClient
     /// <summary>Cancela um download em curso; <c>true</c> só quando o Agent o confirma cancelado.</summary>
     internal bool CancelarDownload(string transferId, string origem = null)
     {
-        var resposta = EnviarDownload(new AgentRequest("baixar-cancelar", TransferId: transferId, Origem: origem));
+        var resposta = EnviarDownload(new AgentRequest("baixar-cancelar", TransferId: transferId, OrigemDoCancelamento: origem));
         return resposta.Ok && resposta.Download?.Estado == "cancelado";
     }
 
@@ -219,7 +219,7 @@ internal sealed class AgentClient
     /// <summary>Entrega ao Agent a resposta do usuário a uma apresentação. <c>null</c> quando o Agent não respondeu.</summary>
     internal AgentVisualEstadoPayload VisualApresentacao(Valvotra.Core.Visual.RespostaDaApresentacao resposta)
     {
-        try { return Send(new AgentRequest("visual-apresentacao", Resposta: (int)resposta)).Visual; }
+        try { return Send(new AgentRequest("visual-apresentacao", Apresentacao: (int)resposta)).Visual; }
         catch (Exception e) when (e is IOException || e is TimeoutException || e is UnauthorizedAccessException || e is InvalidOperationException || e is IndexUnavailableException) { return null; }
     }
 
@@ -252,7 +252,7 @@ internal sealed class AgentClient
     {
         try
         {
-            var resposta = Send(new AgentRequest("par-busca", ValvotraId: valvotraId, BuscaPeloPar: pedidoSelado, PrazoMs: prazoMs));
+            var resposta = Send(new AgentRequest("par-busca", ValvotraId: valvotraId, CorpoDaBusca: pedidoSelado, PrazoMs: prazoMs));
             return resposta.BuscaPeloPar ?? new AgentBuscaPeloParPayload("sem-conexao", null, null, resposta.Ok ? "sem-resposta-do-agent" : "agent-recusou");
         }
         catch (Exception e) when (e is IOException || e is TimeoutException || e is UnauthorizedAccessException || e is InvalidOperationException || e is JsonException || e is IndexUnavailableException)
@@ -301,11 +301,11 @@ internal sealed class AgentClient
 
     /// <summary>Avisa o Agent da saída da conta, que encerra os downloads. <c>false</c> se o Agent não respondeu.</summary>
     internal bool SairDaContaEncerraDownloads()
-        => TentarEnviar(new AgentRequest("arquivos-recebidos-sessao-sair-da-conta", ProcessId: Environment.ProcessId)) is not null;
+        => TentarEnviar(new AgentRequest("arquivos-recebidos-sessao-sair-da-conta", JanelaPid: Environment.ProcessId)) is not null;
 
     /// <summary>Abre ou fecha a sessão da tela de <i>Arquivos recebidos</i> deste processo.</summary>
     internal bool SessaoDosDownloads(bool abrindo, string motivo)
-        => TentarEnviar(new AgentRequest(abrindo ? "arquivos-recebidos-sessao-abrir" : "arquivos-recebidos-sessao-fechar", Titulo: motivo, ProcessId: Environment.ProcessId)) is not null;
+        => TentarEnviar(new AgentRequest(abrindo ? "arquivos-recebidos-sessao-abrir" : "arquivos-recebidos-sessao-fechar", Titulo: motivo, JanelaPid: Environment.ProcessId)) is not null;
 
     /// <summary>Marca todas as cópias recebidas como visualizadas.</summary>
     internal AgentArquivosRecebidosPayload MarcarTodosVisualizados()
@@ -316,7 +316,7 @@ internal sealed class AgentClient
     /// <summary>Permite ou não que novas cópias cheguem. <c>null</c> se o Agent não respondeu.</summary>
     internal AgentArquivosRecebidosPayload PermitirReceber(bool permitir)
     {
-        return TentarEnviar(new AgentRequest("recebimento-permitir", Permitir: permitir))?.ArquivosRecebidos;
+        return TentarEnviar(new AgentRequest("recebimento-permitir", PermitirReceber: permitir))?.ArquivosRecebidos;
     }
 
     /// <summary>A configuração do diário de impressões. <c>null</c> quando o Agent não respondeu.</summary>
@@ -325,7 +325,7 @@ internal sealed class AgentClient
 
     /// <summary>Liga ou desliga o diário de impressões e envia a lista de impressoras monitoradas.</summary>
     internal AgentImpressaoConfiguracaoPayload DefinirImpressao(bool ligada, IReadOnlyList<string> impressoras)
-        => TentarEnviar(new AgentRequest("impressao-definir", ImpressaoLigada: ligada, Impressoras: impressoras))?.ImpressaoConfiguracao;
+        => TentarEnviar(new AgentRequest("impressao-definir", PermitirImpressao: ligada, ImpressorasEscolhidas: impressoras))?.ImpressaoConfiguracao;
 
     /// <summary>As impressoras do Windows deste computador.</summary>
     internal IReadOnlyList<AgentDestinoDeImpressao> DestinosDeImpressao()
@@ -333,19 +333,19 @@ internal sealed class AgentClient
 
     /// <summary>As impressoras de uma máquina pareada. <c>null</c> quando não há resposta.</summary>
     internal AgentImpressorasDoParPayload ImpressorasDoPar(string valvotraId)
-        => TentarEnviar(new AgentRequest("impressao-impressoras", ParValvotraId: valvotraId))?.ImpressorasDoPar;
+        => TentarEnviar(new AgentRequest("impressao-impressoras", ImpressaoPar: valvotraId))?.ImpressorasDoPar;
 
     /// <summary>Manda imprimir na impressora escolhida, com as cópias pedidas.</summary>
     internal (AgentImpressaoTrabalhoPayload Trabalho, string ErrorMessage) Imprimir(string valvotraId, string impressora, int copias, string caminho = null, string chave = null, long? tamanho = null, string nome = null)
     {
-        var resposta = TentarEnviar(new AgentRequest("impressao-imprimir", ParValvotraId: valvotraId, Caminho: caminho, Chave: chave, Tamanho: tamanho, Impressora: impressora, Copias: copias, Nome: nome));
+        var resposta = TentarEnviar(new AgentRequest("impressao-imprimir", ImpressaoPar: valvotraId, ImpressaoCaminho: caminho, ImpressaoChave: chave, ImpressaoTamanho: tamanho, ImpressaoImpressora: impressora, ImpressaoCopias: copias, ImpressaoNome: nome));
         if (resposta is null) return (null, "O Valvotra deste computador não respondeu.");
         return resposta.Ok ? (resposta.Trabalho, null) : (null, resposta.Error);
     }
 
     /// <summary>Pergunta o estado de um trabalho de impressão.</summary>
     internal AgentImpressaoTrabalhoPayload TrabalhoDeImpressao(string printId)
-        => TentarEnviar(new AgentRequest("impressao-trabalho", PrintId: printId))?.Trabalho;
+        => TentarEnviar(new AgentRequest("impressao-trabalho", ImpressaoPrintId: printId))?.Trabalho;
 
     /// <summary>Marca ou desmarca um favorito. Devolve o estado agora, ou a mensagem quando o Agent não pôde ou não respondeu.</summary>
     internal (bool? Favorito, string ErrorMessage) DefinirFavorito(string chave, bool favorito)
@@ -362,7 +362,7 @@ internal sealed class AgentClient
     /// <summary>Inicia o envio de uma pasta para os destinos indicados.</summary>
     internal (AgentEnvioPayload Envio, string ErrorMessage) IniciarEnvio(string caminho, IReadOnlyList<string> destinos)
     {
-        var resposta = TentarEnviar(new AgentRequest("envio-iniciar", AbsolutePath: caminho, Destinos: destinos));
+        var resposta = TentarEnviar(new AgentRequest("envio-iniciar", Path: caminho, Destinos: destinos));
         if (resposta is null) return (null, "O Agent não respondeu.");
         return resposta.Ok ? (resposta.Envio, null) : (null, resposta.Error);
     }
@@ -388,7 +388,7 @@ internal sealed class AgentClient
     /// <summary>A busca visual por texto. <c>null</c> quando o Agent não responde.</summary>
     internal AgentVisualBuscaPayload VisualBuscar(string consulta, IReadOnlyList<string> pastas, string apos = null)
     {
-        try { return Send(new AgentRequest("visual-buscar", Texto: consulta, Pastas: pastas, Apos: apos)).VisualBusca; }
+        try { return Send(new AgentRequest("visual-buscar", Consulta: consulta, Pastas: pastas, VisualApos: apos)).VisualBusca; }
         catch (Exception e) when (e is IOException || e is TimeoutException || e is UnauthorizedAccessException || e is InvalidOperationException || e is IndexUnavailableException) { return null; }
     }
 }

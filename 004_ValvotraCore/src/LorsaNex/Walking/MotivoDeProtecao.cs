@@ -10,4 +10,8 @@ internal enum MotivoDeProtecao
     Oculto,
     DeSistema,
     PoliticaDeCaminho,
+    AlvoOculto,
+    AlvoDeSistema,
+    ProcessoDoMac,
+    DiretorioDoSistema,
 }

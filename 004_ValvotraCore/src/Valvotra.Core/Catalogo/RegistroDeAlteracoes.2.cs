@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using Valvotra.Core.Database;
 
 namespace LorsaNex.Catalogo;
 

@@ -32,7 +32,7 @@ internal sealed class MigracaoDaInstalacao
         _agora = agora ?? (() => DateTime.UtcNow);
     }
 
-    private string ExecutavelNovo => _pastaDaInstalacao + @"\Velefant.exe";
+    private string ExecutavelNovo => _pastaDaInstalacao + @"\Valvotra.exe";
 
     private bool ApontaParaANova(string executavel) => CaminhoDoWindows.Iguais(CaminhoDoWindows.Pasta(executavel), _pastaDaInstalacao);
 

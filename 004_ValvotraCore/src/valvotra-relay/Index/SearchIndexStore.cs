@@ -825,7 +825,7 @@ internal sealed class SearchIndexStore : IDisposable
 			using var command = Command("SELECT body FROM file_contents WHERE rowid = $l;");
 			command.Parameters.AddWithValue("$l", linha);
 			var body = command.ExecuteScalar() as string ?? string.Empty;
-			resultado.Add(hit with { Snippet = TrechoDoDocumento.Gerar(body, query) });
+			resultado.Add(hit with { Snippet = TrechoDoDocumento.Gerar(body, query, MinimoParaPrefixo) });
 		}
 
 		return resultado;
@@ -1383,7 +1383,7 @@ internal sealed class SearchIndexStore : IDisposable
 
 		// Linha cujo caminho a política protege não aparece na busca.
 		var fullPath = ToAbsolutePath(folderPath, relativePath);
-		if (Politica.Protecao(folderPath, fullPath, nasceuDoIndice: false, despejavel: true) is not null)
+		if (Politica.Protecao(folderPath, fullPath, isDirectory: false) is not null)
 		{
 			return null;
 		}

@@ -83,7 +83,7 @@ internal sealed class FileWalker
                         diagnostics.NoteSkippedByPolicy();
                         continue;
                     }
-                    if (_policy.Protecao(rootPath, subdirectory.FullName, isDirectory: true, isLink: false) is not null)
+                    if (_policy.Protecao(rootPath, subdirectory.FullName, isDirectory: true) is not null)
                     {
                         diagnostics.NoteSkippedByPolicy();
                         continue;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using LorsaNex.Storage;
 
 namespace LorsaNex.Walking;
 
