@@ -150,7 +150,7 @@ internal sealed class FolderIndexer
     /// </summary>
     internal FileIndexOutcome IndexFile(string folderId, string rootPath, string absolutePath)
     {
-        if (_policy.Protecao(rootPath, absolutePath) is { } motivo)
+        if (_policy.Protecao(rootPath, absolutePath, isDirectory: false) is { } motivo)
             return FileIndexOutcome.NotAllowed;
 
         var file = new FileInfo(absolutePath);

@@ -645,7 +645,7 @@ internal sealed class TextExtractionService(
             // não rebaixa um Unreadable anterior.
             if (result.Outcome == TextExtractionOutcome.Success && !string.IsNullOrEmpty(result.Text))
             {
-                DiagnosticoDeExtracao.ContarTentativa(acerto: true);
+                DiagnosticoDeExtracao.ContarTentativa(algumExtratorAchouTexto: true);
 
                 return result;
             }
@@ -657,7 +657,7 @@ internal sealed class TextExtractionService(
         if (anySkipped)
             return TextExtraction.Adiado;
 
-        DiagnosticoDeExtracao.ContarTentativa(acerto: false);
+        DiagnosticoDeExtracao.ContarTentativa(algumExtratorAchouTexto: false);
 
         return anyUnreadable ? TextExtraction.Unreadable : TextExtraction.NoText;
     }

@@ -1,7 +1,5 @@
 using System.IO.Compression;
 using System.Xml;
-using LorsaNex.Catalog;
-using LorsaNex.Safety;
 
 namespace LorsaNex.Extraction;
 
