@@ -1,5 +1,3 @@
-using Valvotra.Conta;
-
 namespace LorsaNex.Conta;
 
 /// <summary>

@@ -34,7 +34,7 @@ internal sealed class ArmazenamentoDoPasseDPAPI : IArmazenamentoDoPasse
             byte[] bytes = ArmazenamentoDPAPI.Desproteger(File.ReadAllBytes(_caminho));
             return JsonSerializer.Deserialize(System.Text.Encoding.UTF8.GetString(bytes), PasseJson.Default.PasseOffline);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or CryptographicFailure or FormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or System.Security.Cryptography.CryptographicException or FormatException)
         {
             // Arquivo ilegível (corrompido, outra máquina/usuário): sem passe.
             return null;
