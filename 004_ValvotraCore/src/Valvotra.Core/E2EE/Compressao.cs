@@ -32,4 +32,27 @@ public static class Compressao
         }
         return ms.ToArray();
     }
+
+    /// <summary>O inverso de <see cref="Comprimir"/>; o que não sai inteiro e no tamanho do cabeçalho é recusado.</summary>
+    public static byte[] Descomprimir(byte[] dados)
+    {
+        if (dados.Length < 4) throw new ErroDoCofre("Conteúdo sem o cabeçalho de tamanho.");
+        var tamanho = BinaryPrimitives.ReadUInt32BigEndian(dados);
+        if (tamanho > TetoDeDescompressao)
+            throw new ErroDoCofre($"Conteúdo de {tamanho} bytes passa do teto de descompressão.");
+
+        var claro = new byte[tamanho];
+        if (tamanho == 0) return claro;
+        try
+        {
+            using var d = new DeflateStream(new MemoryStream(dados, 4, dados.Length - 4), CompressionMode.Decompress);
+            d.ReadExactly(claro);
+            if (d.ReadByte() != -1) throw new InvalidDataException();
+        }
+        catch (Exception e) when (e is InvalidDataException or EndOfStreamException)
+        {
+            throw new ErroDoCofre("Conteúdo comprimido não bate com o tamanho do cabeçalho.");
+        }
+        return claro;
+    }
 }

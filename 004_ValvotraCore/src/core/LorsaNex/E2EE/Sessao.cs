@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
-using Valvotra.Contratos;
 
 namespace LorsaNex.E2EE;
 
