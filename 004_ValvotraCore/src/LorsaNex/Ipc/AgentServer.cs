@@ -423,11 +423,9 @@ internal sealed partial class AgentServer : IDisposable
         return new AgentResponse(Ok: true, Download: new AgentDownloadPayload(
             request.TransferId,
             atendido ? "cancelado" : "falhou",
-            BytesTransferidos: 0,
-            BytesTotais: 0,
-            CaminhoDeDestino: null,
-            Alteracao: null,
-            Erro: atendido ? null : "Esta transferência já não estava em andamento."));
+            Recebidos: 0,
+            Totais: 0,
+            Motivo: atendido ? null : "Esta transferência já não estava em andamento."));
     }
 
     private void RunIndex(NamedPipeServerStream pipe, AgentRequest request)
@@ -500,7 +498,7 @@ internal sealed partial class AgentServer : IDisposable
 
         return new AgentResponse(
             Ok: true,
-            Indexed: scan.Report,
+            Report: scan.Report,
             Walk: new WalkPayload(scan.Walk.UnreadableFolders, scan.Walk.UnreadableFiles, scan.Walk.SkippedLinks, scan.Walk.DepthLimitReached, scan.Walk.SkippedByPolicy));
     }
 
@@ -698,7 +696,7 @@ internal sealed partial class AgentServer : IDisposable
             FolderId: folderId,
             CaminhoRelativo: caminho,
             Lado: lado,
-            Png: bytes is null ? null : Convert.ToBase64String(bytes)));
+            PngBase64: bytes is null ? null : Convert.ToBase64String(bytes)));
     }
 
     private AgentVisualEstadoPayload Retrato()
@@ -732,7 +730,7 @@ internal sealed partial class AgentServer : IDisposable
 
         var pedir = _miniaturaRemota;
         if (pedir is null)
-            return new AgentResponse(Ok: true, MiniaturaRemota: new AgentMiniaturaRemotaPayload(transferId, "falhou", null, 0, 0, null, Erro: "sem-par"));
+            return new AgentResponse(Ok: true, MiniaturaRemota: new AgentMiniaturaRemotaPayload(transferId, "falhou", null, 0, 0, null, Motivo: "sem-par"));
 
         try
         {
@@ -744,7 +742,7 @@ internal sealed partial class AgentServer : IDisposable
         }
         catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException or OperationCanceledException)
         {
-            return new AgentResponse(Ok: true, MiniaturaRemota: new AgentMiniaturaRemotaPayload(transferId, "falhou", null, 0, 0, null, Erro: "interno"));
+            return new AgentResponse(Ok: true, MiniaturaRemota: new AgentMiniaturaRemotaPayload(transferId, "falhou", null, 0, 0, null, Motivo: "interno"));
         }
     }
 
@@ -816,7 +814,7 @@ internal sealed partial class AgentServer : IDisposable
         try
         {
             var resultado = reconciliar(CancellationToken.None).GetAwaiter().GetResult();
-            return new AgentResponse(Ok: true, LivroReconciliar: resultado);
+            return new AgentResponse(Ok: true, Livro: resultado);
         }
         catch (Exception error) when (error is IOException or InvalidOperationException or UnauthorizedAccessException or OperationCanceledException)
         {
