@@ -1,3 +1,5 @@
+using Valvotra.Core.Torre;
+
 namespace Valvotra.Core.Visual;
 
 /// <summary>

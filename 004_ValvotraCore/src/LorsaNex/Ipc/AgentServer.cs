@@ -646,6 +646,62 @@ internal sealed partial class AgentServer : IDisposable
         return resposta;
     }
 
+    /// <summary>
+    /// Os pedidos <c>visual-*</c>. Quase todos devolvem o retrato do recurso; a ativação
+    /// segue em segundo plano e a janela acompanha pelo <c>visual-estado</c>.
+    /// </summary>
+    private AgentResponse ExecutarVisual(AgentRequest request)
+    {
+        if (_visual is null)
+            return AgentResponse.Failure("uso", "Este Agent não tem a busca visual.");
+        switch (request.Command)
+        {
+            case "visual-estado":
+                break;
+            case "visual-ativar":
+                _ = _visual.AtivarAsync();
+                break;
+            case "visual-ativar-cancelar":
+                _visual.CancelarDownload();
+                break;
+            case "visual-indexar":
+                _visual.IniciarIndexacao();
+                break;
+            case "visual-indexar-parar":
+                _visual.PararIndexacao();
+                break;
+            case "visual-buscar":
+                return VisualBuscar(request);
+            case "visual-buscar-cancelar":
+                _visual.CancelarBusca();
+                return new AgentResponse(Ok: true);
+            case "visual-desativar":
+                _visual.Desativar();
+                break;
+            case "visual-remover-modelos":
+                if (_visual.RemoverModelos() is { } falha)
+                    return new AgentResponse(Ok: false, Code: "visual", Error: falha, Visual: Retrato());
+                break;
+            case "visual-apagar-indice":
+                if (!_visual.ApagarIndice())
+                    return new AgentResponse(Ok: false, Code: "visual", Error: "O índice visual não pôde ser apagado.", Visual: Retrato());
+                break;
+            case "visual-miniatura":
+                return VisualMiniatura(request);
+            case "visual-apresentacao":
+                _visual.RegistrarApresentacao((RespostaDaApresentacao)request.Apresentacao);
+                break;
+            case "visual-miniaturas-remotas":
+                if (request.MostrarMiniaturasRemotas is not { } mostrar)
+                    return AgentResponse.Failure("uso", "Falta dizer se as miniaturas remotas aparecem.");
+                _visual.DefinirMiniaturasRemotas(mostrar);
+                break;
+            default:
+                return AgentResponse.Failure("uso", "Comando desconhecido: " + request.Command);
+        }
+        return new AgentResponse(Ok: true, Visual: Retrato());
+    }
+
     private AgentResponse VisualBuscar(AgentRequest request)
     {
         var consulta = request.Consulta ?? "";
@@ -698,7 +754,7 @@ internal sealed partial class AgentServer : IDisposable
             FolderId: folderId,
             CaminhoRelativo: caminho,
             Lado: lado,
-            Png: bytes is null ? null : Convert.ToBase64String(bytes)));
+            PngBase64: bytes is null ? null : Convert.ToBase64String(bytes)));
     }
 
     private AgentVisualEstadoPayload Retrato()

@@ -8,4 +8,6 @@ public enum EstadoVisual
     Falhou,
     /// <summary>Não suportado para indexação visual.</summary>
     NaoSuportado,
+    /// <summary>Vetor gravado e utilizável pela busca.</summary>
+    Disponivel,
 }

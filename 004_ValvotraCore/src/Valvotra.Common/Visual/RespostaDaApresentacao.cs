@@ -9,4 +9,6 @@ public enum RespostaDaApresentacao
     Aceitou,
     Recusou,
     Adiou,
+    /// <summary>Ainda sem resposta: o mesmo que <see cref="NaoRespondido"/>.</summary>
+    Pendente = NaoRespondido,
 }

@@ -1,4 +1,4 @@
-using Valvotra.Core.Telemetria;
+using Valvotra.Core.Visual;
 
 namespace Valvotra.Core.Torre;
 

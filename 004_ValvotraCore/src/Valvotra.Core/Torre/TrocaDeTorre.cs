@@ -1,3 +1,5 @@
+using Valvotra.Core.Visual;
+
 namespace Valvotra.Core.Torre;
 
 /// <summary>

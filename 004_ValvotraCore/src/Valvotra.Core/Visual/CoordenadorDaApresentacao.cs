@@ -154,7 +154,7 @@ public sealed class CoordenadorDaApresentacao
 
                 if (!ApresentacaoDaBuscaVisual.DeveApresentar(
                         retrato.Resposta, retrato.Ativado, retrato.ModelosProntos,
-                        retrato.Instalando, adotada: true, retrato.HouveUsoAnterior))
+                        retrato.Instalando, janelaPronta: true, retrato.HouveUsoAnterior))
                 {
                     // O predicado mandou nao exibir: montar a janela
                     // seria exatamente o custo que ninguem pediu.
@@ -171,7 +171,7 @@ public sealed class CoordenadorDaApresentacao
                     }
                     if (_guarda.Considerar(
                             retrato.Resposta, retrato.Ativado, retrato.ModelosProntos,
-                            retrato.Instalando, adotada: true, retrato.HouveUsoAnterior))
+                            retrato.Instalando, janelaPronta: true, retrato.HouveUsoAnterior))
                     {
                         _exibir();
                     }

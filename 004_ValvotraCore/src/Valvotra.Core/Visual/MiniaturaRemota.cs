@@ -11,12 +11,14 @@ public sealed record MiniaturaJpeg(byte[] Jpeg, int Largura, int Altura);
 //   GrandeDemais — nem o menor degrau cabe no teto de bytes.
 //   Invalida — o quadro não tem forma válida, o JPEG não se deixa
 //     sanitizar, ou uma codificação depois da primeira falhou.
+//   NaoDecodificavel — o decodificador não sabe fazer miniatura JPEG.
 public enum FalhaDaMiniaturaRemota
 {
     Nenhuma,
     FormatoNaoSuportado,
     GrandeDemais,
     Invalida,
+    NaoDecodificavel,
 }
 
 public static class TamanhosDeMiniatura

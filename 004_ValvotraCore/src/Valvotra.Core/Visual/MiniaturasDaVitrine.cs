@@ -50,7 +50,7 @@ public static class CaminhoAutorizado
             return null;
         }
 
-        return LorsaNex.Walking.PathPolicy.Default.Protecao(raiz, alvo, isDirectory: false, allowRoot: true) is null
+        return LorsaNex.Walking.PathPolicy.Default.Protecao(raiz, alvo, isDirectory: false, consultarDisco: true) is null
             ? alvo
             : null;
     }

@@ -66,14 +66,14 @@ public sealed class OrdensRemotasVisuais : IDisposable
         if (apos != null && _continuacao.GuardadaComId(chave) is { } continuacao)
         {
             rastro?.Marcar(continuacao.Id ?? "-", "ordem-guardada");
-            return (Inteira(continuacao.Valor), true);
+            return (Inteira(continuacao.Ordem), true);
         }
         var marcaDoVoo = marca();
         var chaveComMarca = marcaDoVoo == null ? null : chave + "\u0003" + marcaDoVoo;
         if (apos == null && chaveComMarca != null && _recentes.GuardadaComId(chaveComMarca) is { } guardada)
         {
             rastro?.Marcar(guardada.Id ?? "-", "reaproveitada");
-            return (Inteira(guardada.Valor), true);
+            return (Inteira(guardada.Ordem), true);
         }
         var (voo, criou) = Compartilhada(chave, ChaveEmVoo(chave, marcaDoVoo), chaveComMarca, marcaDoVoo, marca, inferir);
         rastro?.Marcar(voo.Id, criou ? "nova" : "compartilhada");
@@ -92,7 +92,7 @@ public sealed class OrdensRemotasVisuais : IDisposable
 
     /// <summary>Uma ordem inteira servida de uma vez: todos os acertos com `Total` igual à contagem e página única.</summary>
     private static ResultadoDaBuscaVisual Inteira(IReadOnlyList<AcertoVisual> ordem) =>
-        new(ordem, ordem.Count, 0, Carimbo: null, ExecucaoRemota: null, Parcial: false);
+        new(ordem, ordem.Count, 0, null);
 
     /// <summary>A chave cobre a consulta <b>depois</b> de aparada e a conta.</summary>
     private static string Chave(string consulta, string conta) =>
@@ -293,13 +293,13 @@ public sealed class OrdensRemotasVisuais : IDisposable
             var termino = marca();
             if (marcaAntes != null && termino == marcaAntes)
             {
-                _continuacao.Guardar(chave, resultado.Itens);
+                _continuacao.Guardar(chave, resultado.Acertos);
             }
 
-            if (chaveComMarca != null && termino != null && resultado.UltimaFase != FaseDaInferencia.Termino
-                && string.Equals(termino, resultado.Marca, StringComparison.Ordinal))
+            if (chaveComMarca != null && termino != null && resultado.Indisponivel == null
+                && string.Equals(termino, marcaAntes, StringComparison.Ordinal))
             {
-                _recentes.Guardar(chave + "\u0003" + termino, resultado.Itens);
+                _recentes.Guardar(chave + "\u0003" + termino, resultado.Acertos);
             }
 
             return resultado;

@@ -155,7 +155,7 @@ public sealed class SecaoVisualDaBusca
         PodeTentarDeNovo = false;
         ZerarContinuacao();
 
-        if (string.IsNullOrWhiteSpace(consulta) || !EscopoDaBuscaVisual.DevePesquisar(contexto))
+        if (string.IsNullOrWhiteSpace(consulta) || contexto is not { } escopo || !EscopoDaBuscaVisual.DevePesquisar(escopo))
         {
             Estado = EstadoDaSecaoVisual.Oculta;
             ConsultaApresentada = "";

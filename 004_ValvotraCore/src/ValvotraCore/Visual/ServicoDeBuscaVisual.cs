@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Valvotra.Core.Torre;
 
 namespace Valvotra.Core.Visual;
 

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Channels;
 using LorsaNex.Walking;
-using LorsaNex.Registry;
+using Valvotra.Core.Torre;
 
 namespace Valvotra.Core.Visual;
 
