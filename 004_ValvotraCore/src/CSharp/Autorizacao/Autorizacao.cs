@@ -137,7 +137,7 @@ public static class DecisaoP3Texto
         DecisaoP3.Negar => "negar",
         _ => "remover",
     };
-    public static bool EhLapide(this DecisaoP3 d) => d != DecisaoP3.Pedir;
+    public static bool EhLapide(this DecisaoP3 d) => d is DecisaoP3.Negar or DecisaoP3.Remover;
     public static DecisaoP3? De(string s) => s switch
     {
         "autorizar" => DecisaoP3.Autorizar,

@@ -5,4 +5,5 @@ public enum DecisaoP3
     Autorizar,
     Negar,
     Remover,
+    Pedir,
 }

@@ -10,4 +10,6 @@ public enum EstadoDePublicacao
     ENVIADO,
     CONFIRMADO,
     DIVERGENTE,
+    AExportar,
+    AImportar,
 }

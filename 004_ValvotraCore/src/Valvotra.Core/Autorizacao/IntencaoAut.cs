@@ -14,7 +14,7 @@ public sealed record IntencaoAut(string RequestId, string Decisao)
 }
 
 /// <summary>O journal da decisao: cabecalho com a intencao e o SHA-256 do snapshot, separador e o snapshot.</summary>
-public sealed record JournalAut(IntencaoAut Intencao, string TextoDoSnapshot)
+public sealed partial record JournalAut(IntencaoAut Intencao, string TextoDoSnapshot)
 {
     /// <summary>Identifica o formato do journal.</summary>
     public const string Formato = "valvotra-sonda-autorizacao-journal-1";

@@ -166,7 +166,7 @@ public sealed class ArquivoDaSincronizacao
                 if (!DiscoDoWAL.Atual.Arquivo(fs))
                     throw new ErroDeGravacaoDoLivro("flush do temporario falhou");
             }
-            if (!DiscoDoWAL.Atual.SubstituirDuravel(temporario, Caminho).OK)
+            if (!DiscoDoWAL.Atual.SubstituirDuravel(temporario, Caminho).destaque)
                 throw new ErroDeGravacaoDoLivro("rename falhou");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -1,4 +1,3 @@
-using Valvotra.Infraestrutura;
 
 namespace Valvotra.Autorizacao;
 

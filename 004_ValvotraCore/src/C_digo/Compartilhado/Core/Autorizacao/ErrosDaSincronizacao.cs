@@ -6,6 +6,8 @@ namespace Valvotra.Autorizacao;
 public sealed class ErroDeRedeDoLivro(string operacao, Exception? causa)
     : Exception($"Livro: {operacao}: {TipoDoErro.Nomear(causa)}", causa)
 {
+    public ErroDeRedeDoLivro(string operacao) : this(operacao, null) { }
+
     public string Operacao { get; } = operacao;
 
     /// <summary>O nome do tipo da causa, ou o desta exceção quando não há causa.</summary>

@@ -2,7 +2,6 @@ namespace Valvotra.Autorizacao;
 
 using System.Linq;
 using System.Net.Http;
-using Valvotra.Noticias;
 
 /// <summary>
 /// A reconciliação do Livro: a passada que sincroniza o Livro na nuvem de uma conta com o armazém local.
@@ -29,7 +28,7 @@ public static class ReconciliacaoDoLivro
             return Task.FromResult(new Resultado("sem-livro"));
         return RecolherEIngerirNoAsync(janela, contaId, accessToken, token, meuId, papel, null, null, null, null,
             papel == "janela"
-                ? new Apresentacao.ArquivoDaApresentacao(CasaDoLivro.PastaPadrao(), contaId)
+                ? new ArquivoDaApresentacao(CasaDoLivro.PastaPadrao(), contaId)
                 : null);
     }
 
@@ -45,7 +44,7 @@ public static class ReconciliacaoDoLivro
                                                           Func<long>? relogio = null,
                                                           string? urlDoProjeto = null,
                                                           IReadOnlyList<string>? gatilhos = null,
-                                                          Apresentacao.ArquivoDaApresentacao? apresentacao = null)
+                                                          ArquivoDaApresentacao? apresentacao = null)
     {
         var correio = new CorreioDeEventos(urlDoProjeto ?? "https://projeto.example", "SUPABASE_PUBLISHABLE_KEY", http);
         var passada = Passada(armazem, contaId, meuId, papel,
@@ -85,7 +84,7 @@ public static class ReconciliacaoDoLivro
     /// linhas deste aparelho e o tamanho do armazém.</summary>
     internal static PassadaDoLivro Passada(ArmazemComWAL<EstadoDoLivro> armazem, string contaId,
                                            string? meuId, string papel, ITransporteDoLivro transporte,
-                                           Func<long> relogio, Apresentacao.ArquivoDaApresentacao? apresentacao) =>
+                                           Func<long> relogio, ArquivoDaApresentacao? apresentacao) =>
         new(ArquivoDaSincronizacao.AoLadoDo(armazem, papel),
             transporte,
             linhas => PortaDeIngestaoDoLivro.Ingerir(armazem, contaId, linhas,
@@ -115,10 +114,10 @@ public static class ReconciliacaoDoLivro
     /// <summary>
     /// Guarda as dispensas de pedido conferidas pela sincronização e confere que as da conta ficaram guardadas.
     /// </summary>
-    internal static void GuardarDispensasConferidas(Apresentacao.ArquivoDaApresentacao apresentacao,
+    internal static void GuardarDispensasConferidas(ArquivoDaApresentacao apresentacao,
                                                     IReadOnlyList<DispensaDePedido> ds)
     {
-        apresentacao.GuardarDispensas(ds, lastroConferido: true);
+        apresentacao.GuardarDispensas(ds, depositadas: true);
 
         var guardadas = apresentacao.LerDispensas().Select(x => x.Item1.Id).ToHashSet(StringComparer.Ordinal);
         if (ds.Any(d => d.ContaId == apresentacao.ContaId && !guardadas.Contains(d.Id)))

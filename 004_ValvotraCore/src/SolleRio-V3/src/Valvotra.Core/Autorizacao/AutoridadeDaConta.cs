@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Valvotra.Dados;
-using Valvotra.Javali;
 
 namespace Valvotra.Autorizacao;
 
