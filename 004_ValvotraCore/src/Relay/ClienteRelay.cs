@@ -341,15 +341,10 @@ internal sealed class ClienteRelay : IDisposable
 
         if (_atendente is not null)
         {
-            lida.Explorar = true;
-            lida.BuscaPeloPar = true;
-            return lida;
+            return lida with { Explorar = true, BuscaPeloPar = true };
         }
 
-        lida.BuscaPronta = false;
-        lida.Explorar = false;
-        lida.BuscaPeloPar = false;
-        return lida;
+        return lida with { BuscaPronta = false, Explorar = false, BuscaPeloPar = false };
     }
 
     internal async Task<(Correio, PedidoDeBusca)> MontarPedidoSelado(
@@ -625,7 +620,7 @@ internal sealed class ClienteRelay : IDisposable
                     }
                 }
 
-                if (categoria == CategoriaDaFalhaDoCanal.Credencial
+                if (categoria == CategoriaDaFalhaDoCanal.Token
                     && usada is not null
                     && falha is not CredencialIndisponivelException)
                 {

@@ -2,13 +2,6 @@ namespace LorsaNex.Explorar;
 
 using LorsaNex.Ipc;
 
-/// <summary>O que o Agent tem a dizer de um arquivo numa das duas pontas do lote.</summary>
-/// <param name="Chave">A chave do item no Explorar.</param>
-/// <param name="Titulo">O caminho como o Smart o mostra.</param>
-/// <param name="Ok"><c>true</c> quando o arquivo já está no ponto de destino.</param>
-/// <param name="Recado">O que aconteceu, em português comum. Nunca código.</param>
-internal sealed record ResultadoDoItemNoLote(string Chave, string Titulo, bool Ok, string Recado);
-
 /// <summary>
 /// Aplica uma escolha do Smart a cada arquivo que ela cobre, na ordem em que vieram, e espera
 /// cada um andar até um fim antes de seguir. Um arquivo que falha não impede os seguintes.

@@ -68,7 +68,7 @@ internal sealed class EsperaVisualDaBusca
             geracao = ++_geracao;
             _filtro = filtro;
             _abertaEm = _agora();
-            linhas.Add(DiagnosticoDaBusca.Linha(geracao, evento: "consulta-iniciada"));
+            linhas.Add(DiagnosticoDaBusca.Linha(geracao, destino: null, evento: "consulta-iniciada"));
             foreach (var (destino, decisao) in destinos)
             switch (decisao)
             {

@@ -141,7 +141,7 @@ internal static class ProtocoloRelay
 internal static class RegraDaBuscaVisual
 {
     internal static bool PedirVisual(FiltroDeConteudo filtro) =>
-        filtro is FiltroDeConteudo.Tudo or FiltroDeConteudo.Imagens;
+        filtro is FiltroDeConteudo.Todos or FiltroDeConteudo.Imagens;
 
     internal static bool PerguntarAoAparelho(string corDoSemaforo) =>
         !string.Equals(corDoSemaforo, "vermelho", StringComparison.Ordinal);

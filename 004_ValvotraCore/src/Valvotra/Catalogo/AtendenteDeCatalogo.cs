@@ -1,5 +1,4 @@
 using System.Text.Json;
-using LorsaNex.Mensagens;
 
 namespace LorsaNex.Catalogo;
 
@@ -160,9 +159,9 @@ internal sealed class AtendenteDeCatalogo
             try
             {
                 continuando = muitoGrandes.Sum(v =>
-                    registro.GarantirContinuacaoDosCorpos(v, maxItens: 18,
-                        bytes: rk => bytesNoFio.GetValueOrDefault(rk),
-                        tetoDoBlocoBytes: _tetoDoClaroBytes / 3));
+                    registro.GarantirContinuacaoDosCorpos(v, corposPorVersao: 18,
+                        bytesNoFio: rk => bytesNoFio.GetValueOrDefault(rk),
+                        orcamentoPorVersao: _tetoDoClaroBytes / 3));
             }
             catch (Exception e)
             {
