@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using LorsaNex.Catalogo;
 using LorsaNex.E2EE;
+using LorsaNex.Explorar;
 using LorsaNex.Relay;
 using Microsoft.Data.Sqlite;
 
@@ -116,6 +117,27 @@ public sealed class RelayTests : IDisposable
 
         var estranho = atendente.Fragmentar(new PedidoDeCatalogo("r2", A, 0, "44444444-4444-4444-8444-444444444444"));
         Assert.Equal("sem_confianca", Assert.Single(estranho).Status);
+    }
+
+    [Fact]
+    public void OExplorarPaginaPorCursorRecusaCursorDeOutraOrdemEListaOFavorito()
+    {
+        var indice = Indice(("f1:a.pdf", "a.pdf", ""), ("f1:b.pdf", "b.pdf", ""), ("f1:c.jpg", "c.jpg", ""));
+        var pedido = new PedidoNormalizado("arquivos", null, ContratoDoExplorar.OrdemNomeAZ, 2);
+
+        var primeira = AtendimentoDoExplorar.Responder(pedido, indice);
+        var segunda = AtendimentoDoExplorar.Responder(pedido with { Cursor = primeira.Cursor }, indice);
+        var outraOrdem = AtendimentoDoExplorar.Responder(pedido with { Ordem = ContratoDoExplorar.OrdemNomeZA, Cursor = primeira.Cursor }, indice);
+        var favoritado = AtendimentoDoExplorar.Responder(pedido with { Acao = "favoritar", Chave = "f1:b.pdf" }, indice);
+        var favoritos = AtendimentoDoExplorar.Responder(pedido with { Secao = "favoritos" }, indice);
+
+        Assert.Equal(["a.pdf", "b.pdf"], primeira.Lista.Select(i => i.Titulo));
+        Assert.True(primeira.HaMais);
+        Assert.Equal(["c.jpg"], segunda.Lista.Select(i => i.Titulo));
+        Assert.False(segunda.HaMais);
+        Assert.Equal(ContratoDoExplorar.StatusCursorInvalido, outraOrdem.Status);
+        Assert.True(Assert.Single(favoritado.Lista).Favorito);
+        Assert.Equal("f1:b.pdf", Assert.Single(favoritos.Lista).Chave);
     }
 
     [Fact]

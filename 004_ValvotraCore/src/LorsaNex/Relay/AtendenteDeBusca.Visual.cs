@@ -1,10 +1,9 @@
 using System.Diagnostics;
 using System.Linq;
 using LorsaNex.E2EE;
-using LorsaNex.Empacotamento;
 using LorsaNex.Explorar;
 using LorsaNex.Index;
-using Valvotra.Core.Inferencia;
+using Valvotra.Autorizacao;
 using Valvotra.Core.Visual;
 
 namespace LorsaNex.Relay;
@@ -196,7 +195,7 @@ internal sealed partial class AtendenteDeBusca
                 var resultados = hits.Select(hit => new ResultadoPrivado(
                     hit.Title, hit.RelativePath, hit.FolderName, hit.Snippet,
                     hit.MatchedIn == SearchMatch.Content ? "conteudo" : "titulo",
-                    RowKey: hit.RowKey)).ToList();
+                    Chave: hit.RowKey)).ToList();
                 bool? visualExecutada = null; string? motivoVisual = null;
                 bool? haMaisVisual = null; string? cursorVisual = null;
                 if (Corpo.Visual && classe == ClasseDoPedido.Obsoleta)
@@ -213,7 +212,7 @@ internal sealed partial class AtendenteDeBusca
                     visualExecutada = ok; motivoVisual = motivo; haMaisVisual = mais; cursorVisual = cursor;
                     cancelamento.ThrowIfCancellationRequested();
                     var Vistas = so.Select(hit => new ResultadoPrivado(
-                            hit.Title, hit.RelativePath, hit.FolderName, "", "visual", RowKey: hit.RowKey))
+                            hit.Title, hit.RelativePath, hit.FolderName, "", "visual", Chave: hit.RowKey))
                         .ToList();
                     resultados.AddRange(Vistas);
                     _anotar?.Invoke($"busca {pedido.RequestId} — visual executada={visualExecutada}, " +

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Valvotra.Autorizacao;
 using LorsaNex.E2EE;
-using LorsaNex.Empacotamento;
 using LorsaNex.Explorar;
 using LorsaNex.Index;
 using Valvotra.Core.Visual;
