@@ -11,4 +11,7 @@ public enum FalhaDaConsultaDoPlano
     SessaoRecusada,
     AindaNaoDisponivel,
     Recusado,
+    SemSessao,
+    Rede,
+    NaoSeiDistribuidora,
 }

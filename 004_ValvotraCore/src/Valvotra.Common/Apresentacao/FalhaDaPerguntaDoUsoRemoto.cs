@@ -9,4 +9,5 @@ public enum FalhaDaPerguntaDoUsoRemoto
     SemSessao,
     Recusada,
     FuncaoInexistente,
+    NaoEntrou,
 }

@@ -9,4 +9,5 @@ public enum TomDoTexto
     Forte,
     Suave,
     Apagado,
+    Normal,
 }

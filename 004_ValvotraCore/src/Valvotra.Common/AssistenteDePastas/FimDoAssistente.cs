@@ -13,4 +13,6 @@ internal enum FimDoAssistente
 
     /// <summary>O formulário fechou por outra razão (Alt+F4 etc.).</summary>
     Interrompido,
+    Concluido,
+    Pulado,
 }

@@ -4,6 +4,7 @@ public enum TipoDaSituacao
 {
     EmDia,
     Disponivel,
+    DisponivelOpcional,
     ObrigatoriaEmBreve,
     Obrigatoria,
 }

@@ -10,4 +10,6 @@ internal enum FimDoTutorial
     Concluido,
     Pulado,
     Interrompido,
+    Concluida,
+    PuladaPorPressa,
 }

@@ -33,21 +33,9 @@ public sealed record DadosDoPlano(
     ResumoDoPlano Resumo,
     SituacaoDoTeste Teste);
 
-public enum TipoDoBlocoDoTeste
-{
-    Contando,
-    ResumoEleRaciocinio,
-    Expirou,
-    AssinouCancelado,
-    Cancelado,
-    Inadimplente,
-    VoltaParaPlanoEscolhido,
-    Encerrado
-}
-
 /// <summary>Linha do tempo do teste e do plano.</summary>
 public sealed record BlocoDoTeste(
     TipoDoBlocoDoTeste Tipo,
     string Texto,
-    string? PlanoAtual,
-    string? TrocarPara);
+    string? PlanoAtual = null,
+    string? TrocarPara = null);

@@ -11,6 +11,6 @@ public sealed record VisaoDoPlano(
     AcaoDeGerenciar Gerenciar,
     string? TextoDoGerenciar)
 {
-    public static VisaoDoPlano SoMensagem(string mensagem, bool erro) =>
+    public static VisaoDoPlano SoMensagem(string mensagem, bool erro = false) =>
         new(mensagem, erro, Array.Empty<(string, string)>(), null, null, null, false, AcaoDeGerenciar.Nenhuma, null);
 }

@@ -97,10 +97,10 @@ public static class PlanoEAssinatura
                 f == FalhaDaConsultaDoPlano.SessaoRecusada ? TextoSessao
                 : f == FalhaDaConsultaDoPlano.AindaNaoDisponivel ? TextoAindaNaoDisponivel
                 : TextoSemConexao,
-                precisaNovaTentativa: f != FalhaDaConsultaDoPlano.AindaNaoDisponivel);
+                erro: f != FalhaDaConsultaDoPlano.AindaNaoDisponivel);
 
         if (dados == null)
-            return VisaoDoPlano.SoMensagem(TextoSemConexao, precisaNovaTentativa: true);
+            return VisaoDoPlano.SoMensagem(TextoSemConexao, erro: true);
 
         if (!dados.ModeloComercialAtivo)
         {
@@ -179,8 +179,8 @@ public static class PlanoEAssinatura
                     $"Teste gratuito do {NomeDoPlano(oqueTem)}: {Restam(DiasRestantes(teste.TerminaEm, agora))} " +
                     $"(até {(teste.TerminaEm is { } t ? Data(t, fuso) : "—")}). " +
                     "Sem cartão e sem cobrança automática.",
-                    OquePodeEscolher: oqueTem,
-                    OquePodeTrocarPara: oqueTem == Pro ? Personal : Pro);
+                    PlanoAtual: oqueTem,
+                    TrocarPara: oqueTem == Pro ? Personal : Pro);
             }
             else if (teste.Elegivel)
                 bloco = new BlocoDoTeste(TipoDoBlocoDoTeste.PodeAtivar,
@@ -213,15 +213,15 @@ public static class PlanoEAssinatura
         };
 
         return new VisaoDoPlano(
-            Dizer: null,
-            PrecisaNovaTentativa: false,
+            Mensagem: null,
+            MensagemDeErro: false,
             Linhas: linhas,
             Aviso: aviso,
-            Amarelinha: r.UsoRemoto ? null : TextoSemUsoRemoto,
+            AvisoDeUsoRemoto: r.UsoRemoto ? null : TextoSemUsoRemoto,
             Teste: bloco,
-            ModeloAtivo: podeAssinarAqui,
+            PodeContratar: podeAssinarAqui,
             Gerenciar: gerenciamento,
-            AmarelinhaDoGerenciar: amarelinha);
+            TextoDoGerenciar: amarelinha);
     }
 
     private static string Restam(int dias) => dias == 1 ? "falta 1 dia" : $"faltam {dias} dias";
