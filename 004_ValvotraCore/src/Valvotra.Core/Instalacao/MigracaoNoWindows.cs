@@ -16,12 +16,11 @@ internal static class MigracaoNoWindows
         return CaminhoDoWindows.Iguais(AppContext.BaseDirectory, PastaDaInstalacaoPorMaquina());
     }
 
-    [SupportedOSPlatform("windows")]
     internal static MigracaoDaInstalacao ParaEsteUsuario(string? pastaDaInstalacao = null)
     {
         return new MigracaoDaInstalacao(
             pastaDaInstalacao ?? PastaDaInstalacaoPorMaquina(),
-            new RegistroDoUsuarioNoWindows(),
+            OperatingSystem.IsWindows() ? new RegistroDoUsuarioNoWindows() : new RegistroDoUsuarioEmArquivo(),
             new PastasDoUsuario(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 Environment.GetFolderPath(Environment.SpecialFolder.Programs),

@@ -29,7 +29,6 @@ public sealed class VersaoWindows
 {
     public int Build { get; init; }
     public string Versao { get; init; } = "";
-    public IReadOnlyList<string> Notas { get; init; } = [];
     /// <summary>Abaixo deste build não se volta (um build instalado menor não recebe esta versão como reversão).</summary>
     public int ReversaoMinima { get; init; }
     public RequisitosWindows Requisitos { get; init; } = new();
