@@ -29,7 +29,7 @@ internal sealed class ReceptorDeMiniatura : IDisposable
     private readonly ConcurrentDictionary<Guid, MiniaturaEmVoo> _voos = new();
 
     /// <summary>Amostra das recusas por SID divergente: limita quantas delas vão para o log.</summary>
-    private readonly AmostraDeOcorrencias _recusasPorSid = new(ocorrenciasPorPeriodo: 20);
+    private readonly AmostraDeOcorrencias _recusasPorSid = new(aCada: 20);
 
     /// <param name="registrar">Escreve UMA linha no log do agente.</param>
     internal ReceptorDeMiniatura(ITransporteDoPar transporte, Guid sid, Func<string> eu, ISeloDoPar selo, Action<string>? registrar = null)
@@ -105,7 +105,7 @@ internal sealed class ReceptorDeMiniatura : IDisposable
     {
         try
         {
-            if (FormatoDeArquivo.Ler(dados, out var quadro) != QuadroChegou.Aceito)
+            if (FormatoDeArquivo.Ler(dados, out var quadro) != ErroDeQuadroDeArquivo.Nenhum)
                 return;
             // O SID do quadro tem de ser o da sessão anunciada.
             if (quadro.Sid != _sid)

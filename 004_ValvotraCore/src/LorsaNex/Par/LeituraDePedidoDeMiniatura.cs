@@ -5,4 +5,6 @@ internal enum LeituraDePedidoDeMiniatura
     Valido,
     Invalido,
     FormatoNaoSuportado,
+    Ok,
+    ConversaoNecessaria,
 }

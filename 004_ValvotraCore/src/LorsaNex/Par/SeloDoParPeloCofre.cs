@@ -1,5 +1,5 @@
 using LorsaNex.E2EE;
-using LorsaNex.E2EE.Derivacao;
+using static LorsaNex.E2EE.Derivacao;
 
 namespace LorsaNex.Par;
 
@@ -111,7 +111,7 @@ internal sealed class SeloDoParPeloCofre : ISeloDoPar
         return [.. parados];
     }
 
-    private Agent.E2EE.Derivacao.ChavesDoPar DeSessao(string id, string sid)
+    private ChavesDoPar DeSessao(string id, string sid)
     {
         var canonico = IdDoFio.Canonico(id);
         var sidCanonico = SidCanonico(sid);

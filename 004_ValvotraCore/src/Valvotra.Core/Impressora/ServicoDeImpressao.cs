@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using Valvotra.Core.Transferencias;
 
 namespace LorsaNex.Par;
 

@@ -6,6 +6,9 @@ namespace LorsaNex.Par;
 // 0 = pedido por chave (`Chave`, `TamanhoEsperado`); outro valor = pedido por oferta (`OfertaId`, `Sha256`).
 internal sealed record ControleDeImpressao(byte Acao, byte Versao)
 {
+    internal const byte AcaoImpressoras = ImpressaoRemota.Acao.Impressoras;
+    internal const byte AcaoEstado = ImpressaoRemota.Acao.Estado;
+
     [JsonPropertyName("acao")]           public byte Acao          { get; init; } = Acao;
     [JsonPropertyName("versao")]         public byte Versao        { get; init; } = Versao;
     [JsonPropertyName("recusa")]         public byte Recusa        { get; init; }

@@ -19,6 +19,8 @@ internal sealed class RegistroDeRecebidos
     {
         Envio,
         Download,
+        Aparelho = Envio,
+        PeloApp = Download,
     }
 
     internal sealed record Item(

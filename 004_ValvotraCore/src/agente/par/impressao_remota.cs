@@ -125,6 +125,9 @@ internal static class ImpressaoRemota
         public const byte Cancelado = 6;
         /// <summary>O resultado final não é conhecido.</summary>
         public const byte Incerto = 7;
+        /// <summary>Nomes do registro de impressões: o trabalho já ia para o spooler; a reserva feita.</summary>
+        public const byte Executando = Submetendo;
+        public const byte Reservada = Reservado;
 
         public static bool Conhecido(byte e) => e <= Incerto;
         public static bool Terminal(byte e) => e is EntregueAFila or Falhou or Cancelado or Incerto;
@@ -154,9 +157,11 @@ internal static class ImpressaoRemota
         public const byte SemReserva = 16;
         public const byte ReservaExpirada = 17;
         public const byte CopiasNaoGarantidas = 18;
+        /// <summary>O Valvotra foi encerrado durante o trabalho.</summary>
+        public const byte ServicoInterrompido = 19;
 
         /// <summary>Códigos que esta versão conhece.</summary>
-        public static bool Conhecido(byte c) => c <= CopiasNaoGarantidas;
+        public static bool Conhecido(byte c) => c <= ServicoInterrompido;
     }
 
     /// <summary>Formatos de arquivo aceitos para impressão.</summary>

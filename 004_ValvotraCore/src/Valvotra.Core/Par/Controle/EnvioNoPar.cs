@@ -63,7 +63,7 @@ internal sealed class EnvioNoPar
         {
             // Lê uma vez. Errou: nada a fazer.
             if (FormatoDeArquivo.Ler(dados, out QuadroDeArquivo quadro) !=
-                ResultadoDeQuadroDeArquivo.Sucesso) return;
+                ErroDeQuadroDeArquivo.Nenhum) return;
 
             // OFERTA, RESPOSTA e CONFIRMAÇÃO são daqui; o resto é de outra fase.
             if (quadro.Tipo != TipoDeQuadroDeArquivo.Oferta &&

@@ -1,6 +1,5 @@
 namespace LorsaNex.Par;
 
-using LorsaNex.Concorrencia;
 
 internal sealed class DiscagemCompartilhadaDoPar : IDisposable
 {

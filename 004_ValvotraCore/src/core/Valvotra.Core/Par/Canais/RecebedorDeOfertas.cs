@@ -86,7 +86,8 @@ internal sealed class RecebedorDeOfertas(
 
             if (!sessao.ResponderOferta(ofertaId, EnvioParaAparelhos.Decisao.Aceita)) { registro.Esquecer(id); return; }
             var desfecho = await receptor.PedirAsync(EnvioParaAparelhos.ChaveDaOferta(id),
-                (p) => aoProgredir?.Invoke(ofertaId, p.Recebidos, p.Totais), idDaCopia: registroId).ConfigureAwait(false);
+                (p) => aoProgredir?.Invoke(ofertaId, p.Recebidos, p.Totais),
+                transferIdDefinido: registroId, promover: false, pastaDeDestino: pasta).ConfigureAwait(false);
             switch (desfecho)
             {
                 case DesfechoDaTransferencia.Recebido integro when integro.Tamanho == oferta.Tamanho && integro.Sha256 == sha:
