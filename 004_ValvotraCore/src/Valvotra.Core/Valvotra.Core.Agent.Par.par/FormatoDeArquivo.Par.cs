@@ -8,7 +8,12 @@ internal readonly record struct QuadroDeArquivo(
     ulong Offset,
     int NonceInicio,
     int CifradoInicio,
-    int CifradoTamanho);
+    int CifradoTamanho)
+{
+    /// <summary>Lê um quadro de arquivo; false se ele não tem forma válida.</summary>
+    internal static bool Ler(ReadOnlySpan<byte> dados, out QuadroDeArquivo quadro) =>
+        FormatoDeArquivo.Ler(dados, out quadro) == ErroDeQuadroDeArquivo.Nenhum;
+}
 
 /// <summary>
 /// O formato do quadro de transferência de arquivo, de par a par. Sempre um quadro

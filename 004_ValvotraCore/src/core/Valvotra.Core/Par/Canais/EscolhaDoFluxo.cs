@@ -3,7 +3,7 @@ namespace LorsaNex.Par;
 /// <summary>Por onde correr a impressão de hoje, dado o que se sabe do arquivo e de onde ele está (§8.9 / §17.6).</summary>
 internal static class EscolhaDoFluxo
 {
-    internal enum Fluxo { Referencia, Transferencia, Indisponivel }
+    internal enum Fluxo { Referencia, Transferencia, Indisponivel, ArquivoEstaEmOutroAparelho = Indisponivel, SoNoOutroAparelho = Indisponivel }
 
     /// <summary>A frase em bom português, que os dois lados repetem (§17.6) — uma só, para a página não dizer outra.</summary>
     internal const string PorQueNaoDa = "Este arquivo está em outro aparelho. Por enquanto, traga-o para este aparelho e mande imprimir de novo.";
