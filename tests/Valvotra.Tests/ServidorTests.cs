@@ -15,7 +15,8 @@ namespace Valvotra.Tests;
 /// </summary>
 public sealed class ServidorTests : IAsyncLifetime
 {
-    private readonly string _dados = Path.Combine(Path.GetTempPath(), "servidor-" + Guid.NewGuid().ToString("N"));
+    // Fora de TMPDIR/HOME: outros testes os trocam (e apagam) em paralelo.
+    private readonly string _dados = Path.Combine(AppContext.BaseDirectory, "servidor-" + Guid.NewGuid().ToString("N"));
     private WebApplication _app = null!;
     private string _url = "";
     private readonly HttpClient _http = new();
