@@ -309,7 +309,7 @@ internal sealed class ExecutorDeImpressaoDoWindows : IExecutorDeImpressao
         {
             var decisao = preparado.Veredito;
 
-            if (decisao == DecisaoDeCopias.Veredito.NaoSeConfirmou)
+            if (decisao == DecisaoDeCopias.Veredito.NaoGarantido)
             {
                 _registrar?.Invoke("IMPRESSAO — o driver não confirmou uma cópia por trabalho; recusado.");
                 return ResultadoDaSubmissao.Falha(RejeicaoCopiasInimpressiveis, "esta impressora não deixa fixar uma cópia por trabalho");

@@ -1,0 +1,100 @@
+using LorsaNex.Ipc;
+using LorsaNex.Par;
+
+namespace LorsaNex.Residente;
+
+/// <summary>
+/// O destino da impressão remota neste computador: o serviço que recebe os trabalhos dos
+/// outros aparelhos e a escolha do usuário — se a impressão fica ligada e que impressoras
+/// ficam disponíveis —, que mora em <c>permitir-impressao-remota.json</c> e é relida a cada uso.
+/// </summary>
+internal sealed class ImpressaoDoAgente
+{
+    private readonly IExecutorDeImpressao _executor;
+    private readonly string? _caminhoDaPreferencia;
+
+    // Até o relay ligar a autorização do Livro, nenhum aparelho está autorizado; até ligar
+    // a resolução de chaves, nenhuma chave vira arquivo.
+    private Func<string, bool> _autorizadoAgora = _ => false;
+    private ServicoDeImpressao.ResolverChave _resolverChave = _ => null;
+
+    internal ImpressaoDoAgente(
+        RegistroDeImpressoes registro,
+        IExecutorDeImpressao executor,
+        string raizTemporaria,
+        Action<string>? registrar = null,
+        string? caminhoDaPreferencia = null)
+    {
+        _executor = executor;
+        _caminhoDaPreferencia = caminhoDaPreferencia;
+        Servico = new ServicoDeImpressao(
+            registro,
+            executor,
+            Escolha,
+            par => _autorizadoAgora(par),
+            chave => _resolverChave(chave),
+            raizTemporaria,
+            registrar: registrar);
+    }
+
+    /// <summary>O serviço que atende os pedidos que chegam pelo par.</summary>
+    internal ServicoDeImpressao Servico { get; }
+
+    /// <summary>
+    /// Liga o que só o relay sabe: se um aparelho está autorizado no Livro agora e onde fica
+    /// o arquivo de uma chave.
+    /// </summary>
+    internal void Ligar(Func<string, bool> autorizadoAgora, ServicoDeImpressao.ResolverChave resolverChave)
+    {
+        _autorizadoAgora = autorizadoAgora;
+        _resolverChave = resolverChave;
+    }
+
+    /// <summary>A escolha que vale agora, com as impressoras que o computador tem agora.</summary>
+    internal EscolhaDeImpressao Escolha() =>
+        PreferenciaDeImpressao.Efetiva(_executor.ElegiveisParaPadrao, _caminhoDaPreferencia);
+
+    /// <summary>O que a janela mostra: a escolha e todas as impressoras, cada uma com o seu motivo.</summary>
+    internal AgentImpressaoConfiguracaoPayload Configuracao() => Montar(Escolha(), Todas());
+
+    /// <summary>
+    /// Grava a escolha do usuário. As impressoras que ele viu agora passam a ser conhecidas:
+    /// uma desmarcada não volta marcada. Devolve <c>null</c> quando não deu para gravar.
+    /// </summary>
+    internal AgentImpressaoConfiguracaoPayload? Definir(bool ligada, IReadOnlyList<string> impressoras)
+    {
+        var todas = Todas();
+        var conhecidas = new HashSet<string>(
+            PreferenciaDeImpressao.Ler(_caminhoDaPreferencia).Conhecidas ?? [],
+            StringComparer.OrdinalIgnoreCase);
+        conhecidas.UnionWith(todas.Where(p => p.PorQueNaoServe is null).Select(p => p.Nome));
+
+        var escolha = new EscolhaDeImpressao(ligada, impressoras, ProcedenciaDaEscolha.Salva, [.. conhecidas]);
+        if (!PreferenciaDeImpressao.Definir(escolha, _caminhoDaPreferencia))
+        {
+            return null;
+        }
+
+        return Montar(Escolha(), todas);
+    }
+
+    private IReadOnlyList<ImpressoraDoComputador> Todas()
+    {
+        try
+        {
+            return _executor.TodasComMotivo();
+        }
+        catch (Exception e) when (e is IOException or InvalidOperationException)
+        {
+            return [];
+        }
+    }
+
+    private static AgentImpressaoConfiguracaoPayload Montar(EscolhaDeImpressao escolha, IReadOnlyList<ImpressoraDoComputador> todas) =>
+        new(
+            escolha.Ligada,
+            escolha.Impressoras,
+            todas.Select(p => new AgentImpressoraDoDestino(
+                p.Nome, p.EhPadrao, p.EstadoDuvidoso, p.PorQueNaoServe is null, p.PorQueNaoServe ?? "")).ToList(),
+            escolha.Procedencia.ToString());
+}

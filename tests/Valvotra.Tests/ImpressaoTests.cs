@@ -1,0 +1,79 @@
+using LorsaNex.Impressao;
+using LorsaNex.Par;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+
+namespace Valvotra.Tests;
+
+/// <summary>
+/// O destino da impressão remota (001) sobre o spooler substituto: cada página impressa
+/// vira uma imagem na pasta do trabalho.
+/// </summary>
+[Collection(nameof(Console))]
+public sealed class ImpressaoTests : IDisposable
+{
+    private readonly string _raiz = Directory.CreateTempSubdirectory("valvotra-impressao-").FullName;
+    private readonly string? _spoolerAntes = Environment.GetEnvironmentVariable("VALVOTRA_SPOOLER");
+
+    public ImpressaoTests() => Environment.SetEnvironmentVariable("VALVOTRA_SPOOLER", Path.Combine(_raiz, "spooler"));
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("VALVOTRA_SPOOLER", _spoolerAntes);
+        Directory.Delete(_raiz, recursive: true);
+    }
+
+    private string Impressora(string nome, string porta)
+    {
+        var pasta = Directory.CreateDirectory(Path.Combine(_raiz, "spooler", nome)).FullName;
+        File.WriteAllText(Path.Combine(pasta, "porta"), porta);
+        return pasta;
+    }
+
+    private string PdfDeDuasPaginas()
+    {
+        var pdf = new PdfDocumentBuilder();
+        var fonte = pdf.AddStandard14Font(Standard14Font.HelveticaBold);
+        pdf.AddPage(595, 842).AddText("PRIMEIRA", 48, new PdfPoint(60, 600), fonte);
+        pdf.AddPage(595, 842).AddText("SEGUNDA", 48, new PdfPoint(60, 300), fonte);
+        var caminho = Path.Combine(_raiz, "documento.pdf");
+        File.WriteAllBytes(caminho, pdf.Build());
+        return caminho;
+    }
+
+    [Fact]
+    public void PdfDeDuasPaginasComDuasCopias_SaiEmQuatroPaginasNaFila()
+    {
+        var sala = Impressora("Sala", "USB001");
+
+        var resultado = new ExecutorDeImpressaoDoWindows().Submeter(
+            new TrabalhoParaOSpooler(Guid.NewGuid(), "Sala", PdfDeDuasPaginas(), 2, ImpressaoRemota.Formato.Pdf));
+
+        Assert.True(resultado.Aceito, resultado.Motivo);
+        var trabalho = Path.Combine(sala, "trabalhos", resultado.JobId.ToString());
+        var paginas = Directory.GetFiles(trabalho).Select(Path.GetFileName).Order().ToList();
+        Assert.Equal(["pagina-1.ppm", "pagina-2.ppm", "pagina-3.ppm", "pagina-4.ppm"], paginas);
+
+        // As cópias repetem o documento na ordem; as duas páginas têm textos diferentes.
+        var folhas = paginas.Select(p => File.ReadAllBytes(Path.Combine(trabalho, p!))).ToList();
+        Assert.Equal(folhas[0], folhas[2]);
+        Assert.Equal(folhas[1], folhas[3]);
+        Assert.NotEqual(folhas[0], folhas[1]);
+        Assert.Contains(folhas[0].Skip(20), b => b < 128);
+    }
+
+    [Fact]
+    public void ImpressoraQueGravaEmArquivo_ERecusadaSemAbrirTrabalho()
+    {
+        var arquivo = Impressora("Para arquivo", "FILE:");
+
+        var resultado = new ExecutorDeImpressaoDoWindows().Submeter(
+            new TrabalhoParaOSpooler(Guid.NewGuid(), "Para arquivo", PdfDeDuasPaginas(), 1, ImpressaoRemota.Formato.Pdf));
+
+        Assert.False(resultado.Aceito);
+        Assert.False(resultado.Incerto);
+        Assert.Equal("esta impressora grava num arquivo e pede o caminho", resultado.Motivo);
+        Assert.False(Directory.Exists(Path.Combine(arquivo, "trabalhos")));
+    }
+}
