@@ -179,7 +179,7 @@ internal sealed class AprovacaoDeAvaliacaoDoAgente
         public Task<bool?> MarcaAtivaAsync(CancellationToken token)
             => _correio.MarcaAtivaAsync(UserIdDaSessao!, _accessToken, token);
 
-        public Task<IReadOnlyList<(string FonteDoFato, string Declaracao)>> DeclaracoesAsync(CancellationToken token)
+        public Task<IReadOnlyList<(string JsonCanonicoP3000, string AssinaturaAut)>> DeclaracoesAsync(CancellationToken token)
             => _correio.DeclaracoesAsync(UserIdDaSessao!, _accessToken, token);
 
         public async Task<string?> DigitalDosPedidosAsync(CancellationToken token)

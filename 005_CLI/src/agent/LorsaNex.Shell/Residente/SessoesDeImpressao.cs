@@ -221,9 +221,7 @@ internal sealed class SessoesDeImpressao
         // e registra-se, para o diário dizer por que aquele pedido não foi
         // tratado.
         if (!QuadroDeArquivo.Ler(dados, out var quadro) ||
-            quadro.Tipo is not (TipoDeQuadroDeArquivo.Pedir or TipoDeQuadroDeArquivo.Selecionar
-                or TipoDeQuadroDeArquivo.Cancelar or TipoDeQuadroDeArquivo.Configurar
-                or TipoDeQuadroDeArquivo.Imprimir))
+            quadro.Tipo is not (TipoDeQuadroDeArquivo.ControleDeImpressao or TipoDeQuadroDeArquivo.OfertaDeImpressao))
             return;
         var n = _deOutraConexao.AddOrUpdate(par, 1, (_, v) => v + 1);
         if (ImpressaoNoPar.DeveRegistrar(n))

@@ -61,7 +61,7 @@ internal sealed class EnvioDoAgente
 
         _recebedor = new RecebedorDeOfertas(Registro, pasta, PreferenciaDeRecebimento.Permitido,
             autorizadoAgora, () => PastaDeRecebidos.EspacoLivre(pasta), nomeDe, registrar,
-            progresso: (id, recebidos, total) => _chegando[id] = (recebidos, total),
+            aoProgredir: (id, recebidos, total) => _chegando[id] = (recebidos, total),
             aoConcluir: (_, remetenteId) =>
             {
                 _ultimoRemetente = NomeDoRemetente(remetenteId, Registro.PorId(_)?.RemetenteNome);
@@ -268,7 +268,7 @@ internal sealed class EnvioDoAgente
         d.Motivo = "";
         Interlocked.Exchange(ref d.Enviados, 0L);
         _ = Task.Run(() => UmDestinoAsync(d, tamanho, sha));
-        return new AgentResponse(true, EnvioPayload: Estado(d.EnvioId));
+        return new AgentResponse(true, Envio: Estado(d.EnvioId));
     }
 
     /// <summary>Gente autorizada que pode receber agora, menos este aparelho.</summary>
@@ -289,7 +289,7 @@ internal sealed class EnvioDoAgente
     // recebidos e a de temporários.
     internal static bool EnvioProtegido(string caminho, PathPolicy? politica = null, string? raizDosDados = null)
     {
-        var motivo = (politica ?? PathPolicy.Default).Protecao(null, caminho);
+        var motivo = (politica ?? PathPolicy.Default).Protecao(null, caminho, isDirectory: false);
         if (motivo == MotivoDeProtecao.ProcessoDoMac)
         {
             return true;
@@ -347,7 +347,7 @@ internal sealed class EnvioDoAgente
             _destinos[d.OfertaId] = d;
             _ = Task.Run(() => UmDestinoAsync(d, tamanho, sha));
         }
-        return new AgentResponse(true, EnvioPayload: Estado(envioId));
+        return new AgentResponse(true, Envio: Estado(envioId));
     }
 
     internal bool RegistrarDownload(string valvotraId, string titulo, DesfechoDaTransferencia.Recebido ok, long geracao)
@@ -362,14 +362,13 @@ internal sealed class EnvioDoAgente
                 RemetenteNome: _nomeDe(valvotraId),
                 NomeOriginal: titulo,
                 NomeGravado: Path.GetFileName(ok.Caminho),
-                Pasta: "",
+                Parcial: "",
                 Tamanho: ok.Tamanho,
                 Sha256: ok.Sha256,
-                Estado: RegistroDeRecebidos.Estado.PontaGravada,
+                Estado: RegistroDeRecebidos.Estado.Recebido,
                 RecebidoEm: Agora(),
-                TemporarioEm: null,
                 VisualizadoEm: null,
-                NaPastaTemporaria: temporario), geracao, ok.Caminho))
+                Temporario: temporario), geracao, ok.Caminho))
             {
                 _registrar?.Invoke("RECEBIDOS — download concluiu depois do fim da sessão: descartado.");
                 return false;
@@ -508,38 +507,38 @@ internal sealed class EnvioDoAgente
             switch (r.Command)
             {
                 case "arquivos-recebidos":
-                    return new AgentResponse(true, ArquivosRecebidosPayload: Lista());
+                    return new AgentResponse(true, ArquivosRecebidos: Lista());
                 case "arquivos-recebidos-marcar":
                     if (r.RecebidoId is { } vistoId)
                     {
                         Registro.MarcarVisualizado(vistoId, Agora());
-                        return new AgentResponse(true, ArquivosRecebidosPayload: Lista());
+                        return new AgentResponse(true, ArquivosRecebidos: Lista());
                     }
                     break;
                 case "arquivos-recebidos-excluir":
                     if (r.RecebidoId is { } idExcluir)
                     {
                         var ex = Registro.ExcluirArquivo(idExcluir, Agora());
-                        return ex.Ok ? new AgentResponse(true, ArquivosRecebidosPayload: Lista())
+                        return ex.Ok ? new AgentResponse(true, ArquivosRecebidos: Lista())
                             : AgentResponse.Failure("pasta", ex.Erro ?? "não foi apagado");
                     }
                     break;
                 case "arquivos-recebidos-marcar-todos":
                     Registro.MarcarTodosVisualizados(Agora());
-                    return new AgentResponse(true, ArquivosRecebidosPayload: Lista());
+                    return new AgentResponse(true, ArquivosRecebidos: Lista());
                 case "arquivos-recebidos-sessao-sair-da-conta":
                     if (r.JanelaPid is { } pidSaida)
                     {
                         _janelas.Anunciar(pidSaida, false);
                         EncerrarSessaoDosDownloads("saída da conta");
-                        return new AgentResponse(true, ArquivosRecebidosPayload: Lista());
+                        return new AgentResponse(true, ArquivosRecebidos: Lista());
                     }
                     break;
                 case "arquivos-recebidos-sessao-fechar":
                     if (r.JanelaPid is { } pidSessao)
                     {
                         SessaoDaJanela(pidSessao, false, r.Titulo ?? "janela fechada");
-                        return new AgentResponse(true, ArquivosRecebidosPayload: Lista());
+                        return new AgentResponse(true, ArquivosRecebidos: Lista());
                     }
                     break;
                 case "recebimento-permitir":
@@ -551,12 +550,12 @@ internal sealed class EnvioDoAgente
                         }
                         // Reanuncia aos pares, para eles saberem do estado novo logo.
                         _reanunciar();
-                        return new AgentResponse(true, ArquivosRecebidosPayload: Lista());
+                        return new AgentResponse(true, ArquivosRecebidos: Lista());
                     }
                     break;
 
                 case "envio-candidatos":
-                    return new AgentResponse(true, EnvioPayload: new AgentEnvioPayload(null, [], Candidatos()));
+                    return new AgentResponse(true, Envio: new AgentEnvioPayload(null, [], Candidatos()));
                 case "envio-iniciar":
                     if (r.Path is { } caminho && r.Destinos is { } destinos)
                     {
@@ -566,7 +565,7 @@ internal sealed class EnvioDoAgente
                 case "envio-estado":
                     if (Guid.TryParse(r.EnvioId, out var envioId))
                     {
-                        return new AgentResponse(true, EnvioPayload: Estado(envioId));
+                        return new AgentResponse(true, Envio: Estado(envioId));
                     }
                     break;
                 case "envio-cancelar":
@@ -620,9 +619,10 @@ internal sealed class EnvioDoAgente
     {
         var itens = new List<AgentRecebidoItem>();
         itens.AddRange(Registro.ParaALista().Select(i => new AgentRecebidoItem(
-            Id: i.Id, NomeOriginal: i.NomeOriginal, RemetenteNome: NomeDoRemetente(i.RemetenteId, i.RemetenteNome), Pasta: Pasta, CaminhoCompleto: System.IO.Path.Combine(Pasta, i.NomeGravado),
-            Tamanho: i.Tamanho, Sha256: i.Sha256, RecebidoEmUnixMs: i.RecebidoEm,
-            Visualizado: i.VisualizadoEm is not null, Estado: i.Estado)));
+            Id: i.Id, Origem: i.Origem == RegistroDeRecebidos.Origem.Envio ? "envio" : "download",
+            RemetenteNome: NomeDoRemetente(i.RemetenteId, i.RemetenteNome), Nome: i.NomeOriginal, Caminho: Registro.ArquivoDe(i),
+            Tamanho: i.Tamanho, RecebidoEm: i.RecebidoEm,
+            Visualizado: i.VisualizadoEm is not null, Temporario: i.Temporario)));
         var chegando = new List<AgentRecebendoItem>();
         chegando.AddRange(_chegando.Select(p =>
         {
