@@ -183,14 +183,14 @@ internal sealed class ProdutorDeMiniaturasRemotas
 
     private readonly System.Func<bool> _visualDisponivel;
     private readonly System.Func<string, int, System.Threading.CancellationToken,
-        (Valvotra.Core.Visual.MiniaturaJpeg? Miniatura, Valvotra.Core.Visual.FalhaDaMiniaturaRemota Motivo)> _gerar;
+        (Valvotra.Core.Visual.MiniaturaJpeg? Miniatura, Valvotra.Core.Visual.FalhaDaMiniaturaRemota? Falha)> _gerar;
     private readonly System.Func<bool>? _geraSemVisual;
     private int _emCurso;
 
     internal ProdutorDeMiniaturasRemotas(
         System.Func<bool> visualDisponivel,
         System.Func<string, int, System.Threading.CancellationToken,
-            (Valvotra.Core.Visual.MiniaturaJpeg? Miniatura, Valvotra.Core.Visual.FalhaDaMiniaturaRemota Motivo)> gerar,
+            (Valvotra.Core.Visual.MiniaturaJpeg? Miniatura, Valvotra.Core.Visual.FalhaDaMiniaturaRemota? Falha)> gerar,
         System.Func<bool>? geraSemVisual = null)
     {
         _visualDisponivel = visualDisponivel;
@@ -229,7 +229,8 @@ internal sealed class ProdutorDeMiniaturasRemotas
     {
         try
         {
-            return _gerar(caminhoAbsoluto, lado, token);
+            var (miniatura, falha) = _gerar(caminhoAbsoluto, lado, token);
+            return (miniatura, falha ?? Valvotra.Core.Visual.FalhaDaMiniaturaRemota.Nenhuma);
         }
         catch (OperationCanceledException)
         {
