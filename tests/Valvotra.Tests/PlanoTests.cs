@@ -12,6 +12,7 @@ namespace Valvotra.Tests;
 /// velha), os pares fora do plano, o ambiente comercial de teste que vence, o portão da versão e o sinal do
 /// instalador.
 /// </summary>
+[Collection(nameof(PortaoDaAtualizacao))]
 public sealed class PlanoTests
 {
     /// <summary>O servidor do plano: responde por função, e guarda o último pedido.</summary>

@@ -85,6 +85,7 @@ public sealed class ErroDoManifestoDeVersoesException : Exception
 
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower)]
 [JsonSerializable(typeof(ManifestoDeVersoes))]
+[JsonSerializable(typeof(RegistroDaAtualizacao))]
 internal sealed partial class AtualizacaoJson : JsonSerializerContext
 {
 }
