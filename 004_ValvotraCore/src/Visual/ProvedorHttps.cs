@@ -19,7 +19,7 @@ public sealed class ProvedorHttps : IProvedorDeModeloVisual
     public async Task<byte[]> BytesDoEnvelopeAsync(CancellationToken ct)
     {
         if (_ambiente.UrlDoManifesto.Scheme != "https") throw new ErroDoDownloadException("manifesto precisa ser HTTPS");
-        using var r = await _http.SendAsync(Pedido(_ambiente.UrlDoManifesto), ct);
+        using var r = await _http.SendAsync(Pedido(_ambiente.Endereco(_ambiente.UrlDoManifesto)), ct);
         if (!r.IsSuccessStatusCode)
             throw new ErroDoDownloadException($"HTTP {(int)r.StatusCode} no manifesto");
         var bytes = await r.Content.ReadAsByteArrayAsync(ct);
@@ -33,7 +33,7 @@ public sealed class ProvedorHttps : IProvedorDeModeloVisual
     {
         if (!Uri.TryCreate(arquivo.Url, UriKind.Absolute, out var url) || url.Scheme != "https")
             throw new ErroDoDownloadException("artefato precisa ser HTTPS");
-        using var r = await _http.SendAsync(Pedido(url), HttpCompletionOption.ResponseHeadersRead, ct);
+        using var r = await _http.SendAsync(Pedido(_ambiente.Endereco(url)), HttpCompletionOption.ResponseHeadersRead, ct);
         if (!r.IsSuccessStatusCode)
             throw new ErroDoDownloadException($"HTTP {(int)r.StatusCode} em {arquivo.RelativePath}");
         Directory.CreateDirectory(Path.GetDirectoryName(destino)!);
