@@ -117,8 +117,8 @@ internal sealed class TorreOnnx : ITorreVisual
             : new[] { "text_embeds", "pooler_output", "embeddings" };
         foreach (var nome in preferidas)
             if (saidas.ContainsKey(nome)) return nome;
-        foreach (var (nome, meta) in saidas)
-            if (meta.Dimensions.Length == 2 && meta.Dimensions[1] == RegistroDeModelosVisuais.Dimensao) return nome;
+        foreach (var par in saidas)
+            if (par.Value.Dimensions.Length == 2 && par.Value.Dimensions[1] == RegistroDeModelosVisuais.Dimensao) return par.Key;
         throw new ErroDoModeloException("a torre não tem saída de " + RegistroDeModelosVisuais.Dimensao
                                         + " dimensões: " + string.Join(", ", saidas.Keys));
     }
@@ -145,7 +145,7 @@ internal sealed class TorreOnnx : ITorreVisual
             if (_mascara is not null)
             {
                 var uns = new long[ids.Length];
-                Array.Fill(uns, 1L);
+                for (int i = 0; i < uns.Length; i++) uns[i] = 1;
                 nomes.Add(_mascara);
                 valores.Add(Inteiros(_sessao.InputMetadata[_mascara].ElementDataType, uns, forma));
             }
@@ -166,7 +166,7 @@ internal sealed class TorreOnnx : ITorreVisual
 
     private float[] Rodar(IReadOnlyCollection<string> nomes, IReadOnlyCollection<OrtValue> valores)
     {
-        ObjectDisposedException.ThrowIf(Volatile.Read(ref _descartada) != 0, this);
+        if (Volatile.Read(ref _descartada) != 0) throw new ObjectDisposedException(nameof(TorreOnnx));
         using var opcoes = new RunOptions();
         using var saidas = _sessao.Run(opcoes, nomes, valores, [_saida]);
         var saida = saidas[0];

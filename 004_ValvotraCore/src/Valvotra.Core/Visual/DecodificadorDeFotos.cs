@@ -57,7 +57,7 @@ internal sealed class DecodificadorDeFotos : IDecodificadorDeImagem, IMiniaturis
             using var saida = new MemoryStream();
             imagem.SaveAsJpeg(saida, new JpegEncoder
             {
-                Quality = (int)Math.Round(Math.Clamp(qualidade, 0.01, 1.0) * 100),
+                Quality = (int)Math.Round(Math.Min(1.0, Math.Max(0.01, qualidade)) * 100),
             });
             return new MiniaturaJpeg(saida.ToArray(), imagem.Width, imagem.Height);
         }
