@@ -18,7 +18,8 @@ internal static class ProtocoloRelay
     // A url do websocket do Relay, com a chave publicável e a versão 1.0.0 do protocolo.
     internal static Uri Endereco(string urlDoProjeto, string chavePublicavel) =>
         new(
-            urlDoProjeto.TrimEnd('/').Replace("https://", "wss://", StringComparison.Ordinal) +
+            urlDoProjeto.TrimEnd('/').Replace("https://", "wss://", StringComparison.Ordinal)
+                .Replace("http://", "ws://", StringComparison.Ordinal) +
             "/realtime/v1/websocket?apikey=" + chavePublicavel + "&vsn=1.0.0");
 
     // O quadro de entrada (`phx_join`) no canal privado da conta. `access_token` é o JWT do usuário;

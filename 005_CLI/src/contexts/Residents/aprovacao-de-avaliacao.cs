@@ -104,8 +104,8 @@ internal sealed class AprovacaoDeAvaliacaoDoAgente
             var autoridade = FabricaDaAutoridade.Abrir(livro, eu, userId);
 
             var correio = new CaixaPostalDoSupabase(
-                new CorreioDeEventos("https://servidor.example", "SUPABASE_PUBLISHABLE_KEY"),
-                new CorreioDeSolicitacoes("https://servidor.example", "SUPABASE_PUBLISHABLE_KEY"),
+                new CorreioDeEventos(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://servidor.example", "SUPABASE_PUBLISHABLE_KEY"),
+                new CorreioDeSolicitacoes(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://servidor.example", "SUPABASE_PUBLISHABLE_KEY"),
                 () => cred.AccessToken);
             var orquestrador = new OrquestradorDoLivro(autoridade, correio, userId, userId)
             {
@@ -115,7 +115,7 @@ internal sealed class AprovacaoDeAvaliacaoDoAgente
             var passada = await _aprovador.PassadaAsync(
                 orquestrador,
                 new Fonte(userId, configurada, cred.AccessToken,
-                    new CorreioDeAvaliacao("https://servidor.example", "SUPABASE_PUBLISHABLE_KEY")),
+                    new CorreioDeAvaliacao(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://servidor.example", "SUPABASE_PUBLISHABLE_KEY")),
                 token)
                 .ConfigureAwait(false);
             if (passada.Motivo is "ocupado" or "sem-novidade")

@@ -33,7 +33,7 @@ internal sealed class UsoRemotoDoAgente
         // do mesmo modo, o mesmo lar, que usa para despachar. Cada
         // processo guarda o do seu: o do gerente não é alcançável aqui.
         var assinatura = servidor ?? new AssinaturaSupabase(
-            "https://projeto.supabase.example", "<SUPABASE_PUBLISHABLE_KEY>");
+            Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto.supabase.example", "<SUPABASE_PUBLISHABLE_KEY>");
         var controle = new ControleDoUsoRemoto(async ct =>
             {
                 var conta = await credencial(ct).ConfigureAwait(false)

@@ -46,7 +46,7 @@ public static class ReconciliacaoDoLivro
                                                           IReadOnlyList<string>? gatilhos = null,
                                                           ArquivoDaApresentacao? apresentacao = null)
     {
-        var correio = new CorreioDeEventos(urlDoProjeto ?? "https://projeto.example", "SUPABASE_PUBLISHABLE_KEY", http);
+        var correio = new CorreioDeEventos(urlDoProjeto ?? Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto.example", "SUPABASE_PUBLISHABLE_KEY", http);
         var passada = Passada(armazem, contaId, meuId, papel,
             correio.Transporte(contaId, contaId, () => accessToken),
             relogio ?? (() => DateTimeOffset.UtcNow.ToUnixTimeSeconds()),
