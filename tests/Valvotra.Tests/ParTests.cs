@@ -1,16 +1,122 @@
+using System.Security.Cryptography;
 using System.Text;
+using LorsaNex.E2EE;
+using LorsaNex.Index;
+using LorsaNex.Indexing;
+using LorsaNex.Ipc;
 using LorsaNex.Par;
+using LorsaNex.Residente;
 using SIPSorcery.Net;
+using Valvotra.Autorizacao;
 
 namespace Valvotra.Tests;
 
 /// <summary>
 /// O par: dois transportes trocam um quadro pelos canais de dados; os formatos do fio (quadro de
 /// arquivo, quadro de controle, envelope de negociação, corpos de erro e de miniatura) vão e voltam
-/// e recusam o que chega malformado; o nome que vem do fio não sai da pasta de recebidos.
+/// e recusam o que chega malformado; o nome que vem do fio não sai da pasta de recebidos; dois
+/// orquestradores negociam pelo trilho e o download passa entre eles só com o endosso do livro.
 /// </summary>
 public sealed class ParTests
 {
+    [Fact]
+    public async Task DoisAgentesNegociamEODownloadPassaSoComOEndossoDoLivro()
+    {
+        var raiz = Directory.CreateTempSubdirectory("valvotra-par-").FullName;
+        try
+        {
+            // B tem um arquivo no índice; A baixa de B.
+            var pasta = Directory.CreateDirectory(Path.Combine(raiz, "docs")).FullName;
+            var conteudo = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Range(0, 6000).Select(i => $"relatorio linha {i} ")));
+            File.WriteAllBytes(Path.Combine(pasta, "relatorio.txt"), conteudo);
+            var banco = Path.Combine(raiz, "index.sqlite");
+            string rowKey;
+            using (var store = new SearchIndexStore(banco))
+            using (var worker = new IndexWorker(store, null, null, null, _ => { }, descobrirImagens: false))
+            {
+                worker.Start();
+                using var scan = new ScanRequest();
+                worker.EnqueueFullScan(store.EnsureFolder(pasta), pasta, scan);
+                Assert.True(scan.Wait(TimeSpan.FromSeconds(30)));
+                lock (store.Gate) rowKey = Assert.Single(store.Search("relatorio")).RowKey;
+            }
+
+            var a = new Ponta(Guid.NewGuid().ToString());
+            var b = new Ponta(Guid.NewGuid().ToString());
+            a.Fixar(b);
+            b.Fixar(a);
+            a.Endossar(b);
+            a.Ligar(b);
+            b.Ligar(a);
+            ArquivoNoPar? produtor = null;
+            b.Orquestrador.AoConectar = t => produtor = ArquivoNoPar.Criar(t, () => b.Id, b.Selo, () => banco, null);
+            b.Orquestrador.AoChegarArquivo = (_, dados) => produtor?.AoChegarQuadro(dados);
+
+            using var downloads = new DownloadsDoAgente(async (par, token) => await a.Orquestrador.DiscarAsync(par, token), () => a.Id, () => a.Selo, Path.Combine(raiz, "recebidos"));
+            a.Orquestrador.AoConectar = downloads.AoConectar;
+            a.Orquestrador.AoChegarArquivo = downloads.AoChegarQuadro;
+
+            // O livro de B ainda não endossa A: B recusa a oferta e nada chega.
+            var pedido = new PedidoDeDownload(b.Id, "relatorio.txt", "relatorio.txt", rowKey, "");
+            var recusado = await downloads.BaixarAsync(pedido, null, CancellationToken.None);
+            Assert.Equal(AgentDownloadPayload.Falhou, recusado.Estado);
+            Assert.Empty(downloads.Recebidos());
+
+            b.Endossar(a);
+            var progresso = new List<AgentDownloadPayload>();
+            var baixado = await downloads.BaixarAsync(pedido, progresso.Add, CancellationToken.None);
+            Assert.Equal(AgentDownloadPayload.Recebido, baixado.Estado);
+            Assert.Equal(conteudo, File.ReadAllBytes(baixado.CaminhoFinal!));
+            Assert.Equal(SHA256.HashData(conteudo), SHA256.HashData(File.ReadAllBytes(Assert.Single(downloads.Recebidos()).Caminho)));
+            Assert.Contains(progresso, p => p.Estado == AgentDownloadPayload.Transferindo);
+
+            // Uma chave que não está no índice de B é recusada por B.
+            var fora = await downloads.BaixarAsync(pedido with { Identidade = "nada:fora.txt" }, null, CancellationToken.None);
+            Assert.Equal((AgentDownloadPayload.Falhou, DownloadsDoAgente.MotivoDaRecusa(CodigoDeErroDeArquivo.NaoEncontrado)), (fora.Estado, fora.Motivo));
+
+            a.Orquestrador.Dispose();
+            b.Orquestrador.Dispose();
+        }
+        finally
+        {
+            Directory.Delete(raiz, recursive: true);
+        }
+    }
+
+    /// <summary>Um agente do teste: identidade, cofre, o livro que ele lê e o orquestrador.</summary>
+    private sealed class Ponta
+    {
+        private readonly Cofre _cofre;
+        private readonly Dictionary<string, FixacaoDaConta> _livro = new(StringComparer.Ordinal);
+
+        internal Ponta(string id)
+        {
+            Id = id;
+            _cofre = new Cofre(new Identidade(id, 1, new ChaveDeSoftware()));
+            Selo = new SeloDoParEndossado(new SeloDoParPeloCofre(_cofre), _cofre, () => new Dictionary<string, FixacaoDaConta>(_livro));
+        }
+
+        internal string Id { get; }
+        internal ISeloDoPar Selo { get; }
+        internal OrquestradorDoPar Orquestrador { get; private set; } = null!;
+        internal MaterialPublico Material => _cofre.Eu.Material;
+
+        internal void Fixar(Ponta outra) => _cofre.AutorizarAutomaticamente(outra.Material);
+
+        internal void Endossar(Ponta outra) => _livro[outra.Id] = new FixacaoDaConta(
+            outra.Id, outra.Material.Epoca, Convert.ToBase64String(outra.Material.Chave), "", "", "teste", 0);
+
+        // O trilho do relay, em memória: cada envelope chega ao outro na ordem em que saiu.
+        internal void Ligar(Ponta outra) => Orquestrador = new OrquestradorDoPar(Id, Selo, new IceFixo(),
+            (envelope, token) => outra.Orquestrador.AoChegarSignalingAsync(envelope, token));
+    }
+
+    private sealed class IceFixo : IIceConfigProvider
+    {
+        public Task<ConfiguracaoIce> ObterAsync(CancellationToken cancelar) =>
+            Task.FromResult(new ConfiguracaoIce(0, [new ServidorIce(["stun:127.0.0.1:3478"], null, null, 0)]));
+    }
+
     [Fact]
     public async Task DoisTransportesTrocamUmQuadroPeloCanalDeArquivo()
     {
