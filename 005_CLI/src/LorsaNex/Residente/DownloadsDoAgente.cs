@@ -57,6 +57,10 @@ internal sealed class DownloadsDoAgente : IDisposable
     /// <summary>Os pares com receptor de arquivo agora.</summary>
     internal IReadOnlyCollection<string> Pares => [.. _receptores.Keys];
 
+    /// <summary>O receptor de arquivo do par agora (os envios recebidos gravam por ele).</summary>
+    internal ReceptorDeArquivo? ReceptorDe(string par) =>
+        _receptores.TryGetValue(IdDoFio.Canonico(par), out var receptor) ? receptor : null;
+
     /// <summary>A conexão abriu: um receptor novo, amarrado a ela, toma o lugar do anterior.</summary>
     internal void AoConectar(ITransporteDoPar transporte)
     {
