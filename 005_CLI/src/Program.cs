@@ -49,6 +49,8 @@ internal static class Program
 
         switch (args[0])
         {
+            case "agente" when args.Length == 1:
+                return AgentCommand.Run();
             case "indexar" when args.Length == 2:
                 return IndexCommand.Run(Path.GetFullPath(args[1]));
             case "buscar" when args.Length >= 2:
