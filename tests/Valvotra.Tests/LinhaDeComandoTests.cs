@@ -5,27 +5,23 @@ namespace Valvotra.Tests;
 
 /// <summary>
 /// As palavras do LorsaNex pela porta de entrada do programa, com os dados do
-/// Valvotra (XDG_DATA_HOME) e o canal do Agent (TMPDIR) numa pasta só do teste.
+/// Valvotra (XDG_DATA_HOME) numa pasta só do teste.
 /// </summary>
 [Collection(nameof(Console))]
 public sealed class LinhaDeComandoTests : IDisposable
 {
     private readonly string _raiz = Directory.CreateTempSubdirectory("valvotra-cli-").FullName;
     private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string? _tmp = Environment.GetEnvironmentVariable("TMPDIR");
 
     public LinhaDeComandoTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_raiz, "dados"));
-        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(_raiz, "tmp"));
-        Directory.CreateDirectory(Path.Combine(_raiz, "tmp"));
         Directory.CreateDirectory(Path.Combine(_raiz, "dados"));
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-        Environment.SetEnvironmentVariable("TMPDIR", _tmp);
         Directory.Delete(_raiz, recursive: true);
     }
 
