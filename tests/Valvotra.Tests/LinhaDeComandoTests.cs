@@ -166,6 +166,18 @@ public sealed class LinhaDeComandoTests : IDisposable
         Assert.Contains("schema 99", erro);
     }
 
+    [Fact]
+    public void Autostart_LigaMostraEDesliga()
+    {
+        Assert.Equal(ExitCodes.Success, Rodar("autostart", "ligar").Codigo);
+        Assert.Contains("Estado    ligado", Rodar("autostart", "estado").Saida);
+        Assert.Contains("--iniciar-agente", Rodar("autostart", "estado").Saida);
+
+        Assert.Contains("DESLIGADO", Rodar("autostart", "desligar").Saida);
+        Assert.Contains("Estado    desligado", Rodar("autostart", "estado").Saida);
+        Assert.Equal(ExitCodes.UsageError, Rodar("autostart", "talvez").Codigo);
+    }
+
     private static LorsaNex.Walking.DiscoveredFile Arquivo(string pasta, string relativo)
     {
         var caminho = Path.Combine(pasta, relativo);

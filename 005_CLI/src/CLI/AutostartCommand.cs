@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using LorsaNex.Instalacao;
 
 namespace LorsaNex.Commands;
@@ -23,6 +22,13 @@ internal static class AutostartCommand
 
     internal static string CommandLineFor(string launcherExecutablePath) =>
         InicioAutomatico.LinhaDeComando(launcherExecutablePath);
+
+    /// <summary>O Run do HKCU; fora do Windows, o substituto em arquivo.</summary>
+    private static IRegistroDoUsuario Registro() =>
+        OperatingSystem.IsWindows() ? new RegistroDoUsuarioNoWindows() : new RegistroDoUsuarioEmArquivo();
+
+    private static string? Valor(IRegistroDoUsuario registro) =>
+        registro.ValoresDoRun().FirstOrDefault(v => string.Equals(v.Key, ValueName, StringComparison.OrdinalIgnoreCase)).Value;
 
     internal static int Run(string[] args)
     {
@@ -56,16 +62,19 @@ internal static class AutostartCommand
     {
         var comando = CommandLineFor(LauncherExecutablePath());
 
-        using var chave = Registry.CurrentUser.CreateSubKey(RegistryKeyPath, writable: true);
-        if (chave is null)
+        var registro = Registro();
+        string? anterior;
+        try
+        {
+            anterior = Valor(registro);
+            registro.GravarNoRun(ValueName, comando);
+        }
+        catch (Exception erro) when (erro is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
             Console.Error.WriteLine(
                 "Não consegui abrir HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Run.");
             return ExitCodes.FolderError;
         }
-
-        var anterior = chave.GetValue(ValueName) as string;
-        chave.SetValue(ValueName, comando, RegistryValueKind.String);
 
         Console.WriteLine("Valvotra — início automático LIGADO");
         Console.WriteLine();
@@ -84,8 +93,8 @@ internal static class AutostartCommand
 
     private static int Disable()
     {
-        using var chave = Registry.CurrentUser.OpenSubKey(RegistryKeyPath, writable: true);
-        if (chave?.GetValue(ValueName) is null)
+        var registro = Registro();
+        if (Valor(registro) is null)
         {
             // Desligar o que já está desligado é sucesso, uma vez que o efeito é o
             // desejado.
@@ -93,7 +102,7 @@ internal static class AutostartCommand
             return ExitCodes.Success;
         }
 
-        chave.DeleteValue(ValueName, throwOnMissingValue: false);
+        registro.ApagarDoRun(ValueName);
         Console.WriteLine("Valvotra — início automático DESLIGADO");
         Console.WriteLine();
         Console.WriteLine("  Vale a partir do próximo logon. O Valvotra que está em execução agora continua.");
@@ -102,8 +111,7 @@ internal static class AutostartCommand
 
     private static int Status()
     {
-        using var chave = Registry.CurrentUser.OpenSubKey(RegistryKeyPath, writable: false);
-        var registrado = chave?.GetValue(ValueName) as string;
+        var registrado = Valor(Registro());
         var esperado = CommandLineFor(LauncherExecutablePath());
 
         Console.WriteLine("Valvotra — início automático");
