@@ -41,8 +41,14 @@ internal sealed class RelogioDoPedido : IDisposable
         TimeProvider relogio)
     {
         _prazoDeSilencio = prazoDeSilencio;
+#if NETFRAMEWORK
+        // net48: o mesmo construtor, pelo Microsoft.Bcl.TimeProvider.
+        _teto = relogio.CreateCancellationTokenSource(teto);
+        _silencio = relogio.CreateCancellationTokenSource(prazoDoPrimeiroQuadro);
+#else
         _teto = new CancellationTokenSource(teto, relogio);
         _silencio = new CancellationTokenSource(prazoDoPrimeiroQuadro, relogio);
+#endif
 
         CancellationTokenSource silencio = _silencio;
         CancellationTokenSource tetoCts = _teto;

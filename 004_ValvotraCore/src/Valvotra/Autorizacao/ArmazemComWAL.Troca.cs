@@ -31,11 +31,19 @@ public sealed partial class ArmazemComWAL<S>
     /// <summary>O principal, ignorando o journal; o documento vazio se ainda não existe.</summary>
     public S LerSomenteOPrincipal()
     {
+#if NETFRAMEWORK
+        if (!File.Exists(Caminho)) return DocumentoDuravel<S>.DocumentoVazio();
+#else
         if (!File.Exists(Caminho)) return S.DocumentoVazio();
+#endif
         string texto;
         try { texto = File.ReadAllText(Caminho, System.Text.Encoding.UTF8); }
         catch (IOException) { throw new ErroContrato(CategoriaAut.RecuperacaoNecessaria, "principal ilegivel no disco"); }
+#if NETFRAMEWORK
+        return DocumentoDuravel<S>.Ler(texto);
+#else
         return S.Ler(texto);
+#endif
     }
 }
 
@@ -59,7 +67,11 @@ public sealed partial record JournalAut
             || t.Exigir("sha256") != Sha256Hex(snapshot))
             throw new ErroContrato(CategoriaAut.RecuperacaoNecessaria, "journal incoerente");
         S estado;
+#if NETFRAMEWORK
+        try { estado = DocumentoDuravel<S>.Ler(snapshot); }
+#else
         try { estado = S.Ler(snapshot); }
+#endif
         catch (ErroContrato e) { throw new ErroContrato(CategoriaAut.RecuperacaoNecessaria, "snapshot do journal: " + e.Message); }
         return (new JournalAut(new IntencaoAut(t.Exigir("request_id"), t.Exigir("decisao")), snapshot), estado);
     }

@@ -227,7 +227,11 @@ public sealed class ArquivoDaSincronizacao
                     return (false, default);
                 }
             }
+#if NETFRAMEWORK
+            using (trava) // net48: o FileStream do .NET Framework não tem DisposeAsync
+#else
             await using (trava)
+#endif
             {
                 var estado = Ler(); // o que mora no chão agora: quem passou na frente já gravou
                 T body = await corpo(estado).ConfigureAwait(false);

@@ -11,6 +11,11 @@ public interface IFonteDaAvaliacao
     string UserIdDaConfiguracao { get; }
     Task<bool?> MarcaAtivaAsync(CancellationToken t);
     Task<IReadOnlyList<(string JsonCanonicoP3000, string AssinaturaAut)>> DeclaracoesAsync(CancellationToken t);
+#if NETFRAMEWORK
+    // net48 (Mono): sem corpo em membro de interface; nenhuma fonte é compilada para net48.
+    Task<string?> DigitalDosPedidosAsync(CancellationToken t);
+#else
     Task<string?> DigitalDosPedidosAsync(CancellationToken t)
         => Task.FromResult<string?>(null);
+#endif
 }

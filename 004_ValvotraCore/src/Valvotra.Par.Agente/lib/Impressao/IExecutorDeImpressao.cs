@@ -30,12 +30,17 @@ internal interface IExecutorDeImpressao
     /// não só de escolher.
     IReadOnlyList<ImpressoraDoComputador> TodasComMotivo();
 
+#if NETFRAMEWORK
+    // net48 (Mono): sem corpo em membro de interface; nenhum executor é compilado para net48.
+    IReadOnlyList<string> ElegiveisParaPadrao();
+#else
     IReadOnlyList<string> ElegiveisParaPadrao()
     {
         var lista = new List<string>();
         lista.AddRange(TodasComMotivo().Where(p => p.PorQueNaoServe is null).Select(p => p.Nome));
         return lista;
     }
+#endif
 
     /// Entrega ao SO.
     ResultadoDaSubmissao Submeter(TrabalhoParaOSpooler trabalho);

@@ -9,6 +9,24 @@ public interface ICaixaPostal
     Task DepositarPedidoAsync(SolicitacaoDeEntrada p, string contaId, string userId, CancellationToken t = default);
     Task<List<SolicitacaoDeEntrada>> RecolherPedidosAsync(string contaId, CancellationToken t = default);
 
+#if NETFRAMEWORK
+    // net48 (Mono): sem corpo em membro de interface. Os quatro que CaixaPostalDoSupabase implementa ficam sem corpo;
+    // os dois que nenhuma caixa implementa vão, com o mesmo corpo, para PadroesDaCaixaPostal abaixo.
+    Task DepositarDispensaAsync(DispensaDePedido d, string contaId, string userId, CancellationToken t = default);
+    Task<(List<EventoP3>, List<DispensaDePedido>)> RecolherEventosEDispensasAsync(string contaId, CancellationToken t = default);
+    Task DepositarPedidoApresentadoAsync(SolicitacaoDeEntrada p, string apresentacao, string contaId, string userId, CancellationToken t = default);
+    Task<List<PedidoRecolhido>> RecolherPedidosComApresentacaoAsync(string contaId, CancellationToken t = default);
+}
+
+public static class PadroesDaCaixaPostal
+{
+    public static Task DepositarGemeoApresentadoAsync(this ICaixaPostal caixa, SolicitacaoDeEntrada p, string apresentacao, string contaId, string userId, CancellationToken t = default) =>
+        Task.CompletedTask;
+
+    public static ITransporteDoLivro TransporteDoLivro(this ICaixaPostal caixa, string contaId, string userId) =>
+        new TransporteDaCaixa(caixa, contaId, userId);
+}
+#else
     public Task DepositarDispensaAsync(DispensaDePedido d, string contaId, string userId, CancellationToken t = default) =>
         Task.CompletedTask;
 
@@ -31,3 +49,4 @@ public interface ICaixaPostal
     public ITransporteDoLivro TransporteDoLivro(string contaId, string userId) =>
         new TransporteDaCaixa(this, contaId, userId);
 }
+#endif
