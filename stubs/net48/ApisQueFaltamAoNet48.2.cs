@@ -26,7 +26,27 @@ namespace System.Text
         public Rune(int value) => Value = value;
         public int Value { get; }
         public override string ToString() => char.ConvertFromUtf32(Value);
+
+        /// <summary>O primeiro escalar do texto; um substituto solitário vira U+FFFD (como no .NET Core).</summary>
+        public static System.Buffers.OperationStatus DecodeFromUtf16(ReadOnlySpan<char> origem, out Rune escalar, out int lidos)
+        {
+            if (origem.IsEmpty) { escalar = new Rune(0xFFFD); lidos = 0; return System.Buffers.OperationStatus.NeedMoreData; }
+            if (origem.Length > 1 && char.IsSurrogatePair(origem[0], origem[1]))
+            {
+                escalar = new Rune(char.ConvertToUtf32(origem[0], origem[1])); lidos = 2; return System.Buffers.OperationStatus.Done;
+            }
+            if (char.IsSurrogate(origem[0])) { escalar = new Rune(0xFFFD); lidos = 1; return System.Buffers.OperationStatus.InvalidData; }
+            escalar = new Rune(origem[0]); lidos = 1; return System.Buffers.OperationStatus.Done;
+        }
+
+        public static System.Globalization.UnicodeCategory GetUnicodeCategory(Rune escalar) =>
+            System.Globalization.CharUnicodeInfo.GetUnicodeCategory(escalar.ToString(), 0);
+
+        public static Rune ToLowerInvariant(Rune escalar) => new(char.ConvertToUtf32(escalar.ToString().ToLowerInvariant(), 0));
     }
+
+    /// <summary>O <c>SpanAction&lt;char, ReadOnlySpan&lt;char&gt;&gt;</c> do .NET 9+ (estado ref struct).</summary>
+    public delegate void AcaoSobreOTexto(Span<char> destino, ReadOnlySpan<char> estado);
 }
 
 internal static class ApisQueFaltamAoNet48Parte2
@@ -60,6 +80,43 @@ internal static class ApisQueFaltamAoNet48Parte2
             var ponto = curva.Curve.CreatePoint(new BigInteger(1, dela.Q.X), new BigInteger(1, dela.Q.Y));
             var segredo = acordo.CalculateAgreement(new ECPublicKeyParameters(ponto, dominio));
             return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(acordo.GetFieldSize(), segredo);
+        }
+    }
+
+    extension(string)
+    {
+        /// <summary><c>string.Create</c> com um trecho de texto como estado.</summary>
+        public static string Create(int tamanho, ReadOnlySpan<char> estado, System.Text.AcaoSobreOTexto acao)
+        {
+            var destino = new char[tamanho];
+            acao(destino, estado);
+            return new string(destino);
+        }
+    }
+
+    extension(Guid)
+    {
+        /// <summary><c>new Guid(bytes, bigEndian: true)</c> do .NET 8+: os três primeiros campos na ordem de rede.</summary>
+        public static Guid DeBytesBigEndian(ReadOnlySpan<byte> bytes)
+        {
+            var b = bytes.Slice(0, 16).ToArray();
+            Array.Reverse(b, 0, 4); Array.Reverse(b, 4, 2); Array.Reverse(b, 6, 2);
+            return new Guid(b);
+        }
+    }
+
+    extension(Guid guid)
+    {
+        /// <summary><c>TryWriteBytes(destino, bigEndian, out escritos)</c> do .NET 8+.</summary>
+        public bool TryWriteBytes(Span<byte> destino, bool bigEndian, out int escritos)
+        {
+            escritos = 0;
+            if (destino.Length < 16) return false;
+            var b = guid.ToByteArray();
+            if (bigEndian) { Array.Reverse(b, 0, 4); Array.Reverse(b, 4, 2); Array.Reverse(b, 6, 2); }
+            b.AsSpan().CopyTo(destino);
+            escritos = 16;
+            return true;
         }
     }
 

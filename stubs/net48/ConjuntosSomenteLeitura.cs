@@ -1,50 +1,26 @@
-// Só no build net48 (a janela no Mono): IReadOnlySet<T> do .NET 5+, que o .NET Framework não tem. O HashSet<T> daqui
-// é o do System.Core com a interface a mais; os arquivos do núcleo compilados para net48 criam este no lugar daquele
-// (o tipo do próprio código tem precedência), e ToHashSet() devolve este também.
-extern alias SystemCore;
+// Só no build net48 (a janela no Mono): IReadOnlySet<T> do .NET 5+, que o .NET Framework não tem e que o HashSet<T> dele
+// não implementa. Aqui é uma vista somente-leitura sobre o conjunto, com conversão implícita a partir do HashSet<T>: os
+// arquivos do núcleo compilam como estão (atribuir, devolver e passar um HashSet<T> onde se pede IReadOnlySet<T>).
+namespace System.Collections.Generic;
 
-using System.Runtime.Serialization;
-
-namespace System.Collections.Generic
+public sealed class IReadOnlySet<T> : IReadOnlyCollection<T>
 {
-    public interface IReadOnlySet<T> : IReadOnlyCollection<T>
-    {
-        bool Contains(T item);
-        bool IsProperSubsetOf(IEnumerable<T> other);
-        bool IsProperSupersetOf(IEnumerable<T> other);
-        bool IsSubsetOf(IEnumerable<T> other);
-        bool IsSupersetOf(IEnumerable<T> other);
-        bool Overlaps(IEnumerable<T> other);
-        bool SetEquals(IEnumerable<T> other);
-    }
+    private readonly ISet<T> _conjunto;
 
-    [Serializable]
-    public class HashSet<T> : SystemCore::System.Collections.Generic.HashSet<T>, IReadOnlySet<T>
-    {
-        public HashSet() { }
-        public HashSet(IEqualityComparer<T>? comparer) : base(comparer) { }
-        public HashSet(IEnumerable<T> collection) : base(collection) { }
-        public HashSet(IEnumerable<T> collection, IEqualityComparer<T>? comparer) : base(collection, comparer) { }
-        public HashSet(int capacity) : base(capacity) { }
-        public HashSet(int capacity, IEqualityComparer<T>? comparer) : base(capacity, comparer) { }
-        protected HashSet(SerializationInfo info, StreamingContext context) : base(info, context) { }
-    }
-}
+    private IReadOnlySet(ISet<T> conjunto) => _conjunto = conjunto;
 
-// Em arquivos com "using System.Linq" dentro do namespace, o Enumerable.ToHashSet viria antes deste; a cópia no
-// namespace do arquivo vem antes dele.
-namespace Valvotra.Autorizacao
-{
-    internal static class ConjuntosDoNet48
-    {
-        public static System.Collections.Generic.HashSet<T> ToHashSet<T>(this IEnumerable<T> origem) => new(origem);
-    }
-}
+    public static implicit operator IReadOnlySet<T>(HashSet<T> conjunto) => conjunto is null ? null! : new(conjunto);
 
-internal static class ConjuntosDoNet48
-{
-    public static System.Collections.Generic.HashSet<T> ToHashSet<T>(this IEnumerable<T> origem) => new(origem);
+    public static implicit operator IReadOnlySet<T>(SortedSet<T> conjunto) => conjunto is null ? null! : new(conjunto);
 
-    public static System.Collections.Generic.HashSet<T> ToHashSet<T>(this IEnumerable<T> origem, IEqualityComparer<T>? comparador) =>
-        new(origem, comparador);
+    public int Count => _conjunto.Count;
+    public bool Contains(T item) => _conjunto.Contains(item);
+    public bool IsProperSubsetOf(IEnumerable<T> other) => _conjunto.IsProperSubsetOf(other);
+    public bool IsProperSupersetOf(IEnumerable<T> other) => _conjunto.IsProperSupersetOf(other);
+    public bool IsSubsetOf(IEnumerable<T> other) => _conjunto.IsSubsetOf(other);
+    public bool IsSupersetOf(IEnumerable<T> other) => _conjunto.IsSupersetOf(other);
+    public bool Overlaps(IEnumerable<T> other) => _conjunto.Overlaps(other);
+    public bool SetEquals(IEnumerable<T> other) => _conjunto.SetEquals(other);
+    public IEnumerator<T> GetEnumerator() => _conjunto.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using LorsaNex;
-using LorsaNex.Abertura;
 using LorsaNex.Explorar;
 using LorsaNex.Ipc;
 using LorsaNex.Par;

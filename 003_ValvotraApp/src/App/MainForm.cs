@@ -3,15 +3,10 @@ using System.Runtime.CompilerServices;
 using LorsaNex.Conta;
 using LorsaNex.Ipc;
 using Valvotra.App.Controls;
-using LorsaNex.BuscaNativa;
 using LorsaNex.Index;
-using LorsaNex.Scanner;
 using Valvotra.Core;
 using Valvotra.Core.Apresentacao;
 using Valvotra.Core.AssistenteDePastas;
-using Valvotra.Core.Exportacao;
-using static Valvotra.Core.Preco;
-using Valvotra.Core.VisaoComputacional;
 
 
 namespace Valvotra.App;

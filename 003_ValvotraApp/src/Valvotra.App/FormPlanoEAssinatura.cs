@@ -16,7 +16,7 @@ namespace Valvotra.App;
 internal sealed class FormPlanoEAssinatura : Form
 {
     private readonly ServicoDeConta _conta;
-    private readonly Func<string, Agent.Ipc.AgentUsoRemotoPayload?>? _usoRemotoDoAgente;
+    private readonly Func<string, LorsaNex.Ipc.AgentUsoRemotoPayload?>? _usoRemotoDoAgente;
     private readonly FlowLayoutPanel _corpo;
     private readonly Label _situacao;
     private readonly Label _faixaDeTeste;
@@ -26,7 +26,7 @@ internal sealed class FormPlanoEAssinatura : Form
 
     internal FormPlanoEAssinatura(
         ServicoDeConta conta,
-        Func<string, Agent.Ipc.AgentUsoRemotoPayload?>? usoRemotoDoAgente = null)
+        Func<string, LorsaNex.Ipc.AgentUsoRemotoPayload?>? usoRemotoDoAgente = null)
     {
         _conta = conta;
         _usoRemotoDoAgente = usoRemotoDoAgente;
@@ -181,13 +181,13 @@ internal sealed class FormPlanoEAssinatura : Form
     {
         try
         {
-            Func<string, Agent.Ipc.AgentUsoRemotoPayload?>? agente = _usoRemotoDoAgente;
+            Func<string, LorsaNex.Ipc.AgentUsoRemotoPayload?>? agente = _usoRemotoDoAgente;
             if (agente is null)
             {
                 return null;
             }
 
-            Agent.Ipc.AgentUsoRemotoPayload? payload =
+            LorsaNex.Ipc.AgentUsoRemotoPayload? payload =
                 await Task.Run(() => agente(gatilho));
             return payload?.ParaDecisao();
         }
@@ -206,7 +206,7 @@ internal sealed class FormPlanoEAssinatura : Form
     /// Avisa o agente do gatilho sem esperar a resposta nem montar o cartão.
     private void Gatilho(string gatilho)
     {
-        Func<string, Agent.Ipc.AgentUsoRemotoPayload?>? agente = _usoRemotoDoAgente;
+        Func<string, LorsaNex.Ipc.AgentUsoRemotoPayload?>? agente = _usoRemotoDoAgente;
         if (agente is not null)
         {
             _ = Task.Run(() => agente(gatilho));

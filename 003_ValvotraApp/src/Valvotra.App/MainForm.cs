@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using LorsaNex.Abertura;
 using LorsaNex.Conta;
 using LorsaNex.Index;
 using LorsaNex.Ipc;

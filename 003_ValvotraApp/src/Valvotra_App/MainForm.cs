@@ -12,10 +12,8 @@ using LorsaNex.Conta;
 using LorsaNex.Index;
 using LorsaNex.Indexing;
 using LorsaNex.Ipc;
-using LorsaNex.Preview;
 using LorsaNex.Relay;
 using Valvotra.App.Controls;
-using Valvotra.App.Receiving;
 using Valvotra.Autorizacao;
 using LorsaNex.E2EE;
 

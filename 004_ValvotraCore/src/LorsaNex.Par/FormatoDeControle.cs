@@ -74,7 +74,11 @@ internal static class FormatoDeControle
 
         lido = new QuadroDeControle(
             (TipoDeControle) q[3],
+#if NETFRAMEWORK
+            Guid.DeBytesBigEndian(q.Slice(4, 16)),
+#else
             new Guid(q.Slice(4, 16), bigEndian: true),
+#endif
             Cabecalho,
             nonce,
             Cabecalho + nonce,

@@ -12,6 +12,7 @@ internal enum DesfechoDaAtualizacao
     Adiou,
     Instalando,
     Fechou,
+    Sair,
 }
 
 internal sealed class FormAtualizacao : System.Windows.Forms.Form
@@ -102,7 +103,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
         _ultimo = p;
 
         var texto = new System.Text.StringBuilder();
-        texto.AppendLine($"Instalada:    {TextosDaAtualizacao.Versao(Agent.MarcaDaEntrega.Minha.Versao, p.BuildInstalado)}");
+        texto.AppendLine($"Instalada:    {TextosDaAtualizacao.Versao(LorsaNex.MarcaDaEntrega.Minha.Versao, p.BuildInstalado)}");
         if (p.BuildDisponivel is { } build)
             texto.AppendLine($"Disponível:   {TextosDaAtualizacao.Versao(p.VersaoDisponivel ?? "", build)}");
         texto.AppendLine();

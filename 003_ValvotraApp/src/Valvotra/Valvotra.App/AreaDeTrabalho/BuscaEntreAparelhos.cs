@@ -2,7 +2,6 @@ using LorsaNex.Catalogo;
 using LorsaNex.E2EE;
 using LorsaNex.Explorar;
 using LorsaNex.Relay;
-using LorsaNex.Seguranca;
 using Valvotra.App.Visual;
 using Valvotra.Autorizacao;
 
