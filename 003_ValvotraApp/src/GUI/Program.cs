@@ -33,7 +33,12 @@ internal static class Program
                 return 0;
         }
 
+#if NETFRAMEWORK
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+#else
         ApplicationConfiguration.Initialize();
+#endif
 
         // Janela aberta durante uma instalação em andamento: avisa e sai.
         if (SinalDoInstalador.Ativo(AppContext.BaseDirectory, DateTime.UtcNow, out var motivoDoFechamento))
