@@ -5,7 +5,7 @@ namespace Valvotra.App.Visual;
 
 /// <summary>
 /// O custo da rede pela API do Windows: <c>INetworkCostManager</c>. Devolve
-/// <see cref="CustoDaRede.Desconhecido"/> quando a API não responde.
+/// <see cref="CustoDaRede.Desconhecida"/> quando a API não responde.
 /// </summary>
 internal static partial class CustoDaRedeDoWindows
 {
@@ -26,15 +26,15 @@ internal static partial class CustoDaRedeDoWindows
             var gerenciador = (INetworkCostManager)new GerenciadorDeRedes();
             gerenciador.GetCost(out uint custo, 0);
             // Nada informado pelo Windows: custo desconhecido.
-            if (custo == 0) return CustoDaRede.Desconhecido;
+            if (custo == 0) return CustoDaRede.Desconhecida;
             // Irrestrita é livre; qualquer outro custo conta como medida.
-            return (custo & Irrestrita) != 0 ? CustoDaRede.Livre : CustoDaRede.Medida;
+            return (custo & Irrestrita) != 0 ? CustoDaRede.Livre : CustoDaRede.Limitada;
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException
                                        or PlatformNotSupportedException)
         {
             // A API de custo da rede não existe aqui.
-            return CustoDaRede.Desconhecido;
+            return CustoDaRede.Desconhecida;
         }
     }
 }

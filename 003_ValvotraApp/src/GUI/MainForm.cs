@@ -11,7 +11,7 @@ internal sealed partial class MainForm : Form
     private async Task<DesfechoDaConsulta<SearchIndexStore.LoteDaBusca>> PedirConsultaLocal(
         string query, FiltroDeConteudo filtro, string mensagemDeEspera)
     {
-        var pendente = _consultaLocal.Pedir(ct => ConsultaLocalDoLote(query, filtro, ct));
+        var pendente = _consultaLocal.Pedir(ct => _service.BuscarLote(query, filtro, null, ct));
         var tarefa = await Task.WhenAny(pendente, Task.Delay(250));
         if (tarefa != pendente)
         {

@@ -35,7 +35,7 @@ internal sealed partial class MainForm
 
     private void AtualizarBuscaNaoPronta(IReadOnlyDictionary<string, bool> novo)
     {
-        var mudou = !ChavesDe(_buscaNaoPronta).SetEquals(ChavesDe(novo));
+        var mudou = !ChavesMarcadas(_buscaNaoPronta).SetEquals(ChavesMarcadas(novo));
         _buscaNaoPronta = novo;
         if (mudou)
             AtualizarFaixaDeAparelhos();
@@ -240,7 +240,7 @@ internal sealed partial class MainForm
         SearchIndexStore.CursorDaBusca? cursorLocal = null;
         if (buscaAqui)
         {
-            var desfecho = await ConsultarLocalAsync(query, filtro);
+            var desfecho = await ConsultarLocalMarcandoAsync(query, filtro);
             if (!desfecho.Vigente || estaBusca.IsCancellationRequested
                 || IsDisposed || Disposing) return;
             if (!Guard(() =>

@@ -190,7 +190,7 @@ internal sealed class FormImprimir : Form
             case "sem-resposta":
                 // O aparelho que não respondeu pode dizer o motivo; sem motivo, a frase genérica.
                 Dizer(AgentBuscaPeloParPayload.MotivoDoPlano(r.Motivo) is { } mt
-                    ? PermissaoDoUsoRemoto.Frase(mt).Frase
+                    ? PermissaoDoUsoRemoto.Frase(mt, permitido: false).Texto
                     : "O aparelho não respondeu. Tente de novo em instantes.");
                 return;
             case "recusou":

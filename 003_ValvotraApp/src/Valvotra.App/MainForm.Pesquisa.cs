@@ -638,7 +638,7 @@ internal sealed partial class MainForm
             }
             else if (Guid.TryParse(continuacao.Chave, out var id))
             {
-                _ = CarregarMaisRemotoAsync(id);
+                _ = CarregarMaisVisuais(id);
             }
             return;
         }

@@ -16,8 +16,8 @@ internal sealed partial class MainForm
     {
         if (ChaveDoSelecionado() is not { } chave) return;
         Acionador.Acionar(chave.Texto, chave.ValvotraId, origem,
-            () => Baixar(chave, mudarParaTransferencias: false),
-            () => AbrirRecebido(irParaTransferencias: false),
+            () => Baixar(chave, autorizarNuvem: false),
+            () => AbrirRecebido(abrirPasta: false),
             () => ShowStatus("Este arquivo já está baixando."));
     }
 
@@ -60,7 +60,7 @@ internal sealed partial class MainForm
                 }
                 return true;
             case AcaoDoCartao.AbrirRecebido:
-                AbrirCaminho(estado.CaminhoFinal, irParaTransferencias: false);
+                AbrirCaminho(estado.CaminhoFinal, abrirPasta: false);
                 return true;
             default:
                 SalvarCopia(estado);
@@ -235,7 +235,7 @@ internal sealed partial class MainForm
                                                                    rede))
                     {
                         DiarioDaJanela.Escrever("Inteligência Visual: ativando o que foi adiado em rede limitada");
-                        new AgentClient().VisualApresentacao(RespostaDaApresentacao.Ativar);
+                        new AgentClient().VisualApresentacao(RespostaDaApresentacao.Aceitou);
                         new AgentClient().VisualAtivar();
                     }
                     else if (ApresentacaoDaBuscaVisual.DeveRetomarDownload(
@@ -260,7 +260,7 @@ internal sealed partial class MainForm
             if (_apresentacao.Aceitar())
             {
                 DiarioDaJanela.Escrever("Inteligência Visual: ativada por padrão na instalação nova");
-                Responder(RespostaDaApresentacao.Ativar, ativar: true);
+                Responder(RespostaDaApresentacao.Aceitou, ativar: true);
             }
             return;
         }
@@ -271,12 +271,12 @@ internal sealed partial class MainForm
         {
             if (!_apresentacao.Aceitar())
                 return;
-            Responder(RespostaDaApresentacao.Ativar, ativar: true);
+            Responder(RespostaDaApresentacao.Aceitou, ativar: true);
             // O convite prometeu a tela de configurações: ela abre já na busca visual.
             OnConfiguracoesClick(this, EventArgs.Empty);
         }
         else if (_apresentacao.Recusar())
-            Responder(RespostaDaApresentacao.Naoagora, ativar: false);
+            Responder(RespostaDaApresentacao.Adiou, ativar: false);
     }
 
     private static void Responder(RespostaDaApresentacao resposta, bool ativar)

@@ -419,7 +419,7 @@ namespace Valvotra.App
 
         private void OnAddClick(object? sender, EventArgs e)
         {
-            AbrirAssistente(paginaDoAgente: false);
+            AbrirAssistente(automatico: false);
         }
 
         private void OnRemoveClick(object? sender, EventArgs e)
@@ -430,7 +430,7 @@ namespace Valvotra.App
                 return;
             }
             // Remover é um pedido ao agente; ele precisa estar de pé.
-            if (!EnsureAgent(hadWork: null))
+            if (!EnsureAgent(dono: null))
             {
                 return;
             }
@@ -479,7 +479,7 @@ namespace Valvotra.App
                 return;
             }
             // Atualizar percorre o disco pelo agente.
-            if (!EnsureAgent(hadWork: null))
+            if (!EnsureAgent(dono: null))
             {
                 return;
             }

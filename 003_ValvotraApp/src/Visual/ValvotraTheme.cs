@@ -41,7 +41,8 @@ internal static class ValvotraTheme
     internal const int Raio = 14;
     internal const int RaioPequeno = 10;
 
-    internal static Font Fonte(float tamanho, FontStyle estilo = FontStyle.Regular) => new(FamiliaUi, tamanho, estilo, GraphicsUnit.Point);
+    // Sem tamanho: o 9 pt da fonte padrão do WinForms, para a fonte de base de uma tela.
+    internal static Font Fonte(float tamanho = 9f, FontStyle estilo = FontStyle.Regular) => new(FamiliaUi, tamanho, estilo, GraphicsUnit.Point);
 
     internal static Font FonteTitulo(float tamanho, FontStyle estilo = FontStyle.Bold) => new(FamiliaTitulo, tamanho, estilo, GraphicsUnit.Point);
 

@@ -65,7 +65,7 @@ sealed partial class MainForm : Form
         _buscandoLocal++;
         try
         {
-            return await ConsultarLocalComAvisoAsync(query, filtro, "Buscando…").ConfigureAwait(true);
+            return await PedirConsultaLocal(query, filtro, "Buscando…").ConfigureAwait(true);
         }
         finally
         {

@@ -208,10 +208,10 @@ internal sealed partial class MainForm : Form
                     _assistenteTentado,
                     _marcaDoTutorial, _primeiraVezConferida)))
         {
-            case ProximoNaFrente.ConviteLateral:
+            case ProximoNaFrente.Convite:
                 _conviteAdiado = false;
                 BeginInvoke(MostrarConviteDaBuscaVisual); return;
-            case ProximoNaFrente.AssistenteDePastas:
+            case ProximoNaFrente.Assistente:
                 _assistenteTentado = true;
                 BeginInvoke(() => AbrirAssistente(automatico: true)); return;
             case ProximoNaFrente.Tutorial:
@@ -264,7 +264,7 @@ internal sealed partial class MainForm : Form
     // Isto aqui é só o dicionário preenchido pela sonda.
     private EstadoDaPasta EstadoDe(IndexedFolder pasta) =>
         _estadoDasPastas.TryGetValue(RegraDoAssistente.Chave(pasta.AbsolutePath), out var estado)
-            ? estado : EstadoDaPasta.OK;
+            ? estado : EstadoDaPasta.Ok;
 
     private bool MostraPastaVazia(IndexedFolder pasta, EstadoDaPasta estado)
     {
@@ -313,7 +313,7 @@ internal sealed partial class MainForm : Form
                 var chave = RegraDoAssistente.Chave(caminho);
                 var estado = SondaDaPasta.Estado(caminho);
                 estados[chave] = estado;
-                if (estado == EstadoDaPasta.OK && arquivos == 0)
+                if (estado == EstadoDaPasta.Ok && arquivos == 0)
                 {
                     vazias[chave] = SondaDaPasta.VaziaComProva(caminho, null);
                 }
@@ -327,7 +327,7 @@ internal sealed partial class MainForm : Form
                 BeginInvoke(() =>
                 {
                     _sondandoPastas = false;
-                    if (t.IsCompletedSuccessfully)
+                    if (t.Status == TaskStatus.RanToCompletion)
                     {
                         var mudouEstado = !MesmosEstados(t.Result.estados);
                         var mudouVazia = !MesmasVazias(t.Result.vazias);

@@ -74,7 +74,7 @@ namespace Valvotra.App.Controls
             AccessibleName = texto;
             string rotulo = PermissaoDoUsoRemoto.RotuloDaAcao(decisao.Acao);
             bool mostrarAcao = rotulo is not null &&
-                (_mostrarVerPlanos || decisao.Acao != AcaoDoUsoRemoto.AbrirPlanos);
+                (_mostrarVerPlanos || decisao.Acao != AcaoDoUsoRemoto.VerPlanos);
             _acao.Visible = mostrarAcao;
             if (rotulo is not null) _acao.Text = rotulo;
             if (!Visible) Visible = true;
@@ -267,11 +267,11 @@ namespace Valvotra.App.Controls
 
             var area = new Rectangle(0, 0, Width - 1, Height - 1);
             var fundo = Valvotra.Core.AssistenteDePastas.AparenciaDaLinha.Fundo(Enabled, _sobre, _pressionada);
-            if (fundo != Valvotra.Core.AssistenteDePastas.FundoDaLinha.SemFundo)
+            if (fundo != Valvotra.Core.AssistenteDePastas.FundoDaLinha.Nenhum)
             {
                 using GraphicsPath fundoArredondado = ValvotraTheme.Arredondado(area, 10);
                 using SolidBrush pincel = new SolidBrush(
-                    fundo == Valvotra.Core.AssistenteDePastas.FundoDaLinha.MarcadaOuPressionada
+                    fundo == Valvotra.Core.AssistenteDePastas.FundoDaLinha.Pressionada
                         ? ValvotraTheme.SuperficieAlta : ValvotraTheme.Superficie);
                 g.FillPath(pincel, fundoArredondado);
             }

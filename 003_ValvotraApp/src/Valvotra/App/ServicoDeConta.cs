@@ -396,7 +396,7 @@ internal sealed class ServicoDeConta
     {
         UltimoPrimeiroAparelho = $"{r.Desfecho} · {r.Detalhe}";
         PrimeiroAparelhoPorConfirmar = r.Desfecho ==
-            PrimeiroAparelhoAutomatico.Desfecho.IndeterminadoPorErroLocal;
+            PrimeiroAparelhoAutomatico.Desfecho.INDETERMINADO;
         DiarioDaJanela.Escrever(r.LinhaDoDiario());
     }
 
@@ -454,9 +454,9 @@ internal sealed class ServicoDeConta
                 virgem = false;
             }
             RegistrarPrimeiroAparelho(virgem
-                ? new PrimeiroAparelhoAutomatico.Resultado(PrimeiroAparelhoAutomatico.Desfecho.IndeterminadoPorErroLocal,
+                ? new PrimeiroAparelhoAutomatico.Resultado(PrimeiroAparelhoAutomatico.Desfecho.INDETERMINADO,
                     "aparelho ainda não registrado na conta")
-                : new PrimeiroAparelhoAutomatico.Resultado(PrimeiroAparelhoAutomatico.Desfecho.AguardandoAutorizacaoExistente,
+                : new PrimeiroAparelhoAutomatico.Resultado(PrimeiroAparelhoAutomatico.Desfecho.NAO_E_O_PRIMEIRO,
                     "livro local existente"));
             return "sem-material-publicado";
         }
@@ -492,12 +492,12 @@ internal sealed class ServicoDeConta
                         catch (Exception erro) when (erro is not OperationCanceledException)
                         {
                             fechadura = new PrimeiroAparelhoAutomatico.Resultado(
-                                PrimeiroAparelhoAutomatico.Desfecho.IndeterminadoPorErroLocal,
+                                PrimeiroAparelhoAutomatico.Desfecho.INDETERMINADO,
                                 $"falha: {erro.GetType().Name}");
                         }
                         RegistrarPrimeiroAparelho(fechadura);
                         // Indeterminado = o servidor pode ter aplicado sem a resposta chegar.
-                        if (fechadura.Desfecho == PrimeiroAparelhoAutomatico.Desfecho.IndeterminadoPorErroLocal)
+                        if (fechadura.Desfecho == PrimeiroAparelhoAutomatico.Desfecho.INDETERMINADO)
                         {
                             AutorizadoComChaveAtual = false;
                             return PrimeiroAparelhoIndeterminado;

@@ -171,7 +171,7 @@ internal sealed class FormAssistenteDePastas : Form
     void Pular()
     {
         _disco.Apagar();
-        Fim = FimDoAssistente.Pular;
+        Fim = FimDoAssistente.Pulou;
         DialogResult = DialogResult.Cancel;
         Close();
     }
@@ -262,7 +262,7 @@ internal sealed class FormAssistenteDePastas : Form
         if (recusadas.Count == 0)
         {
             _disco.Apagar();
-            Fim = FimDoAssistente.Iniciar;
+            Fim = FimDoAssistente.Comecou;
             DialogResult = DialogResult.OK;
             Close();
             return;
@@ -283,7 +283,9 @@ internal sealed class FormAssistenteDePastas : Form
         using var seletor = new FolderBrowserDialog
         {
             Description = "Escolha uma pasta para o Valvotra acompanhar",
+#if !NETFRAMEWORK
             UseDescriptionForTitle = true,
+#endif
             ShowNewFolderButton = false,
         };
         return seletor.ShowDialog(this) == DialogResult.OK ? seletor.SelectedPath : null;

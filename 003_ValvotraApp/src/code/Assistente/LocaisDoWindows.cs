@@ -28,8 +28,8 @@ internal static class LocaisDoWindows
         {
             Local(PastaConhecida.Documentos, Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)),
             Local(PastaConhecida.Downloads, Downloads()),
-            Local(PastaConhecida.Fotos, Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)),
-            Local(PastaConhecida.Desktop, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)),
+            Local(PastaConhecida.Imagens, Environment.GetFolderPath(Environment.SpecialFolder.MyPictures)),
+            Local(PastaConhecida.AreaDeTrabalho, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory)),
         };
     }
 
@@ -41,7 +41,7 @@ internal static class LocaisDoWindows
     /// </summary>
     internal static bool PodeSerOferecida(string caminho)
     {
-        return PathPolicy.Default.PodeSerRaiz(caminho) && PathPolicy.Default.Protecao(null, caminho) == null;
+        return PathPolicy.Default.PodeSerRaiz(caminho) && PathPolicy.Default.Protecao(null, caminho, isDirectory: true) == null;
     }
 
     static LocalConhecido Local(PastaConhecida qual, string? caminho)

@@ -7,4 +7,7 @@ internal enum DecisaoVisual
     OmitirOffline,
     OmitirSemSuporte,
     OmitirFiltro,
+    Semear,
+    Preparar,
+    Responder,
 }

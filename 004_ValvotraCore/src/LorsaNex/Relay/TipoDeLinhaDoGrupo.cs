@@ -7,4 +7,7 @@ internal enum TipoDeLinhaDoGrupo
     Item,
     Fotos,
     Foto,
+    Grupo,
+    ArquivosDoAparelho,
+    Visual,
 }

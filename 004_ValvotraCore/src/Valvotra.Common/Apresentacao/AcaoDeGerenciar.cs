@@ -6,4 +6,7 @@ public enum AcaoDeGerenciar
     SiteStripe,
     AppStore,
     GooglePlay,
+    GerenciarNoSite,
+    FalarComSuporte,
+    SomenteAcompanhar,
 }

@@ -5,4 +5,5 @@ public enum AcaoDoUsoRemoto
     Nenhuma,
     VerPlanos,
     EscolherAparelhos,
+    Contratar,
 }

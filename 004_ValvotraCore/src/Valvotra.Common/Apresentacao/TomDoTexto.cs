@@ -10,4 +10,6 @@ public enum TomDoTexto
     Suave,
     Apagado,
     Normal,
+    Principal,
+    Secundario,
 }

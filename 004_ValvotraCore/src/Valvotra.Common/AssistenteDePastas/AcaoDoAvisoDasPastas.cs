@@ -12,4 +12,5 @@ internal enum AcaoDoAvisoDasPastas
 
     /// <summary>Abrir Configurações › Pastas.</summary>
     VerEmPastas,
+    AutorizarOuEscolherDeNovo,
 }

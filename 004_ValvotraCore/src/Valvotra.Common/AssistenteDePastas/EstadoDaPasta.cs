@@ -10,4 +10,7 @@ internal enum EstadoDaPasta
     SemPermissao,
     NaoEncontrada,
     Indisponivel,
+    Escondida,
+    Inacessivel,
+    RemovivelDesconectado,
 }

@@ -15,4 +15,5 @@ internal enum FimDoAssistente
     Interrompido,
     Concluido,
     Pulado,
+    Voltar,
 }

@@ -9,4 +9,5 @@ internal enum ResultadoDaEscolha
     Cancelada,
     Repetida,
     Protegida,
+    Pronto,
 }

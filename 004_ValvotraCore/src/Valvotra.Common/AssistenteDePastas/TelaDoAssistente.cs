@@ -10,4 +10,5 @@ internal enum TelaDoAssistente
 
     /// <summary>Confirmação da escolha.</summary>
     Confirmacao,
+    Lista,
 }

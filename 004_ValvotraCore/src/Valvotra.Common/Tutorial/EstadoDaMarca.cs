@@ -9,4 +9,5 @@ internal enum EstadoDaMarca
     Pendente,
     Existente,
     Visto,
+    Concluido,
 }

@@ -17,4 +17,5 @@ public enum EstadoDaSecaoVisual
 
     /// <summary>Texto curto, com ação clara.</summary>
     ComAviso,
+    AguardandoPreparo,
 }

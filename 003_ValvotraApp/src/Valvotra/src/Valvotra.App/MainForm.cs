@@ -114,16 +114,22 @@ internal sealed partial class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Escolha uma pasta para o Valvotra acompanhar",
+#if !NETFRAMEWORK
             UseDescriptionForTitle = true,
+#endif
             ShowNewFolderButton = false,
         };
         var pai = AntepassadoQueExiste(pasta.AbsolutePath);
+#if NETFRAMEWORK
+        if (pai != null) dialog.SelectedPath = pai; // o .NET Framework abre na pasta selecionada
+#else
         if (pai != null) dialog.InitialDirectory = pai;
+#endif
         var escolhida = dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
 
         switch (Valvotra.Core.AssistenteDePastas.RegraDeEscolherDeNovo.Comparar(pasta.AbsolutePath, escolhida))
         {
-            case Valvotra.Core.AssistenteDePastas.EscolhaDeNovo.NadaEscolhida:
+            case Valvotra.Core.AssistenteDePastas.EscolhaDeNovo.Cancelada:
                 ShowStatus("Nenhuma pasta foi escolhida.");
                 break;
             case Valvotra.Core.AssistenteDePastas.EscolhaDeNovo.MesmaPasta:
@@ -134,7 +140,7 @@ internal sealed partial class MainForm : Form
                     _progresso.Start();
                 }
                 break;
-            case Valvotra.Core.AssistenteDePastas.EscolhaDeNovo.CaminhoDiferente:
+            case Valvotra.Core.AssistenteDePastas.EscolhaDeNovo.OutraPasta:
                 // Uma pasta que não pode ser acompanhada (a dos dados do próprio
                 // Valvotra) é recusada antes de perguntar.
                 if (escolhida is null) break;
@@ -283,7 +289,7 @@ internal sealed partial class MainForm : Form
         _remove.Click += OnRemoveClick;
         _busca.ConsultaKeyDown += OnQueryKeyDown;
         _seletorDeFiltro.FiltroMudou += (_, _) => AoMudarFiltro();
-        _seletorDeFiltro.ExplorarPedido += (_, _) => AbrirExplorar(forcar: true, aparelho: AparelhoDoExplorar());
+        _seletorDeFiltro.ExplorarPedido += (_, _) => AbrirExplorar(contextual: true, aparelhoInicial: AparelhoDoExplorar());
         _results.DoubleClick += OnResultDoubleClick;
         _menuDoResultado.Items.AddRange(new ToolStripItem[]
         {
@@ -298,9 +304,9 @@ internal sealed partial class MainForm : Form
         _menuDoResultado.Opening += OnMenuDoResultadoAbrindo;
         _baixarItem.Click += (_, _) => NoAlvoDoMenu(BaixarSelecionado);
         _cancelarItem.Click += (_, _) => NoAlvoDoMenu(CancelarSelecionado);
-        _abrirItem.Click += (_, _) => NoAlvoDoMenu(() => AbrirRecebido(mostrarNoFinder: false));
+        _abrirItem.Click += (_, _) => NoAlvoDoMenu(() => AbrirRecebido(abrirPasta: false));
         _salvarItem.Click += (_, _) => NoAlvoDoMenu(SalvarCopiaDoSelecionado);
-        _mostrarItem.Click += (_, _) => NoAlvoDoMenu(() => AbrirRecebido(mostrarNoFinder: true));
+        _mostrarItem.Click += (_, _) => NoAlvoDoMenu(() => AbrirRecebido(abrirPasta: true));
         _enviarItem.Click += (_, _) => NoAlvoDoMenu(EnviarSelecionadoParaAparelhos);
         _imprimirItem.Click += (_, _) => NoAlvoDoMenu(ImprimirSelecionado);
         _results.ContextMenuStrip = _menuDoResultado;
