@@ -17,6 +17,12 @@ internal static partial class CustoDaRedeDoWindows
         void GetCost(out uint custo, nint destino);
     }
 
+    // coclass NetworkListManager, que implementa INetworkCostManager; o CLSID é o do SDK.
+    [ComImport, Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")]
+    private class GerenciadorDeRedes
+    {
+    }
+
     private const uint Irrestrita = 0x0001; // NLM_CONNECTION_COST_UNRESTRICTED
 
     internal static CustoDaRede Agora()
@@ -31,7 +37,7 @@ internal static partial class CustoDaRedeDoWindows
             return (custo & Irrestrita) != 0 ? CustoDaRede.Livre : CustoDaRede.Limitada;
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException
-                                       or PlatformNotSupportedException)
+                                       or NotSupportedException)
         {
             // A API de custo da rede não existe aqui.
             return CustoDaRede.Desconhecida;
