@@ -12,10 +12,8 @@ using LorsaNex.Conta;
 using LorsaNex.Index;
 using LorsaNex.Indexing;
 using LorsaNex.Ipc;
-using LorsaNex.Preview;
 using LorsaNex.Relay;
 using Valvotra.App.Controls;
-using Valvotra.App.Receiving;
 using Valvotra.Autorizacao;
 using LorsaNex.E2EE;
 
@@ -421,7 +419,7 @@ namespace Valvotra.App
 
         private void OnAddClick(object? sender, EventArgs e)
         {
-            AbrirAssistente(paginaDoAgente: false);
+            AbrirAssistente(automatico: false);
         }
 
         private void OnRemoveClick(object? sender, EventArgs e)
@@ -432,7 +430,7 @@ namespace Valvotra.App
                 return;
             }
             // Remover é um pedido ao agente; ele precisa estar de pé.
-            if (!EnsureAgent(hadWork: null))
+            if (!EnsureAgent(dono: null))
             {
                 return;
             }
@@ -481,7 +479,7 @@ namespace Valvotra.App
                 return;
             }
             // Atualizar percorre o disco pelo agente.
-            if (!EnsureAgent(hadWork: null))
+            if (!EnsureAgent(dono: null))
             {
                 return;
             }

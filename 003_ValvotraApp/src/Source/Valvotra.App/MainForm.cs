@@ -27,78 +27,30 @@ internal sealed partial class MainForm : Form
     private bool _assistenteTentado;
     private bool _conviteAdiado;
     private int _conviteNaFila;
-    private readonly Stopwatch _desdeAJanelaPronta;
-    private readonly Dictionary<string, EstadoDaPasta> _estadoDasPastas;
     private bool _sondandoPastas;
     private bool _sondarDeNovo;
-    private readonly Dictionary<string, bool?> _vaziaNaLeitura;
     private string? _raizEmLeitura;
-    private readonly FaixaDasPastas _faixaDasPastas;
-    private readonly DispensaDoAvisoDasPastas _dispensaDasPastas;
-    private readonly IndexService _service;
 
-    private readonly System.Windows.Forms.ContextMenuStrip _menuDoResultado;
     private MainForm.CliqueDireito _cliqueDireito;
     private AlvoDoMenu _alvoDoMenuAberto;
     private AlvoDoMenu _alvoDaAcao;
-    private readonly ToolStripMenuItem _baixarItem;
-    private readonly ToolStripMenuItem _cancelarItem;
-    private readonly ToolStripMenuItem _abrirItem;
-    private readonly ToolStripMenuItem _salvarItem;
-    private readonly ToolStripMenuItem _mostrarItem;
-    private readonly ToolStripMenuItem _enviarItem;
-    private readonly ToolStripMenuItem _imprimirItem;
-    private readonly Dictionary<string, DownloadNaJanela> _downloads;
     private readonly ServicoDeConta _conta;
-    private readonly CardList _folders;
-    private readonly CardList _results;
-    private readonly CardList _aparelhos;
-    private readonly FaixaDeAparelhos _faixaDeAparelhos;
-    private readonly SearchBox _busca;
-    private readonly Label _escopoDaBusca;
-    private readonly SeletorDeFiltro _seletorDeFiltro;
-    private readonly ValvotraButton _add;
-    private readonly ValvotraButton _index;
-    private readonly ValvotraButton _remove;
-    private readonly BufferedPanel _rodape;
     private TableLayoutPanel? _corpo;
-    private string _textoDeEstado = "";
-    private string _textoBaseDoEstado = "";
-    private readonly MapaDasLinhas _mapa;
-    private readonly RitmoDaRepintura _ritmo;
     private bool _recebidosCarregados;
     private ValvotraButton? _botaoExplorar;
-    private readonly ValvotraButton _botaoRecebidos;
     private ValvotraButton? _botaoAutorizacao;
     private Control? _perguntaDoEscopo;
     private FormExplorar? _explorar;
-    private readonly Valvotra.Core.Apresentacao.AvisoDeRecebimentos _avisoDeRecebimentos;
-    private readonly Panel _avisoRecebido;
-    private readonly Label _avisoRecebidoTexto;
-    private readonly System.Windows.Forms.Timer _avisoRecebidoRelogio;
     private TourDoValvotra? _tour;
     private bool _primeiraVezConferida;
-    private readonly FaixaDoPlano _faixaDoPlano;
     private DecisaoDoUsoRemoto _usoRemoto;
-    private HashSet<string>? _paresForaDoPlano;
     private bool _gatilhoDeAberturaEnviado;
-    private DateTime _ultimoGatilhoDePrimeiroPlano;
-    private readonly AvisoDaVoltaDoAcesso _voltaDoAcesso;
-    private readonly Panel _avisoDoPlanoAtualizado;
-    private readonly Label _avisoDoPlanoAtualizadoTexto;
-    private readonly System.Windows.Forms.Timer _avisoDoPlanoAtualizadoRelogio;
     private bool _sessaoDosDownloadsAberta;
-    private string? _motivoDoFimDaSessao;
     private bool _acompanhando;
-    private string? _textoPintado;
     private bool _acompanhandoPintado;
     private bool _atendendoRemoto;
     private string? _atendimentoRemoto;
     private IReadOnlyDictionary<string, bool>? _buscaNaoPronta;
-    private readonly System.Windows.Forms.Timer _progresso;
-    private readonly System.Windows.Forms.Timer _aguardandoAprovacao;
-    private readonly System.Windows.Forms.Timer _acessoOffline;
-    private readonly System.Windows.Forms.Timer _atualizacao;
     private string? _faixaDeAtualizacao;
     private AgentAtualizacaoPayload? _atualizacaoAtual;
     private bool _avisoDeAtualizacaoMostrado;
@@ -109,18 +61,13 @@ internal sealed partial class MainForm : Form
     private bool _indexando;
     private bool _consultando;
     private DateTime? _semRespostaDesde;
-    private readonly DateTime _inicioDaEspera;
-    private readonly ToolTip _dicaDoCartao;
-    private string? _dicaPintada;
     private bool _avisouLimiteDeAparelhos;
     private IReadOnlyDictionary<string, string>? _semaforo;
-    private readonly UltimaAtividadeConhecida _ultimaAtividade;
     private bool? _canalDePresenca;
     private int _retomadaDosModelos;
     private IReadOnlyDictionary<string, bool>? _visualHabilitado;
     private AparelhoRegistrado? _aparelhoDoMenu;
     private ContextMenuStrip _menuDeAparelho;
-    private readonly HashSet<Guid> _selecionados;
     private BuscaEntreAparelhos? _buscaRemota;
     private ControladorVisualDaJanela _visual;
     private MiniaturasRemotasDaJanela _miniaturasRemotas;
@@ -128,36 +75,22 @@ internal sealed partial class MainForm : Form
     private FormConfiguracoes? _janelaDeConfiguracoes;
     private volatile IReadOnlyDictionary<string, bool>? _explorarAnunciado;
     private volatile bool _mostrarMiniaturas;
-    private readonly PreferenciaDeMiniaturasNaJanela _preferenciaDeMiniaturas;
-    private readonly ControleDaApresentacao _apresentacao;
-    private IReadOnlyList<IndexedFolder>? _ultimasPastas;
     private bool _janelaPronta;
     private CoordenadorDaApresentacao? _convite;
     private CancellationTokenSource? _cancelarConvite;
     private CatalogoStore? _catalogo;
     private BuscaNoCatalogo? _buscaNoCatalogo;
-    private Dictionary<Guid, IReadOnlyList<AcertoDoCatalogo>>? _ultimosDoCatalogo;
     private CacheDeAparelhos? _cacheDeAparelhos;
     private CancellationTokenSource? _buscaEmVoo;
-    private readonly EsperaVisualDaBusca _esperaVisual;
     private int _geracaoVisual;
     private FiltroDeConteudo _filtro;
     private FiltroDeConteudo _filtroDaBusca;
-    private string? _consultaVisual;
     private CancellationTokenSource? _buscaVisual;
     private AcionadorDoResultadoRemoto? _acionador;
-    private readonly Dictionary<string, bool> _recolhimento;
     private const string ChaveLocal = "local";
     private const string ChaveVisual = "visual";
-    private readonly HashSet<object> _aninhados;
-    private readonly HashSet<string> _atualizando;
     private bool _ultimaBuscaAqui;
-    private IReadOnlyList<SearchHit>? _ultimosLocais;
-    private List<AparelhoRegistrado>? _ultimosRemotos;
-    private readonly Dictionary<Guid, EstadoDaBuscaRemota> _ultimosEstados;
-    private string? _ultimaConsulta;
     private long _consultaEm;
-    private readonly UltimaConsultaVence<SearchIndexStore.LoteDaBusca> _consultaLocal;
     private SearchIndexStore.CursorDaBusca? _cursorLocal;
     private bool _carregandoLocais;
     private bool _falhouAoCarregarLocais;
@@ -167,11 +100,8 @@ internal sealed partial class MainForm : Form
     private string? _consultaPintada;
     private string? _identidadeSelecionada;
     private bool _obrigatoriaMostradaNestaSessao;
-    private readonly SelecaoDoFiltroDePastas _selecaoDasPastas;
     private ResultadoDoFiltroDePastas? _ultimoFiltroDePastas;
     private FormFiltroDePastas? _escolhaDasPastas;
-    private readonly BotaoDoFiltroDePastas _botaoDoFiltroDePastas;
-    private readonly CaixaDoFiltroAtivo _linhaDoFiltroDePastas;
     private const int AlturaCartaoPasta = 68;
     private const int AlturaCartaoResultado = 76;
     private const int LarguraFaixa = 268;
@@ -186,8 +116,6 @@ internal sealed partial class MainForm : Form
     private TableLayoutPanel? _colunaAcoes;
     private Control? _colunaRotulo;
     private Control? _colunaMarca;
-    private readonly Label _alvoDaPasta;
-    private int _larguraDaLateral;
     private int _larguraAplicada;
     private const int LarguraDoAdicionar = 116;
     private const int AlturaDosBotoesDaColuna = 34;
@@ -280,10 +208,10 @@ internal sealed partial class MainForm : Form
                     _assistenteTentado,
                     _marcaDoTutorial, _primeiraVezConferida)))
         {
-            case ProximoNaFrente.ConviteLateral:
+            case ProximoNaFrente.Convite:
                 _conviteAdiado = false;
                 BeginInvoke(MostrarConviteDaBuscaVisual); return;
-            case ProximoNaFrente.AssistenteDePastas:
+            case ProximoNaFrente.Assistente:
                 _assistenteTentado = true;
                 BeginInvoke(() => AbrirAssistente(automatico: true)); return;
             case ProximoNaFrente.Tutorial:
@@ -336,7 +264,7 @@ internal sealed partial class MainForm : Form
     // Isto aqui é só o dicionário preenchido pela sonda.
     private EstadoDaPasta EstadoDe(IndexedFolder pasta) =>
         _estadoDasPastas.TryGetValue(RegraDoAssistente.Chave(pasta.AbsolutePath), out var estado)
-            ? estado : EstadoDaPasta.OK;
+            ? estado : EstadoDaPasta.Ok;
 
     private bool MostraPastaVazia(IndexedFolder pasta, EstadoDaPasta estado)
     {
@@ -385,7 +313,7 @@ internal sealed partial class MainForm : Form
                 var chave = RegraDoAssistente.Chave(caminho);
                 var estado = SondaDaPasta.Estado(caminho);
                 estados[chave] = estado;
-                if (estado == EstadoDaPasta.OK && arquivos == 0)
+                if (estado == EstadoDaPasta.Ok && arquivos == 0)
                 {
                     vazias[chave] = SondaDaPasta.VaziaComProva(caminho, null);
                 }
@@ -399,7 +327,7 @@ internal sealed partial class MainForm : Form
                 BeginInvoke(() =>
                 {
                     _sondandoPastas = false;
-                    if (t.IsCompletedSuccessfully)
+                    if (t.Status == TaskStatus.RanToCompletion)
                     {
                         var mudouEstado = !MesmosEstados(t.Result.estados);
                         var mudouVazia = !MesmasVazias(t.Result.vazias);
