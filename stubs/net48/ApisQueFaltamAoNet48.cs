@@ -110,6 +110,12 @@ internal static class ApisQueFaltamAoNet48
         }
     }
 
+    extension<T>(List<T> lista)
+    {
+        /// <summary><c>List&lt;T&gt;.Slice</c> (.NET 8), que o compilador usa para <c>lista[a..b]</c>: a cópia do trecho.</summary>
+        public List<T> Slice(int inicio, int tamanho) => lista.GetRange(inicio, tamanho);
+    }
+
     extension(HttpRequestException excecao)
     {
         /// <summary>O .NET Framework não põe o status HTTP na exceção: sempre desconhecido.</summary>

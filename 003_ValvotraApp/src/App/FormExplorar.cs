@@ -328,7 +328,7 @@ internal sealed partial class FormExplorar : Form
         }
         if (_ctx.AvisoDasPastasAgora is null || _alvo.HasValue)
         {
-            _faixaDasPastas.Mostrar(AvisoDasPastas.Nenhum, classificadorOcupado: false);
+            _faixaDasPastas.Mostrar(AvisoDasPastas.Nenhum, mostrar: false);
             return;
         }
         var (aviso, classificadorOcupado) = _ctx.AvisoDasPastasAgora();
@@ -456,7 +456,7 @@ internal sealed partial class FormExplorar : Form
         var pedido = new PedidoDeExplorar(
             _tela.Secao, TipoDoPedido(), _tela.Raiz, _tela.Pasta, OrdemEscolhida(),
             Limite: 50, Cursor: acrescentar ? _cursor : null,
-            DataMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            ConsultaEm: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         _restricao = _alvo is Guid outro
             ? PlanoNaTela.DoExplorar(_ctx.UsoRemoto?.Invoke(), _ctx.ParForaDoPlano?.Invoke(outro) ?? false)
             : null;
@@ -528,7 +528,7 @@ internal sealed partial class FormExplorar : Form
             var geracao = _geracao;
             var pedido = new PedidoDeExplorar(
                 _tela.Secao, TipoDoPedido(), _tela.Raiz, _tela.Pasta, OrdemEscolhida(), Limite: 50,
-                DataMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                ConsultaEm: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             var desfecho = await PedirAsync(pedido).ConfigureAwait(true);
             if (IsDisposed || geracao != _geracao || !PodeReler())
             {
@@ -602,7 +602,7 @@ internal sealed partial class FormExplorar : Form
         linha.SubItems.Add(RotuloSingular(item.Tipo));
         linha.SubItems.Add(item.Data is long data ? FormatacaoPtBr.DataCurta(data) : "—");
         linha.SubItems.Add(item.Tamanho is long tamanho ? FormatacaoPtBr.TamanhoDeArquivo(tamanho) : "—");
-        linha.SubItems.Add(LorsaNex.Explorar.ApresentacaoDoExplorar.OndeFica(item.RaizNome, item.Pasta) ?? item.RaizNome ?? "");
+        linha.SubItems.Add(LorsaNex.Explorar.ApresentacaoDoExplorar.OndeFica(item.RaizNome, item.Pasta, _tela.Secao == LorsaNex.Explorar.ContratoDoExplorar.SecaoPastas) ?? item.RaizNome ?? "");
         // A miniatura já guardada entra agora; as outras chegam depois.
         if (_cache.TentarObter(ChaveDaMiniatura(item), out var miniatura) && miniatura is not null)
         {
@@ -939,8 +939,8 @@ internal sealed partial class FormExplorar : Form
                 .ConfigureAwait(true);
             return favorito;
         }
-        var pedido = new PedidoDeExplorar(_tela.Secao, null, null, null, null, Limite: 1, Acao: marcar ? "favoritar" : "desfavoritar", AcaoChave: item.Chave,
-            DataMs: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var pedido = new PedidoDeExplorar(_tela.Secao, null, null, null, null, Limite: 1, Acao: marcar ? "favoritar" : "desfavoritar", Chave: item.Chave,
+            ConsultaEm: DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
         var resposta = (await PedirAsync(pedido).ConfigureAwait(true)).Resposta;
         if (resposta is { Status: "ok" } && resposta.Lista.FirstOrDefault() is { } confirmado)
         {

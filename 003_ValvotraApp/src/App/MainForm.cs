@@ -239,7 +239,7 @@ internal sealed partial class MainForm : Form
         _folders.ItemHeight = AlturaCartaoPasta;
         _folders.DesenharItem = DesenharCartaoDePasta;
         _folders.AlturaDoItem = item => item is IndexedFolder pasta
-            ? AlturaDoCartaoDePasta(EstadoDe(pasta), indexando: MostraPastaVazia(pasta, EstadoDe(pasta)))
+            ? AlturaDoCartaoDePasta(EstadoDe(pasta), vazia: MostraPastaVazia(pasta, EstadoDe(pasta)))
             : AlturaCartaoPasta;
         _folders.MouseUp += AoClicarEmEscolherDeNovo;
 

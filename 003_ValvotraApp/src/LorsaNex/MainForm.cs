@@ -472,10 +472,8 @@ internal sealed partial class MainForm
         if (string.IsNullOrWhiteSpace(
             Environment.GetEnvironmentVariable("VALVOTRA_ANOTAR_MANHA")))
             return;
-        DiarioDaJanela.Escrever(new DiagnosticoDaBusca(
-            DateTimeOffset.UtcNow, geracao, destino, "visual-retardado",
-            Pasta: null, Visual: $"recebido {(int)medido.TotalMilliseconds} ms depois pelo relógio",
-            Executada: null, Quantidade: null, Detalhe: null).ParaLinha());
+        DiarioDaJanela.Escrever(DiagnosticoDaBusca.Linha(geracao, destino, "visual-retardado")
+            + $" visual=recebido {(int)medido.TotalMilliseconds} ms depois pelo relógio");
     }
 
     /// <summary>
@@ -505,7 +503,7 @@ internal sealed partial class MainForm
             _buscaNoCatalogo = new BuscaNoCatalogo(_catalogo);
             var dono = _conta?.UserId;
             if (!string.IsNullOrEmpty(dono))
-                _cacheDeAparelhos = new CacheDeAparelhos(dono: dono);
+                _cacheDeAparelhos = new CacheDeAparelhos(userId: dono);
         }
         catch (Exception)
         {

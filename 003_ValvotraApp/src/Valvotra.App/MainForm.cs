@@ -52,14 +52,14 @@ internal sealed partial class MainForm
         }
         switch (acao)
         {
-            case AcaoDoCartao.CancelarDownload:
+            case AcaoDoCartao.Cancelar:
                 if (estado.TransferId is { Length: > 0 } id)
                 {
                     AnotarCancelamentoDeDownload(id, "botao-do-cartao");
                     _ = Task.Run(() => _service.CancelarDownload(id, "botao-do-cartao"));
                 }
                 return true;
-            case AcaoDoCartao.AbrirRecebido:
+            case AcaoDoCartao.Abrir:
                 AbrirCaminho(estado.CaminhoFinal, abrirPasta: false);
                 return true;
             default:
@@ -153,7 +153,7 @@ internal sealed partial class MainForm
             AoMudar = RemontarUltimaBusca,
             AoMiniatura = RepintarLinhaVisual,
             RaizDaPasta = id => _service.Folders().FirstOrDefault(
-                f => string.Equals(f.Id, id, StringComparison.Ordinal))?.AbsolutePath,
+                f => string.Equals(f.Id, id, StringComparison.Ordinal)) is { } pasta ? pasta.AbsolutePath : null,
         };
         visual.AtualizarEstadoAsync();
         return visual;

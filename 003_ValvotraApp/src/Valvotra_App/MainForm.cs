@@ -85,7 +85,7 @@ namespace Valvotra.App
         {
             if (aparelho.ValvotraId == _conta?.ValvotraId)
             {
-                return aparelho.Resumo(agoraMesmo: true);
+                return aparelho.Resumo(ehEstePc: true);
             }
 
             var plataformaLegivel = aparelho.PlataformaLegivel;

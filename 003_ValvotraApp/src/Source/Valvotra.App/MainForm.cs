@@ -10,8 +10,8 @@ using Valvotra.App.Visual;
 using Valvotra.Core.AssistenteDePastas;
 using Valvotra.Core.Apresentacao;
 using Valvotra.Core.Tutorial;
-using Valvotra.Core.Visual;
 using Valvotra.App.Tutorial;
+using Valvotra.Core.Visual;
 
 namespace Valvotra.App;
 

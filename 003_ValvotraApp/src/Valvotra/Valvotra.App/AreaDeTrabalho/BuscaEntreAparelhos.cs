@@ -51,11 +51,11 @@ internal sealed class BuscaEntreAparelhos : IDisposable
     {
         _cliente = new ClienteRelay(
             ProtocoloRelay.Endereco("https://projeto-relay.example", "SUPABASE_PUBLISHABLE_KEY"),
-            credencial: conta.CredencialParaRelay, depurar: DiarioDaJanela.Escrever);
+            atendente: null, obterCredencial: conta.CredencialParaRelay, registrar: DiarioDaJanela.Escrever);
         _cliente.LigarBuscaProtegida(
             conta.CorreioDaBusca,
             () => CasaDoLivro.FixacoesOuNenhuma(conta.UserId),
-            valvotraIdProprio: () => conta.ValvotraId?.ToString(),
+            eu: () => conta.ValvotraId?.ToString(),
             reconciliar: conta.ReconciliarAsync);
     }
 
@@ -75,7 +75,7 @@ internal sealed class BuscaEntreAparelhos : IDisposable
         {
             var resposta = await _cliente.Perguntar(
                 alvo.ToString(), consulta, LimiteDeResultados, _parar.Token, visual,
-                familias: FamiliaDoArquivo.NoFio(filtro),
+                filtro: FamiliaDoArquivo.NoFio(filtro),
                 consultaEm: consultaEm, prazo: prazo, vigente: vigente);
             if (resposta.Status != "ok")
                 return new([], Buscando: false,
@@ -105,7 +105,7 @@ internal sealed class BuscaEntreAparelhos : IDisposable
         {
             var resposta = await _cliente.Perguntar(
                 alvo.ToString(), consulta, LimiteDeResultados, _parar.Token, true,
-                familias: FamiliaDoArquivo.NoFio(filtro), visualApos: apos,
+                filtro: FamiliaDoArquivo.NoFio(filtro), visualApos: apos,
                 consultaEm: consultaEm);
             if (resposta.Status != "ok" || resposta.VisualExecutada != true)
                 return new(null, false, null);

@@ -33,15 +33,15 @@ internal sealed partial class MiniaturasRemotasDaJanela : System.IDisposable
         _diario = diario;
 
         var cache = new CacheDeMiniaturasRemotas<Image>(
-            limite: CacheDeMiniaturasRemotas<Image>.TetoPara(System.GC.GetGCMemoryInfo().TotalAvailableMemoryBytes),
+            tetoDeBytes: CacheDeMiniaturasRemotas<Image>.TetoPara(System.GC.GetGCMemoryInfo().TotalAvailableMemoryBytes),
             // A conta sobre o tamanho REAL da imagem decodificada.
-            medir: imagem => CacheDeMiniaturasRemotas<Image>.CustoDecodificado(imagem.Width, imagem.Height),
+            custo: imagem => CacheDeMiniaturasRemotas<Image>.CustoDecodificado(imagem.Width, imagem.Height),
             descartar: imagem => imagem.Dispose());
 
         _coordenador = new CoordenadorDeMiniaturasRemotas<Image>(
             cache: cache,
             buscar: Buscar,
-            cancelar: transferId => Task.Run(() => _cliente().CancelarMiniaturaRemota(transferId)),
+            cancelarRemoto: transferId => Task.Run(() => _cliente().CancelarMiniaturaRemota(transferId)),
             // O coordenador roda em qualquer thread: a entrega e o acompanhamento voltam ao
             // dono da interface, que é o único a mexer na tela.
             aoChegar: chave => NaJanela(() =>
@@ -51,10 +51,10 @@ internal sealed partial class MiniaturasRemotasDaJanela : System.IDisposable
                     Diag(tidEntregue, "interface-atualizada");
             }),
             mostrar: mostrar,
-            diario: diario,
+            diagnostico: diario,
             // Protege o que a busca ATUAL trouxe.
             retencao: new RetencaoDaPesquisa(25165824L),
-            decodificador: bytes => Decodificar(bytes));
+            decodificar: bytes => Decodificar(bytes));
     }
 
     internal void AplicarPreferencia(bool ligada) => _coordenador.AplicarPreferencia(ligada);

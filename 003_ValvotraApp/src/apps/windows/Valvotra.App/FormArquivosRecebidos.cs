@@ -675,13 +675,13 @@ internal sealed class FormArquivosRecebidos : Form
 
         switch (desfecho)
         {
-            case DesfechoDaExportacao.Ok:
+            case DesfechoDaExportacao.Exportada:
                 Recado("Cópia salva.", erro: false);
                 break;
-            case DesfechoDaExportacao.OrigemSumiu:
+            case DesfechoDaExportacao.OrigemInvalida:
                 Recado("Não foi salvo: o arquivo não está mais neste computador.", erro: true);
                 break;
-            case DesfechoDaExportacao.Cancelado:
+            case DesfechoDaExportacao.Cancelada:
                 break;
             default:
                 Recado("Não foi salvo: " + (motivo ?? "não deu para gravar no local escolhido") + ".", erro: true);
