@@ -425,7 +425,7 @@ internal sealed partial class MainForm
         // A primeira resposta pode já dizer que a miniatura "ainda não chega
         // aqui": o relay repergunta, sozinho, passada a janela.
         var estado = await SegundaChanceDaBuscaVisual.PerguntarComEsperaAsync(
-            quantas => buscaRemota(id, consulta, quantas, filtro, busca.Token, consultaEm),
+            prazo => buscaRemota.Perguntar(id, aparelho.Nome, consulta, visual, filtro ?? FiltroDeConteudo.Todos, consultaEm, prazo, AindaVale),
             e => new SegundaChanceDaBuscaVisual.LeituraDaResposta(
                 e.Erro is null, e.VisualExecutada, e.VisualMotivo),
             AindaVale,
