@@ -35,13 +35,14 @@ public sealed class IdentidadeDoValvotra
     }
 
     /// <summary>
-    ///     O abridor de produção: abre ou cria a chave no CNG (só no Windows). Uma chave cuja parte privada seja
-    ///     exportável é recusada.
+    ///     O abridor de produção: abre ou cria a chave no CNG (fora do Windows, no substituto dele). Uma chave cuja
+    ///     parte privada seja exportável é recusada.
     /// </summary>
     public static IChavePrivadaDoAparelho? GuardaDeProducao(string nome)
     {
-        if (!OperatingSystem.IsWindows()) return null;
-        var chave = ChaveCng.AbrirOuCriar(nome, false);
+        IChavePrivadaDoAparelho? chave = OperatingSystem.IsWindows()
+            ? ChaveCng.AbrirOuCriar(nome, false)
+            : ChaveEmArquivo.AbrirOuCriar(nome);
         if (chave is null) return null;
         if (chave.PrivadaExportavel is not null)
         {
@@ -116,12 +117,14 @@ public sealed class IdentidadeDoValvotra
     }
 
     /// <summary>
-    ///     Só abre, nunca cria (só no Windows). Uma chave cuja parte privada seja exportável é recusada.
+    ///     Só abre, nunca cria (fora do Windows, no substituto do CNG). Uma chave cuja parte privada seja exportável
+    ///     é recusada.
     /// </summary>
     public static IChavePrivadaDoAparelho? GuardaSomenteLeitura(string nome)
     {
-        if (!OperatingSystem.IsWindows()) return null;
-        var chave = ChaveCng.Abrir(nome);
+        IChavePrivadaDoAparelho? chave = OperatingSystem.IsWindows()
+            ? ChaveCng.Abrir(nome)
+            : ChaveEmArquivo.Abrir(nome);
         if (chave is null) return null;
         if (chave.PrivadaExportavel is not null)
         {

@@ -8,14 +8,14 @@ namespace Valvotra.Autorizacao;
 /// <summary>
 /// A chave de assinatura ECDSA desta conta neste aparelho. Ela vive no
 /// armazenador de chaves do Windows sob o nome daquela conta; fora do Windows
-/// nao ha onde guardar, e o aparelho fica sem assinatura.
+/// mora no substituto dele (stubs/Cng), sob o mesmo nome.
 ///
 /// A chave e' criada sem exportacao (`ExportPolicy.None`): a privada nunca
 /// sai do armazenador, e uma chave cuja privada se deixa exportar e' recusada.
 /// </summary>
 public sealed class AssinaturaDoAparelho : IDisposable
 {
-    private readonly CngKey _chave;
+    private readonly CngKey? _chave;
     private readonly ECDsa _ecdsa;
 
     [SupportedOSPlatform("windows")]
@@ -25,6 +25,12 @@ public sealed class AssinaturaDoAparelho : IDisposable
         _ecdsa = new ECDsaCng(chave);
     }
 
+    private AssinaturaDoAparelho(ECParameters parametros)
+    {
+        _ecdsa = ECDsa.Create(parametros);
+        CryptographicOperations.ZeroMemory(parametros.D);
+    }
+
     /// <summary>
     /// O nome da chave no armazenador: a conta vai no nome, e logo cada conta tem
     /// a sua chave propria.
@@ -32,12 +38,12 @@ public sealed class AssinaturaDoAparelho : IDisposable
     public static string NomeDaChave(string userId) => "valvotra-assinatura-" + userId;
 
     /// <summary>
-    /// Abre a chave da conta ou a cria; nulo fora do Windows ou se a chave nao
-    /// serve.
+    /// Abre a chave da conta ou a cria; nulo se a chave nao serve.
     /// </summary>
     public static AssinaturaDoAparelho? AbrirOuCriar(string userId)
     {
-        if (!OperatingSystem.IsWindows()) return null;
+        if (!OperatingSystem.IsWindows())
+            return LorsaNex.E2EE.ChavesForaDoWindows.AbrirOuCriar(NomeDaChave(userId)) is { } p ? new(p) : null;
         return NoWindows(userId);
     }
 
@@ -47,7 +53,8 @@ public sealed class AssinaturaDoAparelho : IDisposable
     /// </summary>
     public static AssinaturaDoAparelho? AbrirExistente(string userId)
     {
-        if (!OperatingSystem.IsWindows()) return null;
+        if (!OperatingSystem.IsWindows())
+            return LorsaNex.E2EE.ChavesForaDoWindows.Abrir(NomeDaChave(userId)) is { } p ? new(p) : null;
         return ExistenteNoWindows(userId);
     }
 
@@ -162,7 +169,7 @@ public sealed class AssinaturaDoAparelho : IDisposable
     /// </summary>
     public ParDeAssinatura ParaOLivro() => new(_ecdsa);
 
-    public void Dispose() { _ecdsa.Dispose(); _chave.Dispose(); }
+    public void Dispose() { _ecdsa.Dispose(); _chave?.Dispose(); }
 }
 
 /// <summary>

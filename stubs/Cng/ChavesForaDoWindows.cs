@@ -1,0 +1,113 @@
+// Substituto do armazenamento de chaves do Windows (CNG: CngKey no provedor de software, nomeada,
+// por usuário, criada com ExportPolicy.None) fora do Windows. Cada chave P-256 mora num arquivo 0600
+// em LocalApplicationData/Valvotra/chaves, protegido pelo substituto da DPAPI (stubs/Dpapi).
+// Como no CNG, a privada nunca é entregue por estas chaves: quem as usa só acorda e assina.
+// Só é chamado quando OperatingSystem.IsWindows() é falso.
+using System.Security.Cryptography;
+using System.Text;
+using LorsaNex.Conta;
+
+namespace LorsaNex.E2EE;
+
+internal static class ChavesForaDoWindows
+{
+    /// <summary>O rótulo de <see cref="IChavePrivadaDoAparelho.OndeMora"/> das chaves deste armazenamento.</summary>
+    internal const string OndeMora = "arquivo-protegido";
+
+    /// <summary>Abre a chave de nome <paramref name="nome"/> ou, sem ela, cria e grava uma nova.</summary>
+    internal static ECParameters? AbrirOuCriar(string nome)
+    {
+        if (Abrir(nome) is { } existente) return existente;
+        var caminho = Caminho(nome);
+        using var nova = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+        var parametros = nova.ExportParameters(true);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(caminho)!);
+            using (var arquivo = new FileStream(caminho, new FileStreamOptions
+                   {
+                       Mode = FileMode.CreateNew,
+                       Access = FileAccess.Write,
+                       UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+                   }))
+            {
+                arquivo.Write(ProtecaoForaDoWindows.Proteger(parametros.D!));
+            }
+            return parametros;
+        }
+        catch (IOException) when (File.Exists(caminho))
+        {
+            // Outro processo criou a chave primeiro: vale a dele.
+            return Abrir(nome);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Abre a chave que já existe; nula quando não há ou quando não se deixa ler.</summary>
+    internal static ECParameters? Abrir(string nome)
+    {
+        var caminho = Caminho(nome);
+        if (!File.Exists(caminho)) return null;
+        try
+        {
+            var d = ProtecaoForaDoWindows.Desproteger(File.ReadAllBytes(caminho));
+            // A pública sai da privada, como o CNG a guarda junto.
+            using var ecdh = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = d });
+            return ecdh.ExportParameters(true);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
+        {
+            return null;
+        }
+    }
+
+    // O nome da chave vira nome de arquivo: o que não for letra, dígito, '-' ou '_' sai em hex.
+    private static string Caminho(string nome)
+    {
+        var arquivo = new StringBuilder();
+        foreach (var c in nome)
+        {
+            if (char.IsAsciiLetterOrDigit(c) || c is '-' or '_') arquivo.Append(c);
+            else arquivo.Append('%').Append(((int)c).ToString("x4"));
+        }
+        return Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+            "Valvotra", "chaves", arquivo + ".chave");
+    }
+}
+
+/// <summary>A chave de acordo de um aparelho, guardada por <see cref="ChavesForaDoWindows"/>.</summary>
+internal sealed class ChaveEmArquivo : IChavePrivadaDoAparelho
+{
+    private readonly ECDiffieHellman _ecdh;
+
+    private ChaveEmArquivo(ECParameters parametros)
+    {
+        _ecdh = ECDiffieHellman.Create(parametros);
+        CryptographicOperations.ZeroMemory(parametros.D);
+    }
+
+    internal static ChaveEmArquivo? AbrirOuCriar(string nome) =>
+        ChavesForaDoWindows.AbrirOuCriar(nome) is { } p ? new ChaveEmArquivo(p) : null;
+
+    internal static ChaveEmArquivo? Abrir(string nome) =>
+        ChavesForaDoWindows.Abrir(nome) is { } p ? new ChaveEmArquivo(p) : null;
+
+    public byte[] Publica => Ponto.Fechar(_ecdh.ExportParameters(false).Q);
+
+    // Como a do CNG criada sem exportação: a privada não sai.
+    public byte[]? PrivadaExportavel => null;
+
+    public string OndeMora => ChavesForaDoWindows.OndeMora;
+
+    public byte[] Acordo(byte[] publicaDele)
+    {
+        using var dele = Ponto.ImportarPublica(publicaDele);
+        return _ecdh.DeriveRawSecretAgreement(dele.PublicKey);
+    }
+
+    public void Dispose() => _ecdh.Dispose();
+}
