@@ -498,7 +498,7 @@ internal static class AgentCommand
         LorsaNex.Residente.DiarioDoAgente diario,
         System.Threading.CancellationToken token)
     {
-        await ConferirConfianca(diario, token);
+        await ConferirConfianca(relay, diario, token);
         await relay.RunAsync(token);
     }
 
@@ -507,40 +507,19 @@ internal static class AgentCommand
     /// começar a atender, em modo somente leitura.
     /// </summary>
     private static async System.Threading.Tasks.Task ConferirConfianca(
+        LorsaNex.Residente.RelayDoAgente relay,
         LorsaNex.Residente.DiarioDoAgente diario,
         System.Threading.CancellationToken token)
     {
         try
         {
-            var sessao = new LorsaNex.Conta.ServicoDeSessao(
-                new LorsaNex.Conta.AutenticacaoSupabase(
-                    "https://projeto.example",
-                    "<SUPABASE_PUBLISHABLE_KEY>",
-                    null),
-                new LorsaNex.Conta.ArmazenamentoDPAPI(null),
-                null,
-                LorsaNex.Conta.GuardaDoPasse.DoProduto(diario.Escrever));
-
+            // A sessão é a do Relay: um só renovador por processo (o refresh token é de uso único;
+            // uma segunda sessão lida do mesmo arquivo o reusaria e o servidor encerraria as duas).
             await new LorsaNex.Conta.ConfiancaDoAgente(
-                async t =>
-                {
-                    // Sem sessão gravada não há credencial; com ela, renova
-                    // se preciso e usa a sessão atual.
-                    if (!sessao.TemSessaoGravada)
-                    {
-                        return null;
-                    }
-
-                    await sessao.RenovarSeNecessario(t);
-                    var atual = sessao.SessaoAtual;
-
-                    return atual is null
-                        ? null
-                        : new LorsaNex.Conta.CredencialDaConta(atual.UserId, atual.AccessToken);
-                },
+                relay.CredencialDaContaCoerenteAsync,
                 new LorsaNex.Conta.IdentidadeDoAparelho(null),
                 new LorsaNex.Conta.RegistroDeAparelhos(
-                    "https://projeto.example",
+                    System.Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto.example",
                     "<SUPABASE_PUBLISHABLE_KEY>",
                     null),
                 LorsaNex.Conta.ConfiancaDoAgente.GuardaSomenteLeitura,
