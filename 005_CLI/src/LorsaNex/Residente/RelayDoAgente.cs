@@ -49,8 +49,8 @@ internal sealed class RelayDoAgente : IDisposable
     private volatile string? _userId;
     private DateTimeOffset? _desde;
 
-    /// <summary>O que nasce com o cofre da conta: o selo, o orquestrador e a discagem.</summary>
-    private sealed record Ligacoes(Cofre Cofre, ISeloDoPar Selo, OrquestradorDoPar Orquestrador, DiscagemCompartilhadaDoPar Discagem, ResolvedorDeIce Ice);
+    /// <summary>O que nasce com o cofre da conta: o selo, o orquestrador, a discagem e o correio das buscas seladas.</summary>
+    private sealed record Ligacoes(Cofre Cofre, ISeloDoPar Selo, OrquestradorDoPar Orquestrador, DiscagemCompartilhadaDoPar Discagem, ResolvedorDeIce Ice, Correio Correio);
 
     /// <param name="caminhoDoIndice">O índice deste computador; null é o de fábrica.</param>
     /// <param name="urlDoProjeto">O projeto da conta; null é o do produto (ou o de <c>VALVOTRA_SERVIDOR</c>).</param>
@@ -95,7 +95,10 @@ internal sealed class RelayDoAgente : IDisposable
             registrar($"catálogo indisponível para os outros aparelhos: {erro.Message}");
         }
 
-        var atendente = new AtendenteDeBusca(Eu, caminhoDoBanco, anotar: registrar, buscaVisual: buscaVisual);
+        // As buscas seladas abrem-se no correio do cofre desta conta, contra o livro dela.
+        var atendente = new AtendenteDeBusca(Eu, caminhoDoBanco, anotar: registrar, buscaVisual: buscaVisual,
+            livro: () => CasaDoLivro.FixacoesOuNenhuma(_userId),
+            correioAtual: () => (Ligado() ?? Religar(_cofre.Conferir("busca")))?.Correio);
         var atendenteDoCatalogo = _catalogo is null
             ? null
             : new AtendenteDeCatalogo(Eu, () => new RegistroDeAlteracoes(_catalogo), registrar);
@@ -414,7 +417,7 @@ internal sealed class RelayDoAgente : IDisposable
                 _registrar,
                 PrazosDaNegociacao.Total);
             var antigas = _ligacoes;
-            _ligacoes = new Ligacoes(retrato.Cofre, selo, orquestrador, discagem, ice);
+            _ligacoes = new Ligacoes(retrato.Cofre, selo, orquestrador, discagem, ice, new Correio(retrato.Cofre));
             if (antigas is not null) Desligar(antigas);
             return _ligacoes;
         }
