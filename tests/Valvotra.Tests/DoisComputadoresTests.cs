@@ -1,0 +1,148 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using LorsaNex.Conta;
+using LorsaNex.E2EE;
+using Microsoft.AspNetCore.Builder;
+using Valvotra.Autorizacao;
+
+namespace Valvotra.Tests;
+
+/// <summary>
+/// A chave do aparelho fora do Windows (o substituto do CNG) e dois computadores da mesma conta
+/// no servidor local: o primeiro vira raiz do livro, o segundo pede, o primeiro aprova e o
+/// segundo passa a estar autorizado. Cada computador é um LocalApplicationData próprio.
+/// </summary>
+[Collection(nameof(Console))]
+public sealed class DoisComputadoresTests : IAsyncLifetime
+{
+    private readonly string _raiz = Directory.CreateTempSubdirectory("valvotra-dois-").FullName;
+    private readonly string? _dadosAntes = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+    private WebApplication _app = null!;
+    private string _url = "";
+    private readonly HttpClient _http = new();
+
+    public async Task InitializeAsync()
+    {
+        _app = Valvotra.Servidor.Programa.Construir(
+            ["--urls", "http://127.0.0.1:0", "--dados", Path.Combine(_raiz, "servidor"), "--permitir-teste"]);
+        await _app.StartAsync();
+        _url = _app.Urls.First();
+    }
+
+    public async Task DisposeAsync()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dadosAntes);
+        await _app.StopAsync();
+        await _app.DisposeAsync();
+        Directory.Delete(_raiz, true);
+    }
+
+    /// <summary>Passa a ser o computador <paramref name="nome"/>: o LocalApplicationData dele.</summary>
+    private string Computador(string nome)
+    {
+        var dados = Directory.CreateDirectory(Path.Combine(_raiz, nome)).FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dados);
+        return dados;
+    }
+
+    [Fact]
+    public void AChaveDoAparelhoAcordaAssinaEReabreDoDiscoSemDeixarSairAPrivada()
+    {
+        Computador("a");
+        var id = Guid.NewGuid();
+        var guarda = new IdentidadeDoValvotra(IdentidadeDoValvotra.CaminhoPadrao("conta"));
+
+        var aberta = guarda.AbrirOuCriar("conta", id, null, false);
+        Assert.Equal(MotivoSemE2EE.Nenhum, aberta.Motivo);
+        byte[] publica;
+        using (var chave = aberta.Identidade!.Chave)
+        using (var outro = new ChaveDeSoftware())
+        {
+            Assert.Null(chave.PrivadaExportavel);
+            Assert.Equal(outro.Acordo(chave.Publica), chave.Acordo(outro.Publica));
+            publica = chave.Publica;
+        }
+        var reaberta = ConfiancaDoAgente.GuardaSomenteLeitura("conta").AbrirSomenteLeitura("conta", id).Identidade!;
+        using (reaberta.Chave) Assert.Equal(publica, reaberta.Chave.Publica);
+
+        string assinatura, pk;
+        using (var assinador = AssinaturaDoAparelho.AbrirOuCriar("conta")!)
+        {
+            assinatura = assinador.Assinar("pedido de entrada");
+            pk = assinador.PublicaB64();
+        }
+        using (var existente = AssinaturaDoAparelho.AbrirExistente("conta")!)
+            Assert.Equal(pk, existente.PublicaB64());
+        Assert.True(AssinaturaP3.Confere("pedido de entrada", assinatura, pk));
+        Assert.Null(AssinaturaDoAparelho.AbrirExistente("outra-conta"));
+
+        // Uma chave adulterada no disco não abre: sem chave, sem identidade.
+        var arquivo = Directory.GetFiles(Path.Combine(_raiz, "a", "Valvotra", "chaves"), "Valvotra-E2EE-*").Single();
+        var bytes = File.ReadAllBytes(arquivo);
+        bytes[^1] ^= 1;
+        File.WriteAllBytes(arquivo, bytes);
+        var semChave = ConfiancaDoAgente.GuardaSomenteLeitura("conta").AbrirSomenteLeitura("conta", id);
+        Assert.Equal(MotivoSemE2EE.CngIndisponivel, semChave.Motivo);
+    }
+
+    /// <summary>Um computador da conta: o livro dele, aberto com a identidade e a assinatura do aparelho.</summary>
+    private async Task<(AutoridadeDaConta Livro, OrquestradorDoLivro Orquestrador)> Entrar(
+        string nome, SessaoValvotra sessao, string pastaDoLivro)
+    {
+        Computador(nome);
+        var id = Guid.NewGuid();
+        await new RegistroDeAparelhos(_url, "chave", _http).Registrar(id, nome, "windows", sessao.AccessToken);
+        var identidade = new IdentidadeDoValvotra(IdentidadeDoValvotra.CaminhoPadrao(sessao.UserId))
+            .AbrirOuCriar(sessao.UserId, id, null, false).Identidade!;
+        var eu = IdentidadeDoRegistro.Montar(id, identidade.Epoca, Convert.ToBase64String(identidade.Chave.Publica),
+            AssinaturaDoAparelho.AbrirOuCriar(sessao.UserId)!.ParaOLivro());
+        var livro = FabricaDaAutoridade.Abrir(CasaDoLivro.AbrirDaContaOuNulo(nome, pastaDoLivro)!, eu, sessao.UserId);
+        var caixa = new CaixaPostalDoSupabase(new CorreioDeEventos(_url, "chave", _http),
+            new CorreioDeSolicitacoes(_url, "chave", _http), () => sessao.AccessToken);
+        return (livro, new OrquestradorDoLivro(livro, caixa, sessao.UserId, sessao.UserId));
+    }
+
+    [Fact]
+    public async Task OPrimeiroViraRaizEAutorizaOSegundoPeloServidorLocal()
+    {
+        var auth = new AutenticacaoSupabase(_url, "chave", _http);
+        await Assert.ThrowsAsync<ErroDeAutenticacao>(() => auth.Cadastrar("dois@exemplo.com", "senha-boa"));
+        var codigo = File.ReadAllLines(Path.Combine(_raiz, "servidor", "correio.jsonl"))
+            .Select(l => JsonNode.Parse(l)!).Last()["codigo"]!.GetValue<string>();
+        var sessao = await auth.ConfirmarEmail("dois@exemplo.com", codigo);
+        (await _http.PutAsJsonAsync(_url + "/admin/v1/plano?email=dois@exemplo.com",
+            new { plano = "personal", status = "active", uso_remoto = true, permitido = true })).EnsureSuccessStatusCode();
+        var pasta = Path.Combine(_raiz, "livros");
+
+        var (a, orqA) = await Entrar("a", sessao, pasta);
+        var raiz = await orqA.EntrarComoPrimeiroSeForAsync(
+            new PublicacaoDaAncora(_url, "chave", _http), () => sessao.AccessToken, true);
+        Assert.True(raiz.CriouRaiz, raiz.Detalhe);
+
+        // O segundo recebe a âncora, adota-a provisória e pede entrada: ainda não está autorizado.
+        var (b, orqB) = await Entrar("b", sessao, pasta);
+        await orqB.SincronizarSemRepublicarAsync();
+        Assert.Equal("ok-raiz-reivindicada", b.AdotarAncoraNaoVerificada(a.Eu.ValvotraId));
+        var pedido = SolicitacaoDeEntrada.Assinada("pedido-b", sessao.UserId, b.CartaoParaNovoPedido(),
+            b.Relogio.Agora(), b.Eu.ParDeAssinatura);
+        await new CaixaPostalDoSupabase(new CorreioDeEventos(_url, "chave", _http),
+            new CorreioDeSolicitacoes(_url, "chave", _http), () => sessao.AccessToken)
+            .DepositarPedidoAsync(pedido, sessao.UserId, sessao.UserId);
+        Assert.False(b.EstouAutorizado());
+
+        Computador("a");
+        var pendente = (await orqA.SincronizarSemRepublicarAsync()).Pendentes.Single();
+        Assert.Equal("ok-autorizado", a.Autorizar(pendente, AcaoHumanaLocal.APENAS_TESTE_ToqueNaTela()));
+        foreach (var e in a.Eventos().Values.Where(e => e.RequestId == pendente.RequestId))
+            await new CaixaPostalDoSupabase(new CorreioDeEventos(_url, "chave", _http),
+                new CorreioDeSolicitacoes(_url, "chave", _http), () => sessao.AccessToken)
+                .DepositarEventoAsync(e, sessao.UserId, sessao.UserId);
+
+        // O endosso da raiz chega a B pelo servidor; a âncora é promovida só porque ele fixa as chaves de B.
+        Computador("b");
+        await orqB.SincronizarSemRepublicarAsync();
+        Assert.Equal("ok-autorizado", b.PromoverAncoraSeJaHaEndosso());
+        Assert.True(b.EstouAutorizado());
+        Assert.Equal(AutoridadeDaConta.Liberado, b.PodeFornecerConteudo(a.Eu.ValvotraId, a.Eu.Epoca, a.Eu.PkAcordoB64()));
+    }
+}
