@@ -432,7 +432,7 @@ internal sealed partial class MainForm
             _ => AnotarRetardadoPeloRelogio(id, geracao, relogio.Elapsed),
             visual, id,
             DiarioDaJanela.Escrever,
-            () => _esperaVisual.OrcamentoRestante(geracao, id, DateTimeOffset.UtcNow),
+            () => SegundaChanceDaBuscaVisual.PrazoTotal - _esperaVisual.OrcamentoRestante(geracao, id, DateTimeOffset.UtcNow),
             espera => _esperaVisual.AguardarAberturaDoângulo(geracao, id, espera));
         if (estado is null || !AindaVale()) return;
         _ultimosEstados[id] = estado;

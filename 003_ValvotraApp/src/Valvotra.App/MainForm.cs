@@ -571,7 +571,7 @@ internal sealed partial class MainForm
             using var fluxo = new FormEnviarParaAparelhos(
                 _service,
                 Path.GetFileName(local),
-                comentario => _service.EnviarParaAparelhos(0L, comentario, new[] { local }));
+                new EntregaDoItem { local = local }.JaLocal);
             fluxo.ShowDialog(this);
             return;
         }
@@ -587,7 +587,7 @@ internal sealed partial class MainForm
             using var fluxoBaixado = new FormEnviarParaAparelhos(
                 _service,
                 chave.Titulo,
-                comentario => _service.EnviarArquivoParaAparelhos(jaTenho, comentario));
+                new EntregaDoItem { jaTenho = jaTenho }.JaRecebido);
             fluxoBaixado.ShowDialog(this);
             return;
         }
@@ -595,7 +595,7 @@ internal sealed partial class MainForm
         using var fluxoRemoto = new FormEnviarParaAparelhos(
             _service,
             chave.Titulo,
-            comentario => _service.EnviarSeOuvirte(chave, comentario));
+            new EntregaDoItem { form = this, chave = chave }.TrazerDoAparelho);
         fluxoRemoto.ShowDialog(this);
     }
 }

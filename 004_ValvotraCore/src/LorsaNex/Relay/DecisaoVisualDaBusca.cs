@@ -128,6 +128,29 @@ internal sealed class EsperaVisualDaBusca
         return resolucoes;
     }
 
+    /// <summary>
+    /// O que ainda resta do prazo total da busca por imagem desta geração para o destino;
+    /// zero quando a geração já não é a vigente (a resposta tardia não ganha outra chance).
+    /// </summary>
+    internal TimeSpan OrcamentoRestante(int geracao, Guid destino, DateTimeOffset agora)
+    {
+        using var _ = _trava.EnterScope();
+        if (geracao != _geracao) return TimeSpan.Zero;
+        var restante = SegundaChanceDaBuscaVisual.PrazoTotal - (agora - _abertaEm);
+        return restante > TimeSpan.Zero ? restante : TimeSpan.Zero;
+    }
+
+    /// <summary>
+    /// A pausa antes de repetir a pergunta ao destino: espera, sem passar do que resta do
+    /// prazo; geração já substituída não espera nada.
+    /// </summary>
+    internal Task AguardarAberturaDoângulo(int geracao, Guid destino, TimeSpan espera)
+    {
+        var restante = OrcamentoRestante(geracao, destino, _agora());
+        if (restante <= TimeSpan.Zero) return Task.CompletedTask;
+        return Task.Delay(espera < restante ? espera : restante);
+    }
+
     /// <summary>Invalida respostas antigas antes de começar outra consulta.</summary>
     internal void Cancelar()
     {

@@ -1,0 +1,134 @@
+using Valvotra.App.Controls;
+using Valvotra.Autorizacao;
+
+namespace Valvotra.App;
+
+/// <summary>
+/// A autorização deste aparelho na conta, pelo livro: sincroniza ao abrir e diz o estado numa frase só
+/// (<see cref="MensagemDoEstado"/>), lista os pedidos de entrada à espera com o nome de cada aparelho e oferece o
+/// que cabe a este aparelho fazer — pedir entrada ou pedir a atualização da chave. Cada mudança no livro é avisada
+/// à conta; ao fechar, a lista dos aparelhos é relida.
+/// </summary>
+internal sealed class FormAutorizacao : Form
+{
+    private readonly OrquestradorDoLivro _orquestrador;
+    private readonly Func<string, string?> _nomePeloRegistro;
+    private readonly Func<string, string?> _nomePeloCache;
+    private readonly Func<Task> _aoMudarOLivro;
+    private readonly Func<bool> _primeiroAparelhoPorConfirmar;
+
+    private readonly Label _estado = new();
+    private readonly ListBox _pendentes = new();
+    private readonly ValvotraButton _pedir = new("Pedir entrada na conta", PesoDoBotao.Primario);
+    private readonly ValvotraButton _atualizarChave = new("Pedir aprovação da chave nova", PesoDoBotao.Superficie);
+    private readonly ValvotraButton _sincronizar = new("Atualizar", PesoDoBotao.Fantasma);
+
+    internal FormAutorizacao(
+        AutoridadeDaConta autoridade,
+        OrquestradorDoLivro orquestrador,
+        Func<string, string?> nomePeloRegistro,
+        Func<string, string?> nomePeloCache,
+        Func<Task> aoMudarOLivro,
+        Func<Task> recarregarAparelhos,
+        Func<bool> primeiroAparelhoPorConfirmar)
+    {
+        _orquestrador = orquestrador;
+        _nomePeloRegistro = nomePeloRegistro;
+        _nomePeloCache = nomePeloCache;
+        _aoMudarOLivro = aoMudarOLivro;
+        _primeiroAparelhoPorConfirmar = primeiroAparelhoPorConfirmar;
+
+        Text = "Autorização dos aparelhos";
+        StartPosition = FormStartPosition.CenterParent;
+        MinimizeBox = false;
+        ClientSize = new Size(540, 400);
+        MinimumSize = new Size(420, 320);
+        BackColor = ValvotraTheme.Navy;
+        ForeColor = Color.White;
+        Font = ValvotraTheme.Fonte();
+        Padding = new Padding(16, 12, 16, 12);
+
+        _estado.Dock = DockStyle.Top;
+        _estado.Height = 84;
+        _estado.Text = MensagemDoEstado.Sincronizando;
+        var rotulo = new Label { Text = "Pedidos de entrada à espera:", Dock = DockStyle.Top, Height = 24, ForeColor = ValvotraTheme.TextoSecundario };
+        _pendentes.Dock = DockStyle.Fill;
+        _pendentes.BackColor = ValvotraTheme.Superficie;
+        _pendentes.ForeColor = Color.White;
+        _pendentes.BorderStyle = BorderStyle.None;
+
+        var acoes = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, BackColor = ValvotraTheme.Navy, Padding = new Padding(0, 8, 0, 0) };
+        foreach (var botao in new[] { _pedir, _atualizarChave, _sincronizar })
+        {
+            botao.AutoSize = true;
+            botao.Visible = false;
+            acoes.Controls.Add(botao);
+        }
+        _sincronizar.Visible = true;
+        _pedir.Click += (_, _) => Agir(_orquestrador.GarantirPrimeiroPedidoAsync);
+        _atualizarChave.Click += (_, _) => Agir(_orquestrador.GarantirPedidoDeAtualizacaoAsync);
+        _sincronizar.Click += (_, _) => _ = SincronizarAsync();
+
+        Controls.Add(_pendentes);
+        Controls.Add(rotulo);
+        Controls.Add(_estado);
+        Controls.Add(acoes);
+
+        Shown += (_, _) => _ = SincronizarAsync();
+        FormClosed += (_, _) => _ = recarregarAparelhos();
+    }
+
+    private async Task SincronizarAsync()
+    {
+        _estado.Text = MensagemDoEstado.Sincronizando;
+        _sincronizar.Enabled = _pedir.Enabled = _atualizarChave.Enabled = false;
+        EstadoDaTela? tela = null;
+        string? falha = null;
+        try
+        {
+            tela = await _orquestrador.SincronizarSemRepublicarAsync().ConfigureAwait(true);
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            falha = "Não deu para falar com a conta agora: " + e.Message;
+        }
+        if (IsDisposed) return;
+        _sincronizar.Enabled = true;
+        if (tela is null)
+        {
+            _estado.Text = falha ?? "";
+            return;
+        }
+        _estado.Text = MensagemDoEstado.De(tela);
+        if (_primeiroAparelhoPorConfirmar())
+            _estado.Text += "\r\nAinda não foi possível confirmar se a conta já tem aparelhos.";
+        _pendentes.Items.Clear();
+        foreach (var pedido in tela.Pendentes)
+        {
+            var id = pedido.Cartao.ValvotraId;
+            _pendentes.Items.Add(_nomePeloRegistro(id) ?? _nomePeloCache(id) ?? id);
+        }
+        _pedir.Visible = _pedir.Enabled = tela.PodeSolicitar && !tela.MeuPedidoPendente;
+        _atualizarChave.Visible = _atualizarChave.Enabled = tela.PrecisaAtualizarEpoca && !tela.MeuPedidoPendente;
+    }
+
+    /// <summary>Uma ação no livro: o resultado vai para a frase, a conta é avisada e a tela se sincroniza de novo.</summary>
+    private async void Agir(Func<CancellationToken, Task<string>> acao)
+    {
+        _pedir.Enabled = _atualizarChave.Enabled = false;
+        string resultado;
+        try
+        {
+            resultado = await acao(CancellationToken.None).ConfigureAwait(true);
+            await _aoMudarOLivro().ConfigureAwait(true);
+        }
+        catch (Exception e) when (e is not OutOfMemoryException)
+        {
+            resultado = e.Message;
+        }
+        if (IsDisposed) return;
+        await SincronizarAsync().ConfigureAwait(true);
+        if (!IsDisposed && resultado.Contains(OrquestradorDoLivro.AindaNaoEnviado, StringComparison.Ordinal))
+            _estado.Text += "\r\nO pedido ficou gravado aqui e será enviado na próxima sincronização.";
+    }
+}
