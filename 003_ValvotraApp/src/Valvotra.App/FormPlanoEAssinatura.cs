@@ -472,7 +472,7 @@ internal sealed class FormPlanoEAssinatura : Form
     /// ela se desloca para manter o centro.
     private void AjustarAltura()
     {
-        int Escala(int px) => (int)Math.Round(px * DeviceDpi / 96f);
+        int Escala(int px) => (int)Math.Round(px * DpiDoControle.De(this) / 96f);
 
         if (IsDisposed || Disposing)
         {

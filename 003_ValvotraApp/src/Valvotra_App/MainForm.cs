@@ -229,8 +229,8 @@ namespace Valvotra.App
 
             // A caixa postal: a fonte do livro, pelo Supabase.
             var caixaPostal = new CaixaPostalDoSupabase(
-                new CorreioDeEventos("https://projeto.supabase.example", "SUPABASE_PUBLISHABLE_KEY"),
-                new CorreioDeSolicitacoes("https://projeto.supabase.example", "SUPABASE_PUBLISHABLE_KEY"),
+                new CorreioDeEventos(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto.supabase.example", "SUPABASE_PUBLISHABLE_KEY"),
+                new CorreioDeSolicitacoes(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto.supabase.example", "SUPABASE_PUBLISHABLE_KEY"),
                 () => conta_.AccessTokenAgora);
 
             var nomeDoMeu = _aparelhos.Items.OfType<AparelhoRegistrado>()

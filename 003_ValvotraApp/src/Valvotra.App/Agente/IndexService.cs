@@ -36,8 +36,16 @@ internal sealed class IndexService
 
     internal IReadOnlyList<IndexedFolder> Folders()
     {
-        using var indice = SearchIndexStore.OpenForReading(DatabasePath);
-        return indice.Folders();
+        try
+        {
+            using var indice = SearchIndexStore.OpenForReading(DatabasePath);
+            return indice.Folders();
+        }
+        catch (IndexUnavailableException ex) when (ex.Reason == IndexUnavailableReason.Missing)
+        {
+            // Antes da primeira pasta não há índice: nenhuma pasta, como no `LorsaNex pastas`.
+            return [];
+        }
     }
 
     internal void AddFolder(string absolutePath) => Cliente().AddFolder(absolutePath);

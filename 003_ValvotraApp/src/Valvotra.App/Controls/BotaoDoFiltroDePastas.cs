@@ -49,7 +49,7 @@ internal sealed class BotaoDoFiltroDePastas : Control
         }
     }
 
-    private int Escalar(int px) => (int)Math.Round(px * DeviceDpi / 96d);
+    private int Escalar(int px) => (int)Math.Round(px * DpiDoControle.De(this) / 96d);
     private int EspacoAEsquerda => Escalar(8);
     private int MargemInterna => Escalar(8);
     private int LadoDaPasta => Escalar(13);

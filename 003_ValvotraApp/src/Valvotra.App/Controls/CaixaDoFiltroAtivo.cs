@@ -51,7 +51,7 @@ internal sealed class CaixaDoFiltroAtivo : Control
         Invalidate();
     }
 
-    private int Escalar(int px) => (int)Math.Round(px * DeviceDpi / 96d);
+    private int Escalar(int px) => (int)Math.Round(px * DpiDoControle.De(this) / 96d);
     private int Margem => Escalar(12);
     private int Recuo => Escalar(10);
     private int LadoDaPasta => Escalar(14);

@@ -260,7 +260,7 @@ namespace Valvotra.App.Controls
         {
             Graphics g = pevent.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            float escala = DeviceDpi / 96f;
+            float escala = DpiDoControle.De(this) / 96f;
 
             using (SolidBrush fundoPadrao = new SolidBrush(Parent?.BackColor ?? ValvotraTheme.Navy))
                 g.FillRectangle(fundoPadrao, ClientRectangle);

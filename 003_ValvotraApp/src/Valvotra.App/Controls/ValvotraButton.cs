@@ -63,7 +63,7 @@ internal sealed class ValvotraButton : Button
     /// </summary>
     public override System.Drawing.Size GetPreferredSize(System.Drawing.Size proposedSize)
     {
-        float fator = DeviceDpi / 96f;
+        float fator = DpiDoControle.De(this) / 96f;
         Size texto = TextRenderer.MeasureText(Text, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding);
         int reservaHorizontal = Destrutivo ? (int)Math.Ceiling(21 * fator) : 0;
         if (Selo > 0)

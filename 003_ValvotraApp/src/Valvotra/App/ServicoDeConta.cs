@@ -12,7 +12,7 @@ namespace Valvotra.App;
 // As regras de conta/sessão/passe ficam no código compartilhado do Agent — aqui só fica a cola.
 internal sealed class ServicoDeConta
 {
-    private const string Url = "https://projeto.supabase.example";
+    private static readonly string Url = Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto.supabase.example";
     private const string ChavePublicavel = "SUPABASE_PUBLISHABLE_KEY_PLACEHOLDER";
 
     private readonly ServicoDeSessao _sessao;

@@ -50,7 +50,7 @@ internal sealed class BuscaEntreAparelhos : IDisposable
     internal BuscaEntreAparelhos(ServicoDeConta conta)
     {
         _cliente = new ClienteRelay(
-            ProtocoloRelay.Endereco("https://projeto-relay.example", "SUPABASE_PUBLISHABLE_KEY"),
+            ProtocoloRelay.Endereco(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://projeto-relay.example", "SUPABASE_PUBLISHABLE_KEY"),
             atendente: null, obterCredencial: conta.CredencialParaRelay, registrar: DiarioDaJanela.Escrever);
         _cliente.LigarBuscaProtegida(
             conta.CorreioDaBusca,

@@ -7,5 +7,5 @@ internal static class EnderecoDoValvotra
 {
     /// <summary>Função que entrega a configuração ICE.</summary>
     internal static readonly Uri ConfiguracaoDeIce =
-        new(new Uri("https://funcoes.example"), "/functions/v1/ice");
+        new(new Uri(Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR") ?? "https://funcoes.example"), "/functions/v1/ice");
 }

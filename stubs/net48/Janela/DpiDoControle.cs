@@ -1,0 +1,26 @@
+// Substituto, no Mono, de Control.DeviceDpi: o membro existe nos assemblies de referência do
+// .NET Framework 4.8, mas não no System.Windows.Forms do Mono (MissingMethodException ao chamar).
+// Onde ele falta, vale o DPI da superfície de desenho do controle.
+using System.Runtime.CompilerServices;
+using System.Windows.Forms;
+
+namespace Valvotra.App.Controls;
+
+internal static class DpiDoControle
+{
+    internal static int De(Control controle)
+    {
+        try
+        {
+            return DoWindows(controle);
+        }
+        catch (MissingMethodException)
+        {
+            using var desenho = controle.CreateGraphics();
+            return (int)Math.Round(desenho.DpiX);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int DoWindows(Control controle) => controle.DeviceDpi;
+}
