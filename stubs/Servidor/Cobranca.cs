@@ -77,7 +77,83 @@ internal sealed class Cobranca(Estado estado, Auth auth, int portaStun)
         }
         if (chamador == null)
             return Results.Json(new JsonObject { ["code"] = "PGRST301", ["message"] = "JWT expired or invalid" }, statusCode: 401);
-        return Results.Json(Plano(chamador.Email));
+        var plano = Plano(chamador.Email);
+        return nome switch
+        {
+            "meu_plano" => Results.Json(MeuPlano(plano)),
+            "meus_aparelhos_no_plano" => Results.Json(Aparelhos(chamador.UserId, plano)),
+            // O teste gratuito daria o uso pago: o substituto da cobrança não o concede.
+            "ativar_teste" or "trocar_plano_do_teste" => Results.Json(new JsonObject { ["ok"] = false, ["motivo"] = "modelo_desligado" }),
+            "escolher_meus_aparelhos" => Results.Json(new JsonObject { ["ok"] = true }),
+            "pode_usar_remoto" => Results.Json(new JsonObject
+            {
+                ["permitido"] = plano["permitido"]?.DeepClone(),
+                ["motivo"] = plano["motivo"]?.DeepClone(),
+                ["plano"] = plano["plano"]?.DeepClone(),
+                ["aparelhos_na_conta"] = Aparelhos(chamador.UserId, plano).Count,
+                ["limite"] = plano["limite_de_aparelhos"]?.DeepClone(),
+                ["precisa_escolher"] = false,
+            }),
+            _ => Results.Json(plano),
+        };
+    }
+
+    /// <summary>A resposta de <c>meu_plano</c>: o resumo do plano e a situação do teste gratuito.</summary>
+    private static JsonObject MeuPlano(JsonObject plano) => new()
+    {
+        ["modelo_comercial_ativo"] = true,
+        ["resumo"] = new JsonObject
+        {
+            ["plano"] = plano["plano"]?.DeepClone(),
+            ["status"] = plano["status"]?.DeepClone(),
+            ["origem"] = plano["origem"]?.DeepClone(),
+            ["aparelhos"] = plano["limite_de_aparelhos"]?.DeepClone(),
+            ["uso_remoto"] = plano["uso_remoto"]?.DeepClone(),
+            ["valido_ate"] = plano["valido_ate"]?.DeepClone(),
+            ["provedor_da_assinatura"] = plano["provedor_da_assinatura"]?.DeepClone(),
+            ["status_da_assinatura"] = plano["status_da_assinatura"]?.DeepClone(),
+            ["cancelamento_em"] = null,
+            ["valor_centavos"] = null,
+            ["periodo"] = null,
+            ["confirmacao_pendente"] = plano["confirmacao_pendente"]?.DeepClone(),
+        },
+        ["teste"] = new JsonObject
+        {
+            ["elegivel"] = false,
+            ["motivo"] = "modelo_desligado",
+            ["em_teste"] = false,
+            ["plano"] = null,
+            ["termina_em"] = null,
+            ["dias_de_teste"] = 0,
+        },
+    };
+
+    /// <summary>Os aparelhos da conta, na ordem em que entraram: os primeiros, até o teto, no plano.</summary>
+    private JsonArray Aparelhos(string userId, JsonObject plano)
+    {
+        var limite = plano["limite_de_aparelhos"]?.GetValue<int>() ?? 1;
+        List<JsonObject> linhas;
+        lock (estado.Trava)
+            linhas = estado.Tabela("aparelhos").Where(l => l.Dono == userId).Select(l => (JsonObject)l.Dados.DeepClone()).ToList();
+        var lista = new JsonArray();
+        for (var i = 0; i < linhas.Count; i++)
+        {
+            var a = linhas[i];
+            lista.Add(new JsonObject
+            {
+                ["valvotra_id"] = a["valvotra_id"]?.DeepClone(),
+                ["nome"] = a["nome"]?.DeepClone(),
+                ["apelido"] = a["apelido"]?.DeepClone(),
+                ["plataforma"] = a["plataforma"]?.DeepClone(),
+                ["visto_em"] = a["visto_em"]?.DeepClone(),
+                ["ativo"] = i < limite,
+                ["motivo"] = i < limite ? null : "fora_do_plano",
+                ["escolhido"] = i < limite,
+                ["limite"] = limite,
+                ["precisa_escolher"] = linhas.Count > limite,
+            });
+        }
+        return lista;
     }
 
     internal void Mapear(WebApplication app, bool permitirTeste)

@@ -5,8 +5,8 @@ using Microsoft.AspNetCore.Builder;
 namespace Valvotra.Tests;
 
 /// <summary>
-/// A conta pelo próprio cliente do Auth contra o servidor local: cadastro, código do correio,
-/// entrada, renovação de uso único.
+/// A conta e o plano pelos próprios clientes do produto contra o servidor local: cadastro, código
+/// do correio, entrada, renovação de uso único; o plano sem pagamento e o que um teste contrata.
 /// </summary>
 public sealed class ServidorTests : IAsyncLifetime
 {
@@ -59,5 +59,35 @@ public sealed class ServidorTests : IAsyncLifetime
         Assert.NotEqual(entrou.RefreshToken, renovada.RefreshToken);
         var reuso = await Assert.ThrowsAsync<ErroDeAutenticacao>(() => auth.Renovar(entrou.RefreshToken));
         Assert.True(reuso.RecusaDefinitivaDaRenovacao);
+    }
+
+    [Fact]
+    public async Task SemPagamentoNaoHaRemotoNemTeste_ComOPlanoPagoORemotoValeEOAparelhoAMaisERecusado()
+    {
+        var auth = new AutenticacaoSupabase(_url, "chave", _http);
+        await Assert.ThrowsAsync<ErroDeAutenticacao>(() => auth.Cadastrar("bia@exemplo.com", "senha-boa"));
+        var s = await auth.ConfirmarEmail("bia@exemplo.com", UltimoCodigo("bia@exemplo.com"));
+        var assinatura = new AssinaturaSupabase(_url, "chave", _http);
+        var registro = new RegistroDeAparelhos(_url, "chave", _http);
+        var primeiro = Guid.NewGuid();
+        await registro.Registrar(primeiro, "Sala", "windows", s.AccessToken);
+
+        var plano = await assinatura.ConsultarAsync(s.AccessToken);
+        Assert.Equal(Valvotra.Core.Apresentacao.PlanoEAssinatura.Gratuito, plano.Resumo.Plano);
+        Assert.False((await assinatura.PerguntarUsoRemotoAsync(s.AccessToken, primeiro, DateTimeOffset.UtcNow)).Permitido);
+        var teste = await assinatura.AtivarTesteAsync(s.AccessToken, "personal");
+        Assert.False(teste.Ok);
+        Assert.Equal("O teste gratuito ainda não está disponível.",
+            Valvotra.Core.Apresentacao.PlanoEAssinatura.MensagensDoTeste[teste.Motivo!]);
+
+        using (var pago = await _http.PutAsync(_url + "/admin/v1/plano?email=bia@exemplo.com", new StringContent(
+            """{"plano":"personal","status":"active","uso_remoto":true,"permitido":true,"motivo":null}""",
+            System.Text.Encoding.UTF8, "application/json")))
+            pago.EnsureSuccessStatusCode();
+        Assert.True((await assinatura.PerguntarUsoRemotoAsync(s.AccessToken, primeiro, DateTimeOffset.UtcNow)).Permitido);
+        await registro.Registrar(Guid.NewGuid(), "Escritório", "windows", s.AccessToken);
+        await registro.Registrar(Guid.NewGuid(), "Notebook", "windows", s.AccessToken);
+        var aMais = await Assert.ThrowsAsync<ErroDeRegistro>(() => registro.Registrar(Guid.NewGuid(), "Quarto", "windows", s.AccessToken));
+        Assert.NotNull(Valvotra.Core.Apresentacao.PlanoEAssinatura.MensagemDeLimiteDeAparelhos(aMais.Message));
     }
 }
