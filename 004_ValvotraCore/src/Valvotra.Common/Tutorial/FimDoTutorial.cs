@@ -10,6 +10,6 @@ internal enum FimDoTutorial
     Concluido,
     Pulado,
     Interrompido,
-    Concluida,
-    PuladaPorPressa,
+    Concluida = Concluido,
+    PuladaPorPressa = Pulado,
 }
