@@ -2,7 +2,8 @@
 // por usuário, criada com ExportPolicy.None) fora do Windows. Cada chave P-256 mora num arquivo 0600
 // em LocalApplicationData/Valvotra/chaves, protegido pelo substituto da DPAPI (stubs/Dpapi).
 // Como no CNG, a privada nunca é entregue por estas chaves: quem as usa só acorda e assina.
-// Só é chamado quando OperatingSystem.IsWindows() é falso.
+// Só é chamado quando OperatingSystem.IsWindows() é falso. No net48 (a janela no Mono, sem curvas elípticas na BCL), a
+// curva P-256 é a do BouncyCastle (stubs/net48/CurvaP256.cs): mesmo arquivo, mesma pública, mesmo segredo bruto.
 using System.Security.Cryptography;
 using System.Text;
 using LorsaNex.Conta;
@@ -19,8 +20,12 @@ internal static class ChavesForaDoWindows
     {
         if (Abrir(nome) is { } existente) return existente;
         var caminho = Caminho(nome);
+#if NETFRAMEWORK
+        var parametros = CurvaP256.Gerar();
+#else
         using var nova = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
         var parametros = nova.ExportParameters(true);
+#endif
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(caminho)!);
@@ -68,8 +73,12 @@ internal static class ChavesForaDoWindows
         {
             var d = ProtecaoForaDoWindows.Desproteger(File.ReadAllBytes(caminho));
             // A pública sai da privada, como o CNG a guarda junto.
+#if NETFRAMEWORK
+            return CurvaP256.ComPublica(d);
+#else
             using var ecdh = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = d });
             return ecdh.ExportParameters(true);
+#endif
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
         {
@@ -95,6 +104,22 @@ internal static class ChavesForaDoWindows
 /// <summary>A chave de acordo de um aparelho, guardada por <see cref="ChavesForaDoWindows"/>.</summary>
 internal sealed class ChaveEmArquivo : IChavePrivadaDoAparelho
 {
+#if NETFRAMEWORK
+    // Sem ECDiffieHellman no Mono: a privada fica aqui e o acordo sai do BouncyCastle.
+    private readonly ECParameters _parametros;
+
+    private ChaveEmArquivo(ECParameters parametros) => _parametros = parametros;
+
+    public byte[] Publica => Ponto.Fechar(_parametros.Q);
+
+    public byte[] Acordo(byte[] publicaDele)
+    {
+        var (x, y) = Ponto.Abrir(publicaDele);
+        return CurvaP256.Acordo(_parametros.D!, new ECPoint { X = x, Y = y });
+    }
+
+    public void Dispose() => CryptographicOperations.ZeroMemory(_parametros.D);
+#else
     private readonly ECDiffieHellman _ecdh;
 
     private ChaveEmArquivo(ECParameters parametros)
@@ -102,6 +127,7 @@ internal sealed class ChaveEmArquivo : IChavePrivadaDoAparelho
         _ecdh = ECDiffieHellman.Create(parametros);
         CryptographicOperations.ZeroMemory(parametros.D);
     }
+#endif
 
     internal static ChaveEmArquivo? AbrirOuCriar(string nome) =>
         ChavesForaDoWindows.AbrirOuCriar(nome) is { } p ? new ChaveEmArquivo(p) : null;
@@ -109,12 +135,15 @@ internal sealed class ChaveEmArquivo : IChavePrivadaDoAparelho
     internal static ChaveEmArquivo? Abrir(string nome) =>
         ChavesForaDoWindows.Abrir(nome) is { } p ? new ChaveEmArquivo(p) : null;
 
+#if !NETFRAMEWORK
     public byte[] Publica => Ponto.Fechar(_ecdh.ExportParameters(false).Q);
+#endif
 
     // Como a do CNG criada sem exportação: a privada não sai.
     public byte[]? PrivadaExportavel => null;
 
     public string OndeMora => ChavesForaDoWindows.OndeMora;
+#if !NETFRAMEWORK
 
     public byte[] Acordo(byte[] publicaDele)
     {
@@ -123,5 +152,6 @@ internal sealed class ChaveEmArquivo : IChavePrivadaDoAparelho
     }
 
     public void Dispose() => _ecdh.Dispose();
+#endif
 
 }

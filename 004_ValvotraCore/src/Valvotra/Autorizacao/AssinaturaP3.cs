@@ -37,7 +37,12 @@ public static class AssinaturaP3
         try
         {
             var assinatura = Convert.FromBase64String(assinaturaB64);
+#if NETFRAMEWORK
+            // O Mono nao tem ECDsa.Create: o P-256 do BouncyCastle (stubs/net48/CurvaP256.cs).
+            using var ecdsa = new LorsaNex.E2EE.EcdsaP256(ponto);
+#else
             using var ecdsa = ECDsa.Create(ponto);
+#endif
             return ecdsa.VerifyData(Encoding.UTF8.GetBytes(texto), assinatura, HashAlgorithmName.SHA256,
                 DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
@@ -74,8 +79,12 @@ public static class ValidaAut
         };
         try
         {
+#if NETFRAMEWORK
+            using var e = new LorsaNex.E2EE.EcdsaP256(ponto);
+#else
             using var e = ECDsa.Create();
             e.ImportParameters(ponto);
+#endif
             return true;
         }
         catch (CryptographicException) { return false; }

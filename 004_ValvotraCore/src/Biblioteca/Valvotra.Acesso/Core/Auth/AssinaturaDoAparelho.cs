@@ -27,7 +27,12 @@ public sealed class AssinaturaDoAparelho : IDisposable
 
     private AssinaturaDoAparelho(ECParameters parametros)
     {
+#if NETFRAMEWORK
+        // O Mono nao tem ECDsa.Create: o P-256 do BouncyCastle (stubs/net48/CurvaP256.cs).
+        _ecdsa = new LorsaNex.E2EE.EcdsaP256(parametros);
+#else
         _ecdsa = ECDsa.Create(parametros);
+#endif
         CryptographicOperations.ZeroMemory(parametros.D);
     }
 
