@@ -9,5 +9,5 @@ internal enum ResultadoDaEscolha
     Cancelada,
     Repetida,
     Protegida,
-    Pronto,
+    Pronto = Adicionada,
 }
