@@ -6,7 +6,8 @@ namespace Valvotra.Tests;
 
 /// <summary>
 /// O que a janela compõe a partir do núcleo: o grupo de um aparelho remoto na busca (ao vivo mais o que o
-/// catálogo guardado completa) e o prazo da segunda chance da busca por imagem.
+/// catálogo guardado completa), o prazo da segunda chance da busca por imagem e as regras da primeira
+/// utilização (assistente de pastas, tutorial) nos nomes que a janela usa.
 /// </summary>
 public sealed class JanelaTests
 {
@@ -45,5 +46,24 @@ public sealed class JanelaTests
         Assert.Equal(TimeSpan.Zero, espera.OrcamentoRestante(primeira, destino, agora));
         // Geração substituída não espera nada antes de repetir.
         Assert.True(espera.AguardarAberturaDoângulo(primeira, destino, TimeSpan.FromMinutes(5)).IsCompleted);
+    }
+
+    [Fact]
+    public void AsRegrasDaPrimeiraUtilizacao_AvancamEMarcamNosNomesQueAJanelaUsa()
+    {
+        // A janela passa da primeira tela do assistente só com "Pronto".
+        var pasta = Path.Combine(Path.GetTempPath(), "Documentos");
+        var (rascunho, resultado) = Valvotra.Core.AssistenteDePastas.RegraDoAssistente.AoContinuar([], [pasta]);
+        Assert.Equal(Valvotra.Core.AssistenteDePastas.ResultadoDaEscolha.Pronto, resultado);
+        Assert.Equal([pasta], rascunho);
+        Assert.Equal(Valvotra.Core.AssistenteDePastas.ResultadoDaEscolha.Cancelada,
+            Valvotra.Core.AssistenteDePastas.RegraDoAssistente.AoContinuar([], []).Resultado);
+
+        // O tutorial que abriu sozinho e terminou (a navegação diz Concluido/Pulado) fica visto.
+        foreach (var fim in new[] { Valvotra.Core.Tutorial.FimDoTutorial.Concluido, Valvotra.Core.Tutorial.FimDoTutorial.Pulado })
+            Assert.Equal(Valvotra.Core.Tutorial.EstadoDaMarca.Visto,
+                Valvotra.Core.Tutorial.RegraDoTutorial.AoEncerrar(Valvotra.Core.Tutorial.EstadoDaMarca.Pendente, automatico: true, fim));
+        Assert.Null(Valvotra.Core.Tutorial.RegraDoTutorial.AoEncerrar(
+            Valvotra.Core.Tutorial.EstadoDaMarca.Pendente, automatico: true, Valvotra.Core.Tutorial.FimDoTutorial.Interrompido));
     }
 }
