@@ -11,63 +11,8 @@ using System.Text;
 
 namespace LorsaNex.Impressao;
 
-internal static class Gdi
+internal static partial class Gdi
 {
-    internal const int DevModeOffsetDmFields = 72;
-    internal const int DevModeOffsetDmCopies = 86;
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct PrinterInfo2
-    {
-        public IntPtr PServerName;
-        public IntPtr PPrinterName;
-        public IntPtr PShareName;
-        public IntPtr PPortName;
-        public IntPtr PDriverName;
-        public IntPtr PComment;
-        public IntPtr PLocation;
-        public IntPtr PDevMode;
-        public IntPtr PSepFile;
-        public IntPtr PPrintProcessor;
-        public IntPtr PDatatype;
-        public IntPtr PParameters;
-        public IntPtr PSecurityDescriptor;
-        public uint Attributes;
-        public uint Priority;
-        public uint DefaultPriority;
-        public uint StartTime;
-        public uint UntilTime;
-        public uint Status;
-        public uint CJobs;
-        public uint AveragePpm;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct DocInfo
-    {
-        public int CbSize;
-        public IntPtr LpszDocName;
-        public IntPtr LpszOutput;
-        public IntPtr LpszDatatype;
-        public uint FwType;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    internal struct BitmapInfoHeader
-    {
-        public uint BiSize;
-        public int BiWidth;
-        public int BiHeight;
-        public ushort BiPlanes;
-        public ushort BiBitCount;
-        public uint BiCompression;
-        public uint BiSizeImage;
-        public int BiXPelsPerMeter;
-        public int BiYPelsPerMeter;
-        public uint BiClrUsed;
-        public uint BiClrImportant;
-    }
-
     // O DEVMODEW sem dados do driver: 220 bytes; dmSize em 68, dmSpecVersion em 64.
     private const int TamanhoDoDevMode = 220;
     private const int DmCopies = 256;
