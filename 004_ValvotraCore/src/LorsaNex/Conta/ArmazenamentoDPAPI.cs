@@ -66,19 +66,26 @@ internal sealed class ArmazenamentoDPAPI : IArmazenamentoDeSessao
     }
 
     /// <inheritdoc />
-    public void Gravar(SessaoValvotra sessao)
+    public void Gravar(SessaoValvotra sessao) =>
+        GravarProtegido(Caminho, JsonSerializer.SerializeToUtf8Bytes(sessao, ContaJson.Default.SessaoValvotra));
+
+    /// <summary>
+    /// Protege e grava num temporário com troca atômica: uma falha no meio do caminho não deixa
+    /// o arquivo gravado pela metade.
+    /// </summary>
+    internal static void GravarProtegido(string caminho, byte[] claro)
     {
-        var pasta = Path.GetDirectoryName(Caminho);
+        var pasta = Path.GetDirectoryName(caminho);
         if (!string.IsNullOrEmpty(pasta))
             Directory.CreateDirectory(pasta);
 
-        var protegido = Proteger(JsonSerializer.SerializeToUtf8Bytes(sessao, ContaJson.Default.SessaoValvotra));
+        var protegido = Proteger(claro);
 
-        var temporario = CaminhoTemporario(Caminho);
+        var temporario = CaminhoTemporario(caminho);
         try
         {
             File.WriteAllBytes(temporario, protegido);
-            File.Move(temporario, Caminho, overwrite: true);
+            File.Move(temporario, caminho, overwrite: true);
         }
         catch
         {

@@ -42,30 +42,9 @@ internal sealed class ArmazenamentoDoPasseDPAPI : IArmazenamentoDoPasse
     }
 
     /// <inheritdoc />
-    public void Gravar(PasseOffline passe)
-    {
-        string? pasta = Path.GetDirectoryName(_caminho);
-        if (!string.IsNullOrEmpty(pasta))
-            Directory.CreateDirectory(pasta);
-
-        byte[] protegido = ArmazenamentoDPAPI.Proteger(System.Text.Encoding.UTF8.GetBytes(
+    public void Gravar(PasseOffline passe) =>
+        ArmazenamentoDPAPI.GravarProtegido(_caminho, System.Text.Encoding.UTF8.GetBytes(
             JsonSerializer.Serialize(passe, PasseJson.Default.PasseOffline)));
-
-        // Escrita num temporário + troca atômica: uma falha no meio do caminho não deixa
-        // o arquivo do passe gravado pela metade.
-        string temporario = ArmazenamentoDPAPI.CaminhoTemporario(_caminho);
-        try
-        {
-            File.WriteAllBytes(temporario, protegido);
-            File.Move(temporario, _caminho, overwrite: true);
-        }
-        catch
-        {
-            try { File.Delete(temporario); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-            throw;
-        }
-    }
 
     /// <inheritdoc />
     public void Apagar()
