@@ -47,6 +47,7 @@ internal sealed class RelayDoAgente : IDisposable
     private readonly Lock _travaDasLigacoes = new();
     private volatile Ligacoes? _ligacoes;
     private volatile string? _userId;
+    private volatile string? _eu;
     private DateTimeOffset? _desde;
 
     /// <summary>O que nasce com o cofre da conta: o selo, o orquestrador, a discagem e o correio das buscas seladas.</summary>
@@ -316,7 +317,8 @@ internal sealed class RelayDoAgente : IDisposable
         _catalogo?.Dispose();
     }
 
-    private string Eu() => _userId is { } conta && _identidade.ParaUsuario(conta) is { } id ? id.ToString() : "";
+    // O id deste aparelho na conta: lido do disco uma vez por conta, não a cada quadro que o pede.
+    private string Eu() => _eu ?? "";
 
     private async Task<CredencialDeRelay?> CredencialDoRelayAsync(CancellationToken token)
     {
@@ -328,8 +330,13 @@ internal sealed class RelayDoAgente : IDisposable
 
         if (_userId != credencial.UserId)
         {
+            _eu = null;
             _userId = credencial.UserId;
             _semaforo.UsarConta(credencial.UserId);
+        }
+        if (_eu is null && _identidade.ParaUsuario(credencial.UserId) is { } id)
+        {
+            _eu = id.ToString();
         }
         _cofre.Conferir("relay");
 
