@@ -121,27 +121,17 @@ public sealed class DoisComputadoresTests : IAsyncLifetime
 
         // O segundo recebe a âncora, adota-a provisória e pede entrada: ainda não está autorizado.
         var (b, orqB) = await Entrar("b", sessao, pasta);
-        await orqB.SincronizarSemRepublicarAsync();
-        Assert.Equal("ok-raiz-reivindicada", b.AdotarAncoraNaoVerificada(a.Eu.ValvotraId));
-        var pedido = SolicitacaoDeEntrada.Assinada("pedido-b", sessao.UserId, b.CartaoParaNovoPedido(),
-            b.Relogio.Agora(), b.Eu.ParDeAssinatura);
-        await new CaixaPostalDoSupabase(new CorreioDeEventos(_url, "chave", _http),
-            new CorreioDeSolicitacoes(_url, "chave", _http), () => sessao.AccessToken)
-            .DepositarPedidoAsync(pedido, sessao.UserId, sessao.UserId);
+        Assert.Equal(PrimeiroPedido.Publicado, await orqB.GarantirPrimeiroPedidoAsync());
+        Assert.True((await orqB.SincronizarSemRepublicarAsync()).MeuPedidoPendente);
         Assert.False(b.EstouAutorizado());
 
         Computador("a");
         var pendente = (await orqA.SincronizarSemRepublicarAsync()).Pendentes.Single();
-        Assert.Equal("ok-autorizado", a.Autorizar(pendente, AcaoHumanaLocal.APENAS_TESTE_ToqueNaTela()));
-        foreach (var e in a.Eventos().Values.Where(e => e.RequestId == pendente.RequestId))
-            await new CaixaPostalDoSupabase(new CorreioDeEventos(_url, "chave", _http),
-                new CorreioDeSolicitacoes(_url, "chave", _http), () => sessao.AccessToken)
-                .DepositarEventoAsync(e, sessao.UserId, sessao.UserId);
+        Assert.Equal("ok-autorizado", await orqA.AutorizarAsync(pendente, AcaoHumanaLocal.APENAS_TESTE_ToqueNaTela()));
 
         // O endosso da raiz chega a B pelo servidor; a âncora é promovida só porque ele fixa as chaves de B.
         Computador("b");
-        await orqB.SincronizarSemRepublicarAsync();
-        Assert.Equal("ok-autorizado", b.PromoverAncoraSeJaHaEndosso());
+        Assert.True((await orqB.SincronizarSemRepublicarAsync()).SouAutorizado);
         Assert.True(b.EstouAutorizado());
         Assert.Equal(AutoridadeDaConta.Liberado, b.PodeFornecerConteudo(a.Eu.ValvotraId, a.Eu.Epoca, a.Eu.PkAcordoB64()));
     }

@@ -6,7 +6,7 @@ namespace Valvotra.App;
 /// <summary>
 /// A autorização deste aparelho na conta, pelo livro: sincroniza ao abrir e diz o estado numa frase só
 /// (<see cref="MensagemDoEstado"/>), lista os pedidos de entrada à espera com o nome de cada aparelho e oferece o
-/// que cabe a este aparelho fazer — pedir entrada ou pedir a atualização da chave. Cada mudança no livro é avisada
+/// que cabe a este aparelho fazer — autorizar ou negar um pedido, pedir entrada ou pedir a atualização da chave. Cada mudança no livro é avisada
 /// à conta; ao fechar, a lista dos aparelhos é relida.
 /// </summary>
 internal sealed class FormAutorizacao : Form
@@ -19,6 +19,9 @@ internal sealed class FormAutorizacao : Form
 
     private readonly Label _estado = new();
     private readonly ListBox _pendentes = new();
+    private readonly List<SolicitacaoDeEntrada> _pedidos = [];
+    private readonly ValvotraButton _autorizar = new("Autorizar", PesoDoBotao.Primario);
+    private readonly ValvotraButton _negar = new("Negar", PesoDoBotao.Superficie);
     private readonly ValvotraButton _pedir = new("Pedir entrada na conta", PesoDoBotao.Primario);
     private readonly ValvotraButton _atualizarChave = new("Pedir aprovação da chave nova", PesoDoBotao.Superficie);
     private readonly ValvotraButton _sincronizar = new("Atualizar", PesoDoBotao.Fantasma);
@@ -58,7 +61,7 @@ internal sealed class FormAutorizacao : Form
         _pendentes.BorderStyle = BorderStyle.None;
 
         var acoes = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, BackColor = ValvotraTheme.Navy, Padding = new Padding(0, 8, 0, 0) };
-        foreach (var botao in new[] { _pedir, _atualizarChave, _sincronizar })
+        foreach (var botao in new[] { _autorizar, _negar, _pedir, _atualizarChave, _sincronizar })
         {
             botao.AutoSize = true;
             botao.Visible = false;
@@ -68,6 +71,11 @@ internal sealed class FormAutorizacao : Form
         _pedir.Click += (_, _) => Agir(_orquestrador.GarantirPrimeiroPedidoAsync);
         _atualizarChave.Click += (_, _) => Agir(_orquestrador.GarantirPedidoDeAtualizacaoAsync);
         _sincronizar.Click += (_, _) => _ = SincronizarAsync();
+        // O toque de quem está diante deste aparelho, o mesmo que remove um aparelho na janela principal.
+        _autorizar.Click += (_, _) => Decidir(_orquestrador.AutorizarAsync);
+        _negar.Click += (_, _) => Decidir(_orquestrador.NegarAsync);
+        _pendentes.SelectedIndexChanged += (_, _) =>
+            _autorizar.Visible = _negar.Visible = _autorizar.Enabled = _negar.Enabled = _pendentes.SelectedIndex >= 0;
 
         Controls.Add(_pendentes);
         Controls.Add(rotulo);
@@ -78,7 +86,7 @@ internal sealed class FormAutorizacao : Form
         FormClosed += (_, _) => _ = recarregarAparelhos();
     }
 
-    private async Task SincronizarAsync()
+    private async Task SincronizarAsync(string? ultimaAcao = null)
     {
         _estado.Text = MensagemDoEstado.Sincronizando;
         _sincronizar.Enabled = _pedir.Enabled = _atualizarChave.Enabled = false;
@@ -99,10 +107,13 @@ internal sealed class FormAutorizacao : Form
             _estado.Text = falha ?? "";
             return;
         }
-        _estado.Text = MensagemDoEstado.De(tela);
+        _estado.Text = MensagemDoEstado.De(tela, ultimaAcao);
         if (_primeiroAparelhoPorConfirmar())
             _estado.Text += "\r\nAinda não foi possível confirmar se a conta já tem aparelhos.";
         _pendentes.Items.Clear();
+        _pedidos.Clear();
+        _pedidos.AddRange(tela.Pendentes);
+        _autorizar.Visible = _negar.Visible = false;
         foreach (var pedido in tela.Pendentes)
         {
             var id = pedido.Cartao.ValvotraId;
@@ -112,10 +123,17 @@ internal sealed class FormAutorizacao : Form
         _atualizarChave.Visible = _atualizarChave.Enabled = tela.PrecisaAtualizarEpoca && !tela.MeuPedidoPendente;
     }
 
+    /// <summary>A decisão sobre o pedido escolhido na lista.</summary>
+    private void Decidir(Func<SolicitacaoDeEntrada, AcaoHumanaLocal, CancellationToken, Task<string>> decisao)
+    {
+        if (_pendentes.SelectedIndex is var i && i >= 0 && i < _pedidos.Count)
+            Agir(t => decisao(_pedidos[i], AcaoHumanaLocal.APENAS_TESTE_ToqueNaTela(), t));
+    }
+
     /// <summary>Uma ação no livro: o resultado vai para a frase, a conta é avisada e a tela se sincroniza de novo.</summary>
     private async void Agir(Func<CancellationToken, Task<string>> acao)
     {
-        _pedir.Enabled = _atualizarChave.Enabled = false;
+        _pedir.Enabled = _atualizarChave.Enabled = _autorizar.Enabled = _negar.Enabled = false;
         string resultado;
         try
         {
@@ -127,7 +145,7 @@ internal sealed class FormAutorizacao : Form
             resultado = e.Message;
         }
         if (IsDisposed) return;
-        await SincronizarAsync().ConfigureAwait(true);
+        await SincronizarAsync(resultado.Split(OrquestradorDoLivro.AindaNaoEnviado, StringSplitOptions.None)[0]).ConfigureAwait(true);
         if (!IsDisposed && resultado.Contains(OrquestradorDoLivro.AindaNaoEnviado, StringComparison.Ordinal))
             _estado.Text += "\r\nO pedido ficou gravado aqui e será enviado na próxima sincronização.";
     }

@@ -55,7 +55,24 @@ public sealed class OrquestradorDoLivro
             return Tela([], "Não foi possível falar com o servidor (" + TipoDoErro.Nomear(e) + ").");
         }
         if (eventos.Count > 0) _autoridade.Ingerir(eventos);
+        AdotarOuPromoverAncora();
         return Tela(pedidos, null);
+    }
+
+    /// <summary>
+    /// Sem raiz local, adota provisória a âncora única que veio da conta (o pedido de entrada precisa dela);
+    /// provisória, promove-a assim que o livro recebido já me endossa.
+    /// </summary>
+    private void AdotarOuPromoverAncora()
+    {
+        if (_autoridade.Raiz().Length == 0)
+        {
+            var ancoras = _autoridade.Eventos().Values
+                .Where(e => e.RequestId == "raiz" && e.AutorizadorId == e.SolicitadoId && e.Decisao == DecisaoP3.Autorizar)
+                .Select(e => e.AutorizadorId).Distinct().ToList();
+            if (ancoras.Count == 1) _autoridade.AdotarAncoraNaoVerificada(ancoras[0]);
+        }
+        if (_autoridade.EstadoDaAncoraAgora() == EstadoDaAncora.Provisoria) _autoridade.PromoverAncoraSeJaHaEndosso();
     }
 
     private EstadoDaTela Tela(List<SolicitacaoDeEntrada> pedidos, string? indisponivel)
@@ -102,7 +119,9 @@ public sealed class OrquestradorDoLivro
         List<SolicitacaoDeEntrada> pedidos;
         try { pedidos = await _caixa.RecolherPedidosAsync(ContaId, t).ConfigureAwait(false); }
         catch (Exception e) when (e is not OperationCanceledException) { return PrimeiroPedido.Indisponivel; }
-        var avaliado = PrimeiroPedido.Avaliar(eu, s.Raiz, EstadoDaAncoraTexto.Efetiva(s.EstadoDaAncora),
+        // A âncora provisória foi adotada por ser a única da conta: vale para pedir, não para confiar.
+        var avaliado = PrimeiroPedido.Avaliar(eu, s.Raiz,
+            EstadoDaAncoraTexto.Efetiva(s.EstadoDaAncora) || s.EstadoDaAncora == EstadoDaAncora.Provisoria,
             s.FixacoesDaConta, lapides, cartao, pedidos, ContaId, aposSincronizar: true);
         if (avaliado != PrimeiroPedido.APublicar) return avaliado;
         return await PublicarPedidoAsync(cartao, pedidos, t).ConfigureAwait(false);
@@ -142,6 +161,13 @@ public sealed class OrquestradorDoLivro
     /// <summary>Remove um aparelho: a autoridade grava a lápide e ela vai para a caixa.</summary>
     public Task<string> RemoverAsync(string alvo, AcaoHumanaLocal acao, CancellationToken t = default) =>
         EnviarAsync(_autoridade.Remover(alvo, acao), "remocao:" + alvo, t);
+
+    /// <summary>Autoriza ou nega o pedido pelo toque de quem está neste aparelho.</summary>
+    public Task<string> AutorizarAsync(SolicitacaoDeEntrada pedido, AcaoHumanaLocal acao, CancellationToken t = default) =>
+        EnviarAsync(_autoridade.Autorizar(pedido, acao), pedido.RequestId, t);
+
+    public Task<string> NegarAsync(SolicitacaoDeEntrada pedido, AcaoHumanaLocal acao, CancellationToken t = default) =>
+        EnviarAsync(_autoridade.Negar(pedido, acao), pedido.RequestId, t);
 
     /// <summary>Autoriza o pedido pela aprovação de avaliação conferida.</summary>
     public Task<string> AutorizarPorAvaliacaoAsync(SolicitacaoDeEntrada pedido, AprovacaoDeAvaliacao aprovacao,
