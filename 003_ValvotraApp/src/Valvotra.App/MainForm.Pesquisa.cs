@@ -234,7 +234,7 @@ internal sealed partial class MainForm
                     : EstaRecolhido(recolhimento, 1));
 
             var haContinuacaoAPintar =
-                fotos.Count > 0 && linhasRemotas.Any(l => l.Tipo == TipoDeLinhaDoGrupo.Visual && !l.Recolhido)
+                fotos.Count > 0 && linhasRemotas.Any(l => l.Tipo == TipoDeLinhaDoGrupo.Fotos && !l.Recolhido)
                 || grupo is not null && grupo.FotosEscondidasPeloFiltro && !linhasRemotas[0].Recolhido;
             var continuacaoRemota = haContinuacaoAPintar
                 ? ContinuacaoDasFotos.Para(
@@ -249,7 +249,7 @@ internal sealed partial class MainForm
             {
                 switch (linhaRemota.Tipo)
                 {
-                    case TipoDeLinhaDoGrupo.Grupo:
+                    case TipoDeLinhaDoGrupo.Aparelho:
                     {
                         linhas.Add(new CabecalhoDeGrupo(
                             chave,
@@ -278,7 +278,7 @@ internal sealed partial class MainForm
                         break;
                     }
 
-                    case TipoDeLinhaDoGrupo.ArquivosDoAparelho:
+                    case TipoDeLinhaDoGrupo.Arquivos:
                     {
                         linhas.Add(new CabecalhoDeGrupo(
                             linhaRemota.Chave,
@@ -292,7 +292,7 @@ internal sealed partial class MainForm
                         break;
                     }
 
-                    case TipoDeLinhaDoGrupo.Visual:
+                    case TipoDeLinhaDoGrupo.Fotos:
                     {
                         linhas.Add(new CabecalhoDeGrupo(
                             linhaRemota.Chave,

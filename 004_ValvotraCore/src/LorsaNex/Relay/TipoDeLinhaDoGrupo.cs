@@ -7,7 +7,4 @@ internal enum TipoDeLinhaDoGrupo
     Item,
     Fotos,
     Foto,
-    Grupo,
-    ArquivosDoAparelho,
-    Visual,
 }
