@@ -7,6 +7,53 @@ namespace LorsaNex.E2EE;
 /// </summary>
 public sealed class Efemero : IDisposable
 {
+#if NETFRAMEWORK
+    // O Mono nao tem ECDiffieHellman.Create: a privada fica aqui e o acordo sai do BouncyCastle (stubs/net48/CurvaP256.cs).
+    private byte[]? _d;
+
+    public Efemero()
+    {
+        var parametros = CurvaP256.Gerar();
+        _d = parametros.D;
+        Publica = Ponto.Fechar(parametros.Q);
+    }
+
+    /// <summary>Um efêmero já gerado: o número privado cru e a pública x963 dele.</summary>
+    public Efemero(byte[] d, byte[] publicaX963)
+    {
+        Ponto.Abrir(publicaX963);
+        var parametros = CurvaP256.ComPublica(d);
+        _d = parametros.D;
+        Publica = Ponto.Fechar(parametros.Q);
+    }
+
+    /// <summary>Ponto público, x963 de 65 bytes.</summary>
+    public byte[] Publica { get; }
+
+    /// <summary>Ainda não acordou nem foi destruído.</summary>
+    public bool Vivo => Volatile.Read(ref _d) is not null;
+
+    /// <summary>O segredo com a efêmera de lá; a privada daqui morre em seguida, dê certo ou não.</summary>
+    public byte[] AcordoEDestruir(byte[] publicaDele)
+    {
+        var d = Interlocked.Exchange(ref _d, null)
+            ?? throw new ErroDoCofre("Efêmero já usado ou destruído.");
+        try
+        {
+            var (x, y) = Ponto.Abrir(publicaDele);
+            return CurvaP256.Acordo(d, new ECPoint { X = x, Y = y });
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(d);
+        }
+    }
+
+    public void Destruir()
+    {
+        if (Interlocked.Exchange(ref _d, null) is { } d) CryptographicOperations.ZeroMemory(d);
+    }
+#else
     private ECDiffieHellman? _ecdh;
 
     public Efemero()
@@ -51,6 +98,7 @@ public sealed class Efemero : IDisposable
     }
 
     public void Destruir() => Interlocked.Exchange(ref _ecdh, null)?.Dispose();
+#endif
 
     public void Dispose() => Destruir();
 
