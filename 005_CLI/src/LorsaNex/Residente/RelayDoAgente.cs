@@ -162,12 +162,15 @@ internal sealed class RelayDoAgente : IDisposable
         PortaoDaAtualizacao.Fechou += AoFecharOPortaoDaAtualizacao;
     }
 
-    /// <summary>Se o canal está de pé, desde quando, e o atendimento.</summary>
+    /// <summary>Se o canal está de pé, desde quando, e o atendimento: sem o cofre da conta aberto
+    /// ou sem o livro dela, as buscas seladas não se abrem aqui.</summary>
     internal EstadoDoRelay Estado => new(
         _semaforo.TemCanal,
         _desde,
         0,
-        _cliente.FilaDeBuscas is null ? null : "buscas");
+        Ligado() is null ? "sem-cofre"
+            : CasaDoLivro.FixacoesOuNenhuma(_userId).Count == 0 ? "sem-livro"
+            : "pronto");
 
     /// <summary>A cor de cada aparelho da conta no placar.</summary>
     internal IReadOnlyDictionary<string, string> Cores() => _semaforo.Cores();
