@@ -54,6 +54,9 @@ internal sealed class DownloadsDoAgente : IDisposable
         _registrar = registrar;
     }
 
+    /// <summary>A estante dos recebidos: a cópia que chegou entra na lista de Arquivos Recebidos.</summary>
+    internal EnvioDoAgente? Estante { get; set; }
+
     /// <summary>Os pares com receptor de arquivo agora.</summary>
     internal IReadOnlyCollection<string> Pares => [.. _receptores.Keys];
 
@@ -111,6 +114,7 @@ internal sealed class DownloadsDoAgente : IDisposable
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancelar);
         _emCurso[tid] = cts;
         using var emAndamento = TransferenciasEmAndamento.Entrar();
+        var sessao = Estante?.Registro.GeracaoDaSessao ?? 0;
         try
         {
             aoProgredir?.Invoke(new AgentDownloadPayload(tid, AgentDownloadPayload.Solicitando, 0, 0, pedido.Titulo));
@@ -157,6 +161,7 @@ internal sealed class DownloadsDoAgente : IDisposable
                     lock (_trava)
                         _recebidas.Add(new CopiaRecebida(alvo, pedido.Titulo, pedido.CaminhoRelativo, r.Caminho, r.Nome, r.Tamanho));
                     _registrar?.Invoke($"DOWNLOAD — {tid}: recebido {r.Tamanho} B, sha {r.Sha256}.");
+                    Estante?.RegistrarDownload(alvo, pedido.Titulo, r, sessao);
                     return new AgentDownloadPayload(tid, AgentDownloadPayload.Recebido, r.Tamanho, r.Tamanho, r.Nome,
                         r.Caminho, null, (long)r.Duracao.TotalMilliseconds, r.BytesPorSegundo ?? 0,
                         ClassificacaoDoCaminho.Rotulo(r.Rota));

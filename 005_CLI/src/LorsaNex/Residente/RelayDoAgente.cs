@@ -140,6 +140,7 @@ internal sealed class RelayDoAgente : IDisposable
             recebe: _cliente.Metas.RecebeArquivos,
             reanunciar: ReanunciarPresenca,
             registrar: registrar);
+        Downloads.Estante = Envio;
         Envio.LigarDiscagem(
             async (par, token) =>
             {
