@@ -129,6 +129,9 @@ internal sealed class FormArquivosRecebidos : Form
         _filtroTodos.Checked = true;
 
         _lista.SmallImageList = _imagens;
+        // Com o handle criado, cada Add copia a imagem na hora (no Mono, sem ele, o ImageList
+        // guardaria o bitmap que é descartado logo depois do Add).
+        _ = _imagens.Handle;
         _lista.View = View.Details;
         _lista.FullRowSelect = true;
         _lista.MultiSelect = false;
