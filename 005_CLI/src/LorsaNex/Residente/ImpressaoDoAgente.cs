@@ -37,6 +37,9 @@ internal sealed class ImpressaoDoAgente
             registrar: registrar);
     }
 
+    /// <summary>A escolha gravada mudou: o anúncio da presença pode ter mudado junto.</summary>
+    internal Action? AoMudarEscolha { get; set; }
+
     /// <summary>O serviço que atende os pedidos que chegam pelo par.</summary>
     internal ServicoDeImpressao Servico { get; }
 
@@ -75,6 +78,7 @@ internal sealed class ImpressaoDoAgente
             return null;
         }
 
+        AoMudarEscolha?.Invoke();
         return Montar(Escolha(), todas);
     }
 

@@ -107,7 +107,12 @@ internal sealed class RelayDoAgente : IDisposable
             ProtocoloRelay.Endereco(projeto, chave), atendente, CredencialDoRelayAsync, registrar, atendenteDoCatalogo, politica)
         {
             Semaforo = _semaforo,
-            LerCapacidadeVisual = capacidadeVisual,
+            // O anúncio leva, além do Visual, se este computador recebe envios e se imprime para os outros.
+            LerCapacidadeVisual = () => (capacidadeVisual?.Invoke() ?? default) with
+            {
+                RecebeArquivos = PreferenciaDeRecebimento.Permitido(),
+                Imprime = Impressao?.Servico.AnunciaCapacidade() ?? false,
+            },
             MinhaIdentidade = Eu,
             AoEntrarNoCanal = () => _desde = DateTimeOffset.Now,
             AoChegarSignalingDoPar = envelope =>
@@ -216,6 +221,7 @@ internal sealed class RelayDoAgente : IDisposable
     {
         impressao.Ligar(Autorizado, chave =>
             Arquivo.ResolvedorDeArquivo.Resolver(_caminhoDoBanco, chave, out _)?.CaminhoAbsoluto);
+        impressao.AoMudarEscolha = ReanunciarPresenca;
         Impressao = impressao;
     }
 
