@@ -8,10 +8,11 @@ namespace LorsaNex.Residente;
 /// outros aparelhos e a escolha do usuário — se a impressão fica ligada e que impressoras
 /// ficam disponíveis —, que mora em <c>permitir-impressao-remota.json</c> e é relida a cada uso.
 /// </summary>
-internal sealed class ImpressaoDoAgente
+internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
 {
     private readonly IExecutorDeImpressao _executor;
     private readonly string? _caminhoDaPreferencia;
+    private readonly Action<string>? _registrar;
 
     // Até o relay ligar a autorização do Livro, nenhum aparelho está autorizado; até ligar
     // a resolução de chaves, nenhuma chave vira arquivo.
@@ -27,6 +28,7 @@ internal sealed class ImpressaoDoAgente
     {
         _executor = executor;
         _caminhoDaPreferencia = caminhoDaPreferencia;
+        _registrar = registrar;
         Servico = new ServicoDeImpressao(
             registro,
             executor,
@@ -52,6 +54,27 @@ internal sealed class ImpressaoDoAgente
         _autorizadoAgora = autorizadoAgora;
         _resolverChave = resolverChave;
     }
+
+    /// <summary>
+    /// O que chega pelo par de quem manda imprimir aqui: a consulta das impressoras e o pedido de
+    /// imprimir, respondidos pelo serviço na mesma sessão (fora da leitura dos quadros).
+    /// </summary>
+    public void AoChegarControle(ImpressaoNoPar sessao, Guid transferId, ControleDeImpressao controle) =>
+        _ = Task.Run(() =>
+        {
+            if (controle.Acao == ImpressaoRemota.Acao.Consultar)
+            {
+                sessao.ResponderImpressoras(transferId, Servico.Consultar(sessao.Par, transferId.ToString()[..8]));
+                return;
+            }
+
+            var resposta = Servico.Imprimir(sessao.Par, controle);
+            sessao.ResponderEstado(controle.PrintId, resposta.Estado, resposta.Erro, resposta.JobId, resposta.Motivo);
+        });
+
+    /// <summary>O arquivo oferecido para imprimir ainda não tem quem o grave aqui: a oferta é descartada.</summary>
+    public void AoChegarOferta(ImpressaoNoPar sessao, OfertaDeImpressaoLida oferta) =>
+        _registrar?.Invoke("IMPRESSAO — OFERTA_DE_IMPRESSAO sem quem receba o arquivo neste computador; descartada.");
 
     /// <summary>A escolha que vale agora, com as impressoras que o computador tem agora.</summary>
     internal EscolhaDeImpressao Escolha() =>

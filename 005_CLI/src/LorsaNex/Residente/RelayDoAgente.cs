@@ -223,6 +223,9 @@ internal sealed class RelayDoAgente : IDisposable
             Arquivo.ResolvedorDeArquivo.Resolver(_caminhoDoBanco, chave, out _)?.CaminhoAbsoluto);
         impressao.AoMudarEscolha = ReanunciarPresenca;
         Impressao = impressao;
+        // O plano e a versão valem a cada pedido de impressão, como nos arquivos.
+        _sessoesDeImpressao.AdmitirPedido = _ => PortaoDoPlano.Negado is null && !PortaoDaAtualizacao.RemotoBloqueado;
+        _sessoesDeImpressao.AtenderCom(impressao);
     }
 
     /// <summary>A pergunta de busca ao outro aparelho pela ligação direta, no canal de busca.</summary>
