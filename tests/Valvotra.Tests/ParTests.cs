@@ -168,6 +168,15 @@ public sealed class ParTests
     }
 
     [Fact]
+    public void OPasseDevolvidoPeloUltimoUsuarioNaoQuebraSemAvisoDeOcioso()
+    {
+        var transporte = new PeerTransport(new RTCPeerConnection(new RTCConfiguration()), "AparelhoB", Guid.NewGuid().ToString(), null);
+        transporte.Adquirir("catalogo:AparelhoB").Dispose();
+        Assert.Equal(0, transporte.Posse.QuantosUsuarios);
+        transporte.Dispose();
+    }
+
+    [Fact]
     public void QuadroDeArquivoVaiEVoltaERecusaOMalformado()
     {
         var sid = Guid.NewGuid();

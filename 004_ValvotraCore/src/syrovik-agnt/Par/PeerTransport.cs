@@ -18,7 +18,7 @@ internal sealed class PeerTransport : ITransporteDoPar
         _par = par;
         Par = IdDoFio.Canonico(parId);
         Sid = sid;
-        _posse = new LifetimeDoPar(aoFicarSemUsuarios);
+        _posse = new LifetimeDoPar(aoFicarSemUsuarios ?? (() => { }));
     }
 
     /// <summary>Quem é o par. Já passa por <see cref="IdDoFio"/> na construção.</summary>
