@@ -43,6 +43,8 @@ internal sealed class RelayDoAgente : IDisposable
     private readonly ConcurrentDictionary<string, PeerTransport> _conectados = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, ArquivoNoPar> _produtores = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, BuscaNoPar> _buscas = new(StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, CatalogoNoPar> _catalogos = new(StringComparer.Ordinal);
+    private readonly AtendenteDeCatalogo? _atendenteDoCatalogo;
     private readonly SessoesDeImpressao _sessoesDeImpressao;
     private readonly Lock _travaDasLigacoes = new();
     private volatile Ligacoes? _ligacoes;
@@ -100,9 +102,11 @@ internal sealed class RelayDoAgente : IDisposable
         var atendente = new AtendenteDeBusca(Eu, caminhoDoBanco, anotar: registrar, buscaVisual: buscaVisual,
             livro: () => CasaDoLivro.FixacoesOuNenhuma(_userId),
             correioAtual: () => (Ligado() ?? Religar(_cofre.Conferir("busca")))?.Correio);
-        var atendenteDoCatalogo = _catalogo is null
+        // O catálogo vai selado pelo cofre da conta para quem o pede.
+        var atendenteDoCatalogo = _atendenteDoCatalogo = _catalogo is null
             ? null
-            : new AtendenteDeCatalogo(Eu, () => new RegistroDeAlteracoes(_catalogo), registrar);
+            : new AtendenteDeCatalogo(Eu, () => new RegistroDeAlteracoes(_catalogo), registrar,
+                seloAtual: () => Ligado() is { } ligadas ? new SeloPeloCofre(ligadas.Cofre) : null);
         _cliente = new ClienteRelay(
             ProtocoloRelay.Endereco(projeto, chave), atendente, CredencialDoRelayAsync, registrar, atendenteDoCatalogo, politica)
         {
@@ -426,6 +430,11 @@ internal sealed class RelayDoAgente : IDisposable
             orquestrador.AoConectar = t => AoConectar(t, selo);
             orquestrador.AoPerderPar = AoPerderPar;
             orquestrador.AoChegarArquivo = AoChegarArquivo;
+            orquestrador.AoChegarCatalogo = (t, dados) =>
+            {
+                if (_catalogos.TryGetValue(IdDoFio.Canonico(t.Par), out var catalogo) && ReferenceEquals(catalogo.Transporte, t))
+                    catalogo.AoChegarQuadro(dados);
+            };
             orquestrador.AoChegarBusca = (t, dados) =>
             {
                 if (_buscas.TryGetValue(IdDoFio.Canonico(t.Par), out var busca) && ReferenceEquals(busca.Transporte, t))
@@ -468,6 +477,13 @@ internal sealed class RelayDoAgente : IDisposable
             if (_buscas.TryGetValue(par, out var anterior)) anterior.Fechar("o par reconectou");
             _buscas[par] = busca;
         }
+        if (_atendenteDoCatalogo is { } atendenteDoCatalogo
+            && CatalogoNoPar.Criar(transporte, Eu, () => new SeloPeloCofre(Ligado()!.Cofre), () => atendenteDoCatalogo, _registrar) is { } catalogo)
+        {
+            if (_catalogos.TryGetValue(par, out var anterior)) anterior.Fechar("o par reconectou");
+            _catalogos[par] = catalogo;
+            _ = TrazerCatalogoAsync(par, catalogo);
+        }
         Downloads?.AoConectar(transporte);
         MiniaturasRemotas?.AoConectar(transporte);
         Envio.AoConectar(transporte, selo, produtor, p => Downloads?.ReceptorDe(p));
@@ -484,10 +500,44 @@ internal sealed class RelayDoAgente : IDisposable
         if (_buscas.TryGetValue(par, out var busca) && ReferenceEquals(busca.Transporte, transporte)
             && _buscas.TryRemove(new KeyValuePair<string, BuscaNoPar>(par, busca)))
             busca.Fechar("a conexão com o par acabou");
+        if (_catalogos.TryGetValue(par, out var catalogo) && ReferenceEquals(catalogo.Transporte, transporte)
+            && _catalogos.TryRemove(new KeyValuePair<string, CatalogoNoPar>(par, catalogo)))
+            catalogo.Fechar("a conexão com o par acabou");
         Downloads?.AoPerderPar(transporte);
         MiniaturasRemotas?.AoPerderPar(transporte);
         Envio.AoPerder(transporte);
         _sessoesDeImpressao.AoPerder(transporte);
+    }
+
+    /// <summary>
+    /// O catálogo do par, pedido ao conectar desde a última versão guardada e aplicado sobre o que
+    /// este computador já sabia dele: é o que a busca encontra quando o par está fora do ar.
+    /// </summary>
+    private async Task TrazerCatalogoAsync(string par, CatalogoNoPar catalogo)
+    {
+        try
+        {
+            var aplicador = new AplicadorDeDeltas(_catalogo!);
+            var resposta = await catalogo.PerguntarAsync(aplicador.VersaoDe(par), _vida.Token);
+            if (resposta is not { Status: "ok" })
+            {
+                _registrar($"CATÁLOGO PAR — {par}: {resposta?.Status ?? "sem resposta"}; nada aplicado.");
+                return;
+            }
+            var lotes = resposta.Lotes.Select(l => new LoteDeAlteracoes(l.Versao, DateTimeOffset.UtcNow,
+                [.. l.Alteracoes.Select(a => new AlteracaoDoLote(
+                    a.Sequencia, (OperacaoDoCatalogo)a.Operacao, a.RowKey, a.Titulo, a.Caminho, a.Assinatura,
+                    a.Origem, a.LocalizacaoId, a.LocalizacaoNome, a.Tamanho, a.ModificadoEm, (EstadoDoCorpo)a.Corpo, a.Texto))])).ToList();
+            var aplicado = aplicador.Aplicar(par, lotes, geracao: resposta.Geracao);
+            _registrar($"CATÁLOGO PAR — {par}: {aplicado.Desfecho} até a versão {aplicado.VersaoFinal} ({aplicado.Aplicados} alteração(ões)).");
+        }
+        catch (Exception erro) when (erro is not OperationCanceledException)
+        {
+            _registrar($"CATÁLOGO PAR — {par}: não deu para trazer o catálogo ({erro.GetType().Name}).");
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 
     /// <summary>Um quadro do canal de arquivo vai a todos os que falam nele; cada um confere o seu.</summary>
