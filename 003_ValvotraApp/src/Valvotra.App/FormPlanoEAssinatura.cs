@@ -377,7 +377,7 @@ internal sealed class FormPlanoEAssinatura : Form
                 {
                     AbrirEscolhaDeAparelhos();
                 }
-                else if (acao == AcaoDoUsoRemoto.Contratar)
+                else if (acao == AcaoDoUsoRemoto.VerPlanos)
                 {
                     AbrirNoNavegador("https://www.assinaturas.example/planos/");
                 }
@@ -516,7 +516,7 @@ internal sealed class FormPlanoEAssinatura : Form
         _corpo.Controls.Add(Texto(teste.Texto, ValvotraTheme.TextoSecundario));
         switch (teste.Tipo)
         {
-            case TipoDoBlocoDoTeste.Ativar:
+            case TipoDoBlocoDoTeste.PodeAtivar:
                 RadioButton personal = new()
                 {
                     Text = "Personal — até 3 aparelhos",
@@ -539,7 +539,7 @@ internal sealed class FormPlanoEAssinatura : Form
                     PesoDoBotao.Primario,
                     () => _ = PedirTeste(ativar: true, pro.Checked ? "pro" : "personal")));
                 break;
-            case TipoDoBlocoDoTeste.TestePersonal:
+            case TipoDoBlocoDoTeste.Ativo:
                 string? destino = teste.TrocarPara;
                 if (destino is not null)
                 {
