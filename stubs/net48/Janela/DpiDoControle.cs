@@ -1,6 +1,7 @@
 // Substituto, no Mono, de Control.DeviceDpi: o membro existe nos assemblies de referência do
 // .NET Framework 4.8, mas não no System.Windows.Forms do Mono (MissingMethodException ao chamar).
-// Onde ele falta, vale o DPI da superfície de desenho do controle.
+// Onde ele falta, vale o DPI da superfície de desenho do controle; antes de o controle ter
+// janela, o da tela: CreateGraphics criaria a janela sem pai, e o Mono não a põe depois no pai.
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
@@ -16,7 +17,9 @@ internal static class DpiDoControle
         }
         catch (MissingMethodException)
         {
-            using var desenho = controle.CreateGraphics();
+            using var desenho = controle.IsHandleCreated
+                ? controle.CreateGraphics()
+                : System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
             return (int)Math.Round(desenho.DpiX);
         }
     }
