@@ -269,7 +269,8 @@ internal sealed partial class MainForm : Form
 
         AtualizarAlvoDasAcoesDePasta();
 
-        _folders.Invalidate();
+        // As alturas mudam com o estado da pasta; o Mono guarda a altura por item e só a refaz assim.
+        _folders.RepintarEstrutura();
 
         AtualizarAvisoDasPastas();
     }
