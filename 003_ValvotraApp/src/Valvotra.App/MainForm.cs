@@ -385,7 +385,7 @@ internal sealed partial class MainForm
     {
         try
         {
-            using var janela = Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true });
+            using var janela = AberturaPeloSistema.Abrir(caminho);
         }
         catch (Win32Exception erro)
         {
