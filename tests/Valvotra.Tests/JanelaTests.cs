@@ -59,6 +59,11 @@ public sealed class JanelaTests
         Assert.Equal(Valvotra.Core.AssistenteDePastas.ResultadoDaEscolha.Cancelada,
             Valvotra.Core.AssistenteDePastas.RegraDoAssistente.AoContinuar([], []).Resultado);
 
+        // O assistente que abriu sozinho e terminou (a janela diz Comecou/Pulou) fica visto: só então vem o tutorial.
+        foreach (var fim in new[] { Valvotra.Core.AssistenteDePastas.FimDoAssistente.Comecou, Valvotra.Core.AssistenteDePastas.FimDoAssistente.Pulou })
+            Assert.Equal(Valvotra.Core.Tutorial.EstadoDaMarca.Visto,
+                Valvotra.Core.AssistenteDePastas.RegraDoAssistente.AoEncerrar(Valvotra.Core.Tutorial.EstadoDaMarca.Pendente, automatico: true, fim));
+
         // O tutorial que abriu sozinho e terminou (a navegação diz Concluido/Pulado) fica visto.
         foreach (var fim in new[] { Valvotra.Core.Tutorial.FimDoTutorial.Concluido, Valvotra.Core.Tutorial.FimDoTutorial.Pulado })
             Assert.Equal(Valvotra.Core.Tutorial.EstadoDaMarca.Visto,
