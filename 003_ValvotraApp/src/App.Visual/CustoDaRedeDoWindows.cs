@@ -37,7 +37,7 @@ internal static partial class CustoDaRedeDoWindows
             return (custo & Irrestrita) != 0 ? CustoDaRede.Livre : CustoDaRede.Limitada;
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException
-                                       or NotSupportedException)
+                                       or NotSupportedException or DllNotFoundException)
         {
             // A API de custo da rede não existe aqui.
             return CustoDaRede.Desconhecida;
