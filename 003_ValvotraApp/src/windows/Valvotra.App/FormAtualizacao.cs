@@ -71,7 +71,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
         _fechar.Click += (_, _) =>
         {
             // Fechar com o aplicativo bloqueado é sair de verdade.
-            Desfecho = _ultimo.AplicativoBloqueado ? DesfechoDaAtualizacao.Fechou : DesfechoDaAtualizacao.FicouComoSempre;
+            Desfecho = _ultimo.AplicativoBloqueado ? DesfechoDaAtualizacao.Sair : DesfechoDaAtualizacao.FicouComoSempre;
             Close();
         };
 
