@@ -13,7 +13,8 @@ internal enum FimDoAssistente
 
     /// <summary>O formulário fechou por outra razão (Alt+F4 etc.).</summary>
     Interrompido,
-    Concluido,
-    Pulado,
+    // Os nomes com que a regra da marca lê os mesmos fins.
+    Concluido = Comecou,
+    Pulado = Pulou,
     Voltar,
 }

@@ -291,7 +291,7 @@ internal static class RegraDoAssistente
     // A marca que encerrar a tela deixa: só pro assistente apresentado sozinho e ainda
     // pendente. Concluir ou pular marca como visto; qualquer outro fim não muda a marca.
     internal static EstadoDaMarca? AoEncerrar(EstadoDaMarca atual, bool automatico, FimDoAssistente fim) =>
-        automatico && atual == EstadoDaMarca.Pendente && fim is FimDoAssistente.Comecou or FimDoAssistente.Pulou ? EstadoDaMarca.Visto : null;
+        automatico && atual == EstadoDaMarca.Pendente && fim is FimDoAssistente.Concluido or FimDoAssistente.Pulado ? EstadoDaMarca.Visto : null;
 
     // Se o assistente está fora da frente: já visto, pulado ou recusado.
     internal static bool ForaDaFrente(EstadoDaMarca assistente) => assistente != EstadoDaMarca.Pendente;
