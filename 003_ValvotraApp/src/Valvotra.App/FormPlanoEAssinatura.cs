@@ -596,8 +596,7 @@ internal sealed class FormPlanoEAssinatura : Form
         _voltandoDoNavegador = true;
         try
         {
-            using Process? process = Process.Start(
-                new ProcessStartInfo(endereco) { UseShellExecute = true });
+            using Process? process = AberturaPeloSistema.Abrir(endereco);
         }
 #pragma warning disable CA1031 // falha ao abrir o navegador não pode fechar a janela
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)

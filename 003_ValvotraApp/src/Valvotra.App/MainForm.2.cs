@@ -220,7 +220,7 @@ internal sealed partial class MainForm : Form
                 Process.Start("explorer.exe", $"/select,\"{caminho}\"")?.Dispose();
             else
                 // Sem programa ligado a este tipo de arquivo, o Windows responde não, e só.
-                Process.Start(new ProcessStartInfo(caminho) { UseShellExecute = true })?.Dispose();
+                AberturaPeloSistema.Abrir(caminho)?.Dispose();
         }
         catch (Win32Exception ex)
         {

@@ -1,4 +1,4 @@
-// Substituto, fora do Windows, de Process.Start(new ProcessStartInfo(arquivo) { UseShellExecute = true }): o Mono 6.x
+// Substituto, fora do Windows, de Process.Start(new ProcessStartInfo(arquivo ou endereço) { UseShellExecute = true }): o Mono 6.x
 // no Linux tenta executar o próprio arquivo e, quando não consegue, desiste sem chegar ao xdg-open (mono/mono#17204:
 // "Access denied" num documento). Lá o arquivo vai direto ao xdg-open; sem ele, é como o Windows sem programa
 // associado ao tipo (1155). No Windows, o mesmo de sempre.

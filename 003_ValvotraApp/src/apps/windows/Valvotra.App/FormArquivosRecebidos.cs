@@ -602,7 +602,7 @@ internal sealed class FormArquivosRecebidos : Form
         }
         try
         {
-            using var _ = Process.Start(new ProcessStartInfo(item.Caminho) { UseShellExecute = true });
+            using var _ = AberturaPeloSistema.Abrir(item.Caminho);
         }
         catch (Exception e) when (e is Win32Exception or InvalidOperationException)
         {
