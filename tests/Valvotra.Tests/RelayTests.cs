@@ -120,6 +120,37 @@ public sealed class RelayTests : IDisposable
     }
 
     [Fact]
+    public void OCorpoSaiDoIndiceNaRespostaEOOutroAparelhoAchaAPalavraDeDentroSemRede()
+    {
+        var indice = Indice(("f1:contrato.pdf", "Contrato.pdf", "cláusula de reajuste"), ("f1:nota.txt", "Nota.txt", ""));
+        using var deA = new CatalogoStore(Path.Combine(_pasta, "a.sqlite"));
+        using var deB = new CatalogoStore(Path.Combine(_pasta, "b.sqlite"));
+        var registro = new RegistroDeAlteracoes(deA);
+        var carga = new CargaInicialDoCatalogo(indice, deA);
+        carga.Executar(registro);
+        carga.ExecutarConteudo(registro);
+        using var cofreA = Cofre(A);
+        using var cofreB = Cofre(B);
+        cofreA.AutorizarAutomaticamente(cofreB.Eu.Material);
+        cofreB.AutorizarAutomaticamente(cofreA.Eu.Material);
+        var atendente = new AtendenteDeCatalogo(() => A, () => registro, selo: new SeloPeloCofre(cofreA),
+            corpos: chaves => LorsaNex.Arquivo.ResolvedorDeArquivo.Textos(indice, chaves));
+
+        var remontagem = new RemontagemDoCatalogo();
+        foreach (var f in atendente.Fragmentar(new PedidoDeCatalogo("r1", A, 0, B)))
+        {
+            remontagem.Receber(f);
+        }
+        var resposta = AberturaDaResposta.Montar(remontagem, new SeloPeloCofre(cofreB), B, null);
+        var lotes = resposta.Lotes.Select(l => new LoteDeAlteracoes(l.Versao, DateTimeOffset.UtcNow,
+            [.. l.Alteracoes.Select(a => new AlteracaoDoLote(a.Sequencia, (OperacaoDoCatalogo)a.Operacao, a.RowKey, a.Titulo,
+                a.Caminho, a.Assinatura, Corpo: (EstadoDoCorpo)a.Corpo, Texto: a.Texto))])).ToList();
+        new AplicadorDeDeltas(deB).Aplicar(A, lotes);
+
+        Assert.Equal("f1:contrato.pdf", Assert.Single(new BuscaNoCatalogo(deB).Buscar("reajuste")).RowKey);
+    }
+
+    [Fact]
     public void OExplorarPaginaPorCursorRecusaCursorDeOutraOrdemEListaOFavorito()
     {
         var indice = Indice(("f1:a.pdf", "a.pdf", ""), ("f1:b.pdf", "b.pdf", ""), ("f1:c.jpg", "c.jpg", ""));

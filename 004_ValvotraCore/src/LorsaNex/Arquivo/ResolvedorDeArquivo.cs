@@ -66,6 +66,25 @@ internal static class ResolvedorDeArquivo
         }
     }
 
+    /// <summary>
+    /// O texto que o índice guarda para cada RowKey pedido, para o catálogo levar o corpo ao par;
+    /// o que não tem texto fica de fora.
+    /// </summary>
+    internal static IReadOnlyDictionary<string, string> Textos(string caminhoDoBanco, IReadOnlyCollection<string> rowKeys)
+    {
+        var textos = new Dictionary<string, string>(StringComparer.Ordinal);
+        using var conexao = Abrir(caminhoDoBanco);
+        if (conexao == null || rowKeys.Count == 0) return textos;
+        var chaves = rowKeys.ToArray();
+        using var comando = conexao.CreateCommand();
+        comando.CommandText = "SELECT row_key, body FROM file_contents WHERE row_key IN ("
+            + string.Join(", ", chaves.Select((_, i) => "$k" + i)) + ") AND body <> '';";
+        for (var i = 0; i < chaves.Length; i++) comando.Parameters.AddWithValue("$k" + i, chaves[i]);
+        using var leitor = comando.ExecuteReader();
+        while (leitor.Read()) textos[leitor.GetString(0)] = leitor.GetString(1);
+        return textos;
+    }
+
     private static SqliteConnection? Abrir(string caminhoDoBanco)
     {
         if (!File.Exists(caminhoDoBanco)) return null;

@@ -106,6 +106,7 @@ internal sealed class RelayDoAgente : IDisposable
         var atendenteDoCatalogo = _atendenteDoCatalogo = _catalogo is null
             ? null
             : new AtendenteDeCatalogo(Eu, () => new RegistroDeAlteracoes(_catalogo), registrar,
+                corpos: chaves => Arquivo.ResolvedorDeArquivo.Textos(caminhoDoBanco, chaves),
                 seloAtual: () => Ligado() is { } ligadas ? new SeloPeloCofre(ligadas.Cofre) : null);
         _cliente = new ClienteRelay(
             ProtocoloRelay.Endereco(projeto, chave), atendente, CredencialDoRelayAsync, registrar, atendenteDoCatalogo, politica)
