@@ -60,6 +60,10 @@ public sealed class AgenteTests : IDisposable
         var remover = Rodar("pastas", "remover", pasta);
         Assert.Equal(ExitCodes.Success, remover.Codigo);
         Assert.Contains("Nenhuma pasta indexada ainda.", Rodar("pastas").Saida);
+
+        // A varredura que falha não deixa o Agent "indexando" a pasta que não existe.
+        Assert.Equal(ExitCodes.FolderError, Rodar("indexar", Path.Combine(_raiz, "nao-existe")).Codigo);
+        Assert.DoesNotContain("Indexando agora", Rodar("pastas").Saida);
         Assert.False(agente.HasExited);
     }
 

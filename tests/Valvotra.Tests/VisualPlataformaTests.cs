@@ -55,6 +55,23 @@ public sealed class VisualPlataformaTests : IDisposable
     }
 
     [Fact]
+    public void DepoisDeReiniciar_OEstadoContaAsFotosDoIndiceEApagarOApaga()
+    {
+        // O índice que a execução anterior deixou, com três fotos.
+        using (var anterior = new IndiceVisualStore(IndiceVisualStore.CaminhoPadrao()))
+            foreach (var nome in new[] { "a.jpg", "b.jpg", "c.jpg" })
+                anterior.GravarVetor(new CandidatoVisual("/x/" + nome, "p1", nome, DateTime.UtcNow, 10),
+                    new float[EmbeddingVisual.Dimensoes], EmbeddingVisual.EspacoDoModeloCongelado);
+        using var visual = PlatformVisual.ParaEstaPlataforma(() => [new PastaVisual("p1", _raiz)])!;
+        new PreferenciaVisual { Ativado = true }.Gravar();
+
+        Assert.Equal(3, visual.Retrato().Indexadas);
+        Assert.True(visual.ApagarIndice());
+        Assert.Equal(0, visual.Retrato().Indexadas);
+        Assert.False(File.Exists(IndiceVisualStore.CaminhoPadrao()));
+    }
+
+    [Fact]
     public async Task ManifestoDeOutraChave_ERecusadoENadaEInstalado()
     {
         // O servidor local serve o manifesto no lugar do host dos modelos.

@@ -193,6 +193,8 @@ internal sealed class IndexWorker : IDisposable
             catch (Exception erro)
             {
                 _diario($"indexação de {trabalho.RootPath} falhou: {erro.GetType().Name}: {erro.Message}");
+                // A varredura que caiu não deixa a pasta como "indexando agora".
+                Publicar(IndexSnapshot.Idle with { LastFinishedAt = _snapshot.LastFinishedAt });
                 trabalho.Request?.Fail(erro);
             }
             finally

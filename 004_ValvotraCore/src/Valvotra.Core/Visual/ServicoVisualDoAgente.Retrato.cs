@@ -39,6 +39,8 @@ public sealed partial class ServicoVisualDoAgente
         var (bytesDosModelos, bytesDoIndice) = Ocupacao();
         var coordenador = _coordenador;
         var troca = coordenador?.UltimaTroca;
+        // As fotos que o índice já guarda contam, não só as preparadas nesta execução.
+        int noIndice = LerDoIndice(x => x.ContarIndexadas(), 0);
         long ramMb;
         using (var processo = Process.GetCurrentProcess()) ramMb = processo.WorkingSet64 / (1024 * 1024);
 
@@ -57,7 +59,7 @@ public sealed partial class ServicoVisualDoAgente
                 estado, ativado, modelosProntos, podeBuscar,
                 _motivo ?? (ativado ? portao.MotivoDeIndisponibilidade() : null)!,
                 _bytesBaixados, _bytesTotais, _artefatoEmCurso!,
-                progresso.Indexados, progresso.Falhas, progresso.NaoSuportados, progresso.Vistos, indexando,
+                Math.Max(progresso.Indexados, noIndice), progresso.Falhas, progresso.NaoSuportados, progresso.Vistos, indexando,
                 (coordenador?.Residente ?? TipoDeTorre.Nenhuma).ToString(),
                 _fabrica?.SessoesVivas ?? 0, MaximoDeSessoesObservado,
                 coordenador?.Trocas ?? 0, troca?.DescarteMs ?? 0, troca?.CargaMs ?? 0,
