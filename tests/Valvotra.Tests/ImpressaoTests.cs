@@ -1,4 +1,5 @@
 using LorsaNex.Impressao;
+using LorsaNex.Ipc;
 using LorsaNex.Par;
 using LorsaNex.Residente;
 using UglyToad.PdfPig.Core;
@@ -62,6 +63,58 @@ public sealed class ImpressaoTests : IDisposable
         Assert.Equal(folhas[1], folhas[3]);
         Assert.NotEqual(folhas[0], folhas[1]);
         Assert.Contains(folhas[0].Skip(20), b => b < 128);
+    }
+
+    [Fact]
+    public async Task OArquivoDaOrigem_ChegaAoDestinoPelaOfertaEVaiAoSpooler()
+    {
+        var sala = Impressora("Sala", "USB001");
+        var a = new ParTests.Ponta(Guid.NewGuid().ToString());
+        var b = new ParTests.Ponta(Guid.NewGuid().ToString());
+        a.Fixar(b); b.Fixar(a); a.Endossar(b); b.Endossar(a);
+        a.Ligar(b); b.Ligar(a);
+
+        // B imprime: o destino ligado ao receptor da ligação direta e às sessões, como no RelayDoAgente.
+        var destino = new ImpressaoDoAgente(new RegistroDeImpressoes(Path.Combine(_raiz, "impressoes.json")),
+            new ExecutorDeImpressaoDoWindows(), Path.Combine(_raiz, "em-curso"),
+            caminhoDaPreferencia: Path.Combine(_raiz, "permitir-impressao-remota.json"));
+        using var downloads = new DownloadsDoAgente(async (par, token) => await b.Orquestrador.DiscarAsync(par, token),
+            () => b.Id, () => b.Selo, Path.Combine(_raiz, "recebidos"));
+        destino.Ligar(_ => true, _ => null, downloads.ReceptorDe);
+        var sessoesDeB = new SessoesDeImpressao(() => b.Id);
+        sessoesDeB.AtenderCom(destino);
+        b.Orquestrador.AoConectar = t => { downloads.AoConectar(t); sessoesDeB.AoConectar(t, b.Selo); };
+        b.Orquestrador.AoChegarArquivo = (t, dados) => { downloads.AoChegarQuadro(t, dados); sessoesDeB.AoChegarQuadro(t, dados); };
+
+        // A manda imprimir um arquivo que só ele tem: o produtor serve a oferta do enviador.
+        var enviador = new EnviadorParaAparelhos();
+        var sessoesDeA = new SessoesDeImpressao(() => a.Id);
+        ArquivoNoPar? produtor = null;
+        a.Orquestrador.AoConectar = t =>
+        {
+            produtor = ArquivoNoPar.Criar(t, () => a.Id, a.Selo, () => "", null)!;
+            produtor.Ofertas = enviador;
+            sessoesDeA.AoConectar(t, a.Selo);
+        };
+        a.Orquestrador.AoChegarArquivo = (t, dados) => { produtor?.AoChegarQuadro(dados); sessoesDeA.AoChegarQuadro(t, dados); };
+        var origem = new ImpressaoDaOrigem(() => [b.Id], p => p, _ => true, sessoesDeA.Sessao, () => a.Id, enviador);
+        origem.LigarDiscagem(async (par, token) => await a.Orquestrador.DiscarAsync(par, token));
+
+        var pedido = origem.Imprimir(new AgentRequest("impressao-imprimir")
+        { ImpressaoPar = b.Id, ImpressaoCaminho = PdfDeDuasPaginas(), ImpressaoImpressora = "Sala" });
+        Assert.True(pedido.Ok, pedido.Error);
+        var trabalho = pedido.Trabalho!;
+        for (var i = 0; i < 300 && !trabalho.Terminal; i++)
+        {
+            await Task.Delay(100);
+            trabalho = origem.Ler(Guid.Parse(trabalho.PrintId))!;
+        }
+
+        Assert.Equal("Entregue à fila de impressão.", trabalho.Texto);
+        var paginas = Directory.GetFiles(Path.Combine(sala, "trabalhos", trabalho.JobId.ToString())).Select(Path.GetFileName).Order();
+        Assert.Equal(["pagina-1.ppm", "pagina-2.ppm"], paginas);
+        a.Orquestrador.Dispose();
+        b.Orquestrador.Dispose();
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public sealed class ParTests
     }
 
     /// <summary>Um agente do teste: identidade, cofre, o livro que ele lê e o orquestrador.</summary>
-    private sealed class Ponta
+    internal sealed class Ponta
     {
         private readonly Cofre _cofre;
         private readonly Dictionary<string, FixacaoDaConta> _livro = new(StringComparer.Ordinal);

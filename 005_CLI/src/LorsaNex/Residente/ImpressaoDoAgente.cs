@@ -11,6 +11,7 @@ namespace LorsaNex.Residente;
 internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
 {
     private readonly IExecutorDeImpressao _executor;
+    private readonly RegistroDeImpressoes _registro;
     private readonly string? _caminhoDaPreferencia;
     private readonly Action<string>? _registrar;
 
@@ -18,6 +19,7 @@ internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
     // a resolução de chaves, nenhuma chave vira arquivo.
     private Func<string, bool> _autorizadoAgora = _ => false;
     private ServicoDeImpressao.ResolverChave _resolverChave = _ => null;
+    private Func<string, ReceptorDeArquivo?> _receptorDe = _ => null;
 
     internal ImpressaoDoAgente(
         RegistroDeImpressoes registro,
@@ -27,6 +29,7 @@ internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
         string? caminhoDaPreferencia = null)
     {
         _executor = executor;
+        _registro = registro;
         _caminhoDaPreferencia = caminhoDaPreferencia;
         _registrar = registrar;
         Servico = new ServicoDeImpressao(
@@ -46,13 +49,15 @@ internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
     internal ServicoDeImpressao Servico { get; }
 
     /// <summary>
-    /// Liga o que só o relay sabe: se um aparelho está autorizado no Livro agora e onde fica
-    /// o arquivo de uma chave.
+    /// Liga o que só o relay sabe: se um aparelho está autorizado no Livro agora, onde fica
+    /// o arquivo de uma chave e o receptor da ligação direta com cada aparelho.
     /// </summary>
-    internal void Ligar(Func<string, bool> autorizadoAgora, ServicoDeImpressao.ResolverChave resolverChave)
+    internal void Ligar(Func<string, bool> autorizadoAgora, ServicoDeImpressao.ResolverChave resolverChave,
+        Func<string, ReceptorDeArquivo?> receptorDe)
     {
         _autorizadoAgora = autorizadoAgora;
         _resolverChave = resolverChave;
+        _receptorDe = receptorDe;
     }
 
     /// <summary>
@@ -72,9 +77,28 @@ internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
             sessao.ResponderEstado(controle.PrintId, resposta.Estado, resposta.Erro, resposta.JobId, resposta.Motivo);
         });
 
-    /// <summary>O arquivo oferecido para imprimir ainda não tem quem o grave aqui: a oferta é descartada.</summary>
+    /// <summary>
+    /// O arquivo oferecido para imprimir: o serviço prepara o lugar dele na reserva, o arquivo vem da
+    /// origem pela ligação direta como os recebidos, e ao terminar o serviço confere o SHA-256 e
+    /// submete. Cada passo responde o estado no print_id (fora da leitura dos quadros).
+    /// </summary>
     public void AoChegarOferta(ImpressaoNoPar sessao, OfertaDeImpressaoLida oferta) =>
-        _registrar?.Invoke("IMPRESSAO — OFERTA_DE_IMPRESSAO sem quem receba o arquivo neste computador; descartada.");
+        _ = Task.Run(async () =>
+        {
+            var destino = Servico.AoChegarOfertaDeImpressao(sessao.Par, oferta);
+            var resposta = destino.Resposta!;
+            sessao.ResponderEstado(oferta.PrintId, resposta.Estado, resposta.Erro, resposta.JobId, resposta.Motivo);
+            if (!destino.Aceita)
+                return;
+            // A reserva guarda "oferta:<id>|sha:…": a primeira parte é a chave com que a origem serve a oferta.
+            var chave = _registro.Por(oferta.PrintId)!.Conteudo.Split('|')[0];
+            if (_receptorDe(sessao.Par) is { } receptor
+                && await receptor.PedirAsync(chave, promover: false, pastaDeDestino: Path.GetDirectoryName(destino.Caminho))
+                    is DesfechoDaTransferencia.Recebido recebido)
+                File.Move(recebido.Caminho, destino.Caminho, overwrite: true);
+            resposta = Servico.AoTerminarTransferencia(oferta.PrintId, oferta.Sha256);
+            sessao.ResponderEstado(oferta.PrintId, resposta.Estado, resposta.Erro, resposta.JobId, resposta.Motivo);
+        });
 
     /// <summary>A escolha que vale agora, com as impressoras que o computador tem agora.</summary>
     internal EscolhaDeImpressao Escolha() =>

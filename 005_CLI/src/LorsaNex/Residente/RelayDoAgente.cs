@@ -225,7 +225,8 @@ internal sealed class RelayDoAgente : IDisposable
     internal void LigarImpressao(ImpressaoDoAgente impressao)
     {
         impressao.Ligar(Autorizado, chave =>
-            Arquivo.ResolvedorDeArquivo.Resolver(_caminhoDoBanco, chave, out _)?.CaminhoAbsoluto);
+            Arquivo.ResolvedorDeArquivo.Resolver(_caminhoDoBanco, chave, out _)?.CaminhoAbsoluto,
+            par => Downloads?.ReceptorDe(par));
         impressao.AoMudarEscolha = ReanunciarPresenca;
         Impressao = impressao;
         // O plano e a versão valem a cada pedido de impressão, como nos arquivos.
