@@ -152,15 +152,7 @@ internal sealed class RelayDoAgente : IDisposable
             registrar: registrar);
         Downloads.Estante = Envio;
         Envio.LigarDiscagem(
-            async (par, token) =>
-            {
-                try { return await DiscarAsync("envio")(par, token); }
-                catch (Exception erro) when (erro is not OperationCanceledException || !token.IsCancellationRequested)
-                {
-                    registrar($"ENVIO — sem ligação direta com {par} ({erro.GetType().Name}).");
-                    return null;
-                }
-            },
+            DiscarOuNulo("envio", "ENVIO"),
             par => _produtores.TryGetValue(IdDoFio.Canonico(par), out var produtor) ? produtor : null!);
         OrigemDeImpressao = new ImpressaoDaOrigem(
             () => [.. Autorizados()],
@@ -170,6 +162,7 @@ internal sealed class RelayDoAgente : IDisposable
             Eu,
             Envio.Enviador,
             registrar);
+        OrigemDeImpressao.LigarDiscagem(DiscarOuNulo("impressao", "IMPRESSAO"));
         PortaoDaAtualizacao.Fechou += AoFecharOPortaoDaAtualizacao;
     }
 
@@ -391,6 +384,18 @@ internal sealed class RelayDoAgente : IDisposable
             return (Ligado() ?? Religar(_cofre.Conferir(motivo))) is { } ligacoes
                 ? ligacoes.Discagem.ObterAsync(par, motivo, token)
                 : Task.FromException<ITransporteDoPar>(new InvalidOperationException("sem identidade E2EE neste computador"));
+        };
+
+    /// <summary>A discagem de quem trata a falha como "sem ligação": o erro vai ao diário e volta null.</summary>
+    private Func<string, CancellationToken, Task<ITransporteDoPar?>> DiscarOuNulo(string motivo, string setor) =>
+        async (par, token) =>
+        {
+            try { return await DiscarAsync(motivo)(par, token); }
+            catch (Exception erro) when (erro is not OperationCanceledException || !token.IsCancellationRequested)
+            {
+                _registrar($"{setor} — sem ligação direta com {par} ({erro.GetType().Name}).");
+                return null;
+            }
         };
 
     /// <summary>Abre o cofre da conta pela identidade gravada, só leitura.</summary>
