@@ -1,7 +1,10 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using LorsaNex.Conta;
 using LorsaNex.E2EE;
+using LorsaNex.Ipc;
+using LorsaNex.Residente;
 using Microsoft.AspNetCore.Builder;
 using Valvotra.Autorizacao;
 
@@ -10,7 +13,8 @@ namespace Valvotra.Tests;
 /// <summary>
 /// A chave do aparelho fora do Windows (o substituto do CNG) e dois computadores da mesma conta
 /// no servidor local: o primeiro vira raiz do livro, o segundo pede, o primeiro aprova e o
-/// segundo passa a estar autorizado. Cada computador é um LocalApplicationData próprio.
+/// segundo passa a estar autorizado; o Agent de A, em execução, passa a discar para B sem reiniciar.
+/// Cada computador é um LocalApplicationData próprio.
 /// </summary>
 [Collection(nameof(Console))]
 public sealed class DoisComputadoresTests : IAsyncLifetime
@@ -86,41 +90,46 @@ public sealed class DoisComputadoresTests : IAsyncLifetime
     }
 
     /// <summary>Um computador da conta: o livro dele, aberto com a identidade e a assinatura do aparelho.</summary>
-    private async Task<(AutoridadeDaConta Livro, OrquestradorDoLivro Orquestrador)> Entrar(
-        string nome, SessaoValvotra sessao, string pastaDoLivro)
+    private async Task<(AutoridadeDaConta Livro, OrquestradorDoLivro Orquestrador, Identidade Identidade)> Entrar(
+        string nome, SessaoValvotra sessao)
     {
         Computador(nome);
-        var id = Guid.NewGuid();
+        var id = new IdentidadeDoAparelho().ParaUsuario(sessao.UserId)!.Value;
         await new RegistroDeAparelhos(_url, "chave", _http).Registrar(id, nome, "windows", sessao.AccessToken);
         var identidade = new IdentidadeDoValvotra(IdentidadeDoValvotra.CaminhoPadrao(sessao.UserId))
             .AbrirOuCriar(sessao.UserId, id, null, false).Identidade!;
         var eu = IdentidadeDoRegistro.Montar(id, identidade.Epoca, Convert.ToBase64String(identidade.Chave.Publica),
             AssinaturaDoAparelho.AbrirOuCriar(sessao.UserId)!.ParaOLivro());
-        var livro = FabricaDaAutoridade.Abrir(CasaDoLivro.AbrirDaContaOuNulo(nome, pastaDoLivro)!, eu, sessao.UserId);
+        var livro = FabricaDaAutoridade.Abrir(CasaDoLivro.AbrirDaContaOuNulo(sessao.UserId)!, eu, sessao.UserId);
         var caixa = new CaixaPostalDoSupabase(new CorreioDeEventos(_url, "chave", _http),
             new CorreioDeSolicitacoes(_url, "chave", _http), () => sessao.AccessToken);
-        return (livro, new OrquestradorDoLivro(livro, caixa, sessao.UserId, sessao.UserId));
+        return (livro, new OrquestradorDoLivro(livro, caixa, sessao.UserId, sessao.UserId), identidade);
+    }
+
+    /// <summary>A conta criada e confirmada pelo código do correio, com o plano pago pela rota de teste.</summary>
+    private async Task<SessaoValvotra> ContaPaga(string email)
+    {
+        var auth = new AutenticacaoSupabase(_url, "chave", _http);
+        await Assert.ThrowsAsync<ErroDeAutenticacao>(() => auth.Cadastrar(email, "senha-boa"));
+        var codigo = File.ReadAllLines(Path.Combine(_raiz, "servidor", "correio.jsonl"))
+            .Select(l => JsonNode.Parse(l)!).Last()["codigo"]!.GetValue<string>();
+        var sessao = await auth.ConfirmarEmail(email, codigo);
+        (await _http.PutAsJsonAsync(_url + "/admin/v1/plano?email=" + email,
+            new { plano = "personal", status = "active", uso_remoto = true, permitido = true })).EnsureSuccessStatusCode();
+        return sessao;
     }
 
     [Fact]
     public async Task OPrimeiroViraRaizEAutorizaOSegundoPeloServidorLocal()
     {
-        var auth = new AutenticacaoSupabase(_url, "chave", _http);
-        await Assert.ThrowsAsync<ErroDeAutenticacao>(() => auth.Cadastrar("dois@exemplo.com", "senha-boa"));
-        var codigo = File.ReadAllLines(Path.Combine(_raiz, "servidor", "correio.jsonl"))
-            .Select(l => JsonNode.Parse(l)!).Last()["codigo"]!.GetValue<string>();
-        var sessao = await auth.ConfirmarEmail("dois@exemplo.com", codigo);
-        (await _http.PutAsJsonAsync(_url + "/admin/v1/plano?email=dois@exemplo.com",
-            new { plano = "personal", status = "active", uso_remoto = true, permitido = true })).EnsureSuccessStatusCode();
-        var pasta = Path.Combine(_raiz, "livros");
-
-        var (a, orqA) = await Entrar("a", sessao, pasta);
+        var sessao = await ContaPaga("dois@exemplo.com");
+        var (a, orqA, _) = await Entrar("a", sessao);
         var raiz = await orqA.EntrarComoPrimeiroSeForAsync(
             new PublicacaoDaAncora(_url, "chave", _http), () => sessao.AccessToken, true);
         Assert.True(raiz.CriouRaiz, raiz.Detalhe);
 
         // O segundo recebe a âncora, adota-a provisória e pede entrada: ainda não está autorizado.
-        var (b, orqB) = await Entrar("b", sessao, pasta);
+        var (b, orqB, _) = await Entrar("b", sessao);
         Assert.Equal(PrimeiroPedido.Publicado, await orqB.GarantirPrimeiroPedidoAsync());
         Assert.True((await orqB.SincronizarSemRepublicarAsync()).MeuPedidoPendente);
         Assert.False(b.EstouAutorizado());
@@ -134,5 +143,59 @@ public sealed class DoisComputadoresTests : IAsyncLifetime
         Assert.True((await orqB.SincronizarSemRepublicarAsync()).SouAutorizado);
         Assert.True(b.EstouAutorizado());
         Assert.Equal(AutoridadeDaConta.Liberado, b.PodeFornecerConteudo(a.Eu.ValvotraId, a.Eu.Epoca, a.Eu.PkAcordoB64()));
+    }
+
+    [Fact]
+    public async Task OAgenteEmExecucaoTomaAFixacaoNovaSemReiniciar()
+    {
+        var sessao = await ContaPaga("tres@exemplo.com");
+        var (_, orqA, identidadeA) = await Entrar("a", sessao);
+        Assert.True((await orqA.EntrarComoPrimeiroSeForAsync(
+            new PublicacaoDaAncora(_url, "chave", _http), () => sessao.AccessToken, true)).CriouRaiz);
+        new ArmazenamentoDPAPI().Gravar(sessao);
+        var (_, orqB, identidadeB) = await Entrar("b", sessao);
+        Assert.Equal(PrimeiroPedido.Publicado, await orqB.GarantirPrimeiroPedidoAsync());
+
+        // O Agent de A como o LorsaNex agente o monta: o cofre abre ao entrar no canal da conta, ainda sem B.
+        var dados = Computador("a");
+        var servidorAntes = Environment.GetEnvironmentVariable("VALVOTRA_SERVIDOR");
+        Environment.SetEnvironmentVariable("VALVOTRA_SERVIDOR", _url);
+        var diario = new ConcurrentQueue<string>();
+        using var parar = new CancellationTokenSource();
+        using var relay = new RelayDoAgente(Path.Combine(dados, "index.sqlite"), null, null, diario.Enqueue,
+            null, null, null, null, null, null);
+        _ = relay.RunAsync(parar.Token);
+        try
+        {
+            await Esperar(() => relay.Estado.Atendimento != "sem-cofre");
+            var b = identidadeB.Id;
+            Assert.Equal(AgentBuscaPeloParPayload.SemConexao,
+                (await relay.PerguntarBuscaPeloParAsync(b, "{}", TimeSpan.FromSeconds(1), CancellationToken.None)).Estado);
+            Assert.Contains("Par — discagem recusada: par NÃO FIXADO " + b, diario);
+
+            // A autoriza B; a janela de A fixa B no disco e pede ao Agent a passada do livro.
+            var pendente = (await orqA.SincronizarSemRepublicarAsync()).Pendentes.Single();
+            Assert.Equal("ok-autorizado", await orqA.AutorizarAsync(pendente, AcaoHumanaLocal.APENAS_TESTE_ToqueNaTela()));
+            var cartao = new IdentidadeDoValvotra(IdentidadeDoValvotra.CaminhoPadrao(sessao.UserId));
+            var confianca = new Cofre(identidadeA, cartao.LerFixacao(identidadeA));
+            Assert.True(SegurancaDoPar.Aplicar(identidadeB.Material, confianca, CasaDoLivro.FixacoesOuNenhuma(sessao.UserId)).PodeFalarCifrado);
+            cartao.Gravar(identidadeA, confianca.Fixacao);
+            await relay.ReconciliarLivroPelaJanelaAsync(CancellationToken.None);
+
+            // Sem reiniciar, o Agent de A já disca para B.
+            _ = relay.PerguntarBuscaPeloParAsync(b, "{}", TimeSpan.FromSeconds(1), parar.Token);
+            await Esperar(() => diario.Any(l => l.StartsWith("Par — discando", StringComparison.Ordinal) && l.EndsWith(b, StringComparison.Ordinal)));
+        }
+        finally
+        {
+            parar.Cancel();
+            Environment.SetEnvironmentVariable("VALVOTRA_SERVIDOR", servidorAntes);
+        }
+    }
+
+    private static async Task Esperar(Func<bool> condicao)
+    {
+        for (var ate = DateTime.UtcNow.AddSeconds(30); !condicao(); await Task.Delay(100))
+            Assert.True(DateTime.UtcNow < ate, "a condição não chegou em 30 s");
     }
 }

@@ -288,6 +288,9 @@ internal sealed class RelayDoAgente : IDisposable
 
         var resultado = await ReconciliacaoDoLivro.RecolherEIngerirAsync(
             credencial.UserId, credencial.AccessToken, token, Eu(), papel: "agent");
+        // As fixações que a janela gravou valem já no cofre aberto, sem esperar outra época.
+        if (_cofre.Atual is { } retrato)
+            retrato.Cofre.RecarregarDe(ConfiancaDoAgente.GuardaSomenteLeitura(retrato.Conta).LerFixacao(retrato.Cofre.Eu));
         return resultado.Texto;
     }
 
