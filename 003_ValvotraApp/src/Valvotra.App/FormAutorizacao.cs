@@ -25,6 +25,8 @@ internal sealed class FormAutorizacao : Form
     private readonly ValvotraButton _pedir = new("Pedir entrada na conta", PesoDoBotao.Primario);
     private readonly ValvotraButton _atualizarChave = new("Pedir aprovação da chave nova", PesoDoBotao.Superficie);
     private readonly ValvotraButton _sincronizar = new("Atualizar", PesoDoBotao.Fantasma);
+    // A tela se atualiza sozinha no ritmo de quem aguarda resposta: a decisão pode vir de outro aparelho.
+    private readonly System.Windows.Forms.Timer _relogio = new() { Interval = (int)(1000L * PoliticaDeConsultasDoLivro.LacoAguardandoS) };
 
     internal FormAutorizacao(
         AutoridadeDaConta autoridade,
@@ -82,8 +84,10 @@ internal sealed class FormAutorizacao : Form
         Controls.Add(_estado);
         Controls.Add(acoes);
 
-        Shown += (_, _) => _ = SincronizarAsync();
-        FormClosed += (_, _) => _ = recarregarAparelhos();
+        // Sem mexer na escolha de quem está decidindo um pedido.
+        _relogio.Tick += (_, _) => { if (_pendentes.SelectedIndex < 0) _ = SincronizarAsync(); };
+        Shown += (_, _) => { _ = SincronizarAsync(); _relogio.Start(); };
+        FormClosed += (_, _) => { _relogio.Dispose(); _ = recarregarAparelhos(); };
     }
 
     private async Task SincronizarAsync(string? ultimaAcao = null)

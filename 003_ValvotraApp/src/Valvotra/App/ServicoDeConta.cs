@@ -632,9 +632,10 @@ internal sealed class ServicoDeConta
             }
             SegurancaDosPares = seguras;
             _cofreDaBusca?.RecarregarDe(confianca.Fixacao);
-            // Só grava se a fixação mudou.
-            if (!string.Equals(retrato, TravaDaFixacao.Retrato(confianca.Fixacao), StringComparison.Ordinal))
-                cartao.Gravar(identidade, confianca.Fixacao);
+            // Só grava se a fixação mudou; o Agent em execução a toma na passada do livro.
+            if (!string.Equals(retrato, TravaDaFixacao.Retrato(confianca.Fixacao), StringComparison.Ordinal)
+                && cartao.Gravar(identidade, confianca.Fixacao))
+                _ = Task.Run(() => new AgentClient().ReconciliarLivro());
         });
     }
 
