@@ -13,7 +13,6 @@ internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
     private readonly IExecutorDeImpressao _executor;
     private readonly RegistroDeImpressoes _registro;
     private readonly string? _caminhoDaPreferencia;
-    private readonly Action<string>? _registrar;
 
     // Até o relay ligar a autorização do Livro, nenhum aparelho está autorizado; até ligar
     // a resolução de chaves, nenhuma chave vira arquivo.
@@ -31,7 +30,6 @@ internal sealed class ImpressaoDoAgente : IAtendenteDeImpressao
         _executor = executor;
         _registro = registro;
         _caminhoDaPreferencia = caminhoDaPreferencia;
-        _registrar = registrar;
         Servico = new ServicoDeImpressao(
             registro,
             executor,
