@@ -129,6 +129,7 @@ public sealed class ImpressaoTests : IDisposable
         Assert.False(resultado.Incerto);
         Assert.Equal("esta impressora grava num arquivo e pede o caminho", resultado.Motivo);
         Assert.False(Directory.Exists(Path.Combine(arquivo, "trabalhos")));
+        Assert.DoesNotContain(new ExecutorDeImpressaoDoWindows().Impressoras(), p => p.Nome == "Para arquivo");
     }
 
     [Fact]

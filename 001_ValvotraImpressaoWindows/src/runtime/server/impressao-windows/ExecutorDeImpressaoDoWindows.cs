@@ -77,6 +77,11 @@ internal sealed class ExecutorDeImpressaoDoWindows : IExecutorDeImpressao
         var resultado = new List<ImpressoraOferecida>(encontradas.Count);
         foreach (var p in encontradas)
         {
+            if (!SaiEmPapel(p))
+            {
+                continue;
+            }
+
             byte flags = 0;
 
             if (string.Equals(p.Nome, padrao, StringComparison.Ordinal))
