@@ -719,6 +719,11 @@ internal sealed class ServicoDeConta
         _contaLocal = null;
         _passeAvaliado = new AvaliacaoDoPasse(SituacaoDoPasse.SemSessao, null);
         ValvotraId = null;
+        lock (_travaDaBusca)
+        {
+            _correioDaBusca = null;
+            _cofreDaBusca = null;
+        }
     }
 
     // Os dois jeitos conhecidos de reclamar (e-mail já registrado, senha curta) viram
