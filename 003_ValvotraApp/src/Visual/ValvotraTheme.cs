@@ -77,7 +77,13 @@ internal static class ValvotraTheme
         try
         {
             using var recurso = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Valvotra.App.valvotra-mark.png");
-            return recurso is null ? null : Image.FromStream(recurso);
+            if (recurso is null)
+            {
+                return null;
+            }
+
+            using var imagem = Image.FromStream(recurso);
+            return new Bitmap(imagem);
         }
         // A logo é cosmética: se o PNG embutido faltar ou não decodificar, a tela continua de pé.
         catch (Exception ex) when (ex is IOException or ArgumentException)
