@@ -25,6 +25,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
     private readonly ValvotraButton _atualizar, _maisTarde, _fechar;
     private AgentAtualizacaoPayload _ultimo;
     private string? _recusa;
+    private bool _preparando;
 
     internal DesfechoDaAtualizacao Desfecho { get; private set; } = DesfechoDaAtualizacao.FicouComoSempre;
 
@@ -158,7 +159,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
     private async Task Reler()
     {
         var resposta = await Task.Run(() => _cliente().Atualizacao("atualizacao-estado"));
-        if (IsDisposed || resposta?.Atualizacao is not { } p)
+        if (IsDisposed || _preparando || resposta?.Atualizacao is not { } p)
             return;
         Mostrar(p);
     }
@@ -219,6 +220,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
     private async void AtualizarAgora()
     {
         _atualizar.Enabled = false;
+        _preparando = true;
         _situacao.ForeColor = ValvotraTheme.Texto;
         _situacao.Text = "Conferindo o instalador…";
 
@@ -231,6 +233,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
             _situacao.ForeColor = ValvotraTheme.Alerta;
             _situacao.Text = _recusa;
             _atualizar.Enabled = _ultimo.PodeInstalar && _ultimo.InstaladorPronto;
+            _preparando = false;
             return;
         }
 
@@ -251,6 +254,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
         {
             _situacao.Text = "A atualização foi cancelada. Nada foi alterado.";
             _atualizar.Enabled = true;
+            _preparando = false;
         }
         catch (System.ComponentModel.Win32Exception ex)
         {
@@ -258,6 +262,7 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
             _situacao.Text = string.Create(CultureInfo.InvariantCulture,
                 $"Não foi possível iniciar a instalação ({ex.NativeErrorCode}).");
             _atualizar.Enabled = true;
+            _preparando = false;
         }
     }
 }
