@@ -119,7 +119,8 @@ internal static class AtalhoDoWindows
 
             var basePath = pos + BitConverter.ToInt32(b, pos + 16);
             var fim = Array.IndexOf(b, (byte)0, basePath);
-            return fim > basePath ? System.Text.Encoding.Default.GetString(b, basePath, fim - basePath) : null;
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            return fim > basePath ? System.Text.Encoding.GetEncoding(0).GetString(b, basePath, fim - basePath) : null;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
