@@ -146,7 +146,7 @@ sealed class BuscaNoPar
             return;
         }
 
-        var requestId = conteudo?["request_id"]?.GetValue<string>();
+        var requestId = (conteudo as JsonObject)?["request_id"] is JsonValue valor && valor.TryGetValue<string>(out var texto) ? texto : null;
         if (requestId is not null && _pendentes.TryRemove(requestId, out var espera))
             espera.TrySetResult(conteudo);
     }
