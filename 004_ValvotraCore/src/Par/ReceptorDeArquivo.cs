@@ -318,6 +318,8 @@ internal sealed partial class ReceptorDeArquivo : IDisposable
         }
         catch (IOException)
         {
+            Encerrar(atual, new DesfechoDaTransferencia.Falhou("não deu para gravar no computador"));
+            return;
         }
         atual.Escrita = null;
 
