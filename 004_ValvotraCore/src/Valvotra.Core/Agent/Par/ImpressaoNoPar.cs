@@ -256,7 +256,7 @@ internal sealed class ImpressaoNoPar
     private bool Enviar(TipoDeQuadroDeArquivo tipo, Guid id, byte[] claro)
     {
         var euPar = _eu() ?? "";
-        if (euPar.Length == 0 || _transporte.EstadoDoCanal(CanalDoPar.Arquivo) != "open") return false;
+        if (euPar.Length == 0 || !CanalAberto) return false;
         try
         {
             var aad = DadoAutenticadoDeArquivo.De(euPar, _transporte.Par, _sid, id, tipo, 0UL);
