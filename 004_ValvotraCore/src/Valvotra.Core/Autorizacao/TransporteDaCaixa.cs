@@ -63,7 +63,8 @@ public sealed class TransporteDaCaixa : ITransporteDoLivro
     public async Task<IReadOnlyList<LinhaDoLivro>> IncrementaisAsync(long desdeUs, CursorDoLivro? apos, int limite, CancellationToken t)
     {
         var acervo = await TudoAsync("incrementais", t).ConfigureAwait(false);
-        return acervo.Where(l => l.CriadoEmUs >= desdeUs && Depois(l, apos)).Take(limite).ToList();
+        // a caixa nao traz hora de criacao (0): essas linhas passam e o cursor decide
+        return acervo.Where(l => (l.CriadoEmUs == 0 || l.CriadoEmUs >= desdeUs) && Depois(l, apos)).Take(limite).ToList();
     }
 
     public async Task<IReadOnlyList<string>> IdsAsync(string? aposId, int limite, CancellationToken t)
