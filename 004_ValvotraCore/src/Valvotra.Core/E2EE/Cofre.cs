@@ -91,17 +91,19 @@ public sealed class Cofre : IDisposable
     private NoCache No(string id)
     {
         lock (_trava)
+        {
             if (_cache.TryGetValue(id, out var j)) return j;
 
-        var dele = Fixacao.Fixado(id)
-            ?? throw new ErroDoCofre($"Não há relação estabelecida com {id}. Autorize o aparelho antes.");
+            var dele = Fixacao.Fixado(id)
+                ?? throw new ErroDoCofre($"Não há relação estabelecida com {id}. Autorize o aparelho antes.");
 
-        var segredo = Eu.Chave.Acordo(dele.Chave);
-        var chaves = Derivacao.Chaves(segredo, Eu.Material, dele);
-        var novo = new NoCache(segredo, chaves);
+            var segredo = Eu.Chave.Acordo(dele.Chave);
+            var chaves = Derivacao.Chaves(segredo, Eu.Material, dele);
+            var novo = new NoCache(segredo, chaves);
 
-        lock (_trava) _cache[id] = novo;
-        return novo;
+            _cache[id] = novo;
+            return novo;
+        }
     }
 
     /// <summary>As chaves pareadas com este aparelho.</summary>
