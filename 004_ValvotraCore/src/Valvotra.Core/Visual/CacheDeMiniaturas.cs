@@ -82,7 +82,7 @@ public sealed class CacheDeMiniaturas<T> : IDisposable where T : class
         if (_itens.TryGetValue(chave, out var anterior))
         {
             // A miniatura velha é descartada e a nova fica como usada há pouco.
-            Descartar(anterior);
+            if (!ReferenceEquals(anterior, valor)) Descartar(anterior);
             _itens[chave] = valor;
             var no = _nos[chave];
             _ordem.Remove(no);
