@@ -291,7 +291,7 @@ public sealed class OrdensRemotasVisuais : IDisposable
             var resultado = await inferir(voo.Prazo.Token).ConfigureAwait(false);
 
             var termino = marca();
-            if (marcaAntes != null && termino == marcaAntes)
+            if (marcaAntes != null && termino == marcaAntes && resultado.Indisponivel == null)
             {
                 _continuacao.Guardar(chave, resultado.Acertos);
             }
