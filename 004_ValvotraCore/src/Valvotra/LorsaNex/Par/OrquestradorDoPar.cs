@@ -294,6 +294,7 @@ internal sealed partial class OrquestradorDoPar : IDisposable
     private async Task ReceberRespostaAsync(EnvelopeDeNegociacao e)
     {
         if (!_emCurso.TryGetValue(e.Sid, out var estado)) return;
+        if (!string.Equals(e.De, estado.Par, StringComparison.Ordinal)) return;
         var gravar = _registro.Achar(e.Sid, DateTimeOffset.UtcNow);
         if (gravar is null || e.EfemeroPublico is null || e.Nonce is null || e.Cifrado is null
             || !gravar.RegistrarPublicaDele(e.EfemeroPublico))
