@@ -101,6 +101,14 @@ public sealed class ChaveCng : IChavePrivadaDoAparelho
         {
             return null;
         }
+        if (!exigirTpm)
+        {
+            var existente = Abrir(nome);
+            if (existente != null)
+            {
+                return existente;
+            }
+        }
         foreach (var (provedor, rotulo) in Provedores(exigirTpm))
         {
             try
