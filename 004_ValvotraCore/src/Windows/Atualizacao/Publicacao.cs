@@ -15,7 +15,11 @@ namespace Valvotra.Core.Atualizacao;
 /// <param name="Detalhe">
 ///     O resultado em texto de diagnóstico.
 /// </param>
-public sealed record ResultadoDoAuthenticode(bool Assinado, bool Valido, string Editor, string Emissor, string Detalhe);
+public sealed record ResultadoDoAuthenticode(bool Assinado, bool Valido, string Editor, string Emissor, string Detalhe)
+{
+    /// <summary>A impressão digital do certificado; é o que <see cref="EditorEsperado.ImpressaoDigital" /> compara.</summary>
+    public string ImpressaoDigital { get; init; } = "";
+}
 
 /// <summary>Conferência de assinatura, isolada atrás de uma interface para o teste não depender do Windows.</summary>
 public interface IConferenciaDeAuthenticode
@@ -78,6 +82,11 @@ public static class PoliticaDeAutenticidade
             return $"O certificado do instalador foi emitido por \"{r.Emissor}\", e não por \"{esperado.Emissor}\".";
         }
 
+        if (!string.Equals(r.ImpressaoDigital, esperado.ImpressaoDigital, StringComparison.OrdinalIgnoreCase))
+        {
+            return $"O certificado do instalador tem a impressão digital \"{r.ImpressaoDigital}\", e não \"{esperado.ImpressaoDigital}\".";
+        }
+
         return null;
     }
 }
@@ -138,6 +147,7 @@ public sealed class AuthenticodeDoWindows : IConferenciaDeAuthenticode
 
         var editor = "";
         var emissor = "";
+        var impressao = "";
         if (assinado)
         {
             try
@@ -147,6 +157,7 @@ public sealed class AuthenticodeDoWindows : IConferenciaDeAuthenticode
                 editor = Organizacao(certificado.SubjectName) ?? certificado.GetNameInfo(X509NameType.SimpleName, forIssuer: false) ?? "";
                 // Nome comum do emissor.
                 emissor = certificado.GetNameInfo(X509NameType.SimpleName, forIssuer: true) ?? "";
+                impressao = certificado.Thumbprint ?? "";
             }
             // A leitura do certificado falhou: vai ao resultado só o tipo da exceção.
             catch (Exception excecao) when (excecao is CryptographicException or IOException)
@@ -157,7 +168,10 @@ public sealed class AuthenticodeDoWindows : IConferenciaDeAuthenticode
         }
 
         // Só o texto de diagnóstico carrega o código nativo.
-        return new ResultadoDoAuthenticode(assinado, retorno == 0, editor, emissor, retorno == 0 ? "ok" : $"0x{retorno:X8}");
+        return new ResultadoDoAuthenticode(assinado, retorno == 0, editor, emissor, retorno == 0 ? "ok" : $"0x{retorno:X8}")
+        {
+            ImpressaoDigital = impressao
+        };
     }
 
     /// <remarks>
