@@ -80,6 +80,15 @@ public sealed class DoisComputadoresTests : IAsyncLifetime
         Assert.True(AssinaturaP3.Confere("pedido de entrada", assinatura, pk));
         Assert.Null(AssinaturaDoAparelho.AbrirExistente("outra-conta"));
 
+        // O servidor publica uma época maior: a identidade avança e as fixações gravadas continuam.
+        var parceiro = new Identidade(Guid.NewGuid().ToString("d"), 1, new ChaveDeSoftware());
+        var fixacao = new Fixacao();
+        fixacao.FixarAutomaticamente(parceiro.Material);
+        Assert.True(guarda.Gravar(guarda.AbrirOuCriar("conta", id, null, false).Identidade!, fixacao));
+        var avancada = guarda.AbrirOuCriar("conta", id, 2, true).Identidade!;
+        Assert.Equal(2u, avancada.Epoca);
+        Assert.NotNull(guarda.LerFixacao(avancada).Fixado(parceiro.Id));
+
         // Uma chave adulterada no disco não abre: sem chave, sem identidade.
         var arquivo = Directory.GetFiles(Path.Combine(_raiz, "a", "Valvotra", "chaves"), "Valvotra-E2EE-*").Single();
         var bytes = File.ReadAllBytes(arquivo);

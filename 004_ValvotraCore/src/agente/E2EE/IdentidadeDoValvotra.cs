@@ -105,7 +105,9 @@ public sealed class IdentidadeDoValvotra
 
         if (gravada is null || gravada.Id != id || gravada.Epoca != epocaEscolhida)
         {
-            var fixacao = gravada is not null && gravada.Id == id ? LerFixacao(identidade) : new Fixacao();
+            var fixacao = gravada is not null && gravada.Id == id
+                ? LerFixacao(new Identidade(id, gravada.Epoca, chave))
+                : new Fixacao();
             if (!Gravar(identidade, fixacao))
             {
                 chave.Dispose();
