@@ -126,6 +126,7 @@ public static class MigracaoDoFormato
     {
         // Um .v1.bak que é DIRETÓRIO não é backup: falha.
         string bak = caminho + SufixoDoBackup;
+        bool criado = false;
         try
         {
             if (System.IO.Directory.Exists(bak)) return false;
@@ -133,18 +134,33 @@ public static class MigracaoDoFormato
             if (System.IO.File.Exists(bak)) return true;
             if (!System.IO.File.Exists(caminho)) return false;
             byte[] bytes = System.IO.File.ReadAllBytes(caminho);
+            bool duravel;
             using (System.IO.FileStream f = new(bak, System.IO.FileMode.CreateNew,
                                                 System.IO.FileAccess.Write))
             {
+                criado = true;
                 f.Write(bytes, 0, bytes.Length);
                 f.Flush(flushToDisk: true);
                 // Se a durabilidade do arquivo não for confirmada, o backup
                 // não foi feito.
-                if (!DiscoDoWAL.Atual.Arquivo(f)) return false;
+                duravel = DiscoDoWAL.Atual.Arquivo(f);
             }
+            if (!duravel) { RemoverParcial(bak); return false; }
             DiscoDoWAL.Atual.Diretorio(System.IO.Path.GetDirectoryName(bak) ?? ".");
-            return System.IO.File.Exists(bak) && new System.IO.FileInfo(bak).Length == bytes.Length;
+            bool ok = System.IO.File.Exists(bak) && new System.IO.FileInfo(bak).Length == bytes.Length;
+            if (!ok) RemoverParcial(bak);
+            return ok;
         }
-        catch { return false; }
+        catch
+        {
+            if (criado) RemoverParcial(bak);
+            return false;
+        }
+    }
+
+    private static void RemoverParcial(string bak)
+    {
+        try { System.IO.File.Delete(bak); }
+        catch { }
     }
 }
