@@ -145,7 +145,11 @@ public sealed class VerificadorDePresenca
             : f.ChaveDeAssinatura;
         if (!AssinaturaP3.Confere(d.Canonico(), prova.Assinatura, chave)) return ResultadoDePresenca.RecusadoAssinaturaInvalida;
 
-        lock (_trava) _usados.Add(d.Nonce);
+        lock (_trava)
+        {
+            if (!_usados.Add(d.Nonce) && MutacaoP3.Ativa != "presenca-aceita-replay")
+                return ResultadoDePresenca.RecusadoNonceJaUsado;
+        }
         return ResultadoDePresenca.Ativo;
     }
 
