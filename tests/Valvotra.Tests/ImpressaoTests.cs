@@ -113,6 +113,9 @@ public sealed class ImpressaoTests : IDisposable
         Assert.Equal("Entregue à fila de impressão.", trabalho.Texto);
         var paginas = Directory.GetFiles(Path.Combine(sala, "trabalhos", trabalho.JobId.ToString())).Select(Path.GetFileName).Order();
         Assert.Equal(["pagina-1.ppm", "pagina-2.ppm"], paginas);
+        // Um pedido sem o arquivo é recusado, sem trabalho.
+        var semArquivo = origem.Imprimir(new AgentRequest("impressao-imprimir") { ImpressaoPar = b.Id, ImpressaoImpressora = "Sala" });
+        Assert.Equal("O pedido não trouxe o arquivo.", semArquivo.Error);
         a.Orquestrador.Dispose();
         b.Orquestrador.Dispose();
     }

@@ -155,9 +155,19 @@ internal sealed class ImpressaoDaOrigem
         {
             return null;
         }
-        ImpressaoNoPar? pronta = await _discar(IdDoFio.Canonico(par), CancellationToken.None).ConfigureAwait(false) is null
-            ? null
-            : _sessao(par);
+        ImpressaoNoPar? pronta;
+        try
+        {
+            using var prazo = new CancellationTokenSource(OrcamentoDaConsulta);
+            pronta = await _discar(IdDoFio.Canonico(par), prazo.Token).WaitAsync(prazo.Token).ConfigureAwait(false) is null
+                ? null
+                : _sessao(par);
+        }
+        catch (Exception erro)
+        {
+            _registrar?.Invoke($"IMPRESSAO — discagem para {Curto(IdDoFio.Canonico(par))} falhou ({erro.GetType().Name}).");
+            return null;
+        }
         _registrar?.Invoke($"IMPRESSAO — discagem para {Curto(IdDoFio.Canonico(par))}: {(pronta is null ? "sem sessão" : "sessão pronta")}.");
         return pronta;
     }
@@ -309,6 +319,10 @@ internal sealed class ImpressaoDaOrigem
         if (interno && dois_fios)
         {
             return AgentResponse.Failure("uso", "O pedido trouxe duas origens para o mesmo arquivo.");
+        }
+        if (!interno && !dois_fios)
+        {
+            return AgentResponse.Failure("uso", "O pedido não trouxe o arquivo.");
         }
         if (EscolhaDoFluxo.Para(interno, dois_fios ? nomeEscolhido : null, r.ImpressaoChave, nomeEscolhido)
             == EscolhaDoFluxo.Fluxo.ArquivoEstaEmOutroAparelho)
