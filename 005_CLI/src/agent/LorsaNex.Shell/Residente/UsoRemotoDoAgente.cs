@@ -101,7 +101,8 @@ internal sealed class UsoRemotoDoAgente
 
         var ok = true;
         var ao_abrir = AgentUsoRemotoPayload.De(
-            decisaoDoGate, Controle.PerguntadoEm, Controle.VoltasDoAcesso);
+            decisaoDoGate, Controle.PerguntadoEm, Controle.VoltasDoAcesso,
+            Pares.ForaDoPlanoNaTela());
 
         return new AgentResponse(
             ok, null, null, null, null, null, null, null, null, null,
