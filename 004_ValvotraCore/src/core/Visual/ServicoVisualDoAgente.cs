@@ -671,7 +671,7 @@ public sealed partial class ServicoVisualDoAgente : IDisposable
         var indice = LerDoIndice(x => x, null);
         var (acertos, cursor, haMais) = OrdemVisual.Pagina(
             inteira.Acertos, OrdemVisual.Cursor.DoFio(apos),
-            20,
+            ServicoDeBuscaVisual.TetoDeResultados,
             indice is null ? null : a => AindaElegivel(indice, a));
         return inteira with { Acertos = acertos, Cursor = cursor?.Fio, HaMais = haMais };
     }
