@@ -99,32 +99,32 @@ internal sealed partial class AtendenteDeBusca
             return ResponderAberto(pedido, guardado, cancelamento);
         }
 
-        var Correio = _correioAtual is not null ? _correioAtual() : _correio;
-        if (Correio is null) return Indisponivel("sem-correio (cofre do par indisponivel)");
+        var correio = _correioAtual is not null ? _correioAtual() : _correio;
+        if (correio is null) return Indisponivel("sem-correio (cofre do par indisponivel)");
         if (_livro?.Invoke() is null) return Indisponivel("sem-livro (armazem nao abriu)");
         if (string.IsNullOrEmpty(pedido.Selado)) return Recusa("pedido-sem-envelope");
 
         try
         {
             var envelope = FioDoEnvelope.DoFio(pedido.Selado!);
-            var De = envelope.From;
+            var remetente = envelope.From;
             var livro = _livro() ?? new Dictionary<string, FixacaoDaConta>();
-            var mural = Correio.Cofre.Fixacao.Fixado(De);
-            var lacunaDoLivro = !livro.ContainsKey(De) || mural is null;
+            var mural = correio.Cofre.Fixacao.Fixado(remetente);
+            var lacunaDoLivro = !livro.ContainsKey(remetente) || mural is null;
             // A época fixada difere da do envelope: a chave do remetente pode ter rodado.
             var rotacaoDeChave = mural is not null && mural.Epoca != envelope.Ef;
-            if ((lacunaDoLivro || rotacaoDeChave) && Reconciliar(pedido.RequestId, De))
+            if ((lacunaDoLivro || rotacaoDeChave) && Reconciliar(pedido.RequestId, remetente))
                 livro = _livro() ?? new Dictionary<string, FixacaoDaConta>();
-            if (!livro.TryGetValue(De, out var fixacao))
-                return Recusa($"sem-fixacao para {(De.Length <= 8 ? De : De[..8])} " +
+            if (!livro.TryGetValue(remetente, out var fixacao))
+                return Recusa($"sem-fixacao para {(remetente.Length <= 8 ? remetente : remetente[..8])} " +
                               $"(livro tem {livro.Count})");
 
             // `explorar` não consulta o índice: abre, atende e volta selado na mesma chave.
             if (envelope.Evento == "explorar")
-                return AtenderExplorar(pedido, envelope, De, fixacao, livro, Correio, cancelamento);
+                return AtenderExplorar(pedido, envelope, remetente, fixacao, livro, correio, cancelamento);
 
-            var (corpo, sid) = PortaoDaBusca.AbrirPedido(envelope, De, fixacao.Epoca, fixacao.ChaveDeAcordo, livro, Correio);
-            return ResponderAberto(pedido, new PedidoAberto(De, livro, fixacao, corpo, sid, Correio, DateTimeOffset.UtcNow), cancelamento);
+            var (corpo, sid) = PortaoDaBusca.AbrirPedido(envelope, remetente, fixacao.Epoca, fixacao.ChaveDeAcordo, livro, correio);
+            return ResponderAberto(pedido, new PedidoAberto(remetente, livro, fixacao, corpo, sid, correio, DateTimeOffset.UtcNow), cancelamento);
         }
         catch (OperationCanceledException) when (cancelamento.IsCancellationRequested) { throw; }
         catch (Exception e) { return Recusa(e.GetType().Name + ": " + e.Message); }
@@ -134,7 +134,7 @@ internal sealed partial class AtendenteDeBusca
     /// O lado do agente no `explorar`: abre o pedido, responde a listagem sem chamar o modelo, e sela a
     /// resposta na chave mais fresca do solicitante. O que falha encerra falando.
     /// </summary>
-    private RespostaDeBusca AtenderExplorar(PedidoDeBusca pedido, Envelope env, string De,
+    private RespostaDeBusca AtenderExplorar(PedidoDeBusca pedido, Envelope env, string remetente,
         FixacaoDaConta fixacao, IReadOnlyDictionary<string, FixacaoDaConta> livro, Correio correio,
         CancellationToken cancelamento)
     {
@@ -146,7 +146,7 @@ internal sealed partial class AtendenteDeBusca
 
         try
         {
-            var (corpo, sid) = PortaoDaBusca.AbrirExplorar(env, De, fixacao.Epoca, fixacao.ChaveDeAcordo, livro, correio);
+            var (corpo, sid) = PortaoDaBusca.AbrirExplorar(env, remetente, fixacao.Epoca, fixacao.ChaveDeAcordo, livro, correio);
 
             RespostaDeExplorar resposta;
             try
@@ -162,13 +162,13 @@ internal sealed partial class AtendenteDeBusca
 
             cancelamento.ThrowIfCancellationRequested();
             var existencia = _livro?.Invoke();
-            if (existencia is null || !existencia.TryGetValue(De, out var fixacaoAgora))
+            if (existencia is null || !existencia.TryGetValue(remetente, out var fixacaoAgora))
                 return Recusa("solicitante fora do Livro na entrega");
 
             // Selada na chave mais fresca que tivermos.
             var fio = PortaoDaBusca.SelarListagem(
                 JsonSerializer.SerializeToUtf8Bytes(resposta, ExplorarJson.Default.RespostaDeExplorar),
-                pedido.RequestId, De, fixacaoAgora.Epoca, fixacaoAgora.ChaveDeAcordo, sid, existencia, correio);
+                pedido.RequestId, remetente, fixacaoAgora.Epoca, fixacaoAgora.ChaveDeAcordo, sid, existencia, correio);
             var envFio = FioDoEnvelope.ParaOFio(fio);
             _anotar?.Invoke($"explorar {pedido.RequestId} — RESPOSTA selada=sim, {envFio.Length} chars, " +
                 $"status_interno={resposta.Status}, {resposta.Lista.Count} item(ns), " +
