@@ -23,11 +23,11 @@ internal sealed class MapaDasLinhas
 
     internal ChaveDoItem? Chave(object? linha)
     {
-        return linha is not null && PorObjeto.TryGetValue(linha, out var Chave) ? Chave : null;
+        return linha is not null && PorObjeto.TryGetValue(linha, out var chave) ? chave : null;
     }
 
     internal int Linha(string chave)
     {
-        return PorChave.TryGetValue(chave, out var Indice) ? Indice : -1;
+        return PorChave.TryGetValue(chave, out var indice) ? indice : -1;
     }
 }
