@@ -28,7 +28,7 @@ internal static class LinhaDeDownloadNoCartao
 
     internal static Rectangle? Cancelar(Rectangle cartao, int topo, DownloadNaJanela? estado)
     {
-        return AcoesDoCartao.Retangulos(cartao, topo, estado).TryGetValue(AcaoDoCartao.Cancelar, out var X) ? X : null;
+        return AcoesDoCartao.Retangulos(cartao, topo, estado).TryGetValue(AcaoDoCartao.Cancelar, out var retangulo) ? retangulo : null;
     }
 
     /// <summary>O espaço do texto, à esquerda dos controles do cartão.</summary>
