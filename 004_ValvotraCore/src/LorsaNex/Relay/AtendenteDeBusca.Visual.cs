@@ -211,12 +211,12 @@ internal sealed partial class AtendenteDeBusca
                     var (so, ok, motivo, mais, cursor) = ConcluirVisual(visual, marcaDoTexto, store, hits, cancelamento, rastroDoPedido);
                     visualExecutada = ok; motivoVisual = motivo; haMaisVisual = mais; cursorVisual = cursor;
                     cancelamento.ThrowIfCancellationRequested();
-                    var Vistas = so.Select(hit => new ResultadoPrivado(
+                    var vistas = so.Select(hit => new ResultadoPrivado(
                             hit.Title, hit.RelativePath, hit.FolderName, "", "visual", Chave: hit.RowKey))
                         .ToList();
-                    resultados.AddRange(Vistas);
+                    resultados.AddRange(vistas);
                     _anotar?.Invoke($"busca {pedido.RequestId} — visual executada={visualExecutada}, " +
-                        $"motivo={MotivoNoDiario(motivo)}, {Vistas.Count} so por imagem, " +
+                        $"motivo={MotivoNoDiario(motivo)}, {vistas.Count} so por imagem, " +
                         $"{marcaDoTexto.ElapsedMilliseconds} ms, " +
                         $"inferencia={rastroDoPedido.Texto}");
                     if (ok)
@@ -354,9 +354,9 @@ internal sealed partial class AtendenteDeBusca
         if (resultado.Indisponivel is not null)
             return (Array.Empty<SearchHit>(), false, resultado.Indisponivel, null, null);
 
-        var jaascomtextuais = new HashSet<string>(textuais.Select(h => h.RowKey), StringComparer.Ordinal);
+        var jaNosTextuais = new HashSet<string>(textuais.Select(h => h.RowKey), StringComparer.Ordinal);
         var chaves = resultado.Acertos.Take(20)
-            .Select(a => a.RowKey).Where(jaascomtextuais.Add).ToList();
+            .Select(a => a.RowKey).Where(jaNosTextuais.Add).ToList();
         return (store.PorChaves(chaves), true, null, resultado.HaMais, resultado.Cursor);
     }
 
