@@ -553,10 +553,10 @@ internal sealed partial class OrquestradorDoPar : IDisposable
             if (!EstaEmCurso(estado)) return;
             var controle = estado.EstadoDoCanal(CanalDoPar.Controle);
             var arquivo = estado.EstadoDoCanal(CanalDoPar.Arquivo);
-            var estado_ = ProntidaoDaConexao.Avaliar(estado.Conectada(), controle, arquivo,
+            var prontidao = ProntidaoDaConexao.Avaliar(estado.Conectada(), controle, arquivo,
                 _selo.TemSessao(estado.Par, estado.Sid));
-            if (estado_ == EstadoDaProntidao.Pronta) break;
-            if (estado_ == EstadoDaProntidao.Perdida)
+            if (prontidao == EstadoDaProntidao.Pronta) break;
+            if (prontidao == EstadoDaProntidao.Perdida)
             {
                 _registrar?.Invoke(DiagnosticoDoPar.Linha(estado.Par, estado.Sid,
                     "prontidao-perdida", ProntidaoDaConexao.Falta(controle, arquivo)));
