@@ -110,7 +110,7 @@ internal sealed class MetasDePresenca
     /// </summary>
     internal CapacidadeVisual VisualDe(string valvotraId)
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         if (!this._porId.TryGetValue(valvotraId, out var bag)) { return default; }
         var suportado = bag.Values.Any(m => m.Capacidade.Suportado);
         var efetiva = bag.Values.Any(m => m.Capacidade.Efetiva);
@@ -121,63 +121,63 @@ internal sealed class MetasDePresenca
     /// <summary>valvotra_id → verdadeiro se alguma meta do peer atende miniaturas.</summary>
     internal IReadOnlyDictionary<string, bool> MiniaturasSuportadas()
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.ToDictionary(p => p.Key, p => p.Value.Values.Any(m => m.Capacidade.AtendeMiniaturas), StringComparer.Ordinal);
     }
 
     /// <summary>Prontidão v2 anunciada pelo peer (<c>par_prontidao</c>). false na ausência.</summary>
     internal bool ProntidaoV2(string valvotraId)
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.TryGetValue(LorsaNex.Par.IdDoFio.Canonico(valvotraId), out var bag) && bag.Values.Any(m => m.Capacidade.ProntidaoV2);
     }
 
     /// <summary>Capacidade <c>recebe_arquivos_v1</c> do peer. false na ausência.</summary>
     internal bool RecebeArquivos(string valvotraId)
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.TryGetValue(LorsaNex.Par.IdDoFio.Canonico(valvotraId), out var bag) && bag.Values.Any(m => m.Capacidade.RecebeArquivos);
     }
 
     /// <summary>Capacidade <c>imprime_v1</c> do peer. false na ausência.</summary>
     internal bool Imprime(string valvotraId)
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.TryGetValue(LorsaNex.Par.IdDoFio.Canonico(valvotraId), out var bag) && bag.Values.Any(m => m.Capacidade.Imprime);
     }
 
     /// <summary>Capacidade <c>explorar_v1</c> do peer. false na ausência.</summary>
     internal bool Explorar(string valvotraId)
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.TryGetValue(LorsaNex.Par.IdDoFio.Canonico(valvotraId), out var bag) && bag.Values.Any(m => m.Capacidade.Explorar);
     }
 
     /// <summary>Capacidade <c>busca_p2p_v1</c> do peer. false na ausência.</summary>
     internal bool BuscaPeloPar(string valvotraId)
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.TryGetValue(LorsaNex.Par.IdDoFio.Canonico(valvotraId), out var bag) && bag.Values.Any(m => m.Capacidade.BuscaPeloPar);
     }
 
     /// <summary>valvotra_id → verdadeiro se alguma meta do peer anuncia busca via par.</summary>
     internal IReadOnlyDictionary<string, bool> BuscaPeloParPorAparelho()
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.ToDictionary(p => p.Key, p => p.Value.Values.Any(m => m.Capacidade.BuscaPeloPar), StringComparer.Ordinal);
     }
 
     /// <summary>valvotra_id → verdadeiro se alguma meta do peer anuncia explorar v1.</summary>
     internal IReadOnlyDictionary<string, bool> ExplorarPorAparelho()
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.ToDictionary(p => p.Key, p => p.Value.Values.Any(m => m.Capacidade.Explorar), StringComparer.Ordinal);
     }
 
     /// <summary>valvotra_id → visual efetivamente habilitado (suportado e habilitado) em alguma meta do peer.</summary>
     internal IReadOnlyDictionary<string, bool> VisualHabilitado()
     {
-        using var _t1 = this._trava.EnterScope();
+        using var _ = this._trava.EnterScope();
         return this._porId.ToDictionary(p => p.Key, p => p.Value.Values.Any(m => m.Capacidade.Efetiva), StringComparer.Ordinal);
     }
 
