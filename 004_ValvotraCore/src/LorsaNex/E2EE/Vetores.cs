@@ -208,12 +208,12 @@ public static class Vetores
 
             var nonceSessao = Convert.FromBase64String(caso.NonceSessaoB64);
             var cifradoSessao = Convert.FromBase64String(caso.CifradoSessaoB64);
-            var miolSessao = new byte[cifradoSessao.Length - 16];
+            var mioloSessao = new byte[cifradoSessao.Length - 16];
             using (var aes = new AesGcm(sessaoDeB.ParaAbrir, 16))
-                aes.Decrypt(nonceSessao, cifradoSessao.AsSpan(0, miolSessao.Length),
-                    cifradoSessao.AsSpan(miolSessao.Length), miolSessao,
+                aes.Decrypt(nonceSessao, cifradoSessao.AsSpan(0, mioloSessao.Length),
+                    cifradoSessao.AsSpan(mioloSessao.Length), mioloSessao,
                     Encoding.UTF8.GetBytes(caso.AadSessaoUtf8));
-            var aberturaSessao = Compressao.Descomprimir(miolSessao);
+            var aberturaSessao = Compressao.Descomprimir(mioloSessao);
 
             Exigir(Encoding.UTF8.GetString(aberturaSessao) == caso.ClaroSessaoUtf8,
                 "o texto de sessão aberto não bate com o do vetor");
@@ -222,8 +222,8 @@ public static class Vetores
             try
             {
                 using var aes = new AesGcm(sessaoDeB.ParaAbrir, 16);
-                aes.Decrypt(nonceSessao, cifradoSessao.AsSpan(0, miolSessao.Length),
-                    cifradoSessao.AsSpan(miolSessao.Length), new byte[miolSessao.Length],
+                aes.Decrypt(nonceSessao, cifradoSessao.AsSpan(0, mioloSessao.Length),
+                    cifradoSessao.AsSpan(mioloSessao.Length), new byte[mioloSessao.Length],
                     Encoding.UTF8.GetBytes(caso.AadSessaoUtf8 + "!"));
             }
             catch (CryptographicException)
