@@ -497,7 +497,7 @@ internal sealed class SearchIndexStore : IDisposable
 
 		using var transaction = _connection.BeginTransaction();
 
-		bool semSinatura;
+		bool comAssinatura;
 		using (var probe = Command(
 			"SELECT count(*) FROM indexed_files\n"
 			+ "WHERE folder_id = $folder_id\n"
@@ -509,7 +509,7 @@ internal sealed class SearchIndexStore : IDisposable
 			probe.Parameters.AddWithValue("$exact", exact);
 			probe.Parameters.AddWithValue("$lower", lower);
 			probe.Parameters.AddWithValue("$upper", upper);
-			semSinatura = (long)probe.ExecuteScalar()! > 0;
+			comAssinatura = (long)probe.ExecuteScalar()! > 0;
 		}
 
 		var linhas = LinhasQueVaoSair(
@@ -539,7 +539,7 @@ internal sealed class SearchIndexStore : IDisposable
 			removed = command.ExecuteNonQuery();
 		}
 
-		if (semSinatura)
+		if (comAssinatura)
 		{
 			using var deleteContent = Command(
 				"DELETE FROM file_contents WHERE row_key NOT IN (SELECT row_key FROM indexed_files);",
