@@ -355,7 +355,7 @@ internal sealed partial class AtendenteDeBusca
             return (Array.Empty<SearchHit>(), false, resultado.Indisponivel, null, null);
 
         var jaNosTextuais = new HashSet<string>(textuais.Select(h => h.RowKey), StringComparer.Ordinal);
-        var chaves = resultado.Acertos.Take(20)
+        var chaves = resultado.Acertos.Take(ServicoDeBuscaVisual.TetoDeResultados)
             .Select(a => a.RowKey).Where(jaNosTextuais.Add).ToList();
         return (store.PorChaves(chaves), true, null, resultado.HaMais, resultado.Cursor);
     }
