@@ -78,13 +78,13 @@ internal sealed class ServicoDeImpressao
         if (!_autorizadoAgora(par))
         {
             _registrar?.Invoke($"IMPRESSAO — consulta {marca}: recusa nao-autorizado (fora do Livro agora)");
-            return ImpressaoRemota.Impressoras(2, []);
+            return ImpressaoRemota.Impressoras(ImpressaoRemota.Recusa.NaoAutorizado, []);
         }
         var escolha = _preferencia();
         if (!escolha.Ligada)
         {
             _registrar?.Invoke($"IMPRESSAO — consulta {marca}: recusa impressao-desligada");
-            return ImpressaoRemota.Impressoras(1, []);
+            return ImpressaoRemota.Impressoras(ImpressaoRemota.Recusa.ImpressaoDesligada, []);
         }
         var cronometro = Stopwatch.StartNew();
         IReadOnlyList<ImpressoraOferecida> sobressalentes;
@@ -103,9 +103,9 @@ internal sealed class ServicoDeImpressao
         _registrar?.Invoke(string.Create(
             System.Globalization.CultureInfo.InvariantCulture,
             $"IMPRESSAO — enumeração {cronometro.ElapsedMilliseconds} ms, {enumeradas} impressoras (oferecidas {sobressalentes.Count}) consulta {marca}"));
-        if (sobressalentes.Count > 64)
-            sobressalentes = sobressalentes.Take(64).ToList();
-        return ImpressaoRemota.Impressoras(0, sobressalentes);
+        if (sobressalentes.Count > ImpressaoRemota.MaximoDeImpressoras)
+            sobressalentes = sobressalentes.Take(ImpressaoRemota.MaximoDeImpressoras).ToList();
+        return ImpressaoRemota.Impressoras(ImpressaoRemota.Recusa.Nenhuma, sobressalentes);
     }
 
     /// <summary>
@@ -116,13 +116,13 @@ internal sealed class ServicoDeImpressao
     {
         var agora = _agora();
         var validado = Validar(par, c.Impressora, c.Copias, c.Formato);
-        if (validado != 0)
+        if (validado != ImpressaoRemota.Erro.Nenhum)
             return Resposta.Falha(validado);
 
         var assinatura = AssinaturaDoPedido.De(c);
         var novo = new RegistroDeImpressoes.Item(
             c.PrintId.ToString("N"), par, c.Origem, assinatura.Conteudo,
-            c.Impressora, c.Copias, c.Formato, 0, 0, 0u,
+            c.Impressora, c.Copias, c.Formato, ImpressaoRemota.Estado.Reservado, ImpressaoRemota.Erro.Nenhum, 0u,
             agora, agora, agora + (long)PrazoDaReserva.TotalMilliseconds, "", "", "");
 
         var (item, criado) = _registro.CriarSeAusente(novo);
@@ -137,13 +137,13 @@ internal sealed class ServicoDeImpressao
         if (_registro.EmCursoDoPar(par) > ReservasPorPar)
         {
             _registro.Remover(c.PrintId);
-            return Resposta.Falha(15,
+            return Resposta.Falha(ImpressaoRemota.Erro.Ocupado,
                 "há trabalhos demais em curso para este aparelho");
         }
 
         // Pedido de um <b>cliente local</b>: entra direto na fila do Windows.
-        if (c.Origem != 0)
-            return new Resposta(0, 0);
+        if (c.Origem != ImpressaoRemota.Origem.Local)
+            return new Resposta(ImpressaoRemota.Estado.Reservado, ImpressaoRemota.Erro.Nenhum);
 
         return ImprimirLocal(par, c, item);
     }
@@ -163,7 +163,7 @@ internal sealed class ServicoDeImpressao
             caminho = null;
         }
         if (caminho is null || !File.Exists(caminho))
-            return Encerrar(c.PrintId, 5);
+            return Encerrar(c.PrintId, ImpressaoRemota.Erro.ArquivoNaoEncontrado);
         if (c.TamanhoEsperado != 0)
         {
             long tamanho;
@@ -173,13 +173,13 @@ internal sealed class ServicoDeImpressao
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                return Encerrar(c.PrintId, 5);
+                return Encerrar(c.PrintId, ImpressaoRemota.Erro.ArquivoNaoEncontrado);
             }
             if (tamanho != (long)c.TamanhoEsperado)
-                return Encerrar(c.PrintId, 7);
+                return Encerrar(c.PrintId, ImpressaoRemota.Erro.ArquivoAlterado);
         }
         _registro.Mudar(c.PrintId, i => i with { EmUso = caminho });
-        if (!_registro.TentarTransicao(c.PrintId, 0, 2, _agora()))
+        if (!_registro.TentarTransicao(c.PrintId, ImpressaoRemota.Estado.Reservado, ImpressaoRemota.Estado.Processando, _agora()))
             return LerEstadoAtual(c.PrintId);
         return Submeter(c.PrintId);
     }
@@ -194,21 +194,21 @@ internal sealed class ServicoDeImpressao
         var agora = _agora();
         var reserva = _registro.Por(oferta.PrintId);
         if (reserva is null || !string.Equals(reserva.Par, par, StringComparison.Ordinal))
-            return Recusar(16, "não há reserva para este trabalho");
+            return Recusar(ImpressaoRemota.Erro.SemReserva, "não há reserva para este trabalho");
         // Repetição da mesma oferta: o estado atual manda.
-        if (reserva.Estado != 0)
+        if (reserva.Estado != ImpressaoRemota.Estado.Reservado)
             return new DestinoDaOferta(false, "", new Resposta(reserva.Estado, reserva.Erro, reserva.JobId, reserva.Motivo));
         if (agora >= reserva.ReservaExpiraEm)
         {
             _registro.Mudar(oferta.PrintId, i => i with {
-                Estado = 5, Erro = 17,
+                Estado = ImpressaoRemota.Estado.Falhou, Erro = ImpressaoRemota.Erro.ReservaExpirada,
                 AtualizadoEm = agora, Motivo = "a reserva venceu antes de o arquivo chegar" });
-            return Recusar(17, "a reserva venceu");
+            return Recusar(ImpressaoRemota.Erro.ReservaExpirada, "a reserva venceu");
         }
         // A oferta tem de trazer justo o arquivo da reserva.
         var hex = Convert.ToHexString(oferta.Sha256);
         if (!reserva.Conteudo.EndsWith(hex, StringComparison.OrdinalIgnoreCase))
-            return Recusar(12, "este não é o arquivo reservado");
+            return Recusar(ImpressaoRemota.Erro.Conflito, "este não é o arquivo reservado");
         var pasta = PastaDoTrabalho(oferta.PrintId);
         string destino;
         try
@@ -217,17 +217,17 @@ internal sealed class ServicoDeImpressao
             destino = Path.Combine(pasta, NomeSeguroDeArquivo.DoFio(oferta.Nome));
             // Um nome que normaliza por fora da pasta não pode virar arquivo.
             if (!NomeSeguroDeArquivo.DentroDaPasta(pasta, Path.GetFullPath(destino)))
-                return Recusar(10, "nome de arquivo inválido");
+                return Recusar(ImpressaoRemota.Erro.FalhouAoEnviar, "nome de arquivo inválido");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            return Recusar(10, "não deu para preparar a área temporária");
+            return Recusar(ImpressaoRemota.Erro.FalhouAoEnviar, "não deu para preparar a área temporária");
         }
-        if (!_registro.TentarTransicao(oferta.PrintId, 0,
-                1, agora,
+        if (!_registro.TentarTransicao(oferta.PrintId, ImpressaoRemota.Estado.Reservado,
+                ImpressaoRemota.Estado.Recebendo, agora,
                 i => i with { PastaTemporaria = pasta, EmUso = destino }))
             return new DestinoDaOferta(false, "", LerEstadoAtual(oferta.PrintId));
-        return new DestinoDaOferta(true, destino, new Resposta(1, 0));
+        return new DestinoDaOferta(true, destino, new Resposta(ImpressaoRemota.Estado.Recebendo, ImpressaoRemota.Erro.Nenhum));
     }
 
     private static DestinoDaOferta Recusar(byte erro, string motivo) =>
@@ -241,20 +241,20 @@ internal sealed class ServicoDeImpressao
     {
         var item = _registro.Por(printId);
         if (item is null)
-            return Resposta.Falha(16);
-        if (item.Estado != 1)
+            return Resposta.Falha(ImpressaoRemota.Erro.SemReserva);
+        if (item.Estado != ImpressaoRemota.Estado.Recebendo)
             return new Resposta(item.Estado, item.Erro, item.JobId, item.Motivo);
         var arquivo = item.EmUso;
         byte[] real;
         try { using var fs = File.OpenRead(arquivo); real = SHA256.HashData(fs); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            return Encerrar(printId, 5);
+            return Encerrar(printId, ImpressaoRemota.Erro.ArquivoNaoEncontrado);
         }
         if (!real.AsSpan().SequenceEqual(shaEsperado))
-            return Encerrar(printId, 7);
+            return Encerrar(printId, ImpressaoRemota.Erro.ArquivoAlterado);
         // Transição compare-and-set: se o registro já deixou de dizer recebendo, nada é submetido.
-        if (!_registro.TentarTransicao(printId, 1, 2,
+        if (!_registro.TentarTransicao(printId, ImpressaoRemota.Estado.Recebendo, ImpressaoRemota.Estado.Processando,
                 _agora()))
             return LerEstadoAtual(printId);
         return Submeter(printId);
@@ -267,12 +267,12 @@ internal sealed class ServicoDeImpressao
     {
         var item = _registro.Por(printId);
         if (item is null)
-            return Resposta.Falha(16);
+            return Resposta.Falha(ImpressaoRemota.Erro.SemReserva);
         // A preferência pode ter mudado entre a reserva e aqui.
         byte estado = Validar(item.Par, item.Impressora, item.Copias, item.Formato);
-        if (estado != 0)
+        if (estado != ImpressaoRemota.Erro.Nenhum)
             return Encerrar(printId, estado, "a permissão mudou antes de imprimir");
-        if (!_registro.TentarTransicao(printId, 2, 3,
+        if (!_registro.TentarTransicao(printId, ImpressaoRemota.Estado.Processando, ImpressaoRemota.Estado.Submetendo,
                 _agora()))
             return LerEstadoAtual(printId);
         ResultadoDaSubmissao resultado;
@@ -290,13 +290,13 @@ internal sealed class ServicoDeImpressao
         if (resultado.Incerto)
             return Incerto(printId, resultado.Motivo);
         if (!resultado.Aceito)
-            return Encerrar(printId, resultado.Erro == 0
-                ? (byte)10 : resultado.Erro, resultado.Motivo);
+            return Encerrar(printId, resultado.Erro == ImpressaoRemota.Erro.Nenhum
+                ? ImpressaoRemota.Erro.FalhouAoEnviar : resultado.Erro, resultado.Motivo);
         // O JobId que o spooler entregou fica anotado no registro.
-        _registro.TentarTransicao(printId, 3, 4,
-            _agora(), i => i with { JobId = resultado.JobId, Erro = 0 });
+        _registro.TentarTransicao(printId, ImpressaoRemota.Estado.Submetendo, ImpressaoRemota.Estado.EntregueAFila,
+            _agora(), i => i with { JobId = resultado.JobId, Erro = ImpressaoRemota.Erro.Nenhum });
         LiberarRecursos(printId);
-        return new Resposta(4, 0, resultado.JobId);
+        return new Resposta(ImpressaoRemota.Estado.EntregueAFila, ImpressaoRemota.Erro.Nenhum, resultado.JobId);
     }
 
     /// <summary>Valida um pedido; devolve <c>0</c> quando pode submeter, senão o código de erro.</summary>
@@ -304,29 +304,29 @@ internal sealed class ServicoDeImpressao
     {
         // A autorização de novo — revogada no meio do caminho, não se imprime.
         if (!_autorizadoAgora(par))
-            return 2;
+            return ImpressaoRemota.Erro.NaoAutorizado;
         var escolha = _preferencia();
         if (!escolha.Ligada)
-            return 1;
+            return ImpressaoRemota.Erro.ImpressaoDesligada;
         if (!escolha.Disponibiliza(impressora))
-            return 4;
+            return ImpressaoRemota.Erro.ImpressoraNaoDisponibilizada;
         if (!ImpressaoRemota.CopiasValidas(copias))
-            return 13;
+            return ImpressaoRemota.Erro.CopiasInvalidas;
         if (!ImpressaoRemota.Formato.Suportado(formato))
-            return 8;
+            return ImpressaoRemota.Erro.FormatoNaoSuportado;
         // A impressora tem de ser <b>vista</b> no spooler agora.
         try
         {
             var achada = _executor.Impressoras().Any(
                 p => string.Equals(p.Id, impressora, StringComparison.OrdinalIgnoreCase));
             if (!achada)
-                return 3;
+                return ImpressaoRemota.Erro.ImpressoraDesconhecida;
         }
         catch (Exception e) when (e is IOException or InvalidOperationException)
         {
-            return 3;
+            return ImpressaoRemota.Erro.ImpressoraDesconhecida;
         }
-        return 0; // pode submeter
+        return ImpressaoRemota.Erro.Nenhum; // pode submeter
     }
 
     // ---------------------------------------------------------------------
@@ -342,13 +342,13 @@ internal sealed class ServicoDeImpressao
         var item = _registro.Por(printId);
         // A reserva é <b>do par</b>: um par não cancela o que outro mandou imprimir.
         if (item is null || !string.Equals(item.Par, par, StringComparison.Ordinal))
-            return Resposta.Falha(16);
+            return Resposta.Falha(ImpressaoRemota.Erro.SemReserva);
         if (item.Terminal)
             return new Resposta(item.Estado, item.Erro, item.JobId, item.Motivo); // já chegou no fim — a resposta vale
-        _registro.Mudar(printId, i => i with { Estado = 6, Erro = 0,
+        _registro.Mudar(printId, i => i with { Estado = ImpressaoRemota.Estado.Cancelado, Erro = ImpressaoRemota.Erro.Nenhum,
             AtualizadoEm = _agora() });
         LiberarRecursos(printId);
-        return new Resposta(6, 0);
+        return new Resposta(ImpressaoRemota.Estado.Cancelado, ImpressaoRemota.Erro.Nenhum);
     }
 
     /// <summary>O arquivo de um trabalho em impressão <b>não pode</b> ser apagado.</summary>
@@ -422,17 +422,17 @@ internal sealed class ServicoDeImpressao
     /// <summary>Entrega ao spooler sem confirmação: <b>nunca</b> vira falha, vira incerto.</summary>
     private Resposta Incerto(Guid printId, string motivo)
     {
-        _registro.TentarTransicao(printId, 3, 7,
+        _registro.TentarTransicao(printId, ImpressaoRemota.Estado.Submetendo, ImpressaoRemota.Estado.Incerto,
             _agora(), i => i with { Motivo = motivo });
         LiberarRecursos(printId);
-        return new Resposta(7, 0, 0, motivo);
+        return new Resposta(ImpressaoRemota.Estado.Incerto, ImpressaoRemota.Erro.Nenhum, 0, motivo);
     }
 
     private Resposta Encerrar(Guid printId, byte erro, string motivo = "")
     {
         _registro.Mudar(printId, i => i with
         {
-            Estado = 5, Erro = erro, AtualizadoEm = _agora(), Motivo = motivo,
+            Estado = ImpressaoRemota.Estado.Falhou, Erro = erro, AtualizadoEm = _agora(), Motivo = motivo,
         });
         LiberarRecursos(printId);
         return Resposta.Falha(erro, motivo);
@@ -471,7 +471,7 @@ internal sealed class ServicoDeImpressao
         var atual = _registro.Por(printId);
         return atual is not null
             ? new Resposta(atual.Estado, atual.Erro, atual.JobId, atual.Motivo)
-            : Resposta.Falha(16);
+            : Resposta.Falha(ImpressaoRemota.Erro.SemReserva);
     }
 
     /// <summary>A resposta de um pedido de impressão: estado, erro, o número da tarefa no
@@ -481,7 +481,7 @@ internal sealed class ServicoDeImpressao
     internal sealed record Resposta(byte Estado, byte Erro, uint JobId = 0, string Motivo = "")
     {
         internal static Resposta Falha(byte erro, string motivo = "") =>
-            new(5, erro, 0, motivo);
+            new(ImpressaoRemota.Estado.Falhou, erro, 0, motivo);
     }
 
     /// <summary>
