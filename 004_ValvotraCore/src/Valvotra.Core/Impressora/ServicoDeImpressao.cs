@@ -269,9 +269,9 @@ internal sealed class ServicoDeImpressao
         if (item is null)
             return Resposta.Falha(ImpressaoRemota.Erro.SemReserva);
         // A preferência pode ter mudado entre a reserva e aqui.
-        byte estado = Validar(item.Par, item.Impressora, item.Copias, item.Formato);
-        if (estado != ImpressaoRemota.Erro.Nenhum)
-            return Encerrar(printId, estado, "a permissão mudou antes de imprimir");
+        byte erro = Validar(item.Par, item.Impressora, item.Copias, item.Formato);
+        if (erro != ImpressaoRemota.Erro.Nenhum)
+            return Encerrar(printId, erro, "a permissão mudou antes de imprimir");
         if (!_registro.TentarTransicao(printId, ImpressaoRemota.Estado.Processando, ImpressaoRemota.Estado.Submetendo,
                 _agora()))
             return LerEstadoAtual(printId);
