@@ -165,7 +165,7 @@ internal sealed class RegistroDeImpressoes
                     viraramIncertos.Add(Guid.ParseExact(item.PrintId, "N"));
                     lista[i] = item with {
                         Estado = ImpressaoRemota.Estado.Incerto,
-                        Erro = (byte)ImpressaoRemota.Erro.Nenhum,
+                        Erro = ImpressaoRemota.Erro.Nenhum,
                         AtualizadoEm = agora,
                         Motivo = "Não deu para confirmar — verifique a impressora",
                         PastaTemporaria = "",
@@ -181,7 +181,7 @@ internal sealed class RegistroDeImpressoes
                     interrompidos.Add(Guid.ParseExact(item.PrintId, "N"));
                     lista[i] = item with {
                         Estado = ImpressaoRemota.Estado.Cancelado,
-                        Erro = (byte)ImpressaoRemota.Erro.ServicoInterrompido,
+                        Erro = ImpressaoRemota.Erro.ServicoInterrompido,
                         AtualizadoEm = agora,
                         Motivo = "o Valvotra foi encerrado durante o trabalho",
                         PastaTemporaria = "",
@@ -214,7 +214,7 @@ internal sealed class RegistroDeImpressoes
                     expiraram.Add(Guid.ParseExact(item.PrintId, "N"));
                     lista[i] = item with {
                         Estado = ImpressaoRemota.Estado.Cancelado,
-                        Erro = (byte)ImpressaoRemota.Erro.ReservaExpirada,
+                        Erro = ImpressaoRemota.Erro.ReservaExpirada,
                         AtualizadoEm = agora,
                         Motivo = "a reserva venceu antes de o arquivo chegar"
                     };
