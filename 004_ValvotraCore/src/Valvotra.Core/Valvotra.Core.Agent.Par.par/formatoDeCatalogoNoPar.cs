@@ -31,7 +31,7 @@ internal static class FormatoDeCatalogoNoPar
     internal const int Cabecalho = 44;
 
     /// <summary>Tamanho máximo da carga por quadro (sem o cabeçalho) = 16.384 − 44.</summary>
-    internal const int CargaMax = 16384 - Cabecalho; // 16.340
+    internal const int CargaMax = QuadroMax - Cabecalho; // 16.340
     /// <summary>Total de bytes que uma mensagem pode ter — o produto dos dois limites
     /// acima (64 × 16.340 = 1.045.760 ≈ 1 MiB).</summary>
     internal const int MaximoDeBytesPorMensagem = (int)MaximoDeChunks * CargaMax;
