@@ -92,7 +92,7 @@ internal static class FormatoDeArquivo
             tipo,
             new Guid(q.Slice(4, 16), bigEndian: true),
             new Guid(q.Slice(20, 16), bigEndian: true),
-            chunk ? System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(q.Slice(CabecalhoComum, 8)) : 0,
+            chunk ? System.Buffers.Binary.BinaryPrimitives.ReadUInt64BigEndian(q.Slice(CabecalhoComum, OffsetBytes)) : 0,
             nonceInicio,
             cifradoInicio,
             q.Length - cifradoInicio);
