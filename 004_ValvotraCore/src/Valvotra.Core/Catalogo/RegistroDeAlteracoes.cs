@@ -468,8 +468,7 @@ internal sealed class RegistroDeAlteracoes
     /// <returns>Quantos lotes foram apagados.</returns>
     internal int Podar(long reter = 10_000L)
     {
-        var pisoPorRetencao = VersaoAtual - Math.Max(0, reter);
-        var piso = pisoPorRetencao;
+        var piso = VersaoAtual - Math.Max(0, reter);
 
         var confirmado = MenorConfirmado();
         if (confirmado is { } menor)
