@@ -300,8 +300,7 @@ internal sealed partial class AgentServer : IDisposable
                 break;
             }
 
-            var accepted = listener;
-            clients.Add(Task.Run(() => Handle(accepted)));
+            clients.Add(Task.Run(() => Handle(listener)));
             clients.RemoveAll(task => task.IsCompleted);
         }
 
