@@ -31,15 +31,13 @@ internal static class CursorDoExplorar
 	/// </summary>
 	internal static string Impressao(PedidoNormalizado p)
 	{
-		int sep = 31;
-
 		string v;
 
 		Span<string> campos = [p.Secao, p.Tipo ?? "", p.Raiz ?? "", p.Pasta ?? "", p.Ordem, p.Desde?.ToString(CultureInfo.InvariantCulture) ?? "",
 
 			p.Ate?.ToString(CultureInfo.InvariantCulture) ?? ""];
 
-		v = string.Join((char)sep, campos);
+		v = string.Join('\u001F', campos);
 
 		return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(v)), 0, 8).ToLowerInvariant();
 	}
