@@ -126,59 +126,59 @@ public static class EventoP3Canonico
 public static class MutacaoP3
 {
     public const string Nenhuma = "";
-    // R3: o fecho aceita evento com assinatura inválida.
+    // O fecho aceita evento com assinatura inválida.
     public const string AceitaAssinaturaInvalida = "aceita-assinatura-invalida";
-    // R4: o fecho aceita evento de autorizador que não está no conjunto.
+    // O fecho aceita evento de autorizador que não está no conjunto.
     public const string AceitaAutorizadorDesconhecido = "aceita-autorizador-desconhecido";
-    // R5: a raiz endossa a si mesma — a clonagem do teste 0.2.
+    // A raiz endossa a si mesma — a clonagem.
     public const string AceitaAutoEndosso = "aceita-auto-endosso";
-    // R11/R12: o fecho ignora conta_id/solicitado_epoca do evento.
+    // O fecho ignora conta_id/solicitado_epoca do evento.
     public const string IgnoraConta = "ignora-conta";
     public const string IgnoraEpoca = "ignora-epoca";
-    // R17: o fecho aceita evento de outra request.
+    // O fecho aceita evento de outra request.
     public const string IgnoraRequestId = "ignora-request-id";
-    // R21: o fecho ignora a chave fixada do autorizador e usa a que o evento traz.
+    // O fecho ignora a chave fixada do autorizador e usa a que o evento traz.
     public const string IgnoraChaveFixada = "ignora-chave-fixada";
-    // R31: revogado ganha de autorizado, vivo, válido e mais novo.
+    // Revogado ganha de autorizado, vivo, válido e mais novo.
     public const string LapideNaoEhTerminal = "lapide-nao-eh-terminal";
     public const string AutorizarVenceLapide = "autorizar-vence-lapide";
-    // R32: o estado carrega piso externo de confiança.
+    // O estado carrega piso externo de confiança.
     public const string ConfiaNoServidor = "confia-no-servidor";
-    // R33: a raiz deixa de ter limite de trabalho.
+    // A raiz deixa de ter limite de trabalho.
     public const string RaizSemLimite = "raiz-sem-limite";
-    // R34: a verificação deixa de exigir cadeia até a raiz.
+    // A verificação deixa de exigir cadeia até a raiz.
     public const string FechoSemRaiz = "fecho-sem-raiz";
-    // R22: o id passa a incluir a assinatura (aberto para reemissão).
+    // O id passa a incluir a assinatura (aberto para reemissão).
     public const string IdIncluiAssinatura = "id-inclui-assinatura";
-    // R23: o efeito ocorre antes de o commit estar durável.
+    // O efeito ocorre antes de o commit estar durável.
     public const string MensagemAntesDoCommitP3 = "mensagem-antes-do-commit-p3";
-    // R25: o foco vira raiz a partir do /login (volta da v4).
+    // O foco vira raiz a partir do /login.
     public const string LoginSubstituiRaiz = "login-substitui-raiz";
-    // R35: a confiança de um aparelho novo vem do servidor (volta da v5).
+    // A confiança de um aparelho novo vem do servidor.
     public const string NovoConfiaNaRaizDoServidor = "novo-confia-na-raiz-do-servidor";
-    // R36: o gate lê crença de quem pede, que é o que o emissor julga (v6).
+    // O gate lê crença de quem pede, que é o que o emissor julga.
     public const string GateUsaCrencaDoSolicitante = "gate-usa-crenca-do-solicitante";
-    // R37: o handshake deixa de checar a identidade que está fixada (v7).
+    // O handshake deixa de checar a identidade que está fixada.
     public const string BootstrapIgnoraFixacao = "bootstrap-ignora-fixacao";
-    // R38: a presença de D1 é aceita depois de D2 (v8).
+    // A presença de D1 é aceita depois de D2.
     public const string PresencaAceitaReplay = "presenca-aceita-replay";
-    // R38/R39/R40: a checagem vira monotônica de novo, e a identidade volta a
-    // decidir só a validade e a época, ignorando a chave fixada (v8).
+    // A checagem vira monotônica de novo, e a identidade volta a
+    // decidir só a validade e a época, ignorando a chave fixada.
     public const string PresencaAceitaLastSeen = "presenca-aceita-last-seen";
     public const string PresencaIgnoraValidade = "presenca-ignora-validade";
     public const string PresencaIgnoraEpoca = "presenca-ignora-epoca";
-    // R40: a identidade passa a decidir SÓ a chave fixada. O erro mais perigoso
+    // A identidade passa a decidir SÓ a chave fixada. O erro mais perigoso
     // do desenho: o velho fica válido para sempre, o replay desenrola, e todos
     // os testes do caminho feliz continuam passando porque o caminho feliz não
     // tem a chave rodada.
     public const string PresencaIgnoraChaveFixada = "presenca-ignora-chave-fixada";
-    // R41: a checagem de presença concede confiança (volta da v3). Toda a
-    // árvore v1–v9 passa com ela; só R41 fica vermelho, que é o teste inteiro.
+    // A checagem de presença concede confiança. Toda a árvore passa com
+    // ela; só o teste desta fica vermelho, que é o teste inteiro.
     public const string PresencaConcedeConfianca = "presenca-concede-confianca";
-    // R9/R27: a remoção apaga cascata. Remover um aparelho não desfaz o que ele
+    // A remoção apaga cascata. Remover um aparelho não desfaz o que ele
     // autorizou nos outros, e expulsar um não é não-autorizar o que estava autorizado.
     public const string RemocaoEmCascata = "remocao-em-cascata";
-    // R9/R27: o removido ainda pode produzir evento. Com ele a árvore de R27
+    // O removido ainda pode produzir evento. Com ele a árvore da remoção
     // continua batendo contagem, e nada mais falha, porque nenhum outro teste
     // remove o que não pode remover.
     public const string RemovidoAindaProduzEvento = "removido-ainda-produz-evento";
