@@ -3,7 +3,7 @@ namespace Valvotra.Autorizacao;
 /// <summary>
 /// Estado da tela de autorização deste aparelho na conta. As flags são
 /// inseparáveis: publicadas juntas, a tela nunca exibe uma combinação que
-/// não coexistiu. Produzido em UMA varredura (tarefa #0.8).
+/// não coexistiu. Produzido em UMA varredura.
 /// </summary>
 public sealed record EstadoDaTela(
     bool PodeIniciarBootstrap,
@@ -13,11 +13,11 @@ public sealed record EstadoDaTela(
     IReadOnlyList<SolicitacaoDeEntrada> Pendentes,
     string? Indisponivel,
     bool FuiRemovido = false,
-    /// <summary>Welle 2 (#0.3): chave pública presente na conta mas nunca
+    /// <summary>Chave pública presente na conta mas nunca
     /// aprovável pelo material local (valvotra_id divergente) — UI oferece
     /// a lixeira para limpar.</summary>
     IReadOnlyList<PedidoNaoAprovavel>? NaoAprovaveis = null,
-    /// <summary>Welle 2 (#1): quantos pedidos este respondedor já dispensou;
+    /// <summary>Quantos pedidos este respondedor já dispensou;
     /// a tela mostra o recurso de restaurar com o contador desde o primeiro.</summary>
     int Dispensados = 0,
     /// <summary>Existe aprovada na conta uma chave desta identidade em época
@@ -31,7 +31,7 @@ public sealed record EstadoDaTela(
     /// aprovada; enquanto isso, a busca com os outros aparelhos fica
     /// bloqueada.</summary>
     bool ChaveAguardandoAprovacao = false,
-    /// <summary>2026-07-21 (#1.1.2.2): não foi possível confirmar com o
+    /// <summary>2026-07-21: não foi possível confirmar com o
     /// servidor se a conta já tem aparelhos. Uma conexão interrompida nunca
     /// vira "conta nova".</summary>
     bool PrimeiroPorConfirmar = false);
@@ -63,7 +63,7 @@ public static class MensagemDoEstado
 
         if (e.SouAutorizado) return "Este PC está autorizado nesta conta.";
 
-        // 2026-07-21 (#1.1.2.2): não autorizado e sem confirmação do servidor é
+        // 2026-07-21: não autorizado e sem confirmação do servidor é
         // indisponibilidade, não conta nova.
         if (e.PrimeiroPorConfirmar && !e.FuiRemovido)
             return "Não foi possível confirmar com o servidor se esta conta já tem aparelhos. Nada foi decidido — o Valvotra tenta de novo sozinho.";
@@ -84,8 +84,8 @@ public static class MensagemDoEstado
         return "Este PC ainda não está autorizado nesta conta, e por isso não pode autorizar outros.";
     }
 
-    /// <summary>Com o resultado da ação recém tentada na frente (welle 2,
-    /// #0.4) — de outro modo a tela passava em silêncio.</summary>
+    /// <summary>Com o resultado da ação recém tentada na frente —
+    /// de outro modo a tela passava em silêncio.</summary>
     public static string De(EstadoDaTela e, string? ultimaAcao)
         => string.IsNullOrEmpty(ultimaAcao) ? De(e) : $"{ultimaAcao} — {De(e)}";
 }

@@ -11,7 +11,7 @@ namespace Valvotra.Autorizacao;
 public static class IdDoPedido
 {
     /// <summary>
-    /// Domínio da derivação do id (tarefa #8.8). O nome permanece por
+    /// Domínio da derivação do id. O nome permanece por
     /// estabilidade da derivação.
     /// </summary>
     public const string Dominio = "valvotra-pedido-v1";
@@ -88,7 +88,7 @@ public static class IdDoPedido
     }
 
     /// <summary>
-    /// O pedido publicado para este cartão (welle 4, #1.3.3.1): o mais
+    /// O pedido publicado para este cartão: o mais
     /// antigo da conta com o mesmo cartão, cuja AUTOASSINATURA confere
     /// integralmente.
     /// </summary>

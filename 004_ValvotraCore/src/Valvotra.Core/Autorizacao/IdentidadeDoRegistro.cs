@@ -2,7 +2,7 @@ namespace Valvotra.Autorizacao;
 
 /// <summary>
 /// Identidade criptográfica do aparelho e o cartão que a anuncia. A época
-/// publicada vem do servidor (delta 2026-07-07, welle 2).
+/// publicada vem do servidor.
 /// </summary>
 public static class IdentidadeDoRegistro
 {

@@ -1,7 +1,7 @@
 namespace Valvotra.Autorizacao;
 
 /// <summary>
-/// Decisão do PRIMEIRO pedido da lâmpada — pura (tarefa #0.8.1), para que
+/// Decisão do PRIMEIRO pedido da lâmpada — pura, para que
 /// cada ramo seja visível ao teste.
 /// </summary>
 public static class PrimeiroPedido
@@ -16,7 +16,7 @@ public static class PrimeiroPedido
     public const string AutorizadoNoLivroLocal = "autorizado-no-livro-local";
     public const string LapidadoNoLivroLocal = "negado-ou-removido-no-livro-local";
     /// <summary>
-    /// Welle 4 (#1.1): os ramos de resolução pós-sincronização — autorizado e
+    /// Os ramos de resolução pós-sincronização — autorizado e
     /// lapidado CONSULTAM o livro atualizado.
     /// </summary>
     public const string AutorizadoAposSincronizar = "autorizado-apos-sincronizar";
@@ -38,8 +38,8 @@ public static class PrimeiroPedido
     public const string APublicar = "a-publicar";
 
     /// <summary>
-    /// As ramificações na ordem da lâmpada (#0.4.3). <paramref name="aposSincronizar"/>
-    /// escolhe os ramos de autorizado e lapidado da welle 4.
+    /// As ramificações na ordem da lâmpada. <paramref name="aposSincronizar"/>
+    /// escolhe os ramos de autorizado e lapidado pós-sincronização.
     /// </summary>
     public static string Avaliar(
         IdentidadeDaConta eu, string raiz, bool raizValidada,
@@ -50,7 +50,7 @@ public static class PrimeiroPedido
         bool aposSincronizar)
     {
         if (raiz.Length == 0) return SemLivro;
-        // Welle 4 (#1.2): raiz confiada no processo é a autoridade da decisão.
+        // Raiz confiada no processo é a autoridade da decisão.
         if (!raizValidada) return RaizNaoValidada;
         if (fixacoes.ContainsKey(eu.ValvotraId))
             return aposSincronizar ? AutorizadoAposSincronizar : AutorizadoNoLivroLocal;

@@ -3,13 +3,13 @@ namespace Valvotra.Autorizacao;
 /// <summary>
 /// Rótulo de um aparelho. O apelido é dado local, nunca entra no que é
 /// assinado: dois aparelhos diferentes podem compartilhar o mesmo apelido.
-/// Nada absoluto é exibido sem época e ID visíveis (#0.5).
+/// Nada absoluto é exibido sem época e ID visíveis.
 /// </summary>
 public static class RotuloDoAparelho
 {
     public const string Desconhecido = "Aparelho desconhecido";
 
-    /// <summary>Prefixo curto do ID (welle 2, #0.5): os 8 primeiros
+    /// <summary>Prefixo curto do ID: os 8 primeiros
     /// caracteres.</summary>
     public static string Curto(string id) => id.Length <= 8 ? id : id[..8];
 
