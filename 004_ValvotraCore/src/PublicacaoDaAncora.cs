@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 
 /// <summary>
 /// Envia a ÂNCORA do exportível ao servidor e lê o resultado do envio.
-/// (M001-S003/T003)
 ///
 /// POR QUE É SEPARADO DO RECONCILIADOR
 /// -----------------------------------

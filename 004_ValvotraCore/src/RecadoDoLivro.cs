@@ -1,7 +1,7 @@
 namespace Valvotra.Autorizacao;
 
 /// <summary>
-/// Transforma o retorno bruto do livro em recado para a pessoa. (M001-S006/T001)
+/// Transforma o retorno bruto do livro em recado para a pessoa.
 ///
 /// POR QUE EXISTE
 /// --------------
@@ -68,7 +68,7 @@ public static class RecadoDoLivro
             "recusado-migracao-necessaria" => Montar("O livro deste aparelho ainda está no formato antigo.",
                 "Ele precisa ser migrado antes de qualquer decisão. Nada foi alterado.", bruto, publicacaoPendente, Repetir.NaoAdianta),
             // A época do aparelho chegou ao teto; a mensagem diz a ação humana (nova identidade), não o
-            // mecanismo. (M001-S003/T001)
+            // mecanismo.
             "epoca-indisponivel" or "recusado-epoca-no-maximo" => Montar("Não é possível pedir autorização a partir deste aparelho.",
                 "O histórico deste aparelho nesta conta chegou ao limite, e não há como registrar um pedido novo. Nenhum pedido foi enviado. Para usar esta conta aqui, o aparelho precisa de uma identidade nova.",
                 bruto, publicacaoPendente, Repetir.NaoAdianta),
