@@ -88,8 +88,8 @@ public static class ReconciliacaoDoLivro
         new(ArquivoDaSincronizacao.AoLadoDo(armazem, papel),
             transporte,
             linhas => PortaDeIngestaoDoLivro.Ingerir(armazem, contaId, linhas,
-                apresentacao == null ? null : (Action<IReadOnlyList<DispensaDePedido>>)(ds =>
-                    GuardarDispensasConferidas(apresentacao, ds))),
+                apresentacao == null ? null : ds =>
+                    GuardarDispensasConferidas(apresentacao, ds)),
             meuId == null
                 ? () => Array.Empty<LinhaDoLivro>()
                 : () =>
