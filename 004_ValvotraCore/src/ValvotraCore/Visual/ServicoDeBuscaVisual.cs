@@ -66,15 +66,15 @@ public sealed class ServicoDeBuscaVisual
 
             // Dimensão e espaço batem, senão o cosseno é de mentira.
             var especo = indice.EspacoDoIndice();
-            if (!CompatibilidadeDeEspaco.PodeCombinar("siglip2-base-patch16-224-space-v1", especo))
+            if (!CompatibilidadeDeEspaco.PodeCombinar(EmbeddingVisual.EspacoDoModeloCongelado, especo))
             {
                 return ResultadoDaBuscaVisual.Vazio(
                     $"o índice visual está no espaço '{especo}' e esta torre fala "
-                    + $"'{"siglip2-base-patch16-224-space-v1"}'");
+                    + $"'{EmbeddingVisual.EspacoDoModeloCongelado}'");
             }
 
             var etapa = Stopwatch.StartNew();
-            var ids = _tokenizador().Ids64(ConsultaVisual.ParaOModelo(consulta), 64);
+            var ids = _tokenizador().Ids64(ConsultaVisual.ParaOModelo(consulta), RegistroDeModelosVisuais.ComprimentoDaEntradaDeTexto);
             var tTokenizar = etapa.ElapsedMilliseconds;
 
             etapa.Restart();
@@ -87,7 +87,7 @@ public sealed class ServicoDeBuscaVisual
             var tInferir = etapa.ElapsedMilliseconds;
 
             etapa.Restart();
-            if (consultaVetor.Length != 768 || EmbeddingVisual.TemNaNouInfinito(consultaVetor))
+            if (consultaVetor.Length != EmbeddingVisual.Dimensoes || EmbeddingVisual.TemNaNouInfinito(consultaVetor))
                 return ResultadoDaBuscaVisual.Vazio("a torre de texto devolveu um vetor inválido");
 
             ct.ThrowIfCancellationRequested();

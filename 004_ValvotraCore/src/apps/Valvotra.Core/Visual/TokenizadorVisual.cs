@@ -239,7 +239,7 @@ public sealed class TokenizadorVisual
         return saida;
     }
 
-    public long[] Ids64(string s, int comprimento = 64)
+    public long[] Ids64(string s, int comprimento = RegistroDeModelosVisuais.ComprimentoDaEntradaDeTexto)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(comprimento, 2);
         var ids = IdsDoConteudo(s);
