@@ -18,10 +18,10 @@ public sealed class MotorDaSincronizacaoDoLivro
     private readonly Action<EstadoDaSincronizacao> _gravar;
 
     /// <summary>Tamanho da pagina pedida ao servidor.</summary>
-    public int Pagina { get; init; } = 500;
+    public int Pagina { get; init; } = ConstantesDaSincronizacao.Pagina;
 
     /// <summary>Quantos identificadores cabem em cada pagina da lista de ids.</summary>
-    public int LoteIds { get; init; } = 1000;
+    public int LoteIds { get; init; } = ConstantesDaSincronizacao.LoteIds;
 
     /// <summary>
     /// Confere que o identificador de uma linha e o hash do seu corpo, por <c>Sha256Hex</c>.
@@ -123,7 +123,7 @@ public sealed class MotorDaSincronizacaoDoLivro
             await CompletaAsync(agoraS, t).ConfigureAwait(false);
             return;
         }
-        var desde = cursor.CriadoEmUs - 300_000_000L;
+        var desde = cursor.CriadoEmUs - JanelaUs;
         CursorDoLivro? antes = null;
         while (true)
         {
@@ -153,9 +153,9 @@ public sealed class MotorDaSincronizacaoDoLivro
             depois = pagina[^1];
         }
         var faltam = servidor.Where(i => !Estado.Vistos.Contains(i)).Order(StringComparer.Ordinal).ToList();
-        for (var i = 0; i < faltam.Count; i += 100)
+        for (var i = 0; i < faltam.Count; i += LoteIn)
         {
-            var porCima = await _t.PorIdsAsync(faltam.GetRange(i, Math.Min(100, faltam.Count - i)), t).ConfigureAwait(false);
+            var porCima = await _t.PorIdsAsync(faltam.GetRange(i, Math.Min(LoteIn, faltam.Count - i)), t).ConfigureAwait(false);
             Aplicar(porCima);
         }
         if (faltam.Count > 0) Estado.Divergencia = true;
@@ -226,8 +226,8 @@ public sealed class MotorDaSincronizacaoDoLivro
             Dictionary<string, LinhaDoLivro>? remotas = new(StringComparer.Ordinal);
             try
             {
-                for (var i = 0; i < consultar.Count; i += 100)
-                    foreach (var l in await _t.PorIdsAsync(consultar.GetRange(i, Math.Min(100, consultar.Count - i)), t).ConfigureAwait(false))
+                for (var i = 0; i < consultar.Count; i += LoteIn)
+                    foreach (var l in await _t.PorIdsAsync(consultar.GetRange(i, Math.Min(LoteIn, consultar.Count - i)), t).ConfigureAwait(false))
                         remotas[l.Id] = l;
             }
             catch (ErroDeRedeDoLivro e)
@@ -300,9 +300,9 @@ public sealed class MotorDaSincronizacaoDoLivro
     public IReadOnlyList<string> Planejar(long agoraS, IEnumerable<string> gatilhos)
     {
         bool Vencido(long? x, long intervalo) => x is not { } v ? true : agoraS - v >= intervalo || agoraS < v;
-        if (Estado.Cursor is null || Vencido(Estado.UltimaCompletaS, 21600) || Estado.Divergencia || Vencido(Estado.UltimaOkS, 86400)) return new[] { "completa" };
-        var camadas = new List<string> { "incremental" };
-        if (Vencido(Estado.UltimaIdsS, 900) || gatilhos.Any(ConstantesDaSincronizacao.GatilhosIds.Contains)) camadas.Add("ids");
+        if (Estado.Cursor is null || Vencido(Estado.UltimaCompletaS, IntervaloCompletaS) || Estado.Divergencia || Vencido(Estado.UltimaOkS, OfflineLongoS)) return new[] { CamadaCompleta };
+        var camadas = new List<string> { CamadaIncremental };
+        if (Vencido(Estado.UltimaIdsS, IntervaloIdsS) || gatilhos.Any(ConstantesDaSincronizacao.GatilhosIds.Contains)) camadas.Add(CamadaIds);
         return camadas;
     }
 
@@ -322,9 +322,9 @@ public sealed class MotorDaSincronizacaoDoLivro
             {
                 switch (c)
                 {
-                    case "completa": await CompletaAsync(agoraS, t).ConfigureAwait(false); break;
-                    case "incremental": await IncrementalAsync(agoraS, t).ConfigureAwait(false); break;
-                    case "ids": await ConferirIdsAsync(agoraS, t).ConfigureAwait(false); break;
+                    case CamadaCompleta: await CompletaAsync(agoraS, t).ConfigureAwait(false); break;
+                    case CamadaIncremental: await IncrementalAsync(agoraS, t).ConfigureAwait(false); break;
+                    case CamadaIds: await ConferirIdsAsync(agoraS, t).ConfigureAwait(false); break;
                 }
             }
             await PublicarAsync(agoraS, gatilhos ?? [], t).ConfigureAwait(false);
