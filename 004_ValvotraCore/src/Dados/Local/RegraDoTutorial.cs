@@ -70,11 +70,11 @@ internal static class RegraDoTutorial
     internal static EstadoDaMarca? AoEncerrar(EstadoDaMarca atual, bool automatico, FimDoTutorial fim)
     {
         // Visto e Existente nunca muda; a tela manual não queima a marca.
-        var cumpriuAautomatico =
+        var cumpriuAutomatico =
             automatico && atual == EstadoDaMarca.Pendente &&
             fim is FimDoTutorial.Concluida or FimDoTutorial.PuladaPorPressa;
 
-        return cumpriuAautomatico ? EstadoDaMarca.Visto : null;
+        return cumpriuAutomatico ? EstadoDaMarca.Visto : null;
     }
 }
 

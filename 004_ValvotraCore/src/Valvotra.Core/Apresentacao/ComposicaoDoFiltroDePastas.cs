@@ -31,7 +31,7 @@ namespace Valvotra.Core.Apresentacao
             var indicesMarcados = new HashSet<int>(FiltroDePastas.AplicarAsPastas(pastasDoResultado, escolhidas));
             bool filtroAtivo = escolhidas.Count > 0;
 
-            var grupos2 = new List<GrupoFiltrado>(grupos.Count);
+            var filtrados = new List<GrupoFiltrado>(grupos.Count);
             int indice = 0;
             foreach (GrupoDoFiltro g in grupos) {
                 var arquivos = new List<object>();
@@ -44,11 +44,11 @@ namespace Valvotra.Core.Apresentacao
                     if (indicesMarcados.Contains(indice)) fotos.Add(linha.Linha);
                     indice++;
                 }
-                grupos2.Add(new GrupoFiltrado(g.Aparelho, arquivos, fotos, g.Arquivos.Count, g.Fotos.Count, filtroAtivo));
+                filtrados.Add(new GrupoFiltrado(g.Aparelho, arquivos, fotos, g.Arquivos.Count, g.Fotos.Count, filtroAtivo));
             }
 
             return new ResultadoDoFiltroDePastas(
-                grupos2,
+                filtrados,
                 FiltroDePastas.OpcoesDasPastas(grupos.Select(g => new AparelhoDoFiltro(g.Aparelho, g.Nome)).ToList(), pastasDoResultado, escolhidas),
                 FiltroDePastas.MostraBotaoDasPastas(pastasDoResultado, escolhidas),
                 FiltroDePastas.TextoDaLinha(escolhidas),

@@ -125,19 +125,19 @@ internal static class FiltroDePastas
         }
 
         var comp = Componentes(caminho);
-        var doit = comp.Length > 1 ? string.Join('/', comp[..^1]) : "";
+        var caminhoDaPasta = comp.Length > 1 ? string.Join('/', comp[..^1]) : "";
         var raizNorm = Normal(raiz);
-        var iguais = raizId == null && (raizNorm.Length == 0 || string.Equals(raizNorm, doit, StringComparison.Ordinal));
+        var iguais = raizId == null && (raizNorm.Length == 0 || string.Equals(raizNorm, caminhoDaPasta, StringComparison.Ordinal));
         var dentro = iguais ? "" : raiz;
 
         string ultima, onde;
         string? ondeCurto;
-        if (doit.Length > 0)
+        if (caminhoDaPasta.Length > 0)
         {
             ultima = comp[^2];
             /* "Onde fica" diz em que lugar mora a pasta, com a raiz citada uma vez só quando não é
                a pasta inteira. */
-            onde = dentro.Length > 0 ? dentro + " › " + doit : doit;
+            onde = dentro.Length > 0 ? dentro + " › " + caminhoDaPasta : caminhoDaPasta;
             var doisUlt = comp.Length > 2 ? string.Join('/', comp[..^2]) : "";
             if (doisUlt.Length > 0) ondeCurto = dentro.Length > 0 ? dentro + " › " + doisUlt : doisUlt; else ondeCurto = dentro.Length > 0 ? dentro : null;
         }
@@ -148,7 +148,7 @@ internal static class FiltroDePastas
             ondeCurto = null;
         }
 
-        return new PastaDoFiltro(aparelho + Separador + ident + Separador + doit,
+        return new PastaDoFiltro(aparelho + Separador + ident + Separador + caminhoDaPasta,
             aparelho, ultima, onde, false, iguais, ondeCurto);
     }
 

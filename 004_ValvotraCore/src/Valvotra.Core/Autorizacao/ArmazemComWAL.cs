@@ -105,8 +105,8 @@ public sealed partial class ArmazemComWAL<S> where S : class, IDocumentoDuravel<
         catch { principal = null; }
         if (principal is null || principal.Texto() != vFutura.Texto())
         {
-            var rx = false;
-            EscreverDuravel(vFutura.Texto(), Caminho, PontosDaEtapa.PrincipalSemInjecao, ref rx);
+            var renomeou = false;
+            EscreverDuravel(vFutura.Texto(), Caminho, PontosDaEtapa.PrincipalSemInjecao, ref renomeou);
         }
         RemoverJournalDuravelmente();
         return true;

@@ -26,16 +26,16 @@ public readonly record struct DistribuicaoDaColuna(
         int minimoDeAparelhos = 3, int tetoDeLocais = 4)
     {
         var naTela = Math.Clamp(locais, 1, Math.Max(1, tetoDeLocais));
-        var queroCabe = rotulo + (naTela * cartaoLocal);
+        var alturaDesejadaDosLocais = rotulo + (naTela * cartaoLocal);
         var alturaDosAparelhos = aparelhos == 0
             ? 1
             : Math.Max(Math.Min(aparelhos, minimoDeAparelhos), 1);
         var alturaDosAparelhosNaTela = rotulo + botoesDoBloco + (alturaDosAparelhos * cartaoAparelho);
 
-        if (disponivel >= queroCabe + alturaDosAparelhosNaTela)
+        if (disponivel >= alturaDesejadaDosLocais + alturaDosAparelhosNaTela)
         {
             // Tudo cabe: os locais na altura dos seus cartões, os aparelhos com o resto.
-            return new DistribuicaoDaColuna(queroCabe, disponivel - queroCabe, ColunaRola: false);
+            return new DistribuicaoDaColuna(alturaDesejadaDosLocais, disponivel - alturaDesejadaDosLocais, ColunaRola: false);
         }
 
         var alturaMinimaDosLocais = rotulo + cartaoLocal;

@@ -65,11 +65,11 @@ public sealed class ServicoDeBuscaVisual
             var indice = _indice();
 
             // Dimensão e espaço batem, senão o cosseno é de mentira.
-            var especo = indice.EspacoDoIndice();
-            if (!CompatibilidadeDeEspaco.PodeCombinar(EmbeddingVisual.EspacoDoModeloCongelado, especo))
+            var espaco = indice.EspacoDoIndice();
+            if (!CompatibilidadeDeEspaco.PodeCombinar(EmbeddingVisual.EspacoDoModeloCongelado, espaco))
             {
                 return ResultadoDaBuscaVisual.Vazio(
-                    $"o índice visual está no espaço '{especo}' e esta torre fala "
+                    $"o índice visual está no espaço '{espaco}' e esta torre fala "
                     + $"'{EmbeddingVisual.EspacoDoModeloCongelado}'");
             }
 
