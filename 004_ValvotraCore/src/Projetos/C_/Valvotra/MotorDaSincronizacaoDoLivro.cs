@@ -12,7 +12,7 @@ namespace Valvotra.Autorizacao;
 /// </summary>
 public sealed class MotorDaSincronizacaoDoLivro
 {
-    private readonly ITransporteDoLivro _t;
+    private readonly ITransporteDoLivro _transporte;
     private readonly Action<IReadOnlyList<LinhaDoLivro>> _ingerir;
     private readonly Func<IReadOnlyList<LinhaDoLivro>> _meus;
     private readonly Action<EstadoDaSincronizacao> _gravar;
@@ -56,7 +56,7 @@ public sealed class MotorDaSincronizacaoDoLivro
     public MotorDaSincronizacaoDoLivro(ITransporteDoLivro transporte, Action<IReadOnlyList<LinhaDoLivro>> ingerir,
         Func<IReadOnlyList<LinhaDoLivro>> meus, Action<EstadoDaSincronizacao> gravar, EstadoDaSincronizacao? estado = null)
     {
-        _t = transporte;
+        _transporte = transporte;
         _ingerir = ingerir;
         _meus = meus;
         _gravar = gravar;
@@ -127,7 +127,7 @@ public sealed class MotorDaSincronizacaoDoLivro
         CursorDoLivro? antes = null;
         while (true)
         {
-            var paginas = await _t.IncrementaisAsync(desde, antes, Pagina, t).ConfigureAwait(false);
+            var paginas = await _transporte.IncrementaisAsync(desde, antes, Pagina, t).ConfigureAwait(false);
             if (paginas.Count == 0) break;
             Aplicar(paginas);
             Avancar(paginas[^1]);
@@ -147,7 +147,7 @@ public sealed class MotorDaSincronizacaoDoLivro
         string? depois = null;
         while (true)
         {
-            var pagina = await _t.IdsAsync(depois, LoteIds, t).ConfigureAwait(false);
+            var pagina = await _transporte.IdsAsync(depois, LoteIds, t).ConfigureAwait(false);
             servidor.UnionWith(pagina);
             if (pagina.Count < LoteIds) break;
             depois = pagina[^1];
@@ -155,7 +155,7 @@ public sealed class MotorDaSincronizacaoDoLivro
         var faltam = servidor.Where(i => !Estado.Vistos.Contains(i)).Order(StringComparer.Ordinal).ToList();
         for (var i = 0; i < faltam.Count; i += LoteIn)
         {
-            var porCima = await _t.PorIdsAsync(faltam.GetRange(i, Math.Min(LoteIn, faltam.Count - i)), t).ConfigureAwait(false);
+            var porCima = await _transporte.PorIdsAsync(faltam.GetRange(i, Math.Min(LoteIn, faltam.Count - i)), t).ConfigureAwait(false);
             Aplicar(porCima);
         }
         if (faltam.Count > 0) Estado.Divergencia = true;
@@ -185,7 +185,7 @@ public sealed class MotorDaSincronizacaoDoLivro
         CursorDoLivro? cursor = null;
         while (true)
         {
-            var paginas = await _t.CompletaAsync(cursor, Pagina, t).ConfigureAwait(false);
+            var paginas = await _transporte.CompletaAsync(cursor, Pagina, t).ConfigureAwait(false);
             if (paginas.Count == 0) break;
             Aplicar(paginas);
             servidor.UnionWith(paginas.Select(l => l.Id));
@@ -227,7 +227,7 @@ public sealed class MotorDaSincronizacaoDoLivro
             try
             {
                 for (var i = 0; i < consultar.Count; i += LoteIn)
-                    foreach (var l in await _t.PorIdsAsync(consultar.GetRange(i, Math.Min(LoteIn, consultar.Count - i)), t).ConfigureAwait(false))
+                    foreach (var l in await _transporte.PorIdsAsync(consultar.GetRange(i, Math.Min(LoteIn, consultar.Count - i)), t).ConfigureAwait(false))
                         remotas[l.Id] = l;
             }
             catch (ErroDeRedeDoLivro e)
@@ -278,7 +278,7 @@ public sealed class MotorDaSincronizacaoDoLivro
             try
             {
                 Publicacoes++;
-                codigo = await _t.PublicarAsync(meus[id], t).ConfigureAwait(false);
+                codigo = await _transporte.PublicarAsync(meus[id], t).ConfigureAwait(false);
             }
             catch (ErroDeRedeDoLivro e)
             {
