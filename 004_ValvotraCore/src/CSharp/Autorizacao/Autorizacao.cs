@@ -52,8 +52,8 @@ public sealed class PassadaDoLivro
         {
             (bool rodou, ResultadoDaPassada resultado) = await arquivo.SobTravaAsync<ResultadoDaPassada>(async (EstadoDaSincronizacao estado) =>
             {
-                if (Partiram.TryAdd(arquivo.Caminho, 0) && !g.Contains("partida"))
-                    g.Add("partida");
+                if (Partiram.TryAdd(arquivo.Caminho, 0) && !g.Contains(ConstantesDaSincronizacao.GatilhoPartida))
+                    g.Add(ConstantesDaSincronizacao.GatilhoPartida);
 
                 MotorDaSincronizacaoDoLivro m = new(transporte, ingerir, meus, arquivo.GravadorDoQueMudou(estado), estado)
                 {

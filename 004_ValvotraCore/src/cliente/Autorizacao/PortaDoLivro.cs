@@ -311,7 +311,7 @@ public sealed class PublicadorDoLivro
         IEnumerable<string> gatilhos, CancellationToken t = default)
     {
         var portando = gatilhos.ToList();
-        if (Partiram.TryAdd(arquivo.Caminho, 0)) portando.Add("partida");
+        if (Partiram.TryAdd(arquivo.Caminho, 0)) portando.Add(ConstantesDaSincronizacao.GatilhoPartida);
         var (ok, resultado) = await arquivo.SobTravaAsync(async estado =>
         {
             var motor = Motor(estado);

@@ -46,10 +46,10 @@ public sealed class NucleoDoAgendador
     {
         var conjunto = new global::System.Collections.Generic.SortedSet<string>(
             gatilhos, global::System.StringComparer.Ordinal);
-        if (conjunto.Count == 1 && conjunto.Contains("rede_voltou")
+        if (conjunto.Count == 1 && conjunto.Contains(ConstantesDaSincronizacao.GatilhoRedeVoltou)
             && _ultimaRedeS is { } ultima && agoraS - ultima >= 0 && agoraS - ultima < IntervaloRedeS)
             return new DecisaoDoAgendador(DecisaoDoAgendador.Ignorado);
-        if (conjunto.Contains("rede_voltou")) _ultimaRedeS = agoraS;
+        if (conjunto.Contains(ConstantesDaSincronizacao.GatilhoRedeVoltou)) _ultimaRedeS = agoraS;
 
         if (EmCurso)
         {
