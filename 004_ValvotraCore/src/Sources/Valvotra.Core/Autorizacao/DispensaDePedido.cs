@@ -30,8 +30,7 @@ public sealed record DispensaDePedido(
     /// <summary>Canônico: o que o tribunal assina (menos <c>Assinatura</c>).</summary>
     public string Canonico()
     {
-        const string c = "\n";
-        return string.Join(c, [
+        return string.Join("\n", [
             Cabecalho,
             "conta_id=" + ContaId,
             "request_id=" + RequestId,
