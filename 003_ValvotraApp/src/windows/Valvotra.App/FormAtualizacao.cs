@@ -210,8 +210,8 @@ internal sealed class FormAtualizacao : System.Windows.Forms.Form
 
     private void MaisTarde()
     {
-        var reponse = _cliente().Atualizacao("atualizacao-adiar");
-        if (reponse?.Atualizacao is { } p)
+        var resposta = _cliente().Atualizacao("atualizacao-adiar");
+        if (resposta?.Atualizacao is { } p)
             _ultimo = p;
         Desfecho = DesfechoDaAtualizacao.Adiou;
         Close();

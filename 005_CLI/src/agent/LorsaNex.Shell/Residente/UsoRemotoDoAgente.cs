@@ -100,7 +100,7 @@ internal sealed class UsoRemotoDoAgente
         }
 
         var ok = true;
-        var ao_abrir = AgentUsoRemotoPayload.De(
+        var usoRemoto = AgentUsoRemotoPayload.De(
             decisaoDoGate, Controle.PerguntadoEm, Controle.VoltasDoAcesso,
             Pares.ForaDoPlanoNaTela());
 
@@ -108,6 +108,6 @@ internal sealed class UsoRemotoDoAgente
             ok, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null, null, null, null,
             null, null, null, null,
-            UsoRemoto: ao_abrir);
+            UsoRemoto: usoRemoto);
     }
 }

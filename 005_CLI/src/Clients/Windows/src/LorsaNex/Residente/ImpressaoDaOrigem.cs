@@ -315,16 +315,16 @@ internal sealed class ImpressaoDaOrigem
             return AgentResponse.Failure("uso", "O número de cópias precisa ficar entre 1 e 99.");
         }
         bool interno = r.ImpressaoCaminho is { Length: > 0 };
-        bool dois_fios = r.ImpressaoChave is { Length: > 0 };
-        if (interno && dois_fios)
+        bool pelaChave = r.ImpressaoChave is { Length: > 0 };
+        if (interno && pelaChave)
         {
             return AgentResponse.Failure("uso", "O pedido trouxe duas origens para o mesmo arquivo.");
         }
-        if (!interno && !dois_fios)
+        if (!interno && !pelaChave)
         {
             return AgentResponse.Failure("uso", "O pedido não trouxe o arquivo.");
         }
-        if (EscolhaDoFluxo.Para(interno, dois_fios ? nomeEscolhido : null, r.ImpressaoChave, nomeEscolhido)
+        if (EscolhaDoFluxo.Para(interno, pelaChave ? nomeEscolhido : null, r.ImpressaoChave, nomeEscolhido)
             == EscolhaDoFluxo.Fluxo.ArquivoEstaEmOutroAparelho)
         {
             return AgentResponse.Failure("uso",
