@@ -99,13 +99,12 @@ internal sealed class UsoRemotoDoAgente
             }
         }
 
-        var ok = true;
         var usoRemoto = AgentUsoRemotoPayload.De(
             decisaoDoGate, Controle.PerguntadoEm, Controle.VoltasDoAcesso,
             Pares.ForaDoPlanoNaTela());
 
         return new AgentResponse(
-            ok, null, null, null, null, null, null, null, null, null,
+            true, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null, null, null, null,
             null, null, null, null,
             UsoRemoto: usoRemoto);
