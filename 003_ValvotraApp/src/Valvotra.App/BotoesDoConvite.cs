@@ -25,15 +25,15 @@ internal static class BotoesDoConvite
     internal static TaskDialogButton Montar(TaskDialogPage pagina)
     {
         var colecao = new TaskDialogButtonCollection();
-        TaskDialogButton? de_confirmar = null;
+        TaskDialogButton? botaoDeConfirmar = null;
         foreach (var (texto, confirma) in Especificacao)
         {
             var botao = new TaskDialogButton(texto, true, true) { AllowCloseDialog = true };
             colecao.Add(botao);
             if (confirma)
-                de_confirmar = botao;
+                botaoDeConfirmar = botao;
         }
         pagina.Buttons = colecao;
-        return de_confirmar ?? throw new InvalidOperationException("a especificação do convite ficou sem botão de confirmação");
+        return botaoDeConfirmar ?? throw new InvalidOperationException("a especificação do convite ficou sem botão de confirmação");
     }
 }
