@@ -51,7 +51,7 @@ internal sealed class SessoesDeImpressao
     /// </summary>
     /// <summary>
     /// As sessões que caíram no remendo — com canal vivo, quadro de
-    /// impressão ainda chegando (auditoria 2026-05-22, §5.5). Quadro de
+    /// impressão ainda chegando. Quadro de
     /// impressão pelo transporte de uma sessão que <b>não</b> está em
     /// <see cref="_sessoes"/> mora aqui, até morrer o canal; guardar só a
     /// última enterraria a anterior viva, e o par dela ficaria surdo
@@ -109,8 +109,8 @@ internal sealed class SessoesDeImpressao
         nova.AdmitirPedido = Portaria(par);
         if (_sessoes.TryGetValue(par, out var antiga))
         {
-            // A antiga **pode ainda ter o canal vivo** (auditoria 2026-05-22,
-            // §5.5): re-aconselhamento do gerente sem queda, ou até o pareamento
+            // A antiga **pode ainda ter o canal vivo**:
+            // re-aconselhamento do gerente sem queda, ou até o pareamento
             // de um par já pareado. Enterrá-la sem aviso tirava o dono do fio
             // dos quadros de impressão ainda em rota — o par ficava surdo até o
             // parceiro tentar de novo. Aposenta-se: os quadros dela seguem pelo
