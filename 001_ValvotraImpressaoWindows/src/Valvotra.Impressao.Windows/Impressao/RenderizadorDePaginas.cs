@@ -6,7 +6,6 @@ using Windows.Data.Pdf;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using AppreciationColorManagementMode = Windows.Graphics.Imaging.ColorManagementMode;
 
 namespace LorsaNex.Impressao;
 
@@ -256,7 +255,7 @@ internal static class RenderizadorDePaginas
             respeitarExif
                 ? ExifOrientationMode.RespectExifOrientation
                 : ExifOrientationMode.IgnoreExifOrientation,
-            AppreciationColorManagementMode.ColorManageToSRgb);
+            ColorManagementMode.ColorManageToSRgb);
 
         byte[] pixels = provedor.DetachPixelData();
 
