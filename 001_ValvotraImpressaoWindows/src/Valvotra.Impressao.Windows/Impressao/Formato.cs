@@ -5,5 +5,5 @@ namespace LorsaNex.Impressao;
 /// <summary>O formato do trabalho, o mesmo byte de <c>ImpressaoRemota.Formato</c>.</summary>
 internal static class Formato
 {
-    internal const byte pdf = ImpressaoRemota.Formato.Pdf;
+    internal const byte Pdf = ImpressaoRemota.Formato.Pdf;
 }

@@ -81,7 +81,7 @@ internal static class RenderizadorDePaginas
 
     /// <summary>
     /// Abre o <paramref name="caminho"/> do arquivo que o agente baixou. <paramref name="formato"/>
-    /// (<c>Formato.pdf</c> ou outro) decide para que caminho a página vai.
+    /// (<c>Formato.Pdf</c> ou outro) decide para que caminho a página vai.
     /// </summary>
     internal static async Task<(Sessao? Sessao, FalhaDaRenderizacao Falha)> AbrirAsync(
         string caminho,
@@ -102,7 +102,7 @@ internal static class RenderizadorDePaginas
                 return (null, new FalhaDaRenderizacao(
                     Codigo.PdfInvalido, "o arquivo é grande demais para imprimir"));
 
-            if (formato != Formato.pdf)
+            if (formato != Formato.Pdf)
             {
                 // Uma imagem é uma página só; ela é lida somente na hora de renderizar.
                 return (new Sessao(caminho, formato, null, 1), null);
