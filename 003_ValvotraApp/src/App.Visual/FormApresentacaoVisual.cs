@@ -39,7 +39,7 @@ internal sealed class FormApresentacaoVisual : Form
             Bounds = new Rectangle(24, 24, 512, 28),
             AutoSize = false
         };
-        var quetoca = new Label
+        var descricao = new Label
         {
             Text = Descricao,
             Bounds = new Rectangle(24, 58, 512, 44),
@@ -63,7 +63,7 @@ internal sealed class FormApresentacaoVisual : Form
             Bounds = new Rectangle(458, 268, 78, 32),
             DialogResult = DialogResult.Cancel
         };
-        Controls.AddRange([titulo, quetoca, lista, instalar, adiar]);
+        Controls.AddRange([titulo, descricao, lista, instalar, adiar]);
         AcceptButton = instalar;
         CancelButton = adiar;
         ActiveControl = adiar;

@@ -224,7 +224,7 @@ internal sealed partial class MainForm
         _ = Task.Run(async () =>
         {
             // O agente pode ainda não estar respondendo: tenta algumas vezes antes de desistir.
-            for (int raspada = 0; raspada < 8; raspada++)
+            for (int tentativa = 0; tentativa < 8; tentativa++)
             {
                 AgentVisualEstadoPayload? estado = new AgentClient().VisualEstado();
                 if (estado is not null)

@@ -325,8 +325,8 @@ partial class MainForm
             GlifoDoCaminho.Desenhar(g, carimbo, estado.Caminho!);
             textoDentro = carimbo.Right + 6;
         }
-        var area2 = AcoesDoCartao.Texto(cartao, textoDentro, textoY, estado);
-        TextRenderer.DrawText(g, estado.ParaOCartao(), fonte, area2,
+        var areaDoTexto = AcoesDoCartao.Texto(cartao, textoDentro, textoY, estado);
+        TextRenderer.DrawText(g, estado.ParaOCartao(), fonte, areaDoTexto,
             corDoTexto, TextFormatFlags.EndEllipsis);
 
         // A barrinha do quanto falta, quando há percentual.

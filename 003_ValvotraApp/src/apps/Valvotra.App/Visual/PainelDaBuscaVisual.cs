@@ -177,5 +177,5 @@ internal sealed partial class PainelDaBuscaVisual : System.Windows.Forms.UserCon
         base.Dispose(disposing);
     }
 
-    internal static string va(long? v, System.Func<long, string> formatar) => v is { } n ? formatar(n) : "não informado";
+    internal static string ValorOuNaoInformado(long? v, System.Func<long, string> formatar) => v is { } n ? formatar(n) : "não informado";
 }
