@@ -79,7 +79,7 @@ internal static class AgentCommand
                 // Sem diário não há recado — a saída de cima já avisou.
             }
 
-            return 6;
+            return ExitCodes.InstaladorEmAndamento;
         }
 
         using var server = AgentServer.TryStart(endpointEfetivo, databasePath, PlatformExtractors.ForThisPlatform());
@@ -87,7 +87,7 @@ internal static class AgentCommand
         {
             System.Console.Error.WriteLine("Já existe um LorsaNex em execução para este usuário.");
             System.Console.Error.WriteLine($"Canal: {endpointEfetivo.PipeName}");
-            return 5;
+            return ExitCodes.AgentAlreadyRunning;
         }
 
         // O Visual nasce depois do canal. Uma falha nativa dele (ABI, DLL
@@ -403,7 +403,7 @@ internal static class AgentCommand
 
             System.Console.WriteLine("Agent encerrado.");
             diario.Escrever($"═══ AGENT ENCERRADO pid={System.Environment.ProcessId} (saída limpa) ═══");
-            return 0;
+            return ExitCodes.Success;
         }
         finally
         {
