@@ -26,6 +26,6 @@ internal static class ExitCodes
     /// <summary>Agent já em execução.</summary>
     internal const int AgentAlreadyRunning = 5;
 
-    /// <summary>Instalação em andamento (a migração aguarda a atualização terminar). Decisão B.</summary>
+    /// <summary>Instalação em andamento (a migração aguarda a atualização terminar).</summary>
     internal const int InstaladorEmAndamento = 6;
 }

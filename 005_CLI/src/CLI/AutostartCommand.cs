@@ -12,7 +12,7 @@ namespace LorsaNex.Commands;
 /// </summary>
 internal static class AutostartCommand
 {
-    /// <summary>Chave do Run no HKCU (Decisão E).</summary>
+    /// <summary>Chave do Run no HKCU.</summary>
     internal const string RegistryKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     internal const string ValueName = "Valvotra";

@@ -4,7 +4,7 @@ namespace LorsaNex.Commands;
 
 /// <summary>
 /// `LorsaNex instalacao verificar` e `migrar` — a migração da instalação da
-/// v1.0.1 (por usuário) para a por máquina (v1.0.2, Decisão B).
+/// v1.0.1 (por usuário) para a por máquina (v1.0.2).
 /// </summary>
 internal static class InstalacaoCommand
 {
