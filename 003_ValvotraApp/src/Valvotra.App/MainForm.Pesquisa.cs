@@ -43,7 +43,7 @@ internal sealed partial class MainForm
                 continue;
             }
 
-            var hits = _buscaNoCatalogo.Buscar(query, 50, aparelho.ValvotraId.ToString("d"), filtro: filtro);
+            var hits = _buscaNoCatalogo.Buscar(query, BuscaNoCatalogo.LimitePadrao, aparelho.ValvotraId.ToString("d"), filtro: filtro);
             if (hits.Count > 0) 
             { 
                 porAparelho[aparelho.ValvotraId] = hits; 

@@ -580,8 +580,8 @@ internal sealed partial class MainForm : Form
                 estado.Truncado,
                 estado.Buscando || estado.VisualPendente || estado.CarregandoMaisVisual,
                 estado.VisualHaMais,
-                (catalogo?.Count ?? 0) >= 50,
-                200,
+                (catalogo?.Count ?? 0) >= BuscaNoCatalogo.LimitePadrao,
+                BuscaEntreAparelhos.LimiteDeResultados,
                 estado.Resultados.Count));
         }
 
