@@ -99,15 +99,14 @@ internal sealed class UsoRemotoDoAgente
             }
         }
 
-        var ok = true;
-        var ao_abrir = AgentUsoRemotoPayload.De(
+        var usoRemoto = AgentUsoRemotoPayload.De(
             decisaoDoGate, Controle.PerguntadoEm, Controle.VoltasDoAcesso,
             Pares.ForaDoPlanoNaTela());
 
         return new AgentResponse(
-            ok, null, null, null, null, null, null, null, null, null,
+            true, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null, null, null, null,
             null, null, null, null,
-            UsoRemoto: ao_abrir);
+            UsoRemoto: usoRemoto);
     }
 }
