@@ -126,7 +126,7 @@ public static class MigracaoDoFormato
     {
         // Um .v1.bak que é DIRETÓRIO não é backup: falha.
         string bak = caminho + SufixoDoBackup;
-        bool criado = false;
+        bool criado = false, ok = false;
         try
         {
             if (System.IO.Directory.Exists(bak)) return false;
@@ -134,7 +134,6 @@ public static class MigracaoDoFormato
             if (System.IO.File.Exists(bak)) return true;
             if (!System.IO.File.Exists(caminho)) return false;
             byte[] bytes = System.IO.File.ReadAllBytes(caminho);
-            bool duravel;
             using (System.IO.FileStream f = new(bak, System.IO.FileMode.CreateNew,
                                                 System.IO.FileAccess.Write))
             {
@@ -143,19 +142,15 @@ public static class MigracaoDoFormato
                 f.Flush(flushToDisk: true);
                 // Se a durabilidade do arquivo não for confirmada, o backup
                 // não foi feito.
-                duravel = DiscoDoWAL.Atual.Arquivo(f);
+                if (!DiscoDoWAL.Atual.Arquivo(f)) return false;
             }
-            if (!duravel) { RemoverParcial(bak); return false; }
             DiscoDoWAL.Atual.Diretorio(System.IO.Path.GetDirectoryName(bak) ?? ".");
-            bool ok = System.IO.File.Exists(bak) && new System.IO.FileInfo(bak).Length == bytes.Length;
-            if (!ok) RemoverParcial(bak);
+            ok = System.IO.File.Exists(bak) && new System.IO.FileInfo(bak).Length == bytes.Length;
             return ok;
         }
-        catch
-        {
-            if (criado) RemoverParcial(bak);
-            return false;
-        }
+        catch { return false; }
+        // O backup parcial ou não durável que este rito criou sai, para a repetição não o tomar por feito.
+        finally { if (criado && !ok) RemoverParcial(bak); }
     }
 
     private static void RemoverParcial(string bak)
