@@ -182,6 +182,11 @@ public sealed class RelayTests : IDisposable
         Assert.Null(quadro["payload"]!["config"]!["presence"]);
         var semJwt = JsonNode.Parse("""{"topic":"t","event":"phx_join","payload":{"config":{"private":true}}}""")!.AsObject();
         Assert.Throws<ProtocoloVioladoException>(() => ProtocoloRelay.Conferir(semJwt));
+
+        // Miniaturas suportadas com a busca visual desligada: o anúncio não as dá por habilitadas.
+        var meta = ProtocoloRelay.MontarTrack(topico, A, "2", new CapacidadeVisual(true, false, true))["payload"]!["payload"]!;
+        Assert.True((bool)meta["miniaturas_suportadas"]!);
+        Assert.False((bool)meta["miniaturas_habilitadas"]!);
     }
 
     private static Cofre Cofre(string id) => new(new Identidade(id, 1, new ChaveDeSoftware()));

@@ -66,7 +66,7 @@ internal static class ProtocoloRelay
                     ["visual_suportado"] = visual.Suportado,
                     ["visual_habilitado"] = visual.Efetiva,
                     ["miniaturas_suportadas"] = visual.MiniaturasSuportadas,
-                    ["miniaturas_habilitadas"] = visual.MiniaturasSuportadas,
+                    ["miniaturas_habilitadas"] = visual.AtendeMiniaturas,
                     ["par_prontidao"] = 2,
                     ["recebe_arquivos_v1"] = visual.RecebeArquivos,
                     ["imprime_v1"] = visual.Imprime,
